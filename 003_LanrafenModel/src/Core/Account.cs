@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Lanrafen.Model.Core;
+
+public class Account
+{
+    public string AccountNumber { get; set; }
+    public bool IsDefault { get; set; }
+    public string SourceName { get; set; }
+    public DateTime LastUpdate { get; set; }
+    public string Market { get; set; }
+    public string Key { get; set; }
+    /// <summary>
+    /// Space-separated label. A null part gives an empty string, so the label is never null.
+    /// </summary>
+    public string FullName => SourceName + " " + AccountNumber;
+    public double Collateral { get; set; }
+
+    public double Equity { get; set; }
+
+    public double Margin { get; set; }
+
+    public double UPnL { get; set; }
+
+    public double PnLToday { get; set; }
+
+    public double MarginRatio { get; set; }
+
+    public double NetExposure { get; set; }
+
+    public double GrossExposure { get; set; }
+
+    public double TotalNotional { get; set; }
+
+    public double BetaNetExposure { get; set; }
+
+    public double BetaLongExposure { get; set; }
+
+    public double BetaShortExposure { get; set; }
+
+    public string Format { get; set; } = "N0";
+
+    public List<PositionData> Positions { get; set; } = [];
+
+    public int FundingDays { get; set; } = 7;
+
+    public void UpdateDefault(bool isDefault)
+    {
+        if (isDefault != IsDefault) IsDefault = isDefault;
+    }
+
+    /// <summary>
+    /// A null list leaves the current positions untouched. The list is sorted by Symbol and each
+    /// position is stamped with this account's source.
+    /// </summary>
+    public void UpdatePosition(List<PositionData> allPos)
+    {
+        if (allPos != null)
+        {
+            Positions = allPos.OrderBy(x => x.Symbol).ToList();
+            // Changes the passed-in PositionData objects themselves, not copies.
+            Positions.ForEach(x => { x.SourceName = SourceName; });
+        }
+    }
+
+    public void LoadPositionStyles()
+    {
+        foreach (var pos in Positions) pos.UpdateStyles();
+    }
+}

@@ -1,0 +1,34 @@
+using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
+using Lanrafen.Model.App;
+using Lanrafen.Model.Configs;
+
+namespace Lanrafen.Model.Core
+{
+    /// <summary>
+    /// JSON carries names as written, mixed case included.
+    /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
+    public enum OrderType
+    {
+        LIMIT,
+        Market,
+        FAK,
+        FOK,
+        POST_ONLY,
+        STOP_LIMIT,
+        STOP_TRAILING,
+        ONAPP,
+    }
+    /// <summary>
+    /// UNDEFINED is last, so default(Side) is BUY.
+    /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
+    public enum Side
+    {
+        BUY,
+        SELL,
+        UNDEFINED
+    }
+
+}

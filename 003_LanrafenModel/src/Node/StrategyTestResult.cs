@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Lanrafen.Model.Configs;
+using Lanrafen.Model.Core;
+
+namespace Lanrafen.Model.Node;
+
+/// <summary>
+/// Per-strategy back-test summary with one PositionData per leg.
+/// </summary>
+public class StrategyTestResult
+{
+    public StrategyTestResult()
+    {
+
+    }
+
+    public StrategyTestResult(StrategyConfig config, List<OrderData> orderDatas)
+    {
+        Name = config.Name;
+        foreach (var leg in config.Legs)
+        {
+            // Lazy query: it is run again for each of the three sums below.
+            var data = orderDatas.Where(x => x.Identifier == leg.Identifier);
+            var leg_res = new PositionData
+            {
+                BuyVol = data.Where(x => x.Side == Side.BUY).Sum(x => x.TradedVolume),
+                SellVol = data.Where(x => x.Side == Side.SELL).Sum(x => x.TradedVolume),
+                Quantity = data.Where(x => x.TradedVolume > 0).Count(),
+                Identifier = Name,
+                Symbol = leg.Symbol
+            };
+
+            // Legs without a PNL entry still appear in Positions but add nothing to the totals,
+            // including buy and sell volume.
+            if (config.PNLs.TryGetValue(leg.Identifier, out var value))
+            {
+                leg_res.Pnl = Math.Round(value.Pnl, 3);
+                leg_res.MarketValue = value.Market;
+                leg_res.Slippage = Math.Round(value.Slippage, 3);
+
+                PNL += leg_res.Pnl;
+                Slippage += leg_res.Slippage;
+                TotalBuy += leg_res.BuyVol;
+                TotalSell += leg_res.SellVol;
+            }
+
+            Positions.Add(leg_res);
+        }
+    }
+
+    public double PNL { get; set; }
+    public double Slippage { get; set; }
+    public string Name { get; set; }
+    public double TotalBuy { get; set; }
+    public double TotalSell { get; set; }
+    public List<PositionData> Positions { get; set; } = new();
+    public string ErrorMessage { get; set; }
+}

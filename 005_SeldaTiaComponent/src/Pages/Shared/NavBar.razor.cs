@@ -1,0 +1,22 @@
+namespace SeldaTia.Component.Pages.Shared {
+    using static Lanrafen.UI.Web.Icons;
+    public partial class MobileNavBar : ComponentBase {
+        #region Properties
+
+        [Inject]
+        MobileUINavigator _mobileNav { get; set; } = null!;
+
+        [Parameter]
+        public string? Name { get; set; }
+
+        #endregion Properties
+
+        #region Methods
+
+        void OnBackButton() {
+            _mobileNav.GoBack();
+        }
+
+        #endregion Methods
+    }
+}
