@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Lanrafen.Analytics.PythonEngines;
+using Python.Included;
 using Python.Runtime;
 
 namespace Lanrafen.ExternalEngines.PythonHelper
@@ -10,8 +11,7 @@ namespace Lanrafen.ExternalEngines.PythonHelper
     public static class PyEngine
     {
         /// <summary>
-        /// The returned task wraps RunInternal's own task, so awaiting it yields a completed inner
-        /// task, not the script's text.
+        /// Runs the engine's script on a pool thread; the awaited result is the script's text.
         /// </summary>
         public static async Task<string> Run(BasePythonEngine basePython)
         {
@@ -30,14 +30,15 @@ namespace Lanrafen.ExternalEngines.PythonHelper
                 Runtime.PythonDLL = System.IO.Directory.GetFiles(Installer.EmbeddedPythonHome).FirstOrDefault(x => System.IO.Path.GetFileNameWithoutExtension(x).StartsWith("python312"));
 
                 await Installer.TryInstallPip(false);
-
-                // This initialize and shutdown pair only checks that the located python312 library
-                // loads before the run below.
-                PythonEngine.Initialize();
-                PythonEngine.Shutdown();
             }
 
-            PythonEngine.Initialize();
+            // The served pythonnet can't initialize again after a shutdown, so the engine starts
+            // once per process and lets other threads take the GIL.
+            if (!PythonEngine.IsInitialized)
+            {
+                PythonEngine.Initialize();
+                PythonEngine.BeginAllowThreads();
+            }
 
             foreach (var plugin in basePython.DependentLib)
             {
@@ -52,18 +53,21 @@ namespace Lanrafen.ExternalEngines.PythonHelper
                 using (Py.GIL())
                 {
                     dynamic sys = Py.Import("sys");
-                    sys.path.append(pluggable);
+                    if (!(bool)sys.path.__contains__(pluggable))
+                        sys.path.append(pluggable);
 
                     // The script folder must contain a main module exposing execute(options,
-                    // parameters).
-                    dynamic script = Py.Import("main");
+                    // parameters); it is loaded under the engine's name, so each engine runs its own.
+                    dynamic util = Py.Import("importlib.util");
+                    dynamic spec = util.spec_from_file_location(basePython.Name, System.IO.Path.Combine(pluggable, "main.py"));
+                    dynamic script = util.module_from_spec(spec);
+                    spec.loader.exec_module(script);
 
                     // If the script folder is missing, the method returns null.
                     result = ((string)script.execute((Dictionary<string, string>)basePython.Options, (Dictionary<string, double>)basePython.Parameters)).ToString();
                 }
             }
 
-            PythonEngine.Shutdown();
             return result;
         }
     }

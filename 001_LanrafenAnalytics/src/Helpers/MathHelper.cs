@@ -29,7 +29,7 @@ namespace Lanrafen.Analytics.Helpers
             return string.Empty;
         }
 
-        public static int GetBits(double data)
+        public static int GetBits(this double data)
         {
             // Byte 2 of the decimal flags word holds the scale, which is the count of decimal
             // places, e.g. 1.25 gives 2.

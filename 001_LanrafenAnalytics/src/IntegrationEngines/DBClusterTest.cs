@@ -115,7 +115,7 @@ public static class DBClusterTest
         // step and is kept before the run.
         kShape.NormalizeAllTimeSeries();
 
-        var (_, assignments) = kShape.RunKShape(maxIter: 100, tol: 0.0001);
+        var (_, assignments) = kShape.RunKShape(maxIterations: 100, tolerance: 0.0001);
 
         return assignments
             .Zip(symbols, (clusterIdx, symbol) => new { clusterIdx, symbol })
@@ -149,7 +149,7 @@ public static class DBClusterTest
 
         var k = Math.Clamp(request.NumberOfClusters, 2, series.Count);
         var dtw = new DTWClustering(series, k, random);
-        var (_, assignments) = dtw.RunDTWClustering(maxIter: 100, tol: 0.0001);
+        var (_, assignments) = dtw.RunDTWClustering(maxIterations: 100, tolerance: 0.0001);
 
         return assignments
             .Zip(symbols, (clusterIdx, symbol) => new { clusterIdx, symbol })
@@ -185,7 +185,7 @@ public static class DBClusterTest
         var kmeans = new KMeansClustering(series, k, random);
         kmeans.NormalizeAllTimeSeries();
 
-        var (_, assignments) = kmeans.RunKMeans(maxIter: 100, tol: 0.0001);
+        var (_, assignments) = kmeans.RunKMeans(maxIterations: 100, tolerance: 0.0001);
 
         return assignments
             .Zip(symbols, (clusterIdx, symbol) => new { clusterIdx, symbol })

@@ -587,9 +587,9 @@ public static class JohansenHelper
     {
         return term switch
         {
-            JohansenDeterministicTerm.noConstant => -1,
-            JohansenDeterministicTerm.restrictedConstant => 0,
-            JohansenDeterministicTerm.constant => 1,
+            JohansenDeterministicTerm.None => -1,
+            JohansenDeterministicTerm.RestrictedConstant => 0,
+            JohansenDeterministicTerm.UnrestrictedConstant => 1,
             _ => 0
         };
     }
@@ -705,19 +705,19 @@ public static class JohansenHelper
 
         return term switch
         {
-            JohansenDeterministicTerm.noConstant => new[]
+            JohansenDeterministicTerm.None => new[]
             {
                 MaxEigenCriticalValuesNoDeterministic[index, 0],
                 MaxEigenCriticalValuesNoDeterministic[index, 1],
                 MaxEigenCriticalValuesNoDeterministic[index, 2]
             },
-            JohansenDeterministicTerm.restrictedConstant => new[]
+            JohansenDeterministicTerm.RestrictedConstant => new[]
             {
                 MaxEigenCriticalValuesRestrictedConstant[index, 0],
                 MaxEigenCriticalValuesRestrictedConstant[index, 1],
                 MaxEigenCriticalValuesRestrictedConstant[index, 2]
             },
-            JohansenDeterministicTerm.constant => new[]
+            JohansenDeterministicTerm.UnrestrictedConstant => new[]
             {
                 MaxEigenCriticalValuesUnrestrictedConstant[index, 0],
                 MaxEigenCriticalValuesUnrestrictedConstant[index, 1],

@@ -267,7 +267,7 @@ public class PortfolioMetrics
 
             double pnl = 0.0;
 
-            if (trade.Side == Side.BUY)
+            if (trade.Side == Side.Buy)
             {
                 if (metricsTracker.Volume < 0)
                 {
@@ -286,7 +286,7 @@ public class PortfolioMetrics
                     metricsTracker.Volume += trade.TradeVolume;
                 }
             }
-            else if (trade.Side == Side.SELL)
+            else if (trade.Side == Side.Sell)
             {
                 if (metricsTracker.Volume > 0)
                 {

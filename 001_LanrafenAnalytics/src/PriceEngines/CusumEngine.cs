@@ -14,7 +14,7 @@ namespace Lanrafen.Analytics.PriceEngines;
         /// </summary>
         public static Side CalculateSignal(List<Bucket> buckets, double threshold, double drift)
         {
-            if (buckets.Count < 5) return Side.None;
+            if (buckets.Count < 5) return Side.Undefined;
 
             var returns = new double[buckets.Count - 1];
             for (int i = 1; i < buckets.Count; i++)
@@ -39,7 +39,7 @@ namespace Lanrafen.Analytics.PriceEngines;
                 if (sNeg < -threshold) return Side.Sell;
             }
 
-            return Side.None;
+            return Side.Undefined;
         }
 
         /// <summary>

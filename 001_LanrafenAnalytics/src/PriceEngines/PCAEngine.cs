@@ -5,6 +5,7 @@ using Lanrafen.Model.App;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Statistics;
+using Bucket = Lanrafen.Model.App.Bucket;
 
 namespace Lanrafen.Analytics.PriceEngines
 {

@@ -235,7 +235,7 @@ public static class RollingBasketEngine
                 // Target quantity is the weight times capital in currency, divided by price, minus
                 // what is held. Example: weight 0.5, price 50, position 4 gives 10 - 4 = 6 to buy.
                 var quantityChange = (signal.Datas[i] * capital)/bucket.Close -pnl.Position;
-                var side = quantityChange > 0 ? Side.BUY : Side.SELL;
+                var side = quantityChange > 0 ? Side.Buy : Side.Sell;
                 var volume = Math.Abs(quantityChange);
 
                 // Rebalances worth under 10 in notional are skipped.

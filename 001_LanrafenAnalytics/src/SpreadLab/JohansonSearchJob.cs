@@ -310,7 +310,7 @@ public sealed class JohansonSearchJob : JobHandler
         double sellValue = 0;
         double buyCost = 0;
         double sellCost = 0;
-        var side = Side.Flat;
+        var side = Side.Undefined;
         // The window is the half-life truncated to whole buckets, at least 1. For example, 7.8
         // gives 7.
         var window = Math.Max(1, (int)halfLife);
@@ -355,7 +355,7 @@ public sealed class JohansonSearchJob : JobHandler
             {
                 if (absPrice - mean > boundary)
                 {
-                    if (side == Side.Flat)
+                    if (side == Side.Undefined)
                     {
                         sellValue = absPrice;
                         side = Side.Sell;
@@ -363,7 +363,7 @@ public sealed class JohansonSearchJob : JobHandler
                     }
                     else if (side == Side.Buy)
                     {
-                        side = Side.Flat;
+                        side = Side.Undefined;
                         pnl += (absPrice - buyValue) * buyCost;
                     }
                 }
@@ -372,7 +372,7 @@ public sealed class JohansonSearchJob : JobHandler
             {
                 if (mean - absPrice > boundary)
                 {
-                    if (side == Side.Flat)
+                    if (side == Side.Undefined)
                     {
                         buyValue = absPrice;
                         side = Side.Buy;
@@ -380,7 +380,7 @@ public sealed class JohansonSearchJob : JobHandler
                     }
                     else if (side == Side.Sell)
                     {
-                        side = Side.Flat;
+                        side = Side.Undefined;
                         pnl += (sellValue - absPrice) * sellCost;
                     }
                 }

@@ -60,7 +60,7 @@ namespace Lanrafen.Model.Configs
     public static class CSMOMPresets
     {
         /// <summary>
-        /// Returns a fresh preset for Crypto or Equity; Custom and any other value give false with
+        /// Returns a fresh preset for Crypto or Equity; None and any other value give false with
         /// a null result.
         /// </summary>
         public static bool TryGetPreset(StrategyParameterPreset preset, out CSMOMPreset data)
@@ -121,7 +121,7 @@ namespace Lanrafen.Model.Configs
                         UseLookbackForRanking = true
                     };
                     return true;
-                case StrategyParameterPreset.Custom:
+                case StrategyParameterPreset.None:
                     break;
             }
             data = null;

@@ -243,7 +243,7 @@ public class PNL
         // Volume is taken as positive and Side gives the direction. Positions are rounded to 9
         // decimals so float drift cannot leave a tiny non-zero position past the flat check below.
         // Adding to a long: 2 at 100 plus 2 at 110 gives entry (200 + 220) / 4 = 105.
-        if (trade.Side == Side.BUY)
+        if (trade.Side == Side.Buy)
         {
             //before we add all the volume
             var newPosition = Math.Round(Position + trade.Volume, 9);
@@ -287,7 +287,7 @@ public class PNL
 
         // Mirror of the buy side. Long 2 at 100, sell 5 at 110 gives realized (110 - 100) * 2 =
         // 20, entry 110, position -3.
-        if (trade.Side == Side.SELL)
+        if (trade.Side == Side.Sell)
         {
             //zero or short, adding to the short position
             if (Position <= 0)
@@ -338,7 +338,7 @@ public class PNL
         {
             // Paying worse than OpenPrice counts negative. Buy 2 at 101 with open 100 gives (100 -
             // 101) * 2 = -2. Sell 2 at 99 with open 100 gives (100 - 99) * -2 = -2.
-            var multiplier = trade.Side == Side.BUY ? trade.Volume : -trade.Volume;
+            var multiplier = trade.Side == Side.Buy ? trade.Volume : -trade.Volume;
             Slippage += (trade.OpenPrice - trade.Price) * multiplier;
         }
     }

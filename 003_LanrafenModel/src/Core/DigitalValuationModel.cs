@@ -10,7 +10,7 @@ public sealed class MarketContext
     public decimal SpotReturn1m { get; set; }
     public double RealizedVolatility { get; set; } = 0.8;
     public double RollingVol1m { get; set; } = 1.0;
-    public SigmaEstimate SigmaEstimate { get; set; } = new(0.8, SigmaBasis.Annualized);
+    public SigmaEstimate SigmaEstimate { get; set; } = new(0.8, SigmaBasis.Years365);
 }
 
 /// <summary>
@@ -28,7 +28,7 @@ public sealed class DigitalValuationResult
     public double SigmaEstimate { get; set; }
     public double DigitalDelta { get; set; }
     public GammaState GammaState { get; set; }
-    public Side SuggestedSide { get; set; } = Side.UNDEFINED;
+    public Side SuggestedSide { get; set; } = Side.Undefined;
     public bool TradingBlocked { get; set; }
     public double TauSeconds { get; set; }
     public double TauInBasisUnits { get; set; }

@@ -21,14 +21,15 @@ namespace Lanrafen.Model.Core
         ONAPP,
     }
     /// <summary>
-    /// UNDEFINED is last, so default(Side) is BUY.
+    /// Buy is first, so default(Side) is Buy. Both marks a strategy that runs on both sides.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum Side
     {
-        BUY,
-        SELL,
-        UNDEFINED
+        Buy,
+        Sell,
+        Undefined,
+        Both
     }
 
 }

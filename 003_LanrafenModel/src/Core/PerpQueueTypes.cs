@@ -8,18 +8,18 @@ namespace Lanrafen.Model.Core
     /// </summary>
     public enum SigmaBasis
     {
-        PerSecond,
-        PerMinute,
-        PerHour,
-        PerDay,
-        Annualized,
+        Seconds,
+        Minutes,
+        Hours,
+        Days,
+        Years365,
     }
 
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum GammaState
     {
-        Low,
-        Medium,
-        High
+        Normal,
+        Pin,
+        Spike
     }
 }

@@ -1,18 +1,6 @@
 namespace Lanrafen.Model.Core
 {
     /// <summary>
-    /// The base of a sigma estimate. <see cref="RelativeUncertainty"/> is the
-    /// genuine sigma-inclusive value, produced only by sigma inference;
-    /// <see cref="CoupledProxy"/> is the deliberately impoverished sigma = 1
-    /// fallback (do not rank candidates on it).
-    /// </summary>
-    public enum SigmaBasis
-    {
-        RelativeUncertainty,
-        CoupledProxy,
-    }
-
-    /// <summary>
     /// An estimate of the noise standard deviation sigma together with the provenance
     /// of how it was obtained. The branch on <see cref="Basis"/> is the sanctioned
     /// localization point for "which sigma did we use".

@@ -34,7 +34,7 @@ public class PriceInfo
 
     public bool? State { get; set; }
 
-    public Side Side { get; set; } = Side.UNDEFINED;
+    public Side Side { get; set; } = Side.Undefined;
 
     public void Push(PriceData price)
     {
@@ -67,7 +67,7 @@ public class PriceInfo
             LastVolume = lastV;
 
             // A new last trade clears any user trade shown on the row.
-            Side = Side.UNDEFINED;
+            Side = Side.Undefined;
             UserTradePrice = string.Empty;
             UserTradeVolume = string.Empty;
         }
@@ -99,8 +99,8 @@ public class PriceInfo
 
     private object GetStyle()
     {
-        // Any side other than BUY, including UNDEFINED, shows red.
-        var clr_1 = Side == Side.BUY ? "#3dde38" : "#ff615c";
+        // Any side other than Buy, including Undefined, shows red.
+        var clr_1 = Side == Side.Buy ? "#3dde38" : "#ff615c";
         var clr_2 = "#FFFFFF";
         if (State.HasValue == true)
             clr_2 = State.Value ? "#3dde38" : "#ff615c";

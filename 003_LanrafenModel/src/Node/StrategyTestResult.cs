@@ -25,8 +25,8 @@ public class StrategyTestResult
             var data = orderDatas.Where(x => x.Identifier == leg.Identifier);
             var leg_res = new PositionData
             {
-                BuyVol = data.Where(x => x.Side == Side.BUY).Sum(x => x.TradedVolume),
-                SellVol = data.Where(x => x.Side == Side.SELL).Sum(x => x.TradedVolume),
+                BuyVol = data.Where(x => x.Side == Side.Buy).Sum(x => x.TradedVolume),
+                SellVol = data.Where(x => x.Side == Side.Sell).Sum(x => x.TradedVolume),
                 Quantity = data.Where(x => x.TradedVolume > 0).Count(),
                 Identifier = Name,
                 Symbol = leg.Symbol

@@ -119,7 +119,7 @@ namespace SeldaTia.Component.Containers
         /// </summary>
         public virtual void Update(TradeOrderData trade, InstrumentContainer container)
         {
-            if (trade.Side == Side.Bid)
+            if (trade.Side == Side.Buy)
             {
                 BuyValue += trade.Price * trade.Volume;
                 BuyVol += trade.Volume;

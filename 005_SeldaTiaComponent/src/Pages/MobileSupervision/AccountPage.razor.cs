@@ -188,7 +188,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
                     row.OpenComponent<MudBlazor.MudChip<string>>(1);
                     row.AddComponentParameter(2, "Size", MudBlazor.Size.Small);
                     row.AddComponentParameter(3, "Variant", MudBlazor.Variant.Outlined);
-                    row.AddComponentParameter(4, "Color", side == Side.Long ? MudBlazor.Color.Success : MudBlazor.Color.Error);
+                    row.AddComponentParameter(4, "Color", side == Side.Buy ? MudBlazor.Color.Success : MudBlazor.Color.Error);
                     row.AddAttribute(5, "ChildContent", (RenderFragment)(chip => chip.AddContent(0, side.ToString())));
                     row.CloseComponent();
                 });
@@ -577,11 +577,11 @@ namespace SeldaTia.Component.Pages.MobileSupervision
         private static Side GetPositionSide(PositionData? position)
         {
             if (position == null)
-                return Side.None;
+                return Side.Undefined;
             if (position.Quantity > 0)
-                return Side.Long;
+                return Side.Buy;
             if (position.Quantity < 0)
-                return Side.Short;
+                return Side.Sell;
             return position.Side;
         }
 

@@ -37,6 +37,6 @@ namespace SeldaTia.Component.Pages.MobileSupervision
         /// the entry at the reference itself.
         /// </summary>
         private int _entryOffsetTicks = 0;
-        private Side _entrySide = Side.Bid;
+        private Side _entrySide = Side.Buy;
     }
 }

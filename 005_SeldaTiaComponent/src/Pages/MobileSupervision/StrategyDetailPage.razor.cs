@@ -21,7 +21,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
         private bool _isConfigSaving;
         private bool _showQuoteEditor;
         private bool _isQuoteSaving;
-        private Side _quoteEditSide = Side.BUY;
+        private Side _quoteEditSide = Side.Buy;
         private decimal _quoteEditPrice;
         private decimal _quoteEditVolume;
         private StrategyViewMode _viewMode = StrategyViewMode.Chart;
@@ -441,9 +441,9 @@ namespace SeldaTia.Component.Pages.MobileSupervision
             return 4;
         }
 
-        private string QuoteEditorTitle => _quoteEditSide != Side.BUY ? "Edit Sell Quote" : "Edit Buy Quote";
-        private string QuoteEditorPriceLabel => _quoteEditSide != Side.BUY ? "Sell Price" : "Buy Price";
-        private string QuoteEditorVolumeLabel => _quoteEditSide != Side.BUY ? "Sell Volume" : "Buy Volume";
+        private string QuoteEditorTitle => _quoteEditSide != Side.Buy ? "Edit Sell Quote" : "Edit Buy Quote";
+        private string QuoteEditorPriceLabel => _quoteEditSide != Side.Buy ? "Sell Price" : "Buy Price";
+        private string QuoteEditorVolumeLabel => _quoteEditSide != Side.Buy ? "Sell Volume" : "Buy Volume";
         private decimal QuotePriceStep => ResolveStrategyPriceTick();
         private decimal QuoteVolumeStep => ResolveStrategyVolumeTick();
         /// <summary>
@@ -577,8 +577,8 @@ namespace SeldaTia.Component.Pages.MobileSupervision
             _quoteEditSide = side;
             // Prices and volumes are read as doubles and normalized to the tick grid before
             // editing; a missing container opens the editor at zero.
-            double rawPrice = side != Side.BUY ? CurrentContainer?.SellPrice ?? 0 : CurrentContainer?.BuyPrice ?? 0;
-            double rawVolume = side != Side.BUY ? CurrentContainer?.SellVolume ?? 0 : CurrentContainer?.BuyVolume ?? 0;
+            double rawPrice = side != Side.Buy ? CurrentContainer?.SellPrice ?? 0 : CurrentContainer?.BuyPrice ?? 0;
+            double rawVolume = side != Side.Buy ? CurrentContainer?.SellVolume ?? 0 : CurrentContainer?.BuyVolume ?? 0;
             _quoteEditPrice = NormalizeQuotePrice((decimal)rawPrice);
             _quoteEditVolume = NormalizeQuoteVolume((decimal)rawVolume);
             _showQuoteEditor = true;
@@ -617,7 +617,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
                 decimal safePrice = NormalizeQuotePrice(_quoteEditPrice);
                 decimal safeVolume = NormalizeQuoteVolume(_quoteEditVolume);
 
-                if (_quoteEditSide == Side.BUY)
+                if (_quoteEditSide == Side.Buy)
                 {
                     request.FieldDatas["BuyPrice"] = (double)safePrice;
                     request.FieldDatas["BuyVolume"] = (double)safeVolume;
@@ -634,7 +634,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
                 if (updatedStrategy is not null)
                     await StrategyEngine.AddUpdateStrategy(updatedStrategy);
 
-                SetOrderStatus(Severity.Success, $"{CurrentStrategy.Name}: {(_quoteEditSide == Side.BUY ? "BUY" : "SELL")} quote updated.", true);
+                SetOrderStatus(Severity.Success, $"{CurrentStrategy.Name}: {(_quoteEditSide == Side.Buy ? "BUY" : "SELL")} quote updated.", true);
                 _showQuoteEditor = false;
                 await RefreshStrategyAsync(force: true);
                 await InvokeAsync(StateHasChanged);

@@ -92,7 +92,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                     
                             // Own bid orders match the range (Price - step, Price].
                             var innerOrder = ticker.CurrentOrders
-                                .FirstOrDefault(x => x.Side == Side.BID && x.Price <= bid.Price && x.Price > bid.Price - priceStep);
+                                .FirstOrDefault(x => x.Side == Side.Buy && x.Price <= bid.Price && x.Price > bid.Price - priceStep);
                          
                             bid.Volume = bidItem.Sum(x => x.Volume);
                             bid.CurrentOrder = innerOrder;
@@ -131,7 +131,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
 
                             // Own ask orders match the range [Price, Price + step).
                             var innerOrder = ticker.CurrentOrders
-                                .FirstOrDefault(x => x.Side == Side.ASK && x.Price >= ask.Price && x.Price < ask.Price + priceStep);
+                                .FirstOrDefault(x => x.Side == Side.Sell && x.Price >= ask.Price && x.Price < ask.Price + priceStep);
 
                           
                                 ask.Volume = askItem.Sum(x => x.Volume);
@@ -193,9 +193,9 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
         }
         private static string GetRowStyle(OrderbookSide line, Side side)
         {
-            if (side == Side.ASK && line.CurrentOrder != null)
+            if (side == Side.Sell && line.CurrentOrder != null)
                 return "border-2 border-warning";
-            else if (side == Side.BID && line.CurrentOrder != null)
+            else if (side == Side.Buy && line.CurrentOrder != null)
                 return "border-2 border-danger";
             return string.Empty;
         }

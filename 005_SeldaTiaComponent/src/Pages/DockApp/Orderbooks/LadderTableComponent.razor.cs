@@ -314,7 +314,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 		var totalRow = asks.Count + bids.Count;
 
 		// use switch empty row if first
-		var startSide = Side.Null;
+		var startSide = Side.Undefined;
 
 		var rowCountCenter = Config.RowCount / 2 - Config.SkipRow;
 		var currentIndex = 0;
@@ -386,7 +386,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 			{
 				// An empty row takes the side of the row above it. Empty rows before any quoted
 				// row are asks at or above the best ask, and bids otherwise.
-				if (startSide == Side.Null)
+				if (startSide == Side.Undefined)
 				{
 					if (price >= minAskPrice)
 						startSide = Side.Sell;

@@ -15,6 +15,6 @@ public class OrderbookSide
     public double Price { get; set; }
     public double Volume { get; set; }
     public double PercentData { get; set; }
-    public Side Side { get; set; } = Side.SELL;
+    public Side Side { get; set; } = Side.Sell;
 
 }

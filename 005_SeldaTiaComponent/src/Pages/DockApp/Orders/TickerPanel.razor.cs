@@ -325,7 +325,7 @@ public class TickerPanel : CustomPage
                 // if the price is unchanged.
                 if (firstTrade != null && firstTrade.CreatedOn <= lastDate)
                 {
-                    info.Side = firstTrade is null ? Side.Missing : firstTrade.Side;
+                    info.Side = firstTrade is null ? Side.Undefined : firstTrade.Side;
                     info.UserTradePrice = firstTrade?.Price.ToString();
                     info.UserTradeVolume = firstTrade?.Volume.ToString();
 

@@ -86,7 +86,7 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
             }
             else
             {
-                OrderSide = Side.Custom;
+                OrderSide = Side.Undefined;
             }
 
             SliderColor = OrderSide == Side.Buy ? Color.Success : Color.Error;

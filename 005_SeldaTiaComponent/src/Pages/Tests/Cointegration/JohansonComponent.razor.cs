@@ -926,7 +926,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
             double closeSpread = 0.0;
             double longShares = 0.0;
             double shortShares = 0.0;
-            Side side = Side.Flat;
+            Side side = Side.Undefined;
             var hlInt = Math.Max(1, (int)halfLife);
             var window = new Queue<double>(hlInt + 1);
             double sum = 0, sumSq = 0;
@@ -969,15 +969,15 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                         // This is a flat-to-short entry above the band. When already long, the
                         // same signal closes the long instead, so there is never a direct reversal
                         // from long to short on one bar.
-                        if (side == Side.Flat)
+                        if (side == Side.Undefined)
                         {
                             closeSpread = closePrice;
-                            side = Side.Short;
+                            side = Side.Sell;
                             shortShares = shares;
                         }
-                        else if (side == Side.Long)
+                        else if (side == Side.Buy)
                         {
-                            side = Side.Flat;
+                            side = Side.Undefined;
                             // Long P&L is (exit − entry) × shares fixed at entry. For example,
                             // entering at 2.0 with 5000 shares and exiting at 2.4 gives 2000.
                             pnl += (closePrice - openSpread) * longShares;
@@ -988,15 +988,15 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                 {
                     if (avgPrice - closePrice > lbound)
                     {
-                        if (side == Side.Flat)
+                        if (side == Side.Undefined)
                         {
                             openSpread = closePrice;
-                            side = Side.Long;
+                            side = Side.Buy;
                             longShares = shares;
                         }
-                        else if (side == Side.Short)
+                        else if (side == Side.Sell)
                         {
-                            side = Side.Flat;
+                            side = Side.Undefined;
                             // Short P&L is (entry − exit) × shares fixed at entry. A position
                             // still open at the end of the data is not marked, so it adds nothing.
                             pnl += (closeSpread - closePrice) * shortShares;

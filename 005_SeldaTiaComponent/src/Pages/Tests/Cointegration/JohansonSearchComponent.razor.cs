@@ -321,7 +321,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
             double ask = 0;
             double sellSize = 0;
             double bidSize = 0;
-            Side side = Side.Hold;
+            Side side = Side.Undefined;
             List<double> hist = [];
             
             for (int i = 0; i < priceData.Length; i++)
@@ -340,7 +340,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                 {
                     if (absSpread - mean <= offset)
                         continue;
-                    if (side == Side.Hold)
+                    if (side == Side.Undefined)
                     {
                         ask = absSpread;
                         side = Side.Sell;
@@ -348,7 +348,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                     }
                     else if(side== Side.Buy)
                     {
-                        side = Side.Hold;
+                        side = Side.Undefined;
                         pnl += (absSpread - bid)* bidSize;
                     }
                 }
@@ -356,7 +356,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                 {
                     if (mean - absSpread <= offset)
                         continue;
-                    if (side == Side.Hold)
+                    if (side == Side.Undefined)
                     {
                         bid = absSpread;
                         side = Side.Buy;
@@ -364,7 +364,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                     }
                     else if (side == Side.Sell)
                     {                        
-                        side = Side.Hold;
+                        side = Side.Undefined;
                         pnl += (ask-absSpread) * sellSize;
                     }
                 }
