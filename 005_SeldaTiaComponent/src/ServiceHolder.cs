@@ -10,11 +10,15 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using MudBlazor.Services;
+using Blazored.LocalStorage;
 
 namespace SeldaTia.Component;
 
 public class ServiceHolder
 {
+    /// <summary>The mobile app's navigator, set by the mobile layout when it starts.</summary>
+    public static MobileUINavigator MobileNav { get; set; }
+
     /// <summary>
     /// Runs once, before Init or any other static member is first used, so
     /// AppConstants.ColorService is set before any service is registered.
@@ -38,6 +42,7 @@ public class ServiceHolder
         services.AddScoped<GridStateProvider>();
         services.AddScoped<MobileUINavigator>();
         services.AddScoped<CacheState>();
+        services.AddBlazoredLocalStorage();
 
         services.AddScoped<IAdminEngine, AdminEngine>();
         services.AddScoped<IDashboardEngine, DashboardEngine>();

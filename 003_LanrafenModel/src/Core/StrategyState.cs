@@ -14,6 +14,10 @@ namespace Lanrafen.Model.Core
         Target,
         Hedge,
         Complete,
-        Cancelled
+        Cancelled,
+        Streaming,
+        PendingStart,
+        PendingSquare,
+        Square
     }
 }

@@ -2,7 +2,7 @@ using Lanrafen.Model.App;
 using Lanrafen.Model.Core;
 using SeldaTia.Component.Handlers;
 using SeldaTia.Component.Interfaces;
-using SeldaTia.Component.Pages.MobileSupervision;
+using SeldaTia.Component.Pages.Mobile.Home;
 using SeldaTia.Component.Pages.Shared;
 using System;
 using System.Collections.Generic;
@@ -67,12 +67,12 @@ namespace SeldaTia.Component.Containers
         {
             if (_orderEngine is OrderEngine ordEng)
             {
-                _ = ordEng.InitOrders();
+                ordEng.InitOrders();
             }
 
             if (_historyEngine is HistoryEngine hstEng)
             {
-                _ = hstEng.InitTrades();
+                hstEng.InitTrades();
             }
         }
 

@@ -8,7 +8,6 @@ using MudBlazor;
 using Lanrafen.Model.Core;
 using Lanrafen.Model;
 using SeldaTia.Component.Helpers;
-using SeldaTia.Component.Client;
 using Lanrafen.Analytics;
 
 namespace SeldaTia.Component.Containers

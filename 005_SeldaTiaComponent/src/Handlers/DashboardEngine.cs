@@ -71,7 +71,7 @@ internal class DashboardEngine : BaseEngine, IDashboardEngine
         return SendRequest<CustomSetting>(name, null, nameof(GetSetting));
     }
 
-    public Task<ActionResponse<CustomSetting[]>> GetSettings(string[] name)
+    public Task<ActionResponse<CustomSetting[]>> GetSettings(params string[] name)
     {
         return SendRequest<CustomSetting[]>(name, null, nameof(GetSettings));
     }
@@ -86,7 +86,7 @@ internal class DashboardEngine : BaseEngine, IDashboardEngine
         return SendRequestAll<bool>(null, nameof(RestartContainer));
     }
 
-    public Task<ActionResponse<bool>> SaveSettings(CustomSetting[] settings)
+    public Task<ActionResponse<bool>> SaveSettings(params CustomSetting[] settings)
     {
         return SendRequest<bool>(settings, null, nameof(SaveSettings));
     }

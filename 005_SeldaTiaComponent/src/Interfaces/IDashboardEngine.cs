@@ -32,12 +32,12 @@ namespace SeldaTia.Component.Interfaces
         /// <summary>
         /// Gets a list of settings by name.
         /// </summary>
-        Task<ActionResponse<CustomSetting[]>> GetSettings(string[] name);
+        Task<ActionResponse<CustomSetting[]>> GetSettings(params string[] name);
         
         /// <summary>
         /// Saves changes to the settings.
         /// </summary>
-        Task<ActionResponse<bool>> SaveSettings(CustomSetting[] settings);
+        Task<ActionResponse<bool>> SaveSettings(params CustomSetting[] settings);
 
         /// <summary>
         /// Gets the stored notifications.

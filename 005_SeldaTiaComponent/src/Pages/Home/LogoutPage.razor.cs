@@ -1,5 +1,4 @@
 using SeldaTia.Component.Helpers;
-using SeldaTia.Component.Pages.Project;
 using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

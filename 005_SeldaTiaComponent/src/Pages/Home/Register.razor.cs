@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using Lanrafen.Model.Node;
+using Lanrafen.Model.Configs;
 using SeldaTia.Component.Pages.Shared;
 using SeldaTia.Component.Interfaces;
 
@@ -22,7 +23,7 @@ public partial class Register
 
     private async void Submit()
     {
-        Task<IMResponse> task = _user.Register(registerRequest);
+        Task<ActionResponse<bool>> task = _user.Register(registerRequest);
         var rt = await task;
         // Only success produces feedback; on failure no message appears and the form keeps its
         // values.

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components;
-using SeldaTia.Component.DTO;
 using SeldaTia.Component.Pages.Shared;
-using SeldaTia.Component.Services.Api;
 
 namespace SeldaTia.Component.Pages.UserManage;
 

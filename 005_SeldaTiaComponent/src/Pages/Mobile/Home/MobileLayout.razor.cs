@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
+using SeldaTia.Component.Containers;
+
 namespace SeldaTia.Component.Pages.Mobile.Home {
     public partial class MobileLayout : Shared.CustomPage {
         #region Fields
