@@ -1,0 +1,149 @@
+using Lanrafen.Model.App;
+using Lanrafen.Model.Configs;
+using Lanrafen.Model.Core;
+using Lanrafen.Model.Node;
+using Microsoft.AspNetCore.Mvc;
+
+namespace NodeServer.Controllers;
+
+/// <summary>
+/// Handlers/SourceEngine.cs: the node's sources (from settings.json) and, per user, source states,
+/// source configs and the account each config stands for, plus the node's news.
+/// </summary>
+public class SourceController(NodeState state) : NodeController(state)
+{
+    [HttpGet]
+    public ActionResponse<NodeConfig[]> GetNodeConfigs() => new([new NodeConfig
+    {
+        Url = $"{Request.Scheme}://{Request.Host}/", NodeName = State.Settings.NodeName, PrimaryNode = true,
+        SourceNames = State.Settings.Sources.Select(x => x.Name).ToArray(),
+    }]);
+
+    [HttpGet]
+    public ActionResponse<SourceState[]> GetUserSourceStates() => new(States(State, Caller));
+
+    [HttpPost]
+    public ActionResponse<bool> SetSourceState([FromBody] SourceState request)
+    {
+        var user = Caller;
+        lock (user)
+        {
+            if (request.Name == null || !user.SourceStates.TryGetValue(request.Name, out var stored)) return new ActionResponse<bool>(false);
+            stored.IsActive = stored.IsRunning = request.IsActive;
+            stored.DefaultAccount = request.DefaultAccount;
+            return new ActionResponse<bool>(true);
+        }
+    }
+
+    [HttpPost]
+    public ActionResponse<SourceConfig> GetSourceConfig([FromBody] string id)
+    {
+        lock (Caller) return new(Caller.SourceConfigs.GetValueOrDefault(id ?? ""));
+    }
+
+    /// <summary>Stores the config; with no exchange behind the node, its account is the config's username.</summary>
+    [HttpPost]
+    public ActionResponse<SourceConfig> AddUpdateConfig([FromBody] SourceConfig config)
+    {
+        var user = Caller;
+        lock (user)
+        {
+            if (config.SourceName == null || !user.SourceStates.ContainsKey(config.SourceName)) return new ActionResponse<SourceConfig>("Unknown source");
+            if (string.IsNullOrEmpty(config.Id)) config.Id = Guid.NewGuid().ToString("N");
+            config.ContainerName = user.UserId;
+            user.SourceConfigs[config.Id] = config;
+            var account = user.Accounts.FirstOrDefault(x => x.Key == config.Id);
+            if (account == null) user.Accounts.Add(account = new Account { Key = config.Id });
+            account.SourceName = config.SourceName;
+            account.AccountNumber = config.Username;
+            account.LastUpdate = DateTime.UtcNow;
+            account.IsDefault = config.DefaultAccount == config.Username || !user.Accounts.Any(x => x != account && x.SourceName == config.SourceName);
+            return new ActionResponse<SourceConfig>(config);
+        }
+    }
+
+    [HttpPost]
+    public ActionResponse<bool> DeleteAccount([FromBody] SourceConfig config)
+    {
+        var user = Caller;
+        lock (user)
+        {
+            user.Accounts.RemoveAll(x => x.Key == config.Id);
+            return new ActionResponse<bool>(user.SourceConfigs.Remove(config.Id ?? ""));
+        }
+    }
+
+    /// <summary>An empty source name means the accounts of every source.</summary>
+    [HttpPost]
+    public ActionResponse<Account[]> GetAccounts([FromBody] string sourceName)
+    {
+        lock (Caller) return new(Caller.Accounts.Where(x => string.IsNullOrEmpty(sourceName) || x.SourceName == sourceName).ToArray());
+    }
+
+    [HttpPost]
+    public ActionResponse<bool> UpdateDefaultAccount([FromBody] Account account)
+    {
+        var user = Caller;
+        lock (user)
+        {
+            var accounts = user.Accounts.Where(x => x.SourceName == account.SourceName).ToList();
+            if (!accounts.Any(x => x.AccountNumber == account.AccountNumber)) return new ActionResponse<bool>(false);
+            accounts.ForEach(x => x.UpdateDefault(x.AccountNumber == account.AccountNumber));
+            if (user.SourceStates.TryGetValue(account.SourceName, out var source)) source.DefaultAccount = account.AccountNumber;
+            return new ActionResponse<bool>(true);
+        }
+    }
+
+    /// <summary>Removes the given positions from the caller's accounts (no exchange to trade them out on).</summary>
+    [HttpPost]
+    public ActionResponse<bool> ClosePositions([FromBody] PositionData[] positions)
+    {
+        var user = Caller;
+        lock (user)
+        {
+            var removed = user.Accounts.Sum(account => account.Positions.RemoveAll(p =>
+                positions.Any(x => x.SourceName == account.SourceName && x.Symbol == p.Symbol && (x.AccountNo == null || x.AccountNo == account.AccountNumber))));
+            return new ActionResponse<bool>(removed > 0);
+        }
+    }
+
+    /// <summary>Headlines only; GetFullNews answers the body.</summary>
+    [HttpGet]
+    public ActionResponse<NewsData[]> GetAllNews()
+    {
+        lock (State.News)
+            return new(State.News.Select(x => new NewsData
+            {
+                Id = x.Id, Headline = x.Headline, Summary = x.Summary, CreatedOn = x.CreatedOn, ReferenceData = x.ReferenceData,
+                SourceId = x.SourceId, Provider = x.Provider, Symbols = x.Symbols, Identifier = x.Identifier, SourceName = x.SourceName,
+            }).ToArray());
+    }
+
+    [HttpPost]
+    public ActionResponse<NewsData> GetFullNews([FromBody] NewsData news)
+    {
+        lock (State.News) return new(State.News.FirstOrDefault(x => x.Id == news.Id));
+    }
+
+    [HttpGet]
+    public ActionResponse<bool> ClearNews()
+    {
+        lock (State.News) State.News.Clear();
+        return new ActionResponse<bool>(true);
+    }
+
+    /// <summary>The user's source states as they stand now (also answered on the hub).</summary>
+    public static SourceState[] States(NodeState state, NodeUser user)
+    {
+        var connections = state.Connections.Values.Count(x => x.UserId == user.UserId);
+        lock (user)
+        {
+            foreach (var source in user.SourceStates.Values)
+            {
+                source.HasData = user.SourceConfigs.Values.Any(x => x.SourceName == source.Name);
+                source.TotalConnection = connections;
+            }
+            return user.SourceStates.Values.ToArray();
+        }
+    }
+}
