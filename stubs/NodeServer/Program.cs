@@ -35,9 +35,13 @@ namespace NodeServer
             // Replies keep PascalCase: NodeClient reads them with JsonSerializer's default options.
             builder.Services.AddControllers().AddApplicationPart(typeof(NodeServerHost).Assembly).AddJsonOptions(o => o.JsonSerializerOptions.PropertyNamingPolicy = null);
             builder.Services.AddSignalR();
+            // The UI's pages on another loopback port open the hub from the browser too.
+            builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.SetIsOriginAllowed(x => new Uri(x).IsLoopback)
+                .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));
 
             var app = builder.Build();
             var state = app.Services.GetRequiredService<NodeState>();
+            app.UseCors();
             app.Use(async (context, next) =>
             {
                 // The hub's websocket carries the token in the query, everything else as bearer.
@@ -51,6 +55,7 @@ namespace NodeServer
                     return;
                 }
                 context.Items[nameof(NodeUser)] = user;
+                context.Items["token"] = token;
                 await next();
             });
             app.MapControllers();

@@ -12,4 +12,6 @@ public abstract class NodeController(NodeState state) : ControllerBase
 
     /// <summary>The user of the request's bearer token; null only on the anonymous user calls.</summary>
     protected NodeUser Caller => (NodeUser)HttpContext.Items[nameof(NodeUser)];
+
+    protected string Token => (string)HttpContext.Items["token"];
 }

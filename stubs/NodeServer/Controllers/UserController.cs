@@ -78,7 +78,7 @@ public class UserController(NodeState state, ILogger<UserController> log) : Node
     }
 
     [HttpGet]
-    public ActionResponse<CurrentUser> GetCurrentUser() => new(Caller.ToCurrentUser(Request.Headers.Authorization.ToString()[7..]));
+    public ActionResponse<CurrentUser> GetCurrentUser() => new(Caller.ToCurrentUser(Token));
 
     /// <summary>Answers whether the request's token is signed in.</summary>
     [HttpGet]
