@@ -115,7 +115,7 @@ public static class KalmanDiagnostics
             q += rhoK * rhoK / (n - k);
         }
 
-        double statistic = n * (n + 2) * q;
+        double statistic = (double)n * (n + 2) * q;
         double pValue = double.IsFinite(statistic) ? 1d - ChiSquareCdf(statistic, effectiveLag) : double.NaN;
         return new LjungBoxResult(statistic, pValue, effectiveLag, n, acfs);
     }
