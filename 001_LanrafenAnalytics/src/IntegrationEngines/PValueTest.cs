@@ -159,8 +159,9 @@ public static class PValueTest
     }
 
     /// <summary>
-    /// Reuses Ssd, Hurst and HalfLife from currentResult when given, so the score can match the
-    /// ranked value; p-value here comes from EngleGranger and may differ from Test.
+    /// Reuses the p-value, Ssd, Hurst and HalfLife from currentResult when given, so the score can
+    /// match the ranked value; the score takes the ADF p-value as Test does, while the Engle
+    /// Granger statistic is only reported.
     /// </summary>
     public static Dictionary<string, double> RunAdvanced(string symA, string symB, MatrixTable table, ADFResult? currentResult, out double[] residuals, out double[] ratios)
     {
@@ -234,7 +235,7 @@ public static class PValueTest
         result.Add("Hurst", hurst);
         result.Add("HalfLife", halfLife);
         double score = PairRanking.ComputeScore(
-            pValue, rSquared, residuals, ratios, skewness, kurtosis, volatility, oscillation, ssd, crossCorr, stdDev, hurst, halfLife);
+            currentResult?.PValue ?? ADFTest.GetCointegrationResult(valuesX, valuesY), rSquared, residuals, ratios, skewness, kurtosis, volatility, oscillation, ssd, crossCorr, stdDev, hurst, halfLife);
         result.Add("Score", score);
         return result;
     }

@@ -4,6 +4,7 @@ using Lanrafen.Analytics.PriceEngines;
 using Lanrafen.Analytics.SpreadLab;
 using Lanrafen.Model.App;
 using Lanrafen.Model.Node;
+using MathNet.Numerics.LinearAlgebra;
 
 namespace Lanrafen.Tests.Analytics;
 
@@ -71,5 +72,62 @@ public class CointegrationTests
         Assert.Equal(3, result.RootElement.GetProperty("PairCount").GetInt32());
         var best = result.RootElement.GetProperty("Results")[0];
         Assert.Equal("A|B", best.GetProperty("SymbolA").GetString() + "|" + best.GetProperty("SymbolB").GetString());
+    }
+
+    [Fact]
+    public void PValueTest_RunAdvancedScoresThePairAsTheRankingDid()
+    {
+        var table = new MatrixTable(Buckets());
+        var ranked = PValueTest.Test(table, new[] { "A", "B", "C" }.Select(Series.Config)).Single(r => r.SymbolA == "A" && r.SymbolB == "B");
+
+        var detail = PValueTest.RunAdvanced("A", "B", table, ranked, out var residuals, out _);
+
+        Assert.InRange(detail["Slope"], 0.49, 0.51);
+        Assert.InRange(detail["Beta"], 0.49, 0.51);
+        Assert.Equal(A.Length, residuals.Length);
+        // The ranked inputs are stored rounded, so the scores agree only closely.
+        Assert.Equal(ranked.Score, detail["Score"], 0.005);
+    }
+
+    [Fact]
+    public void JohansenHelper_EstimateRegimeGivesTheLogSpreadWeightsAndAShortHalfLife()
+    {
+        var table = new MatrixTable([.. Series.Buckets("A", A), .. Series.Buckets("B", B)]);
+
+        var regime = JohansenHelper.EstimateRegime(new JohansonParameter(), table);
+        var spread = JohansenHelper.GetPrice(table, new JohansonResult("AB") { EigenVector = regime.Weights }).Values.ToArray();
+
+        Assert.True(regime.IsCointegrated);
+        Assert.InRange(regime.Weights[1] / regime.Weights[0], -1.05, -0.95);
+        Assert.InRange(regime.HalfLife, 0, 3);
+        Assert.Equal(A.Length, spread.Length);
+        Assert.True(MathNet.Numerics.Statistics.Statistics.StandardDeviation(spread) < 0.05);
+    }
+
+    [Fact]
+    public void VecmEstimation_LoadsTheErrorCorrectionOnTheLaggingSeries()
+    {
+        // B - 2A is the zero-mean stationary noise, so B pulls back to it each bar.
+        var vecm = new VecmEstimation(Matrix<double>.Build.DenseOfColumnArrays(B, A), Matrix<double>.Build.DenseOfRowArrays([1.0, -2.0]), 1);
+
+        // Lag 1: the first two rows are the lagged differences, the last the error correction loading.
+        Assert.Equal(3, vecm.LongRunCoefficients.RowCount + vecm.ShortRunCoefficients.RowCount);
+        Assert.InRange(vecm.ShortRunCoefficients[0, 0], -1.3, -0.7);
+        Assert.InRange(vecm.ShortRunCoefficients[0, 1], -0.2, 0.2);
+    }
+
+    [Fact]
+    public void SpreadOuModel_FitsMeanAndReversionSpeedOfAnAr1Spread()
+    {
+        var spread = Series.Noise(9, 5000, 1);
+        spread[0] = 5;
+        for (int i = 1; i < spread.Length; i++) spread[i] += 5 + 0.9 * (spread[i - 1] - 5);
+
+        var model = SpreadOuModel.Fit(spread, 1, new SpreadOuFitOptions(), Series.Start);
+
+        Assert.True(model.IsMeanReverting);
+        Assert.InRange(model.Mu, 4.5, 5.5);
+        Assert.InRange(model.Kappa, 0.08, 0.13);
+        Assert.InRange(model.HalfLife, 5.3, 8.7);
     }
 }
