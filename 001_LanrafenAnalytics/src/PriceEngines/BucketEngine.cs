@@ -75,7 +75,7 @@ public class BucketEngine (int sec)
             // caller is told there is no finished bar.
             if (_currentTime == DateTime.MinValue ||
                 // First update, or a gap of over an hour into a new day.
-                ((span.Hours > 1 && newTime.Date != _currentTime.Date)))
+                ((span.TotalHours > 1 && newTime.Date != _currentTime.Date)))
             {
                 haveData = false;
                 // Moves the bar start back one Duration so LastTime below lines up with the new

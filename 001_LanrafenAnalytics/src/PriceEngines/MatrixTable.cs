@@ -156,9 +156,8 @@ namespace Lanrafen.Analytics.PriceEngines
             {
                 if (lastRow1 == null)
                 {
-                    // A new bucket starts with default High and Low, so Math.Min below keeps
-                    // whichever default Low is smaller than the price.
-                    lastRow1 = new Bucket() { Identifier = priceData.Identifier, Symbol = priceData.Symbol };
+                    // A new bucket opens at the first price, which is also its first low.
+                    lastRow1 = new Bucket() { Identifier = priceData.Identifier, Symbol = priceData.Symbol, Open = priceData.AvgPrice, Low = priceData.AvgPrice };
                     LastRows[priceData.Identifier] = lastRow1;
                 }
 
