@@ -84,6 +84,8 @@ public class CointegrationTests
 
         Assert.InRange(detail["Slope"], 0.49, 0.51);
         Assert.InRange(detail["Beta"], 0.49, 0.51);
+        // The Engle-Granger statistic grows as the log residual tightens.
+        Assert.True(detail["Engle Granger CI"] > 5 * EngleGranger.TestCointegration(A, C));
         Assert.Equal(A.Length, residuals.Length);
         // The ranked inputs are stored rounded, so the scores agree only closely.
         Assert.Equal(ranked.Score, detail["Score"], 0.005);

@@ -92,13 +92,15 @@ public class PriceEngineTests
     }
 
     [Fact]
-    public void PCAEngine_BuildsABasketFromTheMeanRevertingComponents()
+    public void PCAEngine_WeighsTheSharedFactorInItsBasket()
     {
         var b = Series.Cointegrated(A, 44, 1, 0.3);
         var basket = PCAEngine.Run([.. Series.Buckets("A", A), .. Series.Buckets("B", b), .. Series.Buckets("C", Series.RandomWalk(45, 300))]);
 
-        Assert.Equal(["A", "B", "C"], basket.Keys.Order());
-        Assert.All(basket.Values, v => Assert.True(double.IsFinite(v)));
+        // The shared factor of A and B dominates; weights are listed by size and sum to 1 in absolute value.
+        Assert.Equal(["A", "B"], basket.Keys.Take(2).Order());
+        Assert.Equal("C", basket.Keys.Last());
+        Assert.Equal(1, basket.Values.Sum(Math.Abs), 9);
     }
 
     [Fact]
