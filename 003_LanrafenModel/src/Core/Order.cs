@@ -11,7 +11,7 @@ namespace Lanrafen.Model.Core
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum OrderType
     {
-        LIMIT,
+        Limit,
         Market,
         FAK,
         FOK,

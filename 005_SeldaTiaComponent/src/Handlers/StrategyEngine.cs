@@ -69,8 +69,8 @@ namespace SeldaTia.Component.Handlers
 
         public Task<TreePnl> GetTotalPortfolioPnlTree(string[] ids) => SendRequestStream<TreePnl>(ids);
 
-        public Task<string[]> SubscribeStrategies(string[] ids) => SendRequestStream<string[]>(ids);
+        public Task<string[]> SubscribeStrategies(params string[] ids) => SendRequestStream<string[]>(ids);
 
-        public Task<string[]> SubscribePortfolios(string[] ids) => SendRequestStream<string[]>(ids);
+        public Task<string[]> SubscribePortfolios(params string[] ids) => SendRequestStream<string[]>(ids);
     }
 }

@@ -30,7 +30,7 @@ namespace SeldaTia.Component.Interfaces
         /// calls.
         /// </summary>
         public Task<TreePnl> GetTotalPortfolioPnlTree(string[] ids);
-        public Task<string[]> SubscribeStrategies(string[] ids);
-        public Task<string[]> SubscribePortfolios(string[] ids);
+        public Task<string[]> SubscribeStrategies(params string[] ids);
+        public Task<string[]> SubscribePortfolios(params string[] ids);
     }
 }

@@ -37,7 +37,7 @@ public class SplashPage : ComponentBase
         // the indeterminate progress bar shows.
         if (_loaded)
         {
-            __builder.OpenComponent<global::Main>(0);
+            __builder.OpenComponent<SeldaTia.Component.Pages.DockApp.Dashboard.Main>(0);
             __builder.AddAttribute(1, "CurrentLayout", (object)LayoutName);
             __builder.CloseComponent();
         }

@@ -5,7 +5,6 @@ using SeldaTia.Component.Pages.DockApp.Orders;
 using SeldaTia.Component.Pages.Shared;
 
 using Lanrafen.Model.Core;
-using Lanrafen.Model.Helpers;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

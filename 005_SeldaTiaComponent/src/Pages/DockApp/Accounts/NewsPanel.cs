@@ -109,7 +109,7 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
             // The live subscription starts before FilterData has built the term arrays. Until then
             // the arrays are null, FilterNews skips every check, and incoming items are inserted
             // unfiltered.
-            _dispose = await _factory.Subscribe<NewsData[]>(OnNewsDatas);
+            _dispose = await _factory.Subscribe<NewsData[]>(OnNewsDatas, nameof(OnNewsDatas));
 
             // Loads the stored news once the filters are restored, so the first grid fill already
             // respects them.

@@ -1,7 +1,6 @@
 using Lanrafen.Analytics;
 using Lanrafen.Model.Configs;
 using SeldaTia.Component.Containers;
-using SeldaTia.Component.Enums;
 using SeldaTia.Component.Interfaces;
 using SeldaTia.Component.Pages.DockApp.Orders;
 using SeldaTia.Component.Pages.Shared;
@@ -222,7 +221,7 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
                 ["Identifier"] = id,
             };
             var container = new DialogContainer<PlaceOrderPopup>(param, "Place Order");
-            _ = Provider.CreatePopup(container);
+            Provider.CreatePopup(container);
         }
         private async void EditPopAction(string id)
         {

@@ -1,7 +1,5 @@
 using SeldaTia.Component.Interfaces;
-using SeldaTia.Component.Pages.DockApp.DataSource;
 using Lanrafen.Model.Configs;
-using Lanrafen.Model.DataSources;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 
@@ -73,7 +71,7 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
                 // Re-renders so the loading indicator shows while the delete runs.
                 await InvokeAsync(StateHasChanged);
 
-                ActionResponse saveResponse = await _instrument.DeleteInstrumentConfig(config);
+                ActionResponse<bool> saveResponse = await _instrument.DeleteInstrumentConfig(config);
 
                 if (saveResponse.Success == true)
                 {

@@ -2,7 +2,6 @@ using Lanrafen.Model;
 using Lanrafen.Model.Core;
 using SeldaTia.Component.Interfaces;
 using SeldaTia.Component.Pages.Shared;
-using SeldaTia.Component.Pages.Shared.Dialogs;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

@@ -1,4 +1,3 @@
-using Lanrafen.Analytics.Interfaces;
 using Lanrafen.Model.Configs;
 using SeldaTia.Component.Interfaces;
 using Microsoft.AspNetCore.Components;

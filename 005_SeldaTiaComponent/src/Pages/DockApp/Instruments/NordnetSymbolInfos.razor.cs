@@ -1,7 +1,5 @@
 using Lanrafen.Model.Core;
-using Lanrafen.Model.Instrument;
 using SeldaTia.Component.Interfaces;
-using SeldaTia.Component.Models;
 using SeldaTia.Component.Pages.Shared;
 using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components;

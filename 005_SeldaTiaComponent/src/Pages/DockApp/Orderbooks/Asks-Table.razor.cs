@@ -1,4 +1,3 @@
-using SeldaTia.Component.Pages.Shared.FormControl;
 using Microsoft.AspNetCore.Components;
 
 namespace SeldaTia.Component.Pages.DockApp.Orderbooks

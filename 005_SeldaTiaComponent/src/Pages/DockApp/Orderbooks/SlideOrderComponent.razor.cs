@@ -187,11 +187,11 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
             // price tick and volume sliders by the volume tick; other names keep their own step.
             foreach (var p in sliderParams)
             {
-                if (p.SliderParamName == nameof(Order.Price))
+                if (p.SliderParamName == nameof(OrderData.Price))
                 {
                     p.Step = Instrument!.PriceTick;
                 }
-                else if (p.SliderParamName == nameof(Order.Volume))
+                else if (p.SliderParamName == nameof(OrderData.Volume))
                 {
                     p.Step = Instrument!.VolumeTick;
                 }

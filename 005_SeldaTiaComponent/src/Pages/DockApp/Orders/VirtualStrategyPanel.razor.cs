@@ -86,7 +86,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
             //Shows spinner
             data.IsRunning = false;
 
-            await grid.UpdateData(data);
+            await grid.UpdateData([data]);
 
             //run functions
             await _streamEngine.StopStrategy(id);

@@ -1,7 +1,6 @@
 using Lanrafen.Model.App;
 using SeldaTia.Component.Containers;
 using SeldaTia.Component.Interfaces;
-using SeldaTia.Component.Pages.DockApp.Dashboard.MetroDashboard;
 using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components;
 

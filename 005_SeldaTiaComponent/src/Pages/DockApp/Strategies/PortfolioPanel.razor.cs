@@ -247,7 +247,7 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
             var container = await grid.GetData(id);
 
             container.IsRunning = true;
-            await grid.UpdateData(container);
+            await grid.UpdateData([container]);
 
             var config = await _streamStrategy.StartStrategy(new StrategyContainer() { Id = container.StrategyId });
 
@@ -265,7 +265,7 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
             var container = await grid.GetData(id);
 
             container.IsRunning = false;
-            await grid.UpdateData(container);
+            await grid.UpdateData([container]);
 
             var config = await _streamStrategy.StopStrategy(container.StrategyId);
 

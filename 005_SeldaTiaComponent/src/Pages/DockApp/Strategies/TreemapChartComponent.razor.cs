@@ -1,7 +1,6 @@
 using Lanrafen.Model.App;
 using Lanrafen.Model.Configs;
 using SeldaTia.Component.Interfaces;
-using SeldaTia.Component.Themes;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;

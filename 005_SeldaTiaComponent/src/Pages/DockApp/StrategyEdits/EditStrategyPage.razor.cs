@@ -1,4 +1,3 @@
-using Lanrafen.Analytics.Enumerations;
 using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
 
