@@ -34,7 +34,7 @@ public class SourceInfo
 /// <summary>
 /// A user of the node and everything the UI has stored for that user.
 /// </summary>
-public class NodeUser
+public partial class NodeUser
 {
     public string UserId { get; set; }
     public string Email { get; set; }
@@ -74,7 +74,7 @@ public class NodeUser
 /// <summary>
 /// All state of the stand-in, in memory; seeded at start from the data folder.
 /// </summary>
-public class NodeState
+public partial class NodeState
 {
     public NodeSettings Settings { get; private set; } = new();
     public readonly ConcurrentDictionary<string, NodeUser> Users = new();
@@ -99,6 +99,7 @@ public class NodeState
         state.Settings = Read<NodeSettings>("settings.json");
         foreach (var user in Read<List<NodeUser>>("users.json")) state.AddUser(user);
         state.News.AddRange(Read<List<NewsData>>("news.json"));
+        state.LoadMarketData(folder);
         return state;
     }
 
