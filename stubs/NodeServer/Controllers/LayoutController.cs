@@ -12,10 +12,22 @@ namespace NodeServer.Controllers;
 /// </summary>
 public class LayoutController(NodeState state) : NodeController(state)
 {
+    /// <summary>A user without layouts gets an empty one to start from.</summary>
+    private void EnsureLayout()
+    {
+        if (Caller.Layouts.Count > 0) return;
+        var layout = new LayoutRoot { Id = Guid.NewGuid().ToString("N"), Name = "Default", ContainerName = Caller.UserId, RawWebLayout = "{\"content\":[]}" };
+        Caller.Layouts[layout.Id] = layout;
+    }
+
     [HttpGet]
     public ActionResponse<LayoutInfo[]> GetLayoutInfos()
     {
-        lock (Caller) return new(Caller.Layouts.Values.Select(x => new LayoutInfo { Id = x.Id, Name = x.Name, ContainerName = x.ContainerName }).ToArray());
+        lock (Caller)
+        {
+            EnsureLayout();
+            return new(Caller.Layouts.Values.Select(x => new LayoutInfo { Id = x.Id, Name = x.Name, ContainerName = x.ContainerName }).ToArray());
+        }
     }
 
     /// <summary>Renames a stored layout.</summary>
@@ -35,7 +47,10 @@ public class LayoutController(NodeState state) : NodeController(state)
     public ActionResponse<LayoutRoot> GetLayoutRoot([FromBody(EmptyBodyBehavior = EmptyBodyBehavior.Allow)] string id)
     {
         lock (Caller)
+        {
+            EnsureLayout();
             return new(id == null ? Caller.Layouts.Values.FirstOrDefault() : Caller.Layouts.GetValueOrDefault(id));
+        }
     }
 
     [HttpPost]

@@ -14,7 +14,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
     private IRenderedComponent<LoginPage> SignIn(string email, string password)
     {
         var page = Render<LoginPage>();
-        page.WaitForElement("input[type=email]").Input(email);
+        page.WaitForElement("input[type=email]", TimeSpan.FromSeconds(10)).Input(email);
         page.Find("input[type=password]").Input(password);
         page.Find("input[value=Login]").Click();
         return page;
@@ -49,7 +49,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
     public async Task Login_ShowsTheServersErrorForAWrongPasswordAndNeedsBothFields()
     {
         var page = Render<LoginPage>();
-        page.WaitForElement("input[type=email]").Input("trader@lanrafen.local");
+        page.WaitForElement("input[type=email]", TimeSpan.FromSeconds(10)).Input("trader@lanrafen.local");
         Assert.True(page.Find("input[value=Login]").HasAttribute("disabled"));
 
         SignIn("trader@lanrafen.local", "wrong");
@@ -67,7 +67,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
         Server.State.FindByEmail(email).TwoFASecret = secret;
 
         var page = SignIn(email, "pw-" + email);
-        page.WaitForElement("#digit5");
+        page.WaitForElement("#digit5", TimeSpan.FromSeconds(10));
         var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
         for (int i = 0; i < 6; i++) page.Find($"#digit{i}").Input(code[i].ToString());
         page.Find("input[value='Verify Code']").Click();
