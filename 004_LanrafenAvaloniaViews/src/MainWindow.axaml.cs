@@ -28,7 +28,7 @@ namespace LanrafenAvalonia.Views;
 
 public partial class MainWindow : Window
 {
-    private ObservableCollection<TabViewItem> tabViewItems = new ObservableCollection<TabViewItem>();
+    private ObservableCollection<FATabViewItem> tabViewItems = new ObservableCollection<FATabViewItem>();
 
     public MainWindow()
     {
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         // Registered with handledEventsToo so tab drops still reach OnDrop after the TabView has
         // marked the drop event handled.
         StripTab.AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Bubble, true);
-        MTabView.TabItems = tabViewItems;
+        MTabView.TabItemsSource = tabViewItems;
         AddNewTab("app");
     }
     
@@ -47,7 +47,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         StripTab.AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Bubble, true);
-        MTabView.TabItems = tabViewItems;
+        MTabView.TabItemsSource = tabViewItems;
         AddNewTab(url);
     }
 
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
     public async void AddNewTab(string url)
     {
         var guid = Guid.NewGuid().ToString();
-        var tabViewItem = new TabViewItem
+        var tabViewItem = new FATabViewItem
         {
             MaxWidth = 120,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        var tab = args.AddedItems[0] as TabViewItem;
+        var tab = args.AddedItems[0] as FATabViewItem;
         foreach (var child in ContentGrid.Children)
         {
             if (child is BlazorWebView blazorWebView)
@@ -141,12 +141,12 @@ public partial class MainWindow : Window
         }
     }
 
-    private void TabView_AddTabButtonClick(TabView sender, EventArgs args)
+    private void TabView_AddTabButtonClick(FATabView sender, EventArgs args)
     {
         AddNewTab("app");
     }
     
-    private void TabView_TabCloseRequested(TabView sender, TabViewTabCloseRequestedEventArgs args)
+    private void TabView_TabCloseRequested(FATabView sender, FATabViewTabCloseRequestedEventArgs args)
     {
         tabViewItems.Remove(args.Tab);
         foreach (var child in ContentGrid.Children)
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         return segment[0].ToString().ToUpper() + Uri.UnescapeDataString(segment.Substring(1));
     }
     
-    private async void TabView_TabDroppedOutside(TabView sender, TabViewTabDroppedOutsideEventArgs args)
+    private async void TabView_TabDroppedOutside(FATabView sender, FATabViewTabDroppedOutsideEventArgs args)
     {
         // The last tab of a window cannot be torn off.
         if (tabViewItems.Count < 2)
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
             await Task.Delay(100);
             // The Func was set by the source window's TabDragStarting; calling it removes the tab
             // there. Any failure is swallowed, so no tab is added.
-            if (e.Data.Get("Functions") is Func<string> func)
+            if (e.DataTransfer.TryGetValue(DataFormat.CreateInProcessFormat<Func<string>>("Functions")) is Func<string> func)
             {
                 var url = func();
                 if (!string.IsNullOrEmpty(url)) {
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
         catch { }
     }
     
-    private void TabView_TabDragStarting(TabView sender, TabViewTabDragStartingEventArgs args)
+    private void TabView_TabDragStarting(FATabView sender, FATabViewTabDragStartingEventArgs args)
     {
         var child = ContentGrid.Children.FirstOrDefault(x => x.Tag == args.Tab.Tag);
         if (child != null && child is BlazorWebView blazorWebView)
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
             var url = GetCurrentUrl(blazorWebView);
             // The closure runs when another window accepts the drop, removing the tab from this
             // window and closing it once empty.
-            args.Data.SetData("Functions", new Func<string>(() =>
+            args.Data.Set(DataFormat.CreateInProcessFormat<Func<string>>("Functions"), new Func<string>(() =>
             {                
                 tabViewItems.Remove(args.Tab);
                 if (tabViewItems.Count == 0)

@@ -1,10 +1,8 @@
 using Bunit;
-using Lanrafen.Analytics.PythonEngines;
-using Lanrafen.Model.Configs;
 using Lanrafen.Tests.Server;
+using LanrafenAvalonia.Desktop.Services;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
-using MudBlazor;
 using SeldaTia.Component;
 using SeldaTia.Component.Interfaces;
 
@@ -26,7 +24,7 @@ public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
         Services.AddCascadingAuthenticationState();
         // bunit puts a placeholder in for the authorization service; the real one is used here.
         Services.AddScoped<Microsoft.AspNetCore.Authorization.IAuthorizationService, Microsoft.AspNetCore.Authorization.DefaultAuthorizationService>();
-        Services.AddSingleton<IPlatformService, TestPlatform>();
+        Services.AddScoped<IPlatformService, PlatformService>();
     }
 
     /// <summary>Waits for what an async void handler does off the render cycle (requests, navigation).</summary>
@@ -37,17 +35,4 @@ public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
     }
 
     protected string Uri => Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri;
-
-    /// <summary>The host's platform service for the tests: messages are kept, nothing else runs.</summary>
-    private sealed class TestPlatform : IPlatformService
-    {
-        public bool IsRunning { get; set; }
-        public int GetStreamDelay() => 0;
-        public void NavigateToNew(string page) { }
-        public void Refresh(string page) { }
-        public void Add(string message, Severity error) { }
-        public Task<T> InvokeJSAsync<T>(string identifier, params object[] args) => Task.FromResult(default(T));
-        public void InvokeJSVoid(string function, params object[] args) { }
-        public Task<ActionResponse<string>> RunExternalScript(BasePythonEngine engine) => Task.FromResult(new ActionResponse<string>("not here"));
-    }
 }

@@ -1,0 +1,84 @@
+// Part of the AvaloniaBlazorWebView stand-in (see BlazorWebView.cs): one view's Blazor Server on
+// 127.0.0.1, in place of the native web view that would render the host page.
+using System.Reflection;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using WebViewCore;
+
+namespace AvaloniaBlazorWebView;
+
+internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootComponent> rootComponents) : IPlatformWebView
+{
+    // The web view's script: loads Blazor Server without starting it, starts it, then adds each
+    // root component at its selector.
+    private const string WebViewScript = """
+        (function () {
+            fetch('_webview/reload').then(function (r) { if (r.ok) location.reload(); }, function () { });
+            var s = document.createElement('script');
+            s.src = '_framework/blazor.server.js';
+            s.setAttribute('autostart', 'false');
+            s.onload = async function () {
+                await Blazor.start();
+                for (const c of ROOTS) {
+                    await Blazor.rootComponents.add(document.querySelector(c.selector), c.id, {});
+                }
+            };
+            document.body.appendChild(s);
+        })();
+        """;
+
+    private WebApplication _app;
+    private TaskCompletionSource _reload = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public async Task<string> StartAsync(int port)
+    {
+        var page = Path.Combine(AppContext.BaseDirectory, hostPage ?? "wwwroot/index.html");
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            ApplicationName = Assembly.GetEntryAssembly()?.GetName().Name,
+            ContentRootPath = AppContext.BaseDirectory,
+            WebRootPath = Path.GetDirectoryName(page)
+        });
+        builder.WebHost.UseStaticWebAssets();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        AvaloniaBlazorWebViewBuilder.Services?.Invoke(builder.Services);
+        var roots = rootComponents.Select((c, i) => (c.Selector, c.ComponentType, Id: $"root{i}")).ToList();
+        builder.Services.AddServerSideBlazor(o =>
+        {
+            foreach (var root in roots)
+                o.RootComponents.RegisterForJavaScript(root.ComponentType, root.Id);
+        });
+
+        _app = builder.Build();
+        _app.UseStaticFiles();
+        var script = WebViewScript.Replace("ROOTS", System.Text.Json.JsonSerializer.Serialize(
+            roots.Select(r => new { selector = r.Selector, id = r.Id })));
+        _app.MapGet("/_framework/blazor.webview.js", () => Results.Text(script, "text/javascript"));
+        // Held open until Reload, which answers every waiting page so it reloads itself.
+        _app.MapGet("/_webview/reload", async (HttpContext context) =>
+        {
+            await _reload.Task.WaitAsync(context.RequestAborted);
+            return Results.Ok();
+        });
+        _app.MapBlazorHub();
+        _app.MapFallbackToFile(Path.GetFileName(page));
+        await _app.StartAsync();
+        return _app.Urls.First().TrimEnd('/') + "/";
+    }
+
+    public void Reload()
+    {
+        Interlocked.Exchange(ref _reload, new(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult();
+    }
+
+    public void Dispose()
+    {
+        var app = Interlocked.Exchange(ref _app, null);
+        if (app != null) _ = app.DisposeAsync().AsTask();
+    }
+}
