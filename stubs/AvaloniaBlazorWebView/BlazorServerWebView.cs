@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using WebViewCore;
 
@@ -46,6 +47,8 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
         builder.WebHost.UseStaticWebAssets();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // The app owns the process: Ctrl+C ends it, not only this view's server.
+        builder.Services.AddSingleton<IHostLifetime, ViewLifetime>();
         AvaloniaBlazorWebViewBuilder.Services?.Invoke(builder.Services);
         var roots = rootComponents.Select((c, i) => (c.Selector, c.ComponentType, Id: $"root{i}")).ToList();
         builder.Services.AddServerSideBlazor(o =>
@@ -60,9 +63,10 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
             roots.Select(r => new { selector = r.Selector, id = r.Id })));
         _app.MapGet("/_framework/blazor.webview.js", () => Results.Text(script, "text/javascript"));
         // Held open until Reload, which answers every waiting page so it reloads itself.
-        _app.MapGet("/_webview/reload", async (HttpContext context) =>
+        _app.MapGet("/_webview/reload", async (HttpContext context, IHostApplicationLifetime life) =>
         {
-            await _reload.Task.WaitAsync(context.RequestAborted);
+            using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, life.ApplicationStopping);
+            await _reload.Task.WaitAsync(ended.Token);
             return Results.Ok();
         });
         _app.MapBlazorHub();
@@ -79,6 +83,16 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
     public void Dispose()
     {
         var app = Interlocked.Exchange(ref _app, null);
-        if (app != null) _ = app.DisposeAsync().AsTask();
+        if (app != null) _ = Task.Run(async () =>
+        {
+            await app.StopAsync();
+            await app.DisposeAsync();
+        });
+    }
+
+    private sealed class ViewLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 }
