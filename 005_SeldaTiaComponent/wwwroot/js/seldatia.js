@@ -121,6 +121,7 @@
     };
 
     // ---- Grids (w2ui 2.x) ----
+    // Blazor hands objects over with camel-case names (gridData.columns, .idField, .toolbar...).
     const handlers = {};
 
     function grid(id) { return w2ui[id]; }
@@ -149,7 +150,7 @@
         createGrid(id, actionRef, data, headerMenus) {
             if (w2ui[id]) w2ui[id].destroy();
             handlers[id] = actionRef;
-            const columns = data.Columns.map(c => {
+            const columns = data.columns.map(c => {
                 const column = { field: c.field, text: c.text, size: c.size || '100px', hidden: c.hidden, sortable: c.sortable, resizable: true };
                 if (c.render) column.render = c.renderFunction ? new Function('record', 'extra', c.render) : c.render;
                 if (c.attr) column.attr = c.attr;
@@ -159,20 +160,20 @@
             const headers = headerMenus || [];
             const g = new w2grid({
                 name: id,
-                box: '#' + id,
-                recid: data.IdField,
+                box: document.getElementById(id),
+                recid: data.idField,
                 columns: columns,
                 records: [],
-                recordHeight: data.RecordHeight,
+                recordHeight: data.recordHeight,
                 show: {
-                    toolbar: data.Toolbar.ShowToolbar || headers.length > 0,
+                    toolbar: data.toolbar.showToolbar || headers.length > 0,
                     toolbarReload: false, toolbarColumns: false, toolbarSearch: false, toolbarInput: false,
-                    footer: data.Toolbar.ShowFooter, header: data.Toolbar.ShowHeader,
-                    columnHeaders: data.Toolbar.ShowColumnHeaders, lineNumbers: data.Toolbar.ShowLineNumbers,
-                    selectColumn: data.Toolbar.ShowSelectColumn, expandColumn: data.Toolbar.ShowExpandColumn
+                    footer: data.toolbar.showFooter, header: data.toolbar.showHeader,
+                    columnHeaders: data.toolbar.showColumnHeaders, lineNumbers: data.toolbar.showLineNumbers,
+                    selectColumn: data.toolbar.showSelectColumn, expandColumn: data.toolbar.showExpandColumn
                 },
                 toolbar: { items: headers.map(h => ({ type: 'button', id: h.id, text: h.text })) },
-                contextMenu: (data.Menus || []).map(m => ({ id: m.id, text: m.text })),
+                contextMenu: (data.menus || []).map(m => ({ id: m.id, text: m.text })),
                 onToolbar(event) { if (event.detail.item) actionRef.invokeMethodAsync('HandleHeaderActionClick', event.detail.item.id); },
                 onContextMenuClick(event) { actionRef.invokeMethodAsync('HandleMenuActionClick', event.detail.menuItem.id, String(event.detail.recid)); },
                 onDblClick(event) {
@@ -184,15 +185,15 @@
                     if (isNaN(value)) return;
                     const fields = {};
                     fields[this.columns[event.detail.column].field] = value;
-                    actionRef.invokeMethodAsync('OnEditRequested', { RecId: String(event.detail.recid), FieldDatas: fields });
+                    actionRef.invokeMethodAsync('OnEditRequested', { recId: String(event.detail.recid), fieldDatas: fields });
                 },
                 onExpand(event) {
                     const record = this.get(event.detail.recid);
                     const box = document.getElementById(event.detail.box_id);
-                    if (box && record && data.ExpandedDetailsField) box.innerHTML = record[data.ExpandedDetailsField] || '';
+                    if (box && record && data.expandedDetailsField) box.innerHTML = record[data.expandedDetailsField] || '';
                 }
             });
-            if (data.DisableRowSelection) g.selectType = 'none';
+            if (data.disableRowSelection) g.selectType = 'none';
             return g.name;
         },
         addData(id, json) { const g = grid(id); if (g) g.add(records(json)); },
