@@ -19,7 +19,7 @@ namespace Lanrafen.Analytics.Helpers
             return symbol;
         }
 
-        public static string ToCsvDynamic<T>(IEnumerable<T> items)
+        public static string ToCsvDynamic<T>(this IEnumerable<T> items)
         {
             // Columns follow the readable public properties of the static type T, not of each
             // item's runtime type.

@@ -12,5 +12,6 @@ namespace Lanrafen.Model.App
         Strategy,
         Indicator,
         List,
+        Line,
     }
 }

@@ -83,6 +83,6 @@ public class DashboardController(NodeState state, LogStore logs, ILogger<Dashboa
     private LogData LogName(bool info) => new()
     {
         DateTime = State.Started, NodeName = State.Settings.NodeName, Info = info,
-        FileName = info ? "NodeServer-info.log" : "NodeServer-error.log", Path = "memory",
+        FileName = info ? "NodeServer-info.log" : "NodeServer-error.log", Path = info ? "memory/info" : "memory/error",
     };
 }

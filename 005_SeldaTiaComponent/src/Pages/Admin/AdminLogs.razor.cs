@@ -1,4 +1,3 @@
-using SeldaTia.Component.Layout.Admin;
 using SeldaTia.Component.Interfaces;
 using Lanrafen.Model.Node;
 using Lanrafen.Model.Configs;

@@ -268,6 +268,7 @@ namespace SeldaTia.Component.Pages.Shared
                 await SetData(line.DisplayName, all);
             }
         }
+        public Task CreateLine(ChartHandler line) => CreateLine(line, Enumerable.Empty<ChartContent>());
         public async Task CreateLine(ChartHandler line, ChartContent[] data)
         {
             lines[line.DisplayName] = line;
