@@ -6,6 +6,7 @@ using Lanrafen.Model.Configs;
 
 namespace Lanrafen.Tests.Analytics;
 
+[Collection("Python")]
 public class PythonEngineTests
 {
     private static BasePythonEngine Engine(string name) => BasePythonEngine.GetEngines().Single(x => x.Name == name);

@@ -38,7 +38,7 @@ public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
 
     protected string Uri => Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri;
 
-    /// <summary>The host's platform service for the tests: messages are kept, nothing else runs.</summary>
+    /// <summary>The host's platform service for the tests: messages are kept, scripts run through PyEngine, nothing else runs.</summary>
     private sealed class TestPlatform : IPlatformService
     {
         public bool IsRunning { get; set; }
@@ -48,6 +48,7 @@ public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
         public void Add(string message, Severity error) { }
         public Task<T> InvokeJSAsync<T>(string identifier, params object[] args) => Task.FromResult(default(T));
         public void InvokeJSVoid(string function, params object[] args) { }
-        public Task<ActionResponse<string>> RunExternalScript(BasePythonEngine engine) => Task.FromResult(new ActionResponse<string>("not here"));
+        // Runs the engine for real, as the desktop's PlatformService does, until that one serves the tests.
+        public async Task<ActionResponse<string>> RunExternalScript(BasePythonEngine engine) => new(data: await Lanrafen.ExternalEngines.PythonHelper.PyEngine.Run(engine));
     }
 }

@@ -177,7 +177,7 @@ public class CoRelationComponent : ComponentBase, IDisposable
                 EventCallback.Factory.Create<CoRelationInputMode>(this, value => InputMode = value));
             settings.AddAttribute(58, "ChildContent", (RenderFragment)(items =>
             {
-                RenderSelectItem(items, CoRelationInputMode.RawClose, "Raw Close");
+                RenderSelectItem(items, CoRelationInputMode.Close, "Raw Close");
                 RenderSelectItem(items, CoRelationInputMode.Returns, "Returns");
                 RenderSelectItem(items, CoRelationInputMode.LogReturns, "Log Returns");
             }));

@@ -36,7 +36,7 @@ public partial class CointegrationTestPage : ComponentBase
         base.OnAfterRender(firstRender);
         if (firstRender)
         {
-            await _provider.InitializeNodes(TypesOfUpdate: false);
+            await _provider.InitializeNodes(reqJsStream: false);
 
             // Adding each sorted config raises CollectionChanged, which queues a re-render for
             // every item so the tabs sharing this list see it fill.

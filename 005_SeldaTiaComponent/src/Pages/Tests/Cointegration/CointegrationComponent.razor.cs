@@ -1,7 +1,5 @@
 using Lanrafen.Model.App;
 using Lanrafen.Model.Configs;
-using Lanrafen.Model.DataModels;
-using Lanrafen.Model.DataStorage.JohansonCache;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

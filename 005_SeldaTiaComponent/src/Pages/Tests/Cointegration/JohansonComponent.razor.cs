@@ -1071,7 +1071,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
 
             if (_leadingOu != null && !double.IsNaN(sSpread))
             {
-                _expectedReversion = _leadingOu.ExpectedReversion(sSpread);
+                _expectedReversion = _leadingOu.ExpectedReversion(sSpread, _leadingOu.HalfLife);
                 // The threshold scales with the stationary OU sigma. For example, OffSet 2 and σₛ
                 // 0.015 give 0.03. Entry passes only when the expected reversion is strictly
                 // greater.

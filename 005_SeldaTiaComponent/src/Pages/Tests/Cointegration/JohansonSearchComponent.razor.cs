@@ -1,5 +1,4 @@
 using Lanrafen.Analytics.IntegrationEngines;
-using Lanrafen.Analytics.MM;
 using Lanrafen.Analytics.PriceEngines;
 using Lanrafen.Model.App;
 using Lanrafen.Model.Configs;
@@ -88,7 +87,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
             var configs = await _strategy.GetDefaultConfigs();
             // Takes the default configuration registered under the JohansonStrategy type name and
             // replaces its legs with the row's instruments.
-            var config = configs.Data.FirstOrDefault(x => x.StrategyTypeName == nameof(JohansonStrategy));
+            var config = configs.Data.FirstOrDefault(x => x.StrategyTypeName == "JohansonStrategy");
             
             config.Legs = insConfig;
             DialogParameters param = new () { ["StrategyConfig"] = config};
