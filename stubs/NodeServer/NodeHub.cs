@@ -34,8 +34,7 @@ public partial class NodeHub(NodeState state) : Hub
         lock (user)
         {
             var stored = user.Accounts.FirstOrDefault(x => x.SourceName == account.SourceName && x.AccountNumber == account.AccountNumber);
-            if (stored != null) stored.LastUpdate = DateTime.UtcNow;
-            return stored;
+            return stored == null ? null : state.Positions(user, stored, DateTime.UtcNow);
         }
     }
 

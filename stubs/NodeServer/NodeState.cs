@@ -100,6 +100,7 @@ public partial class NodeState
         foreach (var user in Read<List<NodeUser>>("users.json")) state.AddUser(user);
         state.News.AddRange(Read<List<NewsData>>("news.json"));
         state.LoadMarketData(folder);
+        state.LoadTrades(folder);
         return state;
     }
 

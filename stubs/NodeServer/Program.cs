@@ -32,9 +32,11 @@ namespace NodeServer
             builder.Services.AddSingleton(logs);
             builder.Services.AddSingleton(NodeState.Load(builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data")));
             builder.Services.AddHostedService<UserStatePusher>();
+            builder.Services.AddHostedService<MarketPusher>();
             // Replies keep PascalCase: NodeClient reads them with JsonSerializer's default options.
             builder.Services.AddControllers().AddApplicationPart(typeof(NodeServerHost).Assembly).AddJsonOptions(o => o.JsonSerializerOptions.PropertyNamingPolicy = null);
-            builder.Services.AddSignalR();
+            // PascalCase on the hub too: GridStateProvider hands pushed rows to the grids as they come.
+            builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions.PropertyNamingPolicy = null);
             // The UI's pages on another loopback port open the hub from the browser too.
             builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.SetIsOriginAllowed(x => new Uri(x).IsLoopback)
                 .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));

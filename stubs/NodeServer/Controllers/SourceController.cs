@@ -94,16 +94,28 @@ public class SourceController(NodeState state) : NodeController(state)
         }
     }
 
-    /// <summary>Removes the given positions from the caller's accounts (no exchange to trade them out on).</summary>
+    /// <summary>
+    /// Trades the given positions out at the instrument's quote (positions are computed from the
+    /// caller's trades).
+    /// </summary>
     [HttpPost]
     public ActionResponse<bool> ClosePositions([FromBody] PositionData[] positions)
     {
         var user = Caller;
+        var now = DateTime.UtcNow;
         lock (user)
         {
-            var removed = user.Accounts.Sum(account => account.Positions.RemoveAll(p =>
-                positions.Any(x => x.SourceName == account.SourceName && x.Symbol == p.Symbol && (x.AccountNo == null || x.AccountNo == account.AccountNumber))));
-            return new ActionResponse<bool>(removed > 0);
+            var closed = 0;
+            foreach (var account in user.Accounts)
+                foreach (var p in State.Positions(user, account, now).Positions.Where(p => p.Quantity != 0 &&
+                    positions.Any(x => x.SourceName == account.SourceName && x.Symbol == p.Symbol && (x.AccountNo == null || x.AccountNo == account.AccountNumber))))
+                {
+                    var row = State.Row(p.Identifier, now);
+                    State.Trade(user, account.AccountNumber, p.Identifier, p.Quantity > 0 ? Side.Sell : Side.Buy,
+                        p.Quantity > 0 ? row.BidPrice : row.AskPrice, Math.Abs(p.Quantity));
+                    closed++;
+                }
+            return new ActionResponse<bool>(closed > 0);
         }
     }
 

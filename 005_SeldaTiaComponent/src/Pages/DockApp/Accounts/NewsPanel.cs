@@ -260,14 +260,14 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
                 isMatch = !sourceNotContain.Contains(news.Provider);
             }
 
-            if (referContain != null && referContain.Contains(news.Provider) && isMatch)
+            if (referContain != null && referContain.Length != 0 && isMatch)
             {
-                isMatch = referContain.Contains(news.Provider);
+                isMatch = referContain.Contains(news.ReferenceData);
             }
 
             if (referNotContain != null && referNotContain.Length != 0 && isMatch)
             {
-                isMatch = !referNotContain.Contains(news.Provider);
+                isMatch = !referNotContain.Contains(news.ReferenceData);
             }
 
             return isMatch;
