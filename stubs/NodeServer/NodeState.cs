@@ -101,6 +101,7 @@ public partial class NodeState
         state.News.AddRange(Read<List<NewsData>>("news.json"));
         state.LoadMarketData(folder);
         state.LoadFunding(folder);
+        state.LoadTrades(folder);
         return state;
     }
 

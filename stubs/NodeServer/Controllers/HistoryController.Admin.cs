@@ -69,7 +69,7 @@ public partial class HistoryController : NodeController
     private IEnumerable<TradeOrderData> Trades(HistoryRequest request, string[] ids)
     {
         lock (Caller)
-            return Caller.TradeOrders.Where(x => x.CreatedOn >= request.Start && x.CreatedOn <= request.End && (ids == null || ids.Contains(x.Identifier)))
+            return Caller.Trades.Where(x => x.CreatedOn >= request.Start && x.CreatedOn <= request.End && (ids == null || ids.Contains(x.Identifier)))
                 .OrderBy(x => x.CreatedOn).ToList();
     }
 

@@ -112,7 +112,7 @@ public class AdminHistoryTests : UiContext, IAsyncLifetime
             expected += (sell - buy) * volume;
             var time = DateTime.UtcNow.AddHours(-30 + i * 4);
             foreach (var (side, price, at) in new[] { (Side.Buy, buy, time), (Side.Sell, sell, time.AddHours(1)) })
-                user.TradeOrders.Add(new TradeOrderData { Symbol = symbol, Identifier = symbol, Reference = $"o{i}{side}", StrategyName = "S", Side = side,
+                user.Trades.Add(new TradeOrderData { Symbol = symbol, Identifier = symbol, Reference = $"o{i}{side}", StrategyName = "S", Side = side,
                     Price = price, OpenPrice = price, Volume = volume, TotalVolume = volume, CreatedOn = at });
         }
         await Login(email, "pw-" + email);
