@@ -24,7 +24,7 @@ public partial class NodeState
             if (instrument == null) continue;
             _funding.Add(new TickerInfo
             {
-                DateTime = DateTime.Parse(f[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
+                DateTime = DateTime.Parse(f[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) + DataShift,
                 Identifier = instrument.Identifier, Symbol = instrument.Symbol, Exchange = instrument.Market, Contract = "Perpetual",
                 FundingRate = D(2), QuoteVolume = D(3), OpenInterest = D(4),
             });

@@ -32,7 +32,17 @@ public partial class NodeState
                 return new Bucket(time, D(1), D(4), D(2), D(3), D(5), instrument.Identifier) { Symbol = instrument.Symbol };
             }).ToList();
         }
+
+        var last = _bars.Values.Where(x => x.Count > 0).Select(x => x[^1].DateTime).DefaultIfEmpty(DateTime.UtcNow).Max();
+        if (Settings.ReplayToday && last.Date < DateTime.UtcNow.Date)
+        {
+            DataShift = DateTime.UtcNow.Date - last.Date;
+            foreach (var bar in _bars.Values.SelectMany(x => x)) bar.DateTime += DataShift;
+        }
     }
+
+    /// <summary>How far the data folder's times were moved forward (ReplayToday).</summary>
+    public TimeSpan DataShift { get; private set; }
 
     /// <summary>The bars of one instrument, oldest first; none for an unknown one.</summary>
     public IReadOnlyList<Bucket> Bars(string identifier) => _bars.GetValueOrDefault(identifier) ?? [];

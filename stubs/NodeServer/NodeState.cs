@@ -22,6 +22,8 @@ public class NodeSettings
     public SourceInfo[] Sources { get; set; } = [];
     /// <summary>Exchange sessions answered as the source's time templates.</summary>
     public TimeTemplate[] ExchangeSessions { get; set; } = [];
+    /// <summary>Moves sample bars and funding that end before today forward by whole days, so their last day is today.</summary>
+    public bool ReplayToday { get; set; }
 }
 
 public class SourceInfo

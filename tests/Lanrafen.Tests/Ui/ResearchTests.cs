@@ -44,12 +44,12 @@ public class ResearchTests(NodeServerFixture server) : UiContext(server), IAsync
         return page;
     }
 
-    /// <summary>Picks the sample's days in the tab's own date pickers (the first two).</summary>
+    /// <summary>Picks the sample's days (the node replays them up to today) in the tab's own date pickers (the first two).</summary>
     private static async Task Dates<T>(IRenderedComponent<T> tab) where T : class, IComponent
     {
         var pickers = tab.FindComponents<MudDatePicker>();
-        await tab.InvokeAsync(() => pickers[0].Instance.DateChanged.InvokeAsync(new DateTime(2026, 12, 7)));
-        await tab.InvokeAsync(() => pickers[1].Instance.DateChanged.InvokeAsync(new DateTime(2026, 12, 13)));
+        await tab.InvokeAsync(() => pickers[0].Instance.DateChanged.InvokeAsync(DateTime.UtcNow.Date.AddDays(-6)));
+        await tab.InvokeAsync(() => pickers[1].Instance.DateChanged.InvokeAsync(DateTime.UtcNow.Date.AddDays(1)));
     }
 
     private static async Task Run<T>(IRenderedComponent<T> tab, Func<string, bool> done) where T : class, IComponent
