@@ -37,6 +37,9 @@
         const host = document.getElementById(name);
         const config = rawJson ? JSON.parse(rawJson) : { content: [] };
         config.settings = Object.assign({}, config.settings, { showPopoutIcon: false });
+        // A saved layout keeps each panel's title in its componentState.
+        const titles = item => { if (item.componentState && item.componentState.title) item.title = item.componentState.title; (item.content || []).forEach(titles); };
+        titles(config);
         const layout = new GoldenLayout(config, host);
         layout.registerComponent('idComponent', function (container, state) {
             // The panel's markup is rendered by Blazor into the dock's host element; it is adopted here.
