@@ -12,6 +12,9 @@ namespace SeldaTia.Component.Pages.Shared;
 /// </summary>
 public class UserLayout:LayoutComponentBase
 {
+    /// <summary>The menu in the drawer.</summary>
+    protected virtual Type NavMenu => typeof(DockNavMenu);
+
     [Inject]NavigationManager _nav { get; set; }
     /// <summary>
     /// Starts false, so the drawer is closed on the first render.
@@ -64,7 +67,7 @@ public class UserLayout:LayoutComponentBase
                 __builder3.AddComponentParameter(24, "OpenChanged", EventCallback.Factory.Create<bool>(this, __value => _drawerOpen = __value));
                 __builder3.AddAttribute(25, "ChildContent", (RenderFragment)((__builder4) =>
                 {
-                    __builder4.OpenComponent<DockNavMenu>(26);
+                    __builder4.OpenComponent(26, NavMenu);
                     __builder4.CloseComponent();
                 }));
                 __builder3.CloseComponent();
