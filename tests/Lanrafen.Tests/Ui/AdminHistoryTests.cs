@@ -124,6 +124,7 @@ public class AdminHistoryTests : UiContext, IAsyncLifetime
         Assert.Equal(12, page.FindAll("tbody tr").Count(r => r.TextContent.Contains("Buy") || r.TextContent.Contains("Sell")));
 
         page.FindAll("button").First(b => b.InnerHtml.Contains("M9 3L5 6.99")).Click();
+        await Until(() => _platform.Calls.Any(x => x.Name == "downloadFileFromStream"));
         var (name, args) = Assert.Single(_platform.Calls, x => x.Name == "downloadFileFromStream");
         Assert.Equal("Trades_Main.csv", args[0]);
         var csv = new StreamReader(((DotNetStreamReference)args[1]).Stream).ReadToEnd().Trim().Split('\n');
