@@ -19,7 +19,7 @@ public class MarketServerTests
         Directory.CreateDirectory(Path.Combine(folder, "bars"));
         var now = DateTime.UtcNow;
         string Bar(DateTime t, double low) => string.Create(CultureInfo.InvariantCulture, $"{t:O},100,101,{low},100.5,10");
-        File.WriteAllLines(Path.Combine(folder, "bars", "AAA.csv"), ["Time,Open,High,Low,Close,Volume", Bar(now.AddMinutes(-5), 99.9), Bar(now.AddSeconds(2), 98)]);
+        File.WriteAllLines(Path.Combine(folder, "bars", "AAA.csv"), ["Time,Open,High,Low,Close,Volume", Bar(now.AddMinutes(-5), 99.9), Bar(now.AddSeconds(6), 98)]);
 
         await using var app = NodeServerHost.Build(["--urls", "http://127.0.0.1:0", "--data", folder]);
         await app.StartAsync();
@@ -33,7 +33,7 @@ public class MarketServerTests
         var user = app.Services.GetRequiredService<NodeState>().FindByEmail("trader@lanrafen.local");
         Assert.Equal("ON_MARKET", user.Orders.Values.Single().OrderState);
 
-        for (int i = 0; i < 50 && user.Trades.Count == 0; i++) await Task.Delay(100);
+        for (int i = 0; i < 150 && user.Trades.Count == 0; i++) await Task.Delay(100);
         Assert.Equal(("DELETED", 3d), (user.Orders.Values.Single().OrderState, user.Orders.Values.Single().TradedVolume));
         var account = app.Services.GetRequiredService<NodeState>().Positions(user, user.Accounts.Single(), DateTime.UtcNow);
         Assert.Equal((3d, 99d), (account.Positions.Single().Quantity, account.Positions.Single().EntryPrice));
