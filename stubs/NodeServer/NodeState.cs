@@ -104,6 +104,7 @@ public partial class NodeState
         state.LoadMarketData(folder);
         state.LoadFunding(folder);
         state.LoadTrades(folder);
+        state.LoadStrategies(folder);
         return state;
     }
 

@@ -33,6 +33,7 @@ namespace NodeServer
             builder.Services.AddSingleton(NodeState.Load(builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data")));
             builder.Services.AddHostedService<UserStatePusher>();
             builder.Services.AddHostedService<MarketPusher>();
+            builder.Services.AddHostedService<StrategyPusher>();
             // Replies keep PascalCase: NodeClient reads them with JsonSerializer's default options.
             builder.Services.AddControllers().AddApplicationPart(typeof(NodeServerHost).Assembly).AddJsonOptions(o => o.JsonSerializerOptions.PropertyNamingPolicy = null);
             // PascalCase on the hub too: GridStateProvider hands pushed rows to the grids as they come.
