@@ -174,7 +174,7 @@
                 },
                 toolbar: { items: headers.map(h => ({ type: 'button', id: h.id, text: h.text })) },
                 contextMenu: (data.menus || []).map(m => ({ id: m.id, text: m.text })),
-                onToolbar(event) { if (event.detail.item) actionRef.invokeMethodAsync('HandleHeaderActionClick', event.detail.item.id); },
+                onToolbar(event) { if (event.target) actionRef.invokeMethodAsync('HandleHeaderActionClick', event.target); },
                 onContextMenuClick(event) { actionRef.invokeMethodAsync('HandleMenuActionClick', event.detail.menuItem.id, String(event.detail.recid)); },
                 onDblClick(event) {
                     const e = event.detail.originalEvent || {};
