@@ -58,7 +58,6 @@ public class DockTests : UiContext, IAsyncLifetime
         return main;
     }
 
-    private IEnumerable<JSRuntimeInvocation> Calls(string function) => JSInterop.Invocations.Where(x => x.Identifier == function);
 
     /// <summary>The panels the dock handed to golden-layout.</summary>
     private List<WebContainer> Added() => Calls("addLayout").Select(x => JsonSerializer.Deserialize<WebContainer>((string)x.Arguments[1])).ToList();

@@ -56,16 +56,16 @@ public class MarketPanelTests(NodeServerFixture server) : UiContext(server), IAs
         return panel;
     }
 
-    private IEnumerable<JSRuntimeInvocation> Calls(string function) => JSInterop.Invocations.Where(x => x.Identifier == "BlazorUIGrid." + function);
+    private List<JSRuntimeInvocation> GridCalls(string function) => Calls("BlazorUIGrid." + function);
 
     /// <summary>The rows of every call of the function, as JSON.</summary>
     private List<JsonElement> Rows(string function) =>
-        Calls(function).SelectMany(x => JsonDocument.Parse((string)x.Arguments[1]!).RootElement.EnumerateArray()).ToList();
+        GridCalls(function).SelectMany(x => JsonDocument.Parse((string)x.Arguments[1]!).RootElement.EnumerateArray()).ToList();
 
     /// <summary>Clicks a header menu, row menu or button of the (last created) grid as the JS grid would.</summary>
     private Task Click(string text, string row = null)
     {
-        var create = Calls("createGrid").Last().Arguments;
+        var create = GridCalls("createGrid").Last().Arguments;
         var handler = ((DotNetObjectReference<ActionHandler>)create[1]!).Value;
         var menus = (List<GridMenuItem>)create[2]!.GetType().GetProperty("Menus")!.GetValue(create[2]);
         var header = ((List<GridMenuItem>)create[3]!).FirstOrDefault(x => x.Header == text);
@@ -186,7 +186,7 @@ public class MarketPanelTests(NodeServerFixture server) : UiContext(server), IAs
 
         await Click("cancel", order.Reference);
         await Until(() => order.OrderState == "DELETED");
-        await Until(() => Calls("deleteDatas").Any(x => ((string)x.Arguments[1]!).Contains(order.Reference)));
+        await Until(() => GridCalls("deleteDatas").Any(x => ((string)x.Arguments[1]!).Contains(order.Reference)));
     }
 
     [Fact]
@@ -222,10 +222,10 @@ public class MarketPanelTests(NodeServerFixture server) : UiContext(server), IAs
         string[] types = ["Earnings", "Macro", "Earnings"];
         for (int i = 0; i < types.Length; i++)
             Server.State.Publish(new NewsData { Id = "t" + i, Headline = "H" + i, Body = "Body " + i, ReferenceData = types[i], Provider = "Wire", CreatedOn = DateTime.Now });
-        await Until(() => Calls("insertData").Any());
+        await Until(() => GridCalls("insertData").Any());
 
         JSInterop.Setup<NewsData>("BlazorUIGrid.getData", _ => true).SetResult(new NewsData { Id = "t1", Headline = "H1" });
-        await panel.InvokeAsync(() => ((DotNetObjectReference<ActionHandler>)Calls("createGrid").Last().Arguments[1]!).Value.HandleDblActionClick("t1", 0, 0));
+        await panel.InvokeAsync(() => ((DotNetObjectReference<ActionHandler>)GridCalls("createGrid").Last().Arguments[1]!).Value.HandleDblActionClick("t1", 0, 0));
         _dialogs.WaitForAssertion(() => Assert.Contains("Body 1", _dialogs.Markup), Wait);
 
         await Click("Filter");
@@ -233,7 +233,7 @@ public class MarketPanelTests(NodeServerFixture server) : UiContext(server), IAs
         reference.Input("Earnings");
         reference.KeyDown("Enter");
         await Press(_dialogs.FindComponents<MudButton>(), x => x.Color == Color.Primary);
-        await Until(() => Calls("setData").Count() == 2);
+        await Until(() => GridCalls("setData").Count() == 2);
         Assert.Equal(["t0", "t2"], Rows("setData").Select(x => x.GetProperty("Id").GetString()).Order());
     }
 }

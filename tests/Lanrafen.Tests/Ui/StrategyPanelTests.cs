@@ -65,7 +65,6 @@ public class StrategyPanelTests(NodeServerFixture server) : UiContext(server), I
         return panel;
     }
 
-    private IEnumerable<JSRuntimeInvocation> Calls(string function) => JSInterop.Invocations.Where(x => x.Identifier == function);
 
     private List<JsonElement> Rows(string function) =>
         Calls("BlazorUIGrid." + function).Select(x => JsonDocument.Parse((string)x.Arguments[1]!).RootElement)

@@ -34,5 +34,12 @@ public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
         Assert.True(condition());
     }
 
+    /// <summary>
+    /// The JS calls made so far to one function, read on the renderer's thread, where components make
+    /// them (the list is not safe to read while a render adds to it).
+    /// </summary>
+    protected List<JSRuntimeInvocation> Calls(string function) =>
+        Renderer.Dispatcher.InvokeAsync(() => JSInterop.Invocations.Where(x => x.Identifier == function).ToList()).GetAwaiter().GetResult();
+
     protected string Uri => Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri;
 }
