@@ -41,15 +41,6 @@ public class DockTests : UiContext, IAsyncLifetime
     /// <summary>MudBlazor's popover services can only be disposed asynchronously.</summary>
     Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
 
-    private async Task<NodeUser> NewUser(int seed)
-    {
-        var email = await Server.AcceptedUser(new Random(seed));
-        Assert.True((await Services.GetRequiredService<IUserEngine>().Login(new LoginRequest { Email = email, Password = "pw-" + email })).Success);
-        // the node list, as the dock loads it on start
-        await Services.GetRequiredService<NodeFactory>().Init((await Services.GetRequiredService<ISourceEngine>().GetNodeConfigs()).Data, false);
-        return Server.State.FindByEmail(email);
-    }
-
     private async Task<IRenderedComponent<Main>> Dock(string layout = null)
     {
         var before = Calls("createGoldenLayout").Count();
@@ -80,7 +71,7 @@ public class DockTests : UiContext, IAsyncLifetime
     [Fact]
     public async Task PanelMenu_AddsTwoDifferentPanelsToTheDock()
     {
-        await NewUser(1);
+        await SignInNewUser(1);
         var main = await DockWithTwoPanels();
 
         Assert.Equal([typeof(OrdersPanel).FullName, typeof(TradesPanel).FullName], Added().Select(x => x.componentState.panelType));
@@ -92,7 +83,7 @@ public class DockTests : UiContext, IAsyncLifetime
     [Fact]
     public async Task Layout_IsSavedASecondIsSwitchedToAndTheFirstComesBackWithItsPanels()
     {
-        var user = await NewUser(2);
+        var user = await SignInNewUser(2);
         var main = await DockWithTwoPanels();
 
         await main.InvokeAsync(main.Instance.SaveSettings);
@@ -117,7 +108,7 @@ public class DockTests : UiContext, IAsyncLifetime
     [Fact]
     public async Task GridColumns_AreEditedAndSavedAsAGridTemplate()
     {
-        var user = await NewUser(3);
+        var user = await SignInNewUser(3);
         await Show<EditTabDialog>(new DialogParameters
         {
             ["Items"] = new[] { new UIGridConfig { field = "Symbol" }, new UIGridConfig { field = "Price" } },
@@ -142,7 +133,7 @@ public class DockTests : UiContext, IAsyncLifetime
     [Fact]
     public async Task Settings_AreSavedAndReadBack()
     {
-        var user = await NewUser(4);
+        var user = await SignInNewUser(4);
         await Services.GetRequiredService<IDashboardEngine>().SaveSettings(new CustomSetting("TradeDuration", 9));
         var page = Render<SettingsPage>();
         page.WaitForAssertion(() => Assert.Equal("9", page.FindAll("input")[0].GetAttribute("value")), Wait);
@@ -158,7 +149,7 @@ public class DockTests : UiContext, IAsyncLifetime
     [Fact]
     public async Task LayoutBackup_IsDownloadedAndUploadedAgain()
     {
-        var user = await NewUser(5);
+        var user = await SignInNewUser(5);
         await Services.GetRequiredService<ILayoutEngine>().AddUpdateLayoutRoot(new LayoutRoot { Name = "Trading", RawWebLayout = "{\"content\":[]}" });
         var page = Render<SettingsPage>();
         var download = Calls("downloadFileFromStream").Count();
@@ -177,7 +168,7 @@ public class DockTests : UiContext, IAsyncLifetime
     [Fact]
     public async Task Notification_IsListedAndCleared()
     {
-        var user = await NewUser(6);
+        var user = await SignInNewUser(6);
         Server.State.Notify(user.Email, "Fill", "AAA bought at 100");
         await Show<NotificationPage>();
         var page = _dialogs;

@@ -41,12 +41,9 @@ public class MarketPanelTests(NodeServerFixture server) : UiContext(server), IAs
     {
         _popovers = Render<MudPopoverProvider>();
         _dialogs = Render<MudDialogProvider>();
-        var email = await Server.AcceptedUser(new Random(seed));
-        Assert.True((await Services.GetRequiredService<IUserEngine>().Login(new LoginRequest { Email = email, Password = "pw-" + email })).Success);
-        var source = Services.GetRequiredService<ISourceEngine>();
-        await Services.GetRequiredService<NodeFactory>().Init((await source.GetNodeConfigs()).Data, false);
-        if (account != null) await source.AddUpdateConfig(new SourceConfig { SourceName = "Paper", Username = account });
-        return Server.State.FindByEmail(email);
+        var user = await SignInNewUser(seed);
+        if (account != null) await Services.GetRequiredService<ISourceEngine>().AddUpdateConfig(new SourceConfig { SourceName = "Paper", Username = account });
+        return user;
     }
 
     private async Task<IRenderedComponent<T>> Panel<T>(WebContainer container = null) where T : CustomPage

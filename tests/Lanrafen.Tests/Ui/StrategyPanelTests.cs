@@ -39,12 +39,9 @@ public class StrategyPanelTests(NodeServerFixture server) : UiContext(server), I
     {
         _popovers = Render<MudPopoverProvider>();
         _dialogs = Render<MudDialogProvider>();
-        var email = await Server.AcceptedUser(new Random(seed));
-        Assert.True((await Services.GetRequiredService<IUserEngine>().Login(new LoginRequest { Email = email, Password = "pw-" + email })).Success);
-        var source = Services.GetRequiredService<ISourceEngine>();
-        await Services.GetRequiredService<NodeFactory>().Init((await source.GetNodeConfigs()).Data, false);
-        await source.AddUpdateConfig(new SourceConfig { SourceName = "Paper", Username = "P-" + seed });
-        return Server.State.FindByEmail(email);
+        var user = await SignInNewUser(seed);
+        await Services.GetRequiredService<ISourceEngine>().AddUpdateConfig(new SourceConfig { SourceName = "Paper", Username = "P-" + seed });
+        return user;
     }
 
     /// <summary>A strategy of the template on the instrument, saved and registered through the engine.</summary>

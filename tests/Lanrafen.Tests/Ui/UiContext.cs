@@ -27,6 +27,16 @@ public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
         Services.AddScoped<IPlatformService, PlatformService>();
     }
 
+    /// <summary>A fresh accepted user signed in through the engines, with the node list loaded as the app loads it on start.</summary>
+    protected async Task<NodeServer.NodeUser> SignInNewUser(int seed)
+    {
+        var email = await Server.AcceptedUser(new Random(seed));
+        var login = await Services.GetRequiredService<IUserEngine>().Login(new Lanrafen.Model.Node.LoginRequest { Email = email, Password = "pw-" + email });
+        Assert.True(login.Success, login.Error);
+        await Services.GetRequiredService<SeldaTia.Component.Helpers.NodeFactory>().Init((await Services.GetRequiredService<ISourceEngine>().GetNodeConfigs()).Data, false);
+        return Server.State.FindByEmail(email);
+    }
+
     /// <summary>Waits for what an async void handler does off the render cycle (requests, navigation).</summary>
     protected static async Task Until(Func<bool> condition)
     {
