@@ -44,6 +44,13 @@ public class Account
 
     public List<PositionData> Positions { get; set; } = [];
 
+    /// <summary>The account's figures as the mobile accounts tab lists them.</summary>
+    public AccountInfo[] AccountInfos =>
+    [
+        new("Equity", Equity), new("Collateral", Collateral), new("Margin", Margin), new("Margin %", MarginRatio),
+        new("UPnL", UPnL, true), new("PnL Today", PnLToday, true), new("Net Exp", NetExposure), new("Gross Exp", GrossExposure)
+    ];
+
     public int FundingDays { get; set; } = 7;
 
     public void UpdateDefault(bool isDefault)
@@ -69,4 +76,10 @@ public class Account
     {
         foreach (var pos in Positions) pos.UpdateStyles();
     }
+}
+
+/// <summary>One named account figure; a signed figure is coloured by its sign.</summary>
+public record AccountInfo(string Name, double Data, bool Signed = false)
+{
+    public string Style => !Signed || Data == 0 ? string.Empty : Data > 0 ? "color:var(--mud-palette-success)" : "color:var(--mud-palette-error)";
 }

@@ -35,8 +35,8 @@ namespace SeldaTia.Component.Containers
             _orderEngine = _order;
             _historyEngine = _history;
 
-            // An empty fragment, so the home page renders nothing instead of being null.
-            homeFragment = _ => { };
+            // The home page: the tabs (home, instruments, strategies, accounts).
+            homeFragment = ToRenderFragment<MobileHome>();
             SettingsData = new Dictionary<string, string[]>();
             historyPages = new List<RenderFragment>();
             TradeOrderDatas = new List<TradeOrderData>();
@@ -60,6 +60,7 @@ namespace SeldaTia.Component.Containers
             var data = settingsRes.Success ? settingsRes.Data : Array.Empty<CustomSetting>();
             SetSettings("MobileStrategies", data);
             SetSettings("MobileInstruments", data);
+            SubscribeTrades();
             return homeFragment;
         }
 
@@ -107,6 +108,7 @@ namespace SeldaTia.Component.Containers
             {
                 var fragment = ToRenderFragment<T>(parameters);
                 historyPages.Add(fragment);
+                _layout.Navigate(fragment);
             }
         }
 
@@ -115,6 +117,7 @@ namespace SeldaTia.Component.Containers
             if (_layout != null && historyPages.Count > 0)
             {
                 historyPages.RemoveAt(historyPages.Count - 1);
+                _layout.Navigate(historyPages.Count > 0 ? historyPages[^1] : homeFragment);
             }
         }
 

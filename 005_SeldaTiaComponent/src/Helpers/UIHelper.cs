@@ -49,7 +49,7 @@ namespace SeldaTia.Component.Helpers {
 			return "color:" + Colors.Red.Default;
 		}
 
-		public static string Format(double data, int length) => data.ToString($"N{length}");
+		public static string Format(double data, int length = 2) => data.ToString($"N{length}");
 
 
 		/// <summary>

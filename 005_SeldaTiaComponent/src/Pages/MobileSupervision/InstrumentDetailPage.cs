@@ -27,7 +27,8 @@ public partial class InstrumentDetailPage : MobilePage
         Bid,
         Ask,
         Mid,
-        Last
+        Last,
+        Market
     }
 
     private enum MobileOrderType
@@ -36,7 +37,10 @@ public partial class InstrumentDetailPage : MobilePage
         Limit,
         Fak,
         Fok,
-        Pegged
+        Pegged,
+        StopLimit,
+        StopMit,
+        TrailingStopLimit
     }
 
     private readonly record struct ChartPeriodOption(

@@ -1,4 +1,3 @@
-using SeldaTia.Component.Extensions;
 using SeldaTia.Component.Pages.Shared;
 using Lanrafen.Model;
 using Lanrafen.Model.Core;

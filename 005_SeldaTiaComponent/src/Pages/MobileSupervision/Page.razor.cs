@@ -1,11 +1,8 @@
 using Lanrafen.Model.App;
 using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
-using Lanrafen.Model.Strategies;
-using SeldaTia.Component.Components.ProfessionalWorthChart;
 using SeldaTia.Component.Containers;
 using SeldaTia.Component.Interfaces;
-using SeldaTia.Component.Layouts;
 using SeldaTia.Component.Pages.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -331,7 +328,7 @@ public partial class InstrumentDetailPage : MobilePage
 
         // Prefers a source matching "mid", "index" or "price", otherwise the first one.
         var preferred = _instrumentChartSources.FirstOrDefault(x =>
-            MatchesAnyKeyword(x, new[] { "mid", "index", "price" }));
+            MatchesChartKey(x, new[] { "mid", "index", "price" }));
 
         return preferred?.DisplayName ?? _instrumentChartSources.First().DisplayName;
     }

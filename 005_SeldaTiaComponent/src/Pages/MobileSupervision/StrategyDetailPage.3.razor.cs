@@ -1,25 +1,16 @@
 using Lanrafen.Analytics;
 using Lanrafen.Model;
 using Lanrafen.Model.Configs;
-using Lanrafen.Model.Requests;
-using Lanrafen.Model.Requests.Position;
 using SeldaTia.Component.Interfaces;
-using SeldaTia.Component.MobileSupervision.Models;
 using SeldaTia.Component.MobileSupervision.Services;
-using SeldaTia.Component.Models;
-using SeldaTia.Component.Supervision;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using MathNet.Numerics.LinearAlgebra;
-using MathNet.Numerics.LinearAlgebra.Single;
 using MudBlazor;
 using System.Linq;
 using System.Text.Json;
 
 namespace SeldaTia.Component.Pages.MobileSupervision;
 
-[Layout(typeof(MobileLayout))]
-[Route("/mobile/strategies/{StrategyId}")]
 public partial class StrategyDetailPage : SeldaTia.Component.Pages.Shared.MobilePage
 {
     [Inject]

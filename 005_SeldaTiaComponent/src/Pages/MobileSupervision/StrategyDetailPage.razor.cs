@@ -1,4 +1,3 @@
-using Lanrafen.Analytics.Metrics;
 using Lanrafen.Model.App;
 using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
@@ -11,8 +10,6 @@ using MudBlazor;
 
 namespace SeldaTia.Component.Pages.MobileSupervision
 {
-    [Layout(typeof(MobileLayout))]
-    [Route("/mobile/strategies/{StrategyId}")]
     public partial class StrategyDetailPage : MobilePage
     {
         private TradingViewChart? _strategyChart;
@@ -24,7 +21,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
         private Side _quoteEditSide = Side.Buy;
         private decimal _quoteEditPrice;
         private decimal _quoteEditVolume;
-        private StrategyViewMode _viewMode = StrategyViewMode.Chart;
+        private StrategyViewMode _viewMode = StrategyViewMode.Overview;
         private bool _showParameterEditor;
 
         bool HasPnlSnapshot => _strategyPnls.Length > 0;
@@ -178,7 +175,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
 
             // Prefers the first handler whose text contains any value-like token, in list order of
             // handlers, not of tokens; otherwise falls back to the first handler.
-            return _strategyHandlers.FirstOrDefault(x => HandlerHasAnyToken(x, new[] { "value", "spread", "diff", "pair", "basket", "price", "mid" }))
+            return _strategyHandlers.FirstOrDefault(x => HandlerNameContainsAny(x, new[] { "value", "spread", "diff", "pair", "basket", "price", "mid" }))
                 ?? _strategyHandlers.FirstOrDefault();
         }
 
@@ -253,7 +250,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
             if (candidates.Length == 0)
                 return null;
 
-            return candidates.FirstOrDefault(x => InstrumentHandlerHasAnyToken(x, new[] { "mid", "last", "price", "mark", "index" }))
+            return candidates.FirstOrDefault(x => HandlerNameMatchesAny(x, new[] { "mid", "last", "price", "mark", "index" }))
                 ?? candidates.FirstOrDefault();
         }
 

@@ -1,5 +1,6 @@
 namespace SeldaTia.Component.Pages.Shared {
-    using static Lanrafen.UI.Web.Icons;
+    using Microsoft.AspNetCore.Components;
+    using SeldaTia.Component.Containers;
     public partial class MobileNavBar : ComponentBase {
         #region Properties
 

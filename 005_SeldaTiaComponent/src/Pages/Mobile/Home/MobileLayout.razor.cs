@@ -33,6 +33,9 @@ namespace SeldaTia.Component.Pages.Mobile.Home {
         protected override async void OnAfterRender(bool firstRender) {
             base.OnAfterRender(firstRender);
             if (firstRender) {
+                // Routed on its own (/mobile/dashboard), no dock has loaded the nodes yet.
+                if (!Provider.Nodes.Any())
+                    await Provider.InitializeNodes(false);
                 currentFragment = await navigator.Init(this);
                 await Provider.InitializeStreams();
                 IsBusy = false;

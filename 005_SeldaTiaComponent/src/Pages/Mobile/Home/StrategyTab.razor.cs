@@ -1,5 +1,10 @@
 namespace SeldaTia.Component.Pages.Mobile.Home {
-    using static Lanrafen.UI.Web.Icons;
+    using Lanrafen.Model.Core;
+    using Microsoft.AspNetCore.Components;
+    using MudBlazor;
+    using SeldaTia.Component.Containers;
+    using SeldaTia.Component.Interfaces;
+    using SeldaTia.Component.Pages.Mobile.Strategy;
     public partial class StrategyTab : ComponentBase {
         #region Fields
 
