@@ -16,7 +16,7 @@ using SeldaTia.Component.Pages.Histories;
 namespace Lanrafen.Tests.Ui;
 
 /// <summary>The admin pages and the history pages (/trades, /logs, /funding) against the stand-in.</summary>
-public class AdminHistoryTests : UiContext, IAsyncLifetime
+public class AdminHistoryTests : UiContext
 {
     private readonly Platform _platform = new();
 
@@ -25,11 +25,6 @@ public class AdminHistoryTests : UiContext, IAsyncLifetime
         Services.AddSingleton<IPlatformService>(_platform);
         Render<MudPopoverProvider>();
     }
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    /// <summary>MudBlazor's popover services can only be disposed asynchronously.</summary>
-    Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
 
     private async Task Login(string email, string password)
     {

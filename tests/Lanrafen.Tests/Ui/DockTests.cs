@@ -18,9 +18,8 @@ using SeldaTia.Component.Pages.Shared;
 namespace Lanrafen.Tests.Ui;
 
 /// <summary>The dock app at /app (Main) and its settings dialogs, against the stand-in node.</summary>
-public class DockTests : UiContext, IAsyncLifetime
+public class DockTests : UiContext
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly IRenderedComponent<MudPopoverProvider> _popovers;
     private readonly IRenderedComponent<MudDialogProvider> _dialogs;
 
@@ -36,11 +35,6 @@ public class DockTests : UiContext, IAsyncLifetime
         await _dialogs.InvokeAsync(() => Services.GetRequiredService<IDialogService>().ShowAsync<T>("", parameters ?? []));
     }
 
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    /// <summary>MudBlazor's popover services can only be disposed asynchronously.</summary>
-    Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
-
     private async Task<IRenderedComponent<Main>> Dock(string layout = null)
     {
         var before = Calls("createGoldenLayout").Count();
@@ -48,7 +42,6 @@ public class DockTests : UiContext, IAsyncLifetime
         await Until(() => Calls("createGoldenLayout").Count() > before);
         return main;
     }
-
 
     /// <summary>The panels the dock handed to golden-layout.</summary>
     private List<WebContainer> Added() => Calls("addLayout").Select(x => JsonSerializer.Deserialize<WebContainer>((string)x.Arguments[1])).ToList();

@@ -25,14 +25,8 @@ namespace Lanrafen.Tests.Ui;
 /// the stand-in. Grids live in JS, so what a panel sends to its grid (BlazorUIGrid.*) is read back
 /// from bunit's JS interop, and the grid's clicks are made through the ActionHandler it was given.
 /// </summary>
-public class MarketPanelTests(NodeServerFixture server) : UiContext(server), IAsyncLifetime
+public class MarketPanelTests(NodeServerFixture server) : UiContext(server)
 {
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    // MudBlazor's services are only async-disposable.
-    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
-
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private IRenderedComponent<MudDialogProvider> _dialogs;
     private IRenderedComponent<MudPopoverProvider> _popovers;
 

@@ -17,14 +17,8 @@ namespace Lanrafen.Tests.Ui;
 /// The mobile app's home and the /mobile/* supervision pages as a new user works them, against the
 /// stand-in. The supervision layout's node and stream start is done as the layout does it.
 /// </summary>
-public class MobileTests(NodeServerFixture server) : UiContext(server), IAsyncLifetime
+public class MobileTests(NodeServerFixture server) : UiContext(server)
 {
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
-
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
     /// <summary>A fresh accepted user signed in with one Paper account; the node list is loaded by the mobile layout when <paramref name="nodes"/> is false.</summary>
     private async Task<NodeUser> NewUser(int seed, bool nodes = true)
     {

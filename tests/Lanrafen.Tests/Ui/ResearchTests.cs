@@ -16,13 +16,8 @@ namespace Lanrafen.Tests.Ui;
 /// alone): a new user opens the page, picks the XSTO group (AAA, BBB, CCC) and runs a tab.
 /// </summary>
 [Collection("Python")]
-public class ResearchTests(NodeServerFixture server) : UiContext(server), IAsyncLifetime
+public class ResearchTests(NodeServerFixture server) : UiContext(server)
 {
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    // MudBlazor's services dispose only asynchronously.
-    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
-
     private static int _users = 100;
 
     private async Task<IRenderedComponent<CointegrationTestPage>> Open(bool pickGroup = true)

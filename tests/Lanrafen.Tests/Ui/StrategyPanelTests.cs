@@ -24,13 +24,8 @@ namespace Lanrafen.Tests.Ui;
 /// stand-in. Grids and charts live in JS: what the panels send them is read back from bunit's JS
 /// interop, and the grid's clicks are made through the ActionHandler it was given.
 /// </summary>
-public class StrategyPanelTests(NodeServerFixture server) : UiContext(server), IAsyncLifetime
+public class StrategyPanelTests(NodeServerFixture server) : UiContext(server)
 {
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
-
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private IRenderedComponent<MudDialogProvider> _dialogs;
     private IRenderedComponent<MudPopoverProvider> _popovers;
     private IStrategyEngine Engine => Services.GetRequiredService<IStrategyEngine>();
@@ -61,7 +56,6 @@ public class StrategyPanelTests(NodeServerFixture server) : UiContext(server), I
         await panel.InvokeAsync(panel.Instance.OnLoaded);
         return panel;
     }
-
 
     private List<JsonElement> Rows(string function) =>
         Calls("BlazorUIGrid." + function).Select(x => JsonDocument.Parse((string)x.Arguments[1]!).RootElement)

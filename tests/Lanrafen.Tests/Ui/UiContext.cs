@@ -12,8 +12,11 @@ namespace Lanrafen.Tests.Ui;
 /// A bunit context with the UI's services as ServiceHolder.Init registers them, pointed at the
 /// in-process NodeServer stand-in.
 /// </summary>
-public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
+public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>, IAsyncLifetime
 {
+    /// <summary>How long a test waits for the DOM to show what an action leads to.</summary>
+    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
     protected readonly NodeServerFixture Server;
 
     protected UiContext(NodeServerFixture server)
@@ -26,6 +29,11 @@ public abstract class UiContext : BunitContext, IClassFixture<NodeServerFixture>
         Services.AddScoped<Microsoft.AspNetCore.Authorization.IAuthorizationService, Microsoft.AspNetCore.Authorization.DefaultAuthorizationService>();
         Services.AddScoped<IPlatformService, PlatformService>();
     }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>MudBlazor's services can only be disposed asynchronously.</summary>
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
 
     /// <summary>A fresh accepted user signed in through the engines, with the node list loaded as the app loads it on start.</summary>
     protected async Task<NodeServer.NodeUser> SignInNewUser(int seed)
