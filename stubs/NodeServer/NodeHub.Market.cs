@@ -115,12 +115,12 @@ public class MarketPusher(NodeState state, IHubContext<NodeHub> hub) : Backgroun
                 if (!state.Connections.TryGetValue(id, out var client)) { state.Streams.TryRemove(id, out _); continue; }
                 if ((now - stream.LastPush).TotalMilliseconds < client.Delay) continue;
                 stream.LastPush = now;
-                var rows = stream.Instruments.Keys.Select(x => state.Row(x, now)).Where(x => x != null && Changed(stream, "I" + x.Identifier, x)).ToArray();
+                var rows = stream.Instruments.Keys.Select(x => state.Row(x, now)).Where(x => x != null && stream.Changed("I" + x.Identifier, x)).ToArray();
                 if (rows.Length > 0) await hub.Clients.Client(id).SendAsync("OnInstrumentUpdate", rows, stoppingToken);
                 foreach (var ticker in stream.Tickers.Keys)
                 {
                     var price = state.Prices(ticker, now.AddDays(-30), now).LastOrDefault();
-                    if (price == null || !Changed(stream, "T" + ticker, price)) continue;
+                    if (price == null || !stream.Changed("T" + ticker, price)) continue;
                     var info = new PriceInfo { Identifier = ticker, Date = price.CreatedOn.ToString("yyyy-MM-dd") };
                     info.Push(price);
                     info.UpdateStyle();
@@ -129,14 +129,6 @@ public class MarketPusher(NodeState state, IHubContext<NodeHub> hub) : Backgroun
             }
             await Task.Delay(250, stoppingToken).ContinueWith(_ => { });
         }
-    }
-
-    private static bool Changed(MarketStream stream, string key, object row)
-    {
-        var json = JsonSerializer.Serialize(row);
-        if (stream.Sent.TryGetValue(key, out var sent) && sent == json) return false;
-        stream.Sent[key] = json;
-        return true;
     }
 
     /// <summary>Sends a push to every hub connection of the user.</summary>

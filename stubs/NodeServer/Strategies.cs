@@ -86,12 +86,10 @@ public class InlineEdit
 }
 
 /// <summary>What one hub connection streams of strategies and portfolios, and what was last sent.</summary>
-public class StrategyStream
+public class StrategyStream : PushStream
 {
     public readonly ConcurrentDictionary<string, bool> Strategies = new();
     public readonly ConcurrentDictionary<string, bool> Portfolios = new();
-    public readonly ConcurrentDictionary<string, string> Sent = new();
-    public DateTime LastPush;
 }
 
 /// <summary>
@@ -273,21 +271,13 @@ public class StrategyPusher(NodeState state, IHubContext<NodeHub> hub) : Backgro
                 if (!state.Connections.TryGetValue(id, out var client) || !state.Users.TryGetValue(client.UserId, out var user)) { state.StrategyStreams.TryRemove(id, out _); continue; }
                 if ((now - stream.LastPush).TotalMilliseconds < client.Delay) continue;
                 stream.LastPush = now;
-                var rows = stream.Strategies.Keys.Select(x => state.StrategyRow(user, x, now)).Where(x => x != null && Changed(stream, "S" + x.Id, x)).ToArray();
+                var rows = stream.Strategies.Keys.Select(x => state.StrategyRow(user, x, now)).Where(x => x != null && stream.Changed("S" + x.Id, x)).ToArray();
                 if (rows.Length > 0) await hub.Clients.Client(id).SendAsync("OnStrategyUpdate", rows, stoppingToken);
-                var heads = stream.Portfolios.Keys.Select(x => state.PositionRows(user, x, now).FirstOrDefault()).Where(x => x != null && Changed(stream, "P" + x.Id, x)).ToArray();
+                var heads = stream.Portfolios.Keys.Select(x => state.PositionRows(user, x, now).FirstOrDefault()).Where(x => x != null && stream.Changed("P" + x.Id, x)).ToArray();
                 if (heads.Length > 0) await hub.Clients.Client(id).SendAsync("OnPortfolioUpdate", heads, stoppingToken);
             }
             await Task.Delay(250, stoppingToken).ContinueWith(_ => { });
         }
-    }
-
-    private static bool Changed(StrategyStream stream, string key, object row)
-    {
-        var json = JsonSerializer.Serialize(row);
-        if (stream.Sent.TryGetValue(key, out var sent) && sent == json) return false;
-        stream.Sent[key] = json;
-        return true;
     }
 }
 

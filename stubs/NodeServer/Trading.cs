@@ -313,10 +313,24 @@ public partial class NodeState
 }
 
 /// <summary>What one hub connection streams, and the rows last sent to it.</summary>
-public class MarketStream
+public class MarketStream : PushStream
 {
     public readonly ConcurrentDictionary<string, bool> Instruments = new();
     public readonly ConcurrentDictionary<string, bool> Tickers = new();
+}
+
+/// <summary>What one hub connection was last sent, so a pusher sends a row only when it changed.</summary>
+public class PushStream
+{
     public readonly ConcurrentDictionary<string, string> Sent = new();
     public DateTime LastPush;
+
+    /// <summary>True, and remembered, when the row differs from the one last sent under the key.</summary>
+    public bool Changed(string key, object row)
+    {
+        var json = JsonSerializer.Serialize(row);
+        if (Sent.TryGetValue(key, out var sent) && sent == json) return false;
+        Sent[key] = json;
+        return true;
+    }
 }
