@@ -25,49 +25,8 @@ namespace Lanrafen.Tests.Ui;
 /// the stand-in. Grids live in JS, so what a panel sends to its grid (BlazorUIGrid.*) is read back
 /// from bunit's JS interop, and the grid's clicks are made through the ActionHandler it was given.
 /// </summary>
-public class MarketPanelTests(NodeServerFixture server) : UiContext(server)
+public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
 {
-    private IRenderedComponent<MudDialogProvider> _dialogs;
-    private IRenderedComponent<MudPopoverProvider> _popovers;
-
-    /// <summary>A fresh accepted user signed in through the engines, with the node list loaded; optionally one Paper account.</summary>
-    private async Task<NodeUser> NewUser(int seed, string account = null)
-    {
-        _popovers = Render<MudPopoverProvider>();
-        _dialogs = Render<MudDialogProvider>();
-        var user = await SignInNewUser(seed);
-        if (account != null) await Services.GetRequiredService<ISourceEngine>().AddUpdateConfig(new SourceConfig { SourceName = "Paper", Username = account });
-        return user;
-    }
-
-    private async Task<IRenderedComponent<T>> Panel<T>(WebContainer container = null) where T : CustomPage
-    {
-        var panel = Render<T>(p => p.Add(x => x.WebContainer, container ?? new WebContainer()));
-        await panel.InvokeAsync(panel.Instance.OnLoaded);
-        return panel;
-    }
-
-    private List<JSRuntimeInvocation> GridCalls(string function) => Calls("BlazorUIGrid." + function);
-
-    /// <summary>The rows of every call of the function, as JSON.</summary>
-    private List<JsonElement> Rows(string function) =>
-        GridCalls(function).SelectMany(x => JsonDocument.Parse((string)x.Arguments[1]!).RootElement.EnumerateArray()).ToList();
-
-    /// <summary>Clicks a header menu, row menu or button of the (last created) grid as the JS grid would.</summary>
-    private Task Click(string text, string row = null)
-    {
-        var create = GridCalls("createGrid").Last().Arguments;
-        var handler = ((DotNetObjectReference<ActionHandler>)create[1]!).Value;
-        var menus = (List<GridMenuItem>)create[2]!.GetType().GetProperty("Menus")!.GetValue(create[2]);
-        var header = ((List<GridMenuItem>)create[3]!).FirstOrDefault(x => x.Header == text);
-        return _dialogs.InvokeAsync(() =>
-        {
-            if (header != null) handler.HandleHeaderActionClick(header.Id);
-            else if (menus.FirstOrDefault(x => x.Header == text) is { } menu) handler.HandleMenuActionClick(menu.Id, row);
-            else handler.HandleButtonActionClick(text, row);
-        });
-    }
-
     /// <summary>Clicks the element holding the text once it is rendered (a search answers after a debounce).</summary>
     private static void ClickWhenThere<T>(IRenderedComponent<T> root, string selector, string text) where T : IComponent =>
         root.WaitForAssertion(() => root.FindAll(selector).Single(x => x.TextContent.Contains(text)).Click(), Wait);

@@ -24,20 +24,11 @@ namespace Lanrafen.Tests.Ui;
 /// stand-in. Grids and charts live in JS: what the panels send them is read back from bunit's JS
 /// interop, and the grid's clicks are made through the ActionHandler it was given.
 /// </summary>
-public class StrategyPanelTests(NodeServerFixture server) : UiContext(server)
+public class StrategyPanelTests(NodeServerFixture server) : PanelContext(server)
 {
-    private IRenderedComponent<MudDialogProvider> _dialogs;
-    private IRenderedComponent<MudPopoverProvider> _popovers;
     private IStrategyEngine Engine => Services.GetRequiredService<IStrategyEngine>();
 
-    private async Task<NodeUser> NewUser(int seed)
-    {
-        _popovers = Render<MudPopoverProvider>();
-        _dialogs = Render<MudDialogProvider>();
-        var user = await SignInNewUser(seed);
-        await Services.GetRequiredService<ISourceEngine>().AddUpdateConfig(new SourceConfig { SourceName = "Paper", Username = "P-" + seed });
-        return user;
-    }
+    private Task<NodeUser> NewUser(int seed) => NewUser(seed, "P-" + seed);
 
     /// <summary>A strategy of the template on the instrument, saved and registered through the engine.</summary>
     private async Task<StrategyConfig> Saved(string template, string name, string identifier)
@@ -48,33 +39,6 @@ public class StrategyPanelTests(NodeServerFixture server) : UiContext(server)
         config.Id = (await Engine.AddUpdateStrategy(config)).Data.Id;
         Assert.True((await Engine.RegisterStrategy(config)).Data);
         return config;
-    }
-
-    private async Task<IRenderedComponent<T>> Panel<T>(WebContainer container = null) where T : CustomPage
-    {
-        var panel = Render<T>(p => p.Add(x => x.WebContainer, container ?? new WebContainer()));
-        await panel.InvokeAsync(panel.Instance.OnLoaded);
-        return panel;
-    }
-
-    private List<JsonElement> Rows(string function) =>
-        Calls("BlazorUIGrid." + function).Select(x => JsonDocument.Parse((string)x.Arguments[1]!).RootElement)
-            .SelectMany(e => e.ValueKind == JsonValueKind.Array ? e.EnumerateArray().ToArray() : [e]).ToList();
-
-    private ActionHandler Grid => ((DotNetObjectReference<ActionHandler>)Calls("BlazorUIGrid.createGrid").Last().Arguments[1]!).Value;
-
-    /// <summary>Clicks a header menu, row menu or button of the (last created) grid as the JS grid would.</summary>
-    private Task Click(string text, string row = null)
-    {
-        var create = Calls("BlazorUIGrid.createGrid").Last().Arguments;
-        var menus = (List<GridMenuItem>)create[2]!.GetType().GetProperty("Menus")!.GetValue(create[2]);
-        var header = ((List<GridMenuItem>)create[3]!).FirstOrDefault(x => x.Header == text);
-        return _dialogs.InvokeAsync(() =>
-        {
-            if (header != null) Grid.HandleHeaderActionClick(header.Id);
-            else if (menus.FirstOrDefault(x => x.Header == text) is { } menu) Grid.HandleMenuActionClick(menu.Id, row);
-            else Grid.HandleButtonActionClick(text, row);
-        });
     }
 
     private static void ClickWhenThere<T>(IRenderedComponent<T> root, string selector, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
