@@ -36,7 +36,7 @@ public class AdminHistoryTests : UiContext
     private async Task ClickUserAction(string email)
     {
         var page = Render<UsersPage>();
-        await Until(() => page.FindAll("tr").Any(r => r.TextContent.Contains(email)));
+        page.WaitForAssertion(() => Assert.True(page.FindAll("tr").Any(r => r.TextContent.Contains(email))), Wait);
         page.FindAll("tr").First(r => r.TextContent.Contains(email)).QuerySelector("button").Click();
     }
 
@@ -76,11 +76,12 @@ public class AdminHistoryTests : UiContext
         var page = Render<AdminSettings>();
         await Until(() => page.FindAll(".mud-input-control").Any(x => x.TextContent.Contains("Chatgpt")));
         page.FindAll(".mud-input-control").First(x => x.TextContent.Contains("Chatgpt")).QuerySelector("input").Change("gpt-key-7");
+        page.WaitForAssertion(() => Assert.Contains(page.FindComponents<MudTextField<string>>(), x => x.Instance.Value == "gpt-key-7"), Wait);
         page.FindAll("button").First(x => x.TextContent.Trim() == "Save").Click();
 
         await Until(() => Server.State.AdminSettings.GetValueOrDefault("ChatGPT4")?.Data == "gpt-key-7");
         var again = Render<AdminSettings>();
-        await Until(() => again.FindAll("input").Any(x => x.GetAttribute("value") == "gpt-key-7"));
+        again.WaitForAssertion(() => Assert.True(again.FindAll("input").Any(x => x.GetAttribute("value") == "gpt-key-7")), Wait);
     }
 
     [Fact]
@@ -115,7 +116,7 @@ public class AdminHistoryTests : UiContext
         var page = Render<TradesPage>();
 
         string Kpi() => page.FindAll("span, p").FirstOrDefault(x => x.TextContent.Trim() == "Total PnL")?.NextElementSibling.TextContent.Trim();
-        await Until(() => Kpi() == Math.Round(expected).ToString("0.##"));
+        page.WaitForAssertion(() => Assert.Equal(Math.Round(expected).ToString("0.##"), Kpi()), Wait);
         Assert.Equal(12, page.FindAll("tbody tr").Count(r => r.TextContent.Contains("Buy") || r.TextContent.Contains("Sell")));
 
         page.FindAll("button").First(b => b.InnerHtml.Contains("M9 3L5 6.99")).Click();
@@ -134,16 +135,16 @@ public class AdminHistoryTests : UiContext
         await Login(email, "pw-" + email);
         var page = Render<LogsPage>();
 
-        await Until(() => page.FindAll("button").Any(x => x.TextContent.Trim() == "Info"));
+        page.WaitForAssertion(() => Assert.True(page.FindAll("button").Any(x => x.TextContent.Trim() == "Info")), Wait);
         page.FindAll("button").First(x => x.TextContent.Trim() == "Info").Click();
         // A file is listed under its node by the day it was started.
         var day = Server.State.Started.ToString("dd MMM yyyy");
-        await Until(() => page.FindAll(".mud-treeview-item-content").Any(x => x.TextContent.Trim() == day));
+        page.WaitForAssertion(() => Assert.True(page.FindAll(".mud-treeview-item-content").Any(x => x.TextContent.Trim() == day)), Wait);
         page.FindAll(".mud-treeview-item-content").First(x => x.TextContent.Trim() == day).Click();
 
         // The table is virtualized: the node's first lines are the ones shown.
         var first = Server.App.Services.GetRequiredService<NodeServer.LogStore>().Read(true)[0];
-        await Until(() => page.FindAll("td").Any(x => x.TextContent.Trim() == first.Data.Trim()));
+        page.WaitForAssertion(() => Assert.True(page.FindAll("td").Any(x => x.TextContent.Trim() == first.Data.Trim())), Wait);
     }
 
     [Fact]
@@ -153,7 +154,7 @@ public class AdminHistoryTests : UiContext
         await Login(email, "pw-" + email);
         var page = Render<FundingPage>();
 
-        await Until(() => page.FindAll("td.funding-symbol").Count == 2);
+        page.WaitForAssertion(() => Assert.True(page.FindAll("td.funding-symbol").Count == 2), Wait);
         Assert.Equal(["BTC", "ETH"], page.FindAll("td.funding-symbol").Select(x => x.TextContent).Order());
     }
 

@@ -110,11 +110,14 @@ public class DockTests : UiContext
 
         var dialog = _dialogs;
         dialog.WaitForAssertion(() => Assert.Equal(2, dialog.FindAll("input[type=checkbox]").Count), Wait);
-        dialog.FindAll("input[type=checkbox]")[1].Change(false);
-        dialog.Find(".mud-menu button").Click();
-        _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Add Template")).Click();
-        _popovers.Find("input").Change("Compact");
-        _popovers.FindAll("button").Single(x => x.TextContent.Contains("Save")).Click();
+        // Each step waits for what the one before rendered (the dialog and its popovers render as they open).
+        dialog.WaitForAssertion(() => dialog.FindAll("input[type=checkbox]")[1].Change(false), Wait);
+        dialog.WaitForAssertion(() => Assert.False(dialog.FindComponents<MudCheckBox<bool>>()[1].Instance.Value), Wait);
+        dialog.WaitForAssertion(() => dialog.Find(".mud-menu button").Click(), Wait);
+        _popovers.WaitForAssertion(() => _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Add Template")).Click(), Wait);
+        _popovers.WaitForAssertion(() => _popovers.Find("input").Change("Compact"), Wait);
+        _popovers.WaitForAssertion(() => Assert.Contains(_popovers.FindComponents<MudTextField<string>>(), x => x.Instance.Text == "Compact"), Wait);
+        _popovers.WaitForAssertion(() => _popovers.FindAll("button").Single(x => x.TextContent.Contains("Save")).Click(), Wait);
 
         await Until(() => user.GridTemplates.Count == 1);
         var template = user.GridTemplates.Values.Single();

@@ -27,7 +27,7 @@ public class ResearchTests(NodeServerFixture server) : UiContext(server)
         // The layout's popover provider, which the tabs' selects and pickers need.
         Render<MudPopoverProvider>();
         var page = Render<CointegrationTestPage>();
-        await Until(() => page.FindComponent<TestPageInstrumentComponent>().Instance.SourceGroups.Length > 0);
+        page.WaitForAssertion(() => Assert.True(page.FindComponent<TestPageInstrumentComponent>().Instance.SourceGroups.Length > 0), Wait);
         if (pickGroup)
         {
             var list = page.FindComponent<MudList<InstrumentGroup>>();
@@ -161,7 +161,7 @@ public class ResearchTests(NodeServerFixture server) : UiContext(server)
         await tab.InvokeAsync(() => select.Instance.ValueChanged.InvokeAsync(Lanrafen.Analytics.PythonEngines.BasePythonEngine.GetEngines().Single(x => x.Name == "SimpleMathEngine")));
         tab.FindComponent<MudFab>().Find("button").Click();
 
-        await Until(() => tab.FindAll("tr").Any(x => x.TextContent.Contains("product")));
+        tab.WaitForAssertion(() => Assert.True(tab.FindAll("tr").Any(x => x.TextContent.Contains("product"))), Wait);
         Assert.Contains(tab.FindAll("tr"), x => x.TextContent.Replace(" ", "") == "product20");
     }
 }
