@@ -258,6 +258,10 @@
     };
 
     // ---- Page helpers ----
+    // Stand-in for Google reCAPTCHA, which ForgotPassword draws into elementId: a sign-in service,
+    // not rebuilt here. It draws nothing and calls nothing back, so the page stays usable.
+    window.googleRecaptcha = function (dotnetHelper, elementId, siteKey) { };
+
     window.downloadFileFromStream = async function (fileName, streamReference) {
         const buffer = await streamReference.arrayBuffer();
         const url = URL.createObjectURL(new Blob([buffer]));

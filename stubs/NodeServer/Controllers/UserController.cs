@@ -77,8 +77,9 @@ public class UserController(NodeState state, ILogger<UserController> log) : Node
         return new ActionResponse<bool>(true);
     }
 
+    /// <summary>A caller without a token is answered as signed out, not refused.</summary>
     [HttpGet]
-    public ActionResponse<CurrentUser> GetCurrentUser() => new(Caller.ToCurrentUser(Token));
+    public ActionResponse<CurrentUser> GetCurrentUser() => Caller == null ? new("Not signed in") : new(Caller.ToCurrentUser(Token));
 
     /// <summary>Answers whether the request's token is signed in.</summary>
     [HttpGet]

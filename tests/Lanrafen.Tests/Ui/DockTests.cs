@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using NodeServer;
+using OtpNet;
 using SeldaTia.Component.Helpers;
 using SeldaTia.Component.Interfaces;
 using SeldaTia.Component.Pages.DockApp.Dashboard;
@@ -173,5 +174,20 @@ public class DockTests : UiContext
         page.FindAll("button").Single(x => x.TextContent.Contains("Clear")).Click();
 
         await Until(() => user.Notifications.Count == 0);
+    }
+
+    [Fact]
+    public async Task TwoFactorDialog_OfTheAccountMenuClosesAfterTheRightCode()
+    {
+        var user = await SignInNewUser(7);
+        Render<DashboardPanel>().Find(".mud-menu button").Click();
+        _popovers.WaitForAssertion(() => _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Two-factor")).Click(), Wait);
+        await Until(() => user.PendingSecret != null);
+        var code = new Totp(Base32Encoding.ToBytes(user.PendingSecret)).ComputeTotp();
+        for (int i = 0; i < 6; i++) _dialogs.WaitForElement($"#digit{i}", Wait).Input(code[i].ToString());
+        _dialogs.FindAll("button").Single(x => x.TextContent.Contains("Confirm 2FA")).Click();
+
+        await Until(() => user.TwoFASecret != null);
+        _dialogs.WaitForAssertion(() => Assert.Empty(_dialogs.FindComponents<TwoFAPopup>()), Wait);
     }
 }
