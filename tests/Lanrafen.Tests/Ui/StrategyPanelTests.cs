@@ -166,8 +166,10 @@ public class StrategyPanelTests(NodeServerFixture server) : PanelContext(server)
         var order = user.Strategies.Values.Single();
         Assert.True(order.Config.IsVirtual && order.IsRunning && order.SellActive && !order.BuyActive);
 
-        await Panel<VirtualStrategyPanel>();
+        // the panel's saved grid state is what its grid restores
+        await Panel<VirtualStrategyPanel>(new WebContainer { UIGridConfig = "{\"columns\":[]}" });
         await Until(() => Rows("setData").Any());
+        Assert.Equal("{\"columns\":[]}", GridCalls("setState").Single().Arguments[1]);
         Assert.Equal(order.Config.Name, Rows("setData").Single().GetProperty("Name").GetString());
         JSInterop.Setup<StrategyContainer>("BlazorUIGrid.getData", _ => true).SetResult(await ((IStreamStrategyEngine)Engine).GetStrategyContainer(order.Config.Id));
         await Click("IsRunning", order.Config.Id);
