@@ -143,6 +143,8 @@
 
     function upsert(g, list) {
         list.forEach(r => {
+            // A row sent without w2ui (a pushed portfolio head) keeps its tree rows, w2ui.children.
+            if (r.w2ui == null) delete r.w2ui;
             if (g.get(r[g.recid]) != null) g.set(r[g.recid], r, true);
             else g.add(r, false);
         });
