@@ -148,10 +148,15 @@ public partial class MainWindow : Window
     
     private void TabView_TabCloseRequested(FATabView sender, FATabViewTabCloseRequestedEventArgs args)
     {
-        tabViewItems.Remove(args.Tab);
+        CloseTab(args.Tab);
+    }
+
+    private void CloseTab(FATabViewItem tab)
+    {
+        tabViewItems.Remove(tab);
         foreach (var child in ContentGrid.Children)
         {
-            if (args.Tab.Tag != child.Tag)
+            if (tab.Tag != child.Tag)
             {
                 continue;
             }
@@ -259,6 +264,23 @@ public partial class MainWindow : Window
         }
     }
     
+    private void CloseItem_Click(object? sender, RoutedEventArgs e)
+    {
+        if (MTabView.SelectedItem is FATabViewItem tab)
+        {
+            CloseTab(tab);
+        }
+    }
+
+    private void CloseOthersItem_Click(object? sender, RoutedEventArgs e)
+    {
+        // A copy, since CloseTab removes from tabViewItems.
+        foreach (var tab in tabViewItems.Where(x => x != MTabView.SelectedItem).ToList())
+        {
+            CloseTab(tab);
+        }
+    }
+
     private void RefreshItem_Click(object? sender, RoutedEventArgs e)
     {
         foreach (var child in ContentGrid.Children)
