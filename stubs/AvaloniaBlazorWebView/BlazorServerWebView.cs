@@ -2,6 +2,7 @@
 // 127.0.0.1, in place of the native web view that would render the host page.
 using System.Reflection;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components.Infrastructure;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -51,8 +52,14 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
         builder.Services.AddSingleton<IHostLifetime, ViewLifetime>();
         AvaloniaBlazorWebViewBuilder.Services?.Invoke(builder.Services);
         var roots = rootComponents.Select((c, i) => (c.Selector, c.ComponentType, Id: $"root{i}")).ToList();
+        // Blazor Server pauses (saves the state of) a page it drops before disposing it; without
+        // this service the pause fails and the page is never disposed.
+        builder.Services.AddScoped<ComponentStatePersistenceManager>();
         builder.Services.AddServerSideBlazor(o =>
         {
+            // As a closed web view ends its page, a page whose browser went away ends at once
+            // (its components disposed) instead of waiting minutes for a reconnect.
+            o.DisconnectedCircuitMaxRetained = 0;
             foreach (var root in roots)
                 o.RootComponents.RegisterForJavaScript(root.ComponentType, root.Id);
         });
