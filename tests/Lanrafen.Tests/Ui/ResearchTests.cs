@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using SeldaTia.Component.Interfaces;
+using SeldaTia.Component.Pages.DockApp.StrategyEdits;
 using SeldaTia.Component.Pages.Tests;
 using SeldaTia.Component.Pages.Tests.Cointegration;
 
@@ -71,6 +72,27 @@ public class ResearchTests(NodeServerFixture server) : UiContext(server)
         var johansen = tab.FindComponent<JohansonComponent>();
         johansen.FindAll("button").First(x => x.TextContent.Trim() == "Run").Click();
         await Until(() => johansen.Markup.Contains("Rank: 1"));
+    }
+
+    [Fact]
+    public async Task PairSearch_PlusOpensTheEditorWithEveryLegOfTheRowAndSavesIt()
+    {
+        var page = await Open();
+        var dialogs = Render<MudDialogProvider>();
+        var tab = page.FindComponent<CointegrationComponent>();
+        var length = tab.FindComponents<MudNumericField<int>>().Single(x => x.Instance.Label == "No of symbols in pair");
+        await tab.InvokeAsync(() => length.Instance.ValueChanged.InvokeAsync(3));
+        await Dates(tab);
+        var search = tab.FindComponent<JohansonSearchComponent>();
+        search.FindComponent<MudFab>().Find("button").Click();
+        await Until(() => search.Markup.Contains("AAA, BBB, CCC"));
+
+        search.FindAll("tbody tr").Single(x => x.TextContent.Contains("AAA, BBB, CCC")).QuerySelector("button")!.Click();
+        var editor = dialogs.WaitForComponent<EditStrategyPage>(Wait);
+        Assert.Equal(["AAA", "BBB", "CCC"], editor.Instance.StrategyConfig.Legs.Select(x => x.Symbol));
+        dialogs.WaitForAssertion(() => dialogs.FindComponents<MudTextField<string>>().Single(x => x.Instance.Label == "Strategy Name").Find("input").Change("Johansen XSTO"), Wait);
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Last(x => x.TextContent.Trim() == "Save").Click(), Wait);
+        await Until(() => Snack("New strategy registered Johansen XSTO"));
     }
 
     [Fact]

@@ -227,7 +227,7 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
         double futureResidual;
         /// <summary>
         /// Leg share counts and parameters are written into CurrentConfig first and then copied to
-        /// every other config in BasketConfigs. Only those other configs are passed to
+        /// every other config in BasketConfigs. CurrentConfig and those other configs are passed to
         /// AddUpdateStrategy and RegisterStrategy.
         /// </summary>
         public async void SaveChange()
@@ -247,6 +247,8 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
             foreach (var item in CurrentConfig.Parameters)
                 if (Params.ContainsKey(item.Key))
                     item.DoubleData = Params[item.Key];
+            await _strategy.AddUpdateStrategy(CurrentConfig);
+            await _strategy.RegisterStrategy(CurrentConfig);
 
             foreach (var config in BasketConfigs)
             {

@@ -77,7 +77,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
         }
         private async void AddStrategy(string row)
         {
-            var symbols = row.Split(',');
+            var symbols = row.Split(',',StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             var insConfig = new List<LegConfig>();
             foreach (var ins in Instruments)
             {
