@@ -35,13 +35,14 @@ public partial class HistoryController
         return new(State.ChartHandlers(Caller).Where(x => x.Identifier == strategyId || config.Legs.Any(l => l.Identifier == x.Identifier)).ToArray());
     }
 
-    /// <summary>One point a bar between the handler's Start and End (the last day up to now when not given).</summary>
+    /// <summary>One point a bar between the handler's Start and End (the last day up to now when not given); refused for a handler naming no instrument or strategy with bars.</summary>
     [HttpPost]
     public ActionResponse<ChartContent[]> GetHistoryDatas([FromBody] ChartHandler handler)
     {
         var end = handler.End == default || handler.End > DateTime.UtcNow ? DateTime.UtcNow : handler.End;
         var start = handler.Start == default ? end.AddDays(-1) : handler.Start;
         var leg = handler.ChartType == ChartHandlerType.Strategy ? State.ChartLeg(Caller, handler.Identifier) : handler.Identifier;
+        if (leg == null || State.Bars(leg).Count == 0) return new("No such chart handler");
         return new(State.Bars(leg).Where(x => x.DateTime >= start && x.DateTime <= end)
             .Select(x => State.ChartPoint(Caller, handler, x.DateTime)).Where(x => x != null).ToArray());
     }

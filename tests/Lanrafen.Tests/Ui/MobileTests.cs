@@ -92,7 +92,7 @@ public class MobileTests(NodeServerFixture server) : UiContext(server)
     }
 
     [Fact]
-    public async Task StrategyPage_ShowsItsPnlAndStartsAndStopsIt()
+    public async Task StrategyPage_ShowsItsPnlAndValueAndStartsAndStopsIt()
     {
         var user = await NewUser(122, false);
         var strategy = await Saved("Pnl 122", "BBB", "P-122");
@@ -101,7 +101,14 @@ public class MobileTests(NodeServerFixture server) : UiContext(server)
             Server.State.Trade(user, "P-122", "BBB", Side.Buy, 90 + random.NextDouble() * 20, random.Next(1, 5), new OrderData { StrategyName = "Pnl 122" });
         var page = Page<StrategyDetailPage>("StrategyId", strategy.Id);
         string Pnl() => Server.State.PositionRows(user, strategy.Id, DateTime.UtcNow).Skip(1).Sum(x => x.Pnl).ToString("N0");
-        page.WaitForAssertion(() => Assert.Contains(">" + Pnl() + "<", page.Markup), Wait);
+        double Value() => Server.State.PositionRows(user, strategy.Id, DateTime.UtcNow)[0].MarketValue;
+        page.WaitForAssertion(() =>
+        {
+            Assert.Contains(">" + Pnl() + "<", page.Markup);
+            // Exposure and Net Notional, and the one leg's Market Value: position × price.
+            Assert.Contains(">" + Value().ToString("N0") + "<", page.Markup);
+            Assert.Contains(">+" + Value().ToString("N2") + "<", page.Markup);
+        }, Wait);
         Assert.NotEqual("0", Pnl());
 
         IRenderedComponent<MudIconButton> Run(string icon) => page.FindComponents<MudIconButton>().First(x => x.Instance.Icon == icon);

@@ -172,8 +172,8 @@ public partial class StrategyDetailPage : MobilePage
     // ─── Figures ────────────────────────────────────────
     private double StrategyTotalPnl => _strategyPnls.Length > 0 ? _strategyPnls.Sum(x => x.Pnl) : CurrentContainer?.Profit ?? CurrentStrategy?.Profit ?? 0;
     private double StrategyNetPosition => _strategyPnls.Length > 0 ? _strategyPnls.Sum(x => x.Position) : CurrentContainer?.Position ?? 0;
-    private double LongLegExposure => _strategyPnls.Where(x => x.Position > 0).Sum(x => x.Position * x.Market);
-    private double ShortLegExposure => _strategyPnls.Where(x => x.Position < 0).Sum(x => -x.Position * x.Market);
+    private double LongLegExposure => _strategyPnls.Where(x => x.Position > 0).Sum(x => x.Market);
+    private double ShortLegExposure => _strategyPnls.Where(x => x.Position < 0).Sum(x => -x.Market);
     private string StrategyNetNotionalText => (LongLegExposure - ShortLegExposure).ToString("N0");
 
     /// <summary>How far the legs' notionals stand apart, as a share of their sum.</summary>
@@ -188,7 +188,7 @@ public partial class StrategyDetailPage : MobilePage
 
     private List<PositionSnapshotRow> PositionSnapshots => _strategyPnls
         .Where(x => x.Position != 0 || x.Pnl != 0)
-        .Select(x => new PositionSnapshotRow(x.Identifier ?? x.Symbol, x.Symbol, x.Position, x.Pnl, x.Position * x.Market))
+        .Select(x => new PositionSnapshotRow(x.Identifier ?? x.Symbol, x.Symbol, x.Position, x.Pnl, x.Market))
         .ToList();
 
     private bool HasZScoreValue => CurrentContainer is not null && CurrentContainer.ZScore != 0;

@@ -43,12 +43,13 @@ namespace SeldaTia.Component.Pages.MobileSupervision
 
             string signature = ResolvedStrategyId;
             // Redraws only when the strategy id changes or a refresh is forced, so ordinary
-            // re-renders do not clear and reload a day of history.
+            // re-renders do not clear and reload a day of history. The signature is taken before
+            // the draw, so renders during the draw do not start a second one.
             if (_forceChartRefresh || !string.Equals(signature, _lastChartSignature, StringComparison.Ordinal))
             {
-                await RenderStrategyChartAsync();
                 _lastChartSignature = signature;
                 _forceChartRefresh = false;
+                await RenderStrategyChartAsync();
                 _lastChartLoadUtc = DateTime.UtcNow;
             }
         }
@@ -145,7 +146,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
                     Precision = ResolveChartPrecision(),
                     Color = string.IsNullOrWhiteSpace(selectedHandler.Color) ? "#22D3EE" : selectedHandler.Color,
                     IsDynamicScale = true,
-                    ChartType = ChartHandlerType.Strategy
+                    ChartType = selectedHandler.ChartType
                 };
             }
 

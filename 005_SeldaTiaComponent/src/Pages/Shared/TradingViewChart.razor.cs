@@ -216,6 +216,9 @@ namespace SeldaTia.Component.Pages.Shared
             builder.CloseComponent();
         };
 
+        /// <summary>Completes once the script has made the chart; the other script calls wait for it.</summary>
+        private readonly TaskCompletionSource _made = new();
+
         /// <summary>
         /// The chart is created only once, on the first render, after the div with id Name exists
         /// in the DOM.
@@ -226,7 +229,8 @@ namespace SeldaTia.Component.Pages.Shared
             if (firstRender)
             {
                 await Task.Delay(100);
-                await CallApi("makeChart", Name, LoadHistory, DotNetObjectReference.Create(this));
+                await js.InvokeVoidAsync("makeChart", Name, LoadHistory, DotNetObjectReference.Create(this));
+                _made.TrySetResult();
             }
         }
         /// <summary>
@@ -392,6 +396,7 @@ namespace SeldaTia.Component.Pages.Shared
         /// </summary>
         private async Task CallApi(string function, params object[] args)
         {
+            await _made.Task;
             await js.InvokeVoidAsync(function, args);
         }
     }

@@ -444,6 +444,7 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
             {
                 BucketSize = 10,
                 DisplayName = Container.Symbol + Container.SourceName + " Mid",
+                Identifier = Container.Identifier,
             }; 
             
             // This render must come before LoadMoreData(true). The chart component only appears,

@@ -34,16 +34,24 @@ public partial class MobileStrategy
     protected override async void OnAfterRender(bool firstRender)
     {
         base.OnAfterRender(firstRender);
-        // The container loads once, after the first render; an empty Id leaves the default
-        // container.
+        // The container loads once, after the first render, and is then drawn; an empty Id leaves
+        // the default container.
         if (firstRender && !string.IsNullOrEmpty(Id))
         {
+            // Opened by its address (/Mobile/strategy/{Id}), no dashboard has loaded the nodes or
+            // started the streams yet.
+            if (!Provider.Nodes.Any())
+            {
+                await Provider.InitializeNodes(false);
+                await Provider.InitializeStreams();
+            }
             var container = await _streamStrat!.GetStrategyContainer(Id);
             // A null lookup keeps the current container, so Container is never null for the
             // markup.
             this.Container =container is null ? this.Container : container;
             var stratSetting = Navigator.GetSettings("MobileStrategies");
             IsFavourite = stratSetting.Contains(this.Container.Id);
+            await InvokeAsync(StateHasChanged);
         }
     }
 
