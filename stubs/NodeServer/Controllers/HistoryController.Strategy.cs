@@ -24,7 +24,7 @@ public partial class HistoryController
     public ActionResponse<ChartHandler[]> GetInstrumentHandlers([FromBody] string identifier) =>
         new(State.ChartHandlers(Caller).Where(x => x.ChartType == ChartHandlerType.Instrument && x.Identifier == identifier).ToArray());
 
-    /// <summary>The strategy's PnL and its instruments' closes.</summary>
+    /// <summary>The strategy's PnL, first, and its instruments' closes.</summary>
     [HttpPost]
     public ActionResponse<ChartHandler[]> GetStrategyHandlers([FromBody] string strategyId)
     {
@@ -32,7 +32,8 @@ public partial class HistoryController
         lock (Caller)
             if (!Caller.Strategies.TryGetValue(strategyId ?? "", out var strategy)) return new("No such strategy");
             else config = strategy.Config;
-        return new(State.ChartHandlers(Caller).Where(x => x.Identifier == strategyId || config.Legs.Any(l => l.Identifier == x.Identifier)).ToArray());
+        return new(State.ChartHandlers(Caller).Where(x => x.Identifier == strategyId || config.Legs.Any(l => l.Identifier == x.Identifier))
+            .OrderByDescending(x => x.Identifier == strategyId).ToArray());
     }
 
     /// <summary>One point a bar between the handler's Start and End (the last day up to now when not given); refused for a handler naming no instrument or strategy with bars.</summary>

@@ -146,7 +146,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
                     Precision = ResolveChartPrecision(),
                     Color = string.IsNullOrWhiteSpace(selectedHandler.Color) ? "#22D3EE" : selectedHandler.Color,
                     IsDynamicScale = true,
-                    ChartType = selectedHandler.ChartType
+                    ChartType = ChartHandlerType.Strategy
                 };
             }
 
