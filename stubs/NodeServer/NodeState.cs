@@ -117,7 +117,7 @@ public partial class NodeState
         {
             user.SourceStates[source.Name] = new SourceState
             {
-                Id = source.Name, Name = source.Name, FullClassName = source.FullClassName,
+                Name = source.Name, FullClassName = source.FullClassName,
                 AllowTestAccount = source.AllowTestAccount, ContainerName = user.UserId,
                 NodeName = Settings.NodeName, NodeRunning = true, Delay = Settings.StreamDelay,
             };

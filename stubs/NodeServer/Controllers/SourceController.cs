@@ -28,9 +28,11 @@ public class SourceController(NodeState state) : NodeController(state)
         var user = Caller;
         lock (user)
         {
-            if (request.Name == null || !user.SourceStates.TryGetValue(request.Name, out var stored)) return new ActionResponse<bool>(false);
+            // The Sources dialog sends the source's state; the config editor sends its config's id.
+            var name = request.Name ?? user.SourceConfigs.GetValueOrDefault(request.Id ?? "")?.SourceName;
+            if (name == null || !user.SourceStates.TryGetValue(name, out var stored)) return new ActionResponse<bool>(false);
             stored.IsActive = stored.IsRunning = request.IsActive;
-            stored.DefaultAccount = request.DefaultAccount;
+            stored.DefaultAccount = request.DefaultAccount ?? stored.DefaultAccount;
             return new ActionResponse<bool>(true);
         }
     }
@@ -58,6 +60,7 @@ public class SourceController(NodeState state) : NodeController(state)
             account.AccountNumber = config.Username;
             account.LastUpdate = DateTime.UtcNow;
             account.IsDefault = config.DefaultAccount == config.Username || !user.Accounts.Any(x => x != account && x.SourceName == config.SourceName);
+            if (account.IsDefault) user.SourceStates[config.SourceName].DefaultAccount = config.Username;
             return new ActionResponse<SourceConfig>(config);
         }
     }
@@ -144,7 +147,10 @@ public class SourceController(NodeState state) : NodeController(state)
         return new ActionResponse<bool>(true);
     }
 
-    /// <summary>The user's source states as they stand now (also answered on the hub).</summary>
+    /// <summary>
+    /// The user's source states as they stand now (also answered on the hub): a source the user has a
+    /// config of carries that config's id, one without has none (the config editor offers it as new).
+    /// </summary>
     public static SourceState[] States(NodeState state, NodeUser user)
     {
         var connections = state.Connections.Values.Count(x => x.UserId == user.UserId);
@@ -152,7 +158,8 @@ public class SourceController(NodeState state) : NodeController(state)
         {
             foreach (var source in user.SourceStates.Values)
             {
-                source.HasData = user.SourceConfigs.Values.Any(x => x.SourceName == source.Name);
+                source.Id = user.SourceConfigs.Values.FirstOrDefault(x => x.SourceName == source.Name)?.Id;
+                source.HasData = source.Id != null;
                 source.TotalConnection = connections;
             }
             return user.SourceStates.Values.ToArray();

@@ -161,6 +161,34 @@ public class DockTests : UiContext
         await Until(() => user.Layouts.Values.Any(x => x.Name == "Trading"));
     }
 
+    /// <summary>Dock → Sources as the dashboard opens it.</summary>
+    private async Task ShowSources()
+    {
+        await Show<SourcePopup>();
+        var popup = _dialogs.FindComponent<SourcePopup>();
+        await popup.InvokeAsync(popup.Instance.OnLoaded);
+    }
+
+    [Fact]
+    public async Task Sources_PaperTileMakesAnAccountAndOpensItsConfigAgain()
+    {
+        var user = await SignInNewUser(7);
+        // The sign-in as the app's authentication state reads it (the editor saves under the user's name).
+        await Services.GetRequiredService<Microsoft.AspNetCore.Components.Authorization.AuthenticationStateProvider>().GetAuthenticationStateAsync();
+        await ShowSources();
+        _dialogs.WaitForAssertion(() => _dialogs.FindAll(".mud-paper").Single(x => x.TextContent.Contains("Paper")).Click(), Wait);
+        _dialogs.WaitForAssertion(() => _dialogs.Find("input").Change("PAPER-1"), Wait);
+        _dialogs.WaitForAssertion(() => Assert.Equal("PAPER-1", _dialogs.FindComponents<MudTextField<string>>()[0].Instance.Value), Wait);
+        _dialogs.FindAll("button").Single(x => x.TextContent.Contains("Save")).Click();
+        await Until(() => user.Accounts.Any(x => x.AccountNumber == "PAPER-1"));
+
+        // The active tile's menu opens the stored config.
+        await ShowSources();
+        _dialogs.WaitForAssertion(() => _dialogs.Find(".mud-menu .mud-paper").Click(), Wait);
+        _popovers.WaitForAssertion(() => _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Edit Config")).Click(), Wait);
+        _dialogs.WaitForAssertion(() => Assert.Equal("PAPER-1", _dialogs.FindComponents<MudTextField<string>>()[0].Instance.Value), Wait);
+    }
+
     [Fact]
     public async Task Notification_IsListedAndCleared()
     {
