@@ -102,6 +102,7 @@ public partial class NodeState
         foreach (var user in Read<List<NodeUser>>("users.json")) state.AddUser(user);
         state.News.AddRange(Read<List<NewsData>>("news.json"));
         state.LoadMarketData(folder);
+        foreach (var news in state.News) news.CreatedOn += state.DataShift;
         state.LoadFunding(folder);
         state.LoadTrades(folder);
         state.LoadStrategies(folder);

@@ -15,9 +15,10 @@ public partial class HistoryController(NodeState state) : NodeController(state)
     private static bool For(HistoryRequest request, string identifier) =>
         request.Configs == null || request.Configs.Length == 0 || request.Configs.Any(x => x.Identifier == identifier);
 
+    /// <summary>One row a bar of the window, none later than now (the node replays the day up to now).</summary>
     [HttpPost]
     public ActionResponse<PriceData[]> GetPriceDatas([FromBody] HistoryRequest request) =>
-        new(Identifiers(request).SelectMany(x => State.Prices(x, request.Start, request.End)).ToArray());
+        new(Identifiers(request).SelectMany(x => State.Prices(x, request.Start, request.End < DateTime.UtcNow ? request.End : DateTime.UtcNow)).ToArray());
 
     /// <summary>Buckets of request.Bucket seconds (one bar's length when none is given).</summary>
     [HttpPost]

@@ -118,14 +118,15 @@ public class InstrumentController(NodeState state) : NodeController(state)
     }
 
     /// <summary>
-    /// Each symbol's (or every instrument's) ticker under its market's name: its latest funding
-    /// where the data folder has funding, its quote where it has bars.
+    /// Per coin (an instrument's base symbol, else its symbol), asked or all, the ticker of each of its
+    /// instruments under that one's market name: its latest funding where the data folder has funding,
+    /// its quote where it has bars.
     /// </summary>
     [HttpPost]
     public ActionResponse<AllMarketInfo[]> GetAllMarketInfo([FromBody] string[] symbols)
     {
         var now = DateTime.UtcNow;
-        return new(State.Instruments.Where(x => symbols.Length == 0 || symbols.Contains(x.Symbol, StringComparer.OrdinalIgnoreCase)).GroupBy(x => x.Symbol).Select(group =>
+        return new(State.Instruments.GroupBy(x => x.BaseSymbol ?? x.Symbol).Where(x => symbols.Length == 0 || symbols.Contains(x.Key, StringComparer.OrdinalIgnoreCase)).Select(group =>
         {
             var info = new AllMarketInfo { Symbol = group.Key };
             foreach (var instrument in group)

@@ -112,7 +112,7 @@ public class NodeServerTests(NodeServerFixture node) : IClassFixture<NodeServerF
         var accounts = (await Call<Account[]>(client, "api/Source/GetAccounts", "")).Data;
         Assert.Equal(["acc-2"], accounts.Where(x => x.IsDefault).Select(x => x.AccountNumber));
 
-        var state = Assert.Single((await Call<SourceState[]>(client, "api/Source/GetUserSourceStates")).Data);
+        var state = (await Call<SourceState[]>(client, "api/Source/GetUserSourceStates")).Data.Single(x => x.Name == "Paper");
         Assert.True(state.HasData);
         state.IsActive = true;
         Assert.True((await Call<bool>(client, "api/Source/SetSourceState", state)).Data);

@@ -184,6 +184,8 @@ public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
         reference.KeyDown("Enter");
         await Press(_dialogs.FindComponents<MudButton>(), x => x.Color == Color.Primary);
         await Until(() => GridCalls("setData").Count() == 2);
-        Assert.Equal(["t0", "t2"], Rows("setData").Select(x => x.GetProperty("Id").GetString()).Order());
+        // The filter's rows (the first load also lists the shipped news of today).
+        var filtered = JsonDocument.Parse((string)GridCalls("setData").Last().Arguments[1]!).RootElement.EnumerateArray();
+        Assert.Equal(["t0", "t2"], filtered.Select(x => x.GetProperty("Id").GetString()).Order());
     }
 }
