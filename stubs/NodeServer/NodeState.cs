@@ -102,6 +102,7 @@ public partial class NodeState
         foreach (var user in Read<List<NodeUser>>("users.json")) state.AddUser(user);
         state.News.AddRange(Read<List<NewsData>>("news.json"));
         state.LoadMarketData(folder);
+        foreach (var news in state.News) news.CreatedOn += state.DataShift;
         state.LoadFunding(folder);
         state.LoadTrades(folder);
         state.LoadStrategies(folder);
@@ -117,7 +118,7 @@ public partial class NodeState
         {
             user.SourceStates[source.Name] = new SourceState
             {
-                Id = source.Name, Name = source.Name, FullClassName = source.FullClassName,
+                Name = source.Name, FullClassName = source.FullClassName,
                 AllowTestAccount = source.AllowTestAccount, ContainerName = user.UserId,
                 NodeName = Settings.NodeName, NodeRunning = true, Delay = Settings.StreamDelay,
             };
