@@ -1,3 +1,4 @@
+// Part of the trading-server stand-in, see Program.cs.
 using System.Diagnostics;
 using Lanrafen.Model.App;
 using Lanrafen.Model.Node;

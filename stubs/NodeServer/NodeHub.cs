@@ -1,3 +1,4 @@
+// Part of the trading-server stand-in, see Program.cs.
 using Lanrafen.Model.Core;
 using Lanrafen.Model.Node;
 using Microsoft.AspNetCore.SignalR;

@@ -1,3 +1,4 @@
+// Part of the trading-server stand-in, see Program.cs.
 using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
 using Microsoft.AspNetCore.Mvc;

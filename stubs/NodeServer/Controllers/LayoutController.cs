@@ -1,3 +1,4 @@
+// Part of the trading-server stand-in, see Program.cs.
 using System.Text;
 using System.Text.Json;
 using Lanrafen.Model.App;
