@@ -207,7 +207,7 @@ public class DockTests : UiContext
     [Fact]
     public async Task TwoFactorDialog_OfTheAccountMenuClosesAfterTheRightCode()
     {
-        var user = await SignInNewUser(7);
+        var user = await SignInNewUser(8);
         Render<DashboardPanel>().Find(".mud-menu button").Click();
         _popovers.WaitForAssertion(() => _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Two-factor")).Click(), Wait);
         await Until(() => user.PendingSecret != null);
