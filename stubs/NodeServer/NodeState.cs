@@ -144,6 +144,9 @@ public partial class NodeState
 
     public string IssuePending2FA(NodeUser user) => Issue(_pending2FA, user);
 
+    public NodeUser FindPending2FA(string id) =>
+        id != null && _pending2FA.TryGetValue(id, out var userId) ? Users.GetValueOrDefault(userId) : null;
+
     public NodeUser TakePending2FA(string id) =>
         id != null && _pending2FA.TryRemove(id, out var userId) ? Users.GetValueOrDefault(userId) : null;
 

@@ -13,7 +13,7 @@ namespace NodeServer
     public static class NodeServerHost
     {
         /// <summary>Calls that need no bearer token (all under api/user/).</summary>
-        private static readonly string[] Anonymous = ["login", "register", "checkversion", "touchlogin", "verify2fa", "googlelogin", "getcurrentuser"];
+        private static readonly string[] Anonymous = ["login", "register", "forgotpassword", "checkversion", "touchlogin", "verify2fa", "googlelogin", "getcurrentuser"];
 
         public static WebApplication Build(string[] args)
         {

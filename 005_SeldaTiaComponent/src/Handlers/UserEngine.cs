@@ -48,6 +48,8 @@ namespace SeldaTia.Component.Handlers
 
         public Task<ActionResponse<bool>> Register(RegisterRequest registerRequest) => SendRequest<bool>(registerRequest);
 
+        public Task<ActionResponse<string>> ForgotPassword(string email) => SendRequest<string>(email);
+
         public Task<ActionResponse<long>> CheckVersion(string os) => SendRequest<long>(os);
 
         public Task<ActionResponse<bool>> TouchLogin() => SendRequest<bool>();

@@ -19,6 +19,8 @@ namespace SeldaTia.Component.Interfaces
         public Task<ActionResponse<bool>> Enable2FA(Enable2FARequest enable2FARequest);
         // 注册
         public Task<ActionResponse<bool>> Register(RegisterRequest registerRequest);
+        // 忘记密码
+        public Task<ActionResponse<string>> ForgotPassword(string email);
         // 检查版本
         public Task<ActionResponse<long>> CheckVersion(string os);
         // 触达检测

@@ -45,10 +45,23 @@ public class UserController(NodeState state, ILogger<UserController> log) : Node
     [HttpPost]
     public ActionResponse<CurrentUser> Verify2FA([FromBody] Login2FARequest request)
     {
-        var user = State.TakePending2FA(request.Token);
+        var user = State.FindPending2FA(request.Token);
         if (user == null) return new ActionResponse<CurrentUser>("Sign-in expired, log in again");
         if (!CodeMatches(user.TwoFASecret, request.AuthCode)) return new ActionResponse<CurrentUser>("Wrong code");
+        State.TakePending2FA(request.Token);
         return new ActionResponse<CurrentUser>(user.ToCurrentUser(State.IssueToken(user)));
+    }
+
+    /// <summary>No mail service stands behind this node: a known user's request is logged, no mail is sent.</summary>
+    [HttpPost]
+    public ActionResponse<string> ForgotPassword([FromBody] string email)
+    {
+        if (string.IsNullOrWhiteSpace(email)) return new ActionResponse<string>("Email is required");
+        var user = State.FindByEmail(email);
+        if (user == null) return new ActionResponse<string>("No user with this email");
+        var line = $"Password reset requested for {user.Email}; no mail is sent from this node";
+        log.LogInformation("{Line}", line);
+        return new ActionResponse<string>(line, null);
     }
 
     /// <summary>Makes a new secret for the caller and answers it as a QR image (PNG data URL).</summary>

@@ -60,7 +60,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
     }
 
     [Fact]
-    public async Task TwoFactorStep_VerifiesTheAuthenticatorCode()
+    public async Task TwoFactorStep_VerifiesTheAuthenticatorCodeAfterAWrongOne()
     {
         var email = await Server.AcceptedUser(new Random(5));
         var secret = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
@@ -69,11 +69,30 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
         var page = SignIn(email, "pw-" + email);
         page.WaitForElement("#digit5", TimeSpan.FromSeconds(10));
         var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
-        for (int i = 0; i < 6; i++) page.Find($"#digit{i}").Input(code[i].ToString());
-        page.Find("input[value='Verify Code']").Click();
+        var snackbar = Services.GetRequiredService<ISnackbar>();
+        foreach (var typed in new[] { new string(code.Select(c => (char)('0' + (c - '0' + 1) % 10)).ToArray()), code })
+        {
+            for (int i = 0; i < 6; i++) page.Find($"#digit{i}").Input(typed[i].ToString());
+            page.Find("input[value='Verify Code']").Click();
+            if (typed != code) await Until(() => snackbar.ShownSnackbars.Any(s => s.Message == "Wrong code" && s.Severity == Severity.Error));
+        }
 
         await Until(() => Uri.EndsWith("/app"));
         Assert.True((await Services.GetRequiredService<IUserEngine>().GetCurrentUser()).Success);
+    }
+
+    [Fact]
+    public async Task ForgotPassword_ShowsTheNodesAnswer()
+    {
+        var page = Render<ForgotPassword>();
+        var snackbar = Services.GetRequiredService<ISnackbar>();
+        foreach (var (email, answer) in new[] { ("", "Email is required"), ("nobody@test.local", "No user with this email"),
+                     ("trader@lanrafen.local", "Password reset requested for trader@lanrafen.local; no mail is sent from this node") })
+        {
+            page.Find("input[type=email]").Change(email);
+            page.Find("input[value=Submit]").Click();
+            await Until(() => snackbar.ShownSnackbars.Any(s => s.Message == answer));
+        }
     }
 
     [Fact]

@@ -22,7 +22,8 @@ public class ForgotPassword: ComponentBase
     [Inject] ISnackbar _snack { get; set; }
     [Inject] IUserEngine _user { get; set; }
 
-    private string Email;
+    // Empty, not null, until typed: a null payload would go out as a GET.
+    private string Email = "";
     private bool IsBusy = false;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -89,9 +90,12 @@ public class ForgotPassword: ComponentBase
         builder.CloseElement();
     }
 
-    private void ForgetPassClick()
+    private async Task ForgetPassClick()
     {
-
+        IsBusy = true;
+        var res = await _user.ForgotPassword(Email);
+        _snack.Add(res.Success ? res.Data : res.Error, res.Success ? Severity.Info : Severity.Error);
+        IsBusy = false;
     }
 
     /// <summary>
