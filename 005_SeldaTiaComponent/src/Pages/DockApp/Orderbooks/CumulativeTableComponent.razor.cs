@@ -84,7 +84,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                     var bidOk = false;
                     while (!bidOk)
                     {
-                        var key = i + Config.SkipRow + bidCounter;
+                        var key = Config.SkipRow + bidCounter;
                         bidCounter++;
                         bid.Price = Math.Round(firstBid - (key * priceStep), Config.Instrument.PriceTickLength);
                         if (bidList.TryGetValue(bid.Price, out var bidItem))
@@ -119,7 +119,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                     var askOk = false;
                     while (!askOk)
                     {
-                        var key = i + Config.SkipRow + askCounter;
+                        var key = Config.SkipRow + askCounter;
                         askCounter++;
                         ask.Price = Math.Round(lastask + (key * priceStep), Config.Instrument.PriceTickLength);
 
