@@ -316,7 +316,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 		// use switch empty row if first
 		var startSide = Side.Undefined;
 
-		var rowCountCenter = Config.RowCount / 2 - Config.SkipRow;
+		var rowCountCenter = Config.RowCount - Config.SkipRow;
 		var currentIndex = 0;
 
 		// to remove empty row
@@ -326,10 +326,10 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 			prices.AddRange(bids.Keys);
 			prices.AddRange(asks.Keys);
 			prices = [.. prices.OrderByDescending(x => x)];
-			// Picks the start in the descending list so the lowest ask lands in row RowCount / 2 -
-			// SkipRow - 1. With 30 ask levels and RowCount 20, the list starts at index 20, so
+			// Picks the start in the descending list so the lowest ask lands in row RowCount -
+			// SkipRow - 1. With 30 ask levels and RowCount 10, the list starts at index 20, so
 			// index 29 falls in row 9. The value is clamped to 0 when there are few asks.
-			rowCountCenter = Math.Max(0, asks.Count - Config.RowCount / 2 + Config.SkipRow);
+			rowCountCenter = Math.Max(0, asks.Count - Config.RowCount + Config.SkipRow);
 		}
 
 
@@ -339,7 +339,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 			if (Config.ShowEmpty)
 			{
 				// The row at index rowCountCenter - 1 gets the best ask, and each row below is one
-				// step lower. With RowCount 20 and SkipRow 0, row 9 is the best ask and row 0 is
+				// step lower. With RowCount 10 and SkipRow 0, row 9 is the best ask and row 0 is
 				// nine steps above it.
 				price = Math.Round(minAskPrice + (rowCountCenter - currentIndex - 1) * step, Config.Instrument.PriceTickLength);
 				// Steps past prices strictly inside the spread, so the ladder never shows empty
@@ -402,16 +402,18 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 
 			currentIndex++;
 		}
+		_ = InvokeAsync(StateHasChanged);
 	}
 	
 
 	void UpdateRows()
 	{
-		// Rows are reallocated only when RowCount changes.
-		if (Sides.Count != Config.RowCount)
+		// Rows are reallocated only when RowCount changes; RowCount levels a side, as in the
+		// cumulative view, take twice as many ladder rows.
+		if (Sides.Count != Config.RowCount * 2)
 		{
 			Sides.Clear();
-			for (int i = 0; i < Config.RowCount; i++)
+			for (int i = 0; i < Config.RowCount * 2; i++)
 			{
 				Sides.Add(new());
 			}
