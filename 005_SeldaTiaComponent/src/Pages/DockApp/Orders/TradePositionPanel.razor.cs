@@ -146,7 +146,7 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
                     //filter
                     if (identifiers.Count <= 0 || identifiers.Contains(tradeGr.Key))
                     {
-                        var tradeRow = new TradePositionContainer(ins, tradeGr);
+                        var tradeRow = new TradePositionContainer(ins, tradeGr.OrderBy(x => x.CreatedOn));
 
                         // Groups are unique by identifier, so TryAdd never meets a duplicate here.
                         tradePos.TryAdd(tradeRow.Identifier, tradeRow);
