@@ -111,11 +111,11 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
                     // Rows are sorted by StrategyName before the grid is filled.
                     await grid.SetData(dataSet.OrderBy(x => x.StrategyName).ToArray());
                 }
-
-                // Runs even when no head loaded, so the grid's subscription state still matches
-                // CurrentTab.
-                UpdateSubscriptions();
             }
+
+            // Runs even when no head loaded, so the grid's subscription state still matches
+            // CurrentTab.
+            UpdateSubscriptions();
 
             await InvokeAsync(() => StateHasChanged());
 
