@@ -43,9 +43,9 @@ public partial class InstrumentDetailPage : MobilePage
     private bool IsStrategyRunning(StrategyData strategy)
         => strategy.IsRunning || (strategy.Id != null && Cache.StrategyContainers.TryGetValue(strategy.Id, out var container) && container.IsRunning);
 
-    private static double GetStrategyPosition(StrategyData strategy) => strategy.Position;
+    private double GetStrategyPosition(StrategyData strategy) => _strategyLegPositions.GetValueOrDefault(strategy.Id);
 
-    private double GetStrategyNotionalExposure(StrategyData strategy) => strategy.Position * CurrentContainer.LastPrice;
+    private double GetStrategyNotionalExposure(StrategyData strategy) => GetStrategyPosition(strategy) * CurrentContainer.LastPrice;
 
     // ─── Book ───────────────────────────────────────────
     /// <summary>

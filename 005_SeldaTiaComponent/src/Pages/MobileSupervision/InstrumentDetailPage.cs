@@ -358,6 +358,7 @@ public partial class InstrumentDetailPage : MobilePage
     private System.DateTime _lastRefreshUtc = System.DateTime.MinValue;
     private System.DateTime _lastSettingsSyncUtc = System.DateTime.MinValue;
     private System.DateTime _lastStrategySyncUtc = System.DateTime.MinValue;
+    private readonly Dictionary<string, double> _strategyLegPositions = [];
     /// <summary>
     /// The one-day period is the initial chart selection.
     /// </summary>

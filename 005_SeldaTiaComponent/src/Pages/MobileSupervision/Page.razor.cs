@@ -400,6 +400,10 @@ public partial class InstrumentDetailPage : MobilePage
         var strategies = await StrategyEngine.ListStrategy();
         if (strategies.Success && strategies.Data != null)
             Cache.SetStrategies(strategies.Data);
+        // Each related strategy's own position in this instrument, from its position rows.
+        if (StrategyEngine is IStreamStrategyEngine streamStrategy)
+            foreach (var strategy in RelatedStrategies)
+                _strategyLegPositions[strategy.Id] = (await streamStrategy.GetPositionDatas(strategy.Id))?.Where(x => x.Identifier == CurrentConfig!.Identifier).Sum(x => x.Quantity) ?? 0;
     }
 
     private async Task LoadFavoritesAsync()
