@@ -30,21 +30,18 @@ namespace SeldaTia.Component.Pages.MobileSupervision
         [Inject] private CacheState Cache { get; set; } = null!;
         [Inject] private IHistoryEngine HistoryEngine { get; set; } = null!;
         [Inject] private IOrderEngine OrderEngine { get; set; } = null!;
+        [Inject] private IInstrumentEngine InstrumentEngine { get; set; } = null!;
 
         private DateTime _lastRefreshUtc = DateTime.MinValue;
         private OrdersViewMode _viewMode = OrdersViewMode.Active;
 
-        protected override void OnInitialized()
-        {
-            base.OnInitialized();
-            // Trades are only loaded for the concrete engine; with any other engine the Trades tab
-            // stays empty.
-            if (HistoryEngine is HistoryEngine engine)
-                engine.InitTradesForMobile();
-        }
-
         public override async Task UpdateUI()
         {
+            // Trades are only loaded for the concrete engine; with any other engine the Trades tab
+            // stays empty. Updates come once the layout has set up the nodes, which a page opened
+            // by its address has not at its start; later calls return at once.
+            if (HistoryEngine is HistoryEngine engine)
+                engine.InitTradesForMobile();
             // Refreshes at most once per second; a call inside that window returns without
             // fetching, re-rendering or calling the base update.
             if ((DateTime.UtcNow - _lastRefreshUtc).TotalSeconds < 1)
@@ -107,6 +104,9 @@ namespace SeldaTia.Component.Pages.MobileSupervision
             if (order == null || !CanEditOrder(order))
                 return;
 
+            // The instrument page fills the configs; a page opened without it loads them here.
+            if (Cache.InstrumentConfigs.Count == 0)
+                Cache.SetInstrumentConfigs((await InstrumentEngine.GetInstrumentConfigs()).Data);
             var priceTick = ResolvePriceTick(order);
             // Only the clone is changed, so the cached order keeps its old price until the refresh
             // below replaces it.

@@ -38,12 +38,14 @@ public partial class MobileStrategy
         // the default container.
         if (firstRender && !string.IsNullOrEmpty(Id))
         {
-            // Opened by its address (/Mobile/strategy/{Id}), no dashboard has loaded the nodes or
-            // started the streams yet.
+            // Opened by its address (/Mobile/strategy/{Id}), no dashboard has loaded the nodes,
+            // started the streams or loaded the orders and trades yet.
             if (!Provider.Nodes.Any())
             {
                 await Provider.InitializeNodes(false);
                 await Provider.InitializeStreams();
+                _orderEngine?.InitOrders();
+                _historyEngine?.InitTrades();
             }
             var container = await _streamStrat!.GetStrategyContainer(Id);
             // A null lookup keeps the current container, so Container is never null for the
