@@ -92,7 +92,7 @@ public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
     }
 
     [Fact]
-    public async Task Orderbook_OpensOnAnInstrumentFromItsSearch()
+    public async Task Orderbook_OpensOnAnInstrumentFromItsSearchAndListsItsLevels()
     {
         var user = await NewUser(84, "P-84");
         var panel = await Panel<OrderbookPanel>();
@@ -105,6 +105,26 @@ public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
         var book = Server.State.Book(user, "AAA", DateTime.UtcNow);
         panel.WaitForAssertion(() => Assert.Contains(book.BidDatas[0].Price.ToString("N2"), panel.Markup), Wait);
         Assert.True(book.BidDatas[0].Volume > 0 && book.AskDatas[0].Price > book.BidDatas[0].Price);
+        // The cumulative view lists every level of each side, in the node's order (none skipped).
+        foreach (var side in new[] { book.BidDatas, book.AskDatas })
+        {
+            var at = side.Select(x => panel.Markup.IndexOf(x.Price.ToString("N2"))).ToList();
+            Assert.True(at[0] >= 0 && at.SequenceEqual(at.Order()), string.Join(",", at));
+        }
+    }
+
+    [Fact]
+    public async Task TradePosition_ValuesThePositionAtTheNewestFill()
+    {
+        var user = await NewUser(88, "P-88");
+        lock (user)
+        {
+            Server.State.Trade(user, "P-88", "AAA", Side.Buy, 106.85, 5).CreatedOn = DateTime.UtcNow.AddSeconds(-1);
+            Server.State.Trade(user, "P-88", "AAA", Side.Buy, 105.68, 3);
+        }
+        await Panel<TradePositionPanel>();
+        await Until(() => Rows("setData").Any());
+        Assert.Equal(8 * 105.68, Rows("setData").Single().GetProperty("MktValue").GetDouble(), 6);
     }
 
     [Fact]
