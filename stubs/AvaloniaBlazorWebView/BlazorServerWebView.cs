@@ -19,7 +19,7 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
     // root component at its selector.
     private const string WebViewScript = """
         (function () {
-            fetch('_webview/reload').then(function (r) { if (r.ok) location.reload(); }, function () { });
+            fetch('_webview/reload', { cache: 'no-store' }).then(function (r) { if (r.ok) location.reload(); }, function () { });
             var s = document.createElement('script');
             s.src = '_framework/blazor.server.js';
             s.setAttribute('autostart', 'false');

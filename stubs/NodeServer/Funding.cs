@@ -39,17 +39,16 @@ public partial class NodeState
         return _funding.Where(x => ids.Contains(x.Identifier) && x.DateTime >= start && x.DateTime <= end);
     }
 
-    /// <summary>The latest funding record of an instrument, with its last bar's close as price; null without funding.</summary>
-    public TickerInfo LatestFunding(string identifier)
+    /// <summary>The newest funding record of an instrument at or before now, with its quote's last price; null without funding.</summary>
+    public TickerInfo LatestFunding(string identifier, DateTime now)
     {
-        var last = _funding.LastOrDefault(x => x.Identifier == identifier);
+        var last = _funding.LastOrDefault(x => x.Identifier == identifier && x.DateTime <= now);
         if (last == null) return null;
-        var bars = Bars(identifier);
         return new TickerInfo
         {
             DateTime = last.DateTime, Identifier = last.Identifier, Symbol = last.Symbol, Exchange = last.Exchange, Contract = last.Contract,
             FundingRate = last.FundingRate, QuoteVolume = last.QuoteVolume, OpenInterest = last.OpenInterest,
-            LastPrice = bars.Count > 0 ? bars[^1].Close : null,
+            LastPrice = Row(identifier, now)?.LastPrice,
         };
     }
 }

@@ -98,7 +98,7 @@ public partial class NodeHub
         return known;
     }
 
-    /// <summary>Streams OnPortfolioUpdate head rows of these strategies to this connection.</summary>
+    /// <summary>Streams OnPortfolioUpdate head rows of these strategies, with their legs, to this connection.</summary>
     public string[] SubscribePortfolios(string[] ids)
     {
         string[] known;

@@ -259,7 +259,7 @@ public partial class NodeState
         clients.Clients(Connections.Where(x => x.Value.UserId == user.UserId).Select(x => x.Key).ToList()).SendAsync("OnQuickStrategyUpdate", id);
 }
 
-/// <summary>Sends each connection, at its stream delay, the rows of the strategies (OnStrategyUpdate) and portfolios (OnPortfolioUpdate) it streams that changed.</summary>
+/// <summary>Sends each connection, at its stream delay, the rows of the strategies (OnStrategyUpdate) and portfolios (OnPortfolioUpdate, heads with their legs) it streams that changed.</summary>
 public class StrategyPusher(NodeState state, IHubContext<NodeHub> hub) : BackgroundService
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -274,7 +274,11 @@ public class StrategyPusher(NodeState state, IHubContext<NodeHub> hub) : Backgro
                 stream.LastPush = now;
                 var rows = stream.Strategies.Keys.Select(x => state.StrategyRow(user, x, now)).Where(x => x != null && stream.Changed("S" + x.Id, x)).ToArray();
                 if (rows.Length > 0) await hub.Clients.Client(id).SendAsync("OnStrategyUpdate", rows, stoppingToken);
-                var heads = stream.Portfolios.Keys.Select(x => state.PositionRows(user, x, now).FirstOrDefault()).Where(x => x != null && stream.Changed("P" + x.Id, x)).ToArray();
+                // A head goes with its legs under w2ui "children", as the portfolio grid holds them; legs are valued at now
+                // (LastUpdate), so it is sent when the head or its legs' figures changed.
+                var heads = stream.Portfolios.Keys.Select(x => state.PositionRows(user, x, now))
+                    .Where(x => x.Length > 0 && stream.Changed("P" + x[0].Id, x.Skip(1).Select(NodeState.Pnl).Prepend<object>(x[0])))
+                    .Select(x => { x[0].StyleData = new Dictionary<string, object> { ["children"] = x[1..] }; return x[0]; }).ToArray();
                 if (heads.Length > 0) await hub.Clients.Client(id).SendAsync("OnPortfolioUpdate", heads, stoppingToken);
             }
             await Task.Delay(250, stoppingToken).ContinueWith(_ => { });

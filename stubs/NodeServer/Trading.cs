@@ -59,7 +59,7 @@ public class InstrumentRow
 /// The quote of an instrument comes from its latest bar at or before now (else its last bar): the
 /// bar's close is the last price, bid and ask are the ticks around it, and the day's bars up to it
 /// give the day's figures and the book's depth. Orders rest ON_MARKET; a later bar that trades
-/// through an order's price fills it.
+/// through an order's price fills it, and the next bar fills a market order at its open.
 /// </summary>
 public partial class NodeState
 {
@@ -194,7 +194,7 @@ public partial class NodeState
 
     /// <summary>
     /// Fills the user's resting orders that a bar after their placement traded through, at the
-    /// order's price, and answers the filled orders and their trades.
+    /// order's price, and market orders at the next bar's open; answers the filled orders and their trades.
     /// </summary>
     public (OrderData[] Orders, TradeOrderData[] Trades) Fill(NodeUser user, DateTime now)
     {
@@ -204,20 +204,21 @@ public partial class NodeState
         {
             foreach (var order in user.Orders.Values.Where(x => x.OrderState == "ON_MARKET"))
             {
+                var market = string.Equals(order.OrderType, "Market", StringComparison.OrdinalIgnoreCase);
                 var bar = Bars(order.Identifier).FirstOrDefault(x => x.DateTime > order.CreatedOn && x.DateTime <= now
-                    && (order.Side == Side.Buy ? x.Low <= order.Price : x.High >= order.Price));
+                    && (market || (order.Side == Side.Buy ? x.Low <= order.Price : x.High >= order.Price)));
                 if (bar == null) continue;
                 order.TradedVolume = order.TotalTraded = order.Volume;
-                order.TradePrice = order.Price;
+                order.TradePrice = market ? bar.Open : order.Price;
                 order.OrderState = "DELETED";
                 orders.Add(order);
-                trades.Add(Trade(user, order.AccountNo, order.Identifier, order.Side, order.Price, order.Volume, order));
+                trades.Add(Trade(user, order.AccountNo, order.Identifier, order.Side, order.TradePrice, order.Volume, order));
             }
         }
         return (orders.ToArray(), trades.ToArray());
     }
 
-    /// <summary>Books a filled trade for the user (the caller holds the user's lock).</summary>
+    /// <summary>Books a filled trade for the user (the caller holds the user's lock); its open price is its order's, else the booked price.</summary>
     public TradeOrderData Trade(NodeUser user, string account, string identifier, Side side, double price, double volume, OrderData order = null)
     {
         var config = Instrument(identifier);
@@ -225,7 +226,7 @@ public partial class NodeState
         {
             Id = user.Trades.Count + 1, TradeId = Guid.NewGuid().ToString("N"), AccountNo = account, Identifier = identifier,
             Symbol = config?.Symbol, Market = config?.Market, SourceName = config?.SourceName, Side = side, Price = price,
-            OpenPrice = order?.OpenPrice ?? price, Volume = volume, TotalVolume = volume, UserId = user.UserId,
+            OpenPrice = order?.OpenPrice > 0 ? order.OpenPrice : price, Volume = volume, TotalVolume = volume, UserId = user.UserId,
             OrderId = order?.OrderId, Reference = order?.Reference, OrderType = order?.OrderType, StrategyName = order?.StrategyName,
         };
         user.Trades.Add(trade);

@@ -143,10 +143,15 @@
 
     function upsert(g, list) {
         list.forEach(r => {
-            // A row sent without w2ui (a pushed portfolio head) keeps its tree rows, w2ui.children.
+            // A row sent without w2ui keeps its own (a portfolio head its tree rows, w2ui.children).
             if (r.w2ui == null) delete r.w2ui;
-            if (g.get(r[g.recid]) != null) g.set(r[g.recid], r, true);
+            const old = g.get(r[g.recid]);
+            // A head pushed with its legs (w2ui.children) has its shown tree rows replaced by them.
+            const open = old != null && r.w2ui && r.w2ui.children && old.w2ui && old.w2ui.expanded === true;
+            if (open) g.collapse(r[g.recid], true);
+            if (old != null) g.set(r[g.recid], r, true);
             else g.add(r, false);
+            if (open) g.expand(r[g.recid], true);
         });
         g.refresh();
     }

@@ -120,8 +120,8 @@ public class InstrumentController(NodeState state) : NodeController(state)
 
     /// <summary>
     /// Per coin (an instrument's base symbol, else its symbol), asked or all, the ticker of each of its
-    /// instruments under that one's market name: its latest funding where the data folder has funding,
-    /// its quote where it has bars.
+    /// instruments under that one's market name: its newest funding at or before now (dated as that
+    /// record) where the data folder has funding, its quote where it has bars.
     /// </summary>
     [HttpPost]
     public ActionResponse<AllMarketInfo[]> GetAllMarketInfo([FromBody] string[] symbols)
@@ -133,12 +133,11 @@ public class InstrumentController(NodeState state) : NodeController(state)
             foreach (var instrument in group)
             {
                 var row = State.Row(instrument.Identifier, now);
-                var ticker = State.LatestFunding(instrument.Identifier);
+                var ticker = State.LatestFunding(instrument.Identifier, now);
                 if (row == null && ticker == null) continue;
-                ticker ??= new TickerInfo { Identifier = instrument.Identifier, Symbol = instrument.Symbol, Exchange = instrument.Market };
+                ticker ??= new TickerInfo { Identifier = instrument.Identifier, Symbol = instrument.Symbol, Exchange = instrument.Market, DateTime = row.LastPriceUpdate };
                 if (row != null)
                 {
-                    ticker.DateTime = row.LastPriceUpdate;
                     ticker.LastPrice = row.LastPrice;
                     ticker.Price24pc = row.DailyChange;
                     ticker.AvgPrice = (row.BidPrice + row.AskPrice) / 2;

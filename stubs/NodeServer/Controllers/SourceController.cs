@@ -4,6 +4,7 @@ using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
 using Lanrafen.Model.Node;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
 
 namespace NodeServer.Controllers;
 
@@ -11,7 +12,7 @@ namespace NodeServer.Controllers;
 /// Handlers/SourceEngine.cs: the node's sources (from settings.json) and, per user, source states,
 /// source configs and the account each config stands for, plus the node's news.
 /// </summary>
-public class SourceController(NodeState state) : NodeController(state)
+public class SourceController(NodeState state, IHubContext<NodeHub> hub) : NodeController(state)
 {
     [HttpGet]
     public ActionResponse<NodeConfig[]> GetNodeConfigs() => new([new NodeConfig
@@ -100,27 +101,27 @@ public class SourceController(NodeState state) : NodeController(state)
 
     /// <summary>
     /// Trades the given positions out at the instrument's quote (positions are computed from the
-    /// caller's trades).
+    /// caller's trades); the trades are pushed to the caller's connections as OnTradeOrderData.
     /// </summary>
     [HttpPost]
-    public ActionResponse<bool> ClosePositions([FromBody] PositionData[] positions)
+    public async Task<ActionResponse<bool>> ClosePositions([FromBody] PositionData[] positions)
     {
         var user = Caller;
         var now = DateTime.UtcNow;
+        List<TradeOrderData> trades = [];
         lock (user)
         {
-            var closed = 0;
             foreach (var account in user.Accounts)
                 foreach (var p in State.Positions(user, account, now).Positions.Where(p => p.Quantity != 0 &&
                     positions.Any(x => x.SourceName == account.SourceName && x.Symbol == p.Symbol && (x.AccountNo == null || x.AccountNo == account.AccountNumber))))
                 {
                     var row = State.Row(p.Identifier, now);
-                    State.Trade(user, account.AccountNumber, p.Identifier, p.Quantity > 0 ? Side.Sell : Side.Buy,
-                        p.Quantity > 0 ? row.BidPrice : row.AskPrice, Math.Abs(p.Quantity));
-                    closed++;
+                    trades.Add(State.Trade(user, account.AccountNumber, p.Identifier, p.Quantity > 0 ? Side.Sell : Side.Buy,
+                        p.Quantity > 0 ? row.BidPrice : row.AskPrice, Math.Abs(p.Quantity)));
                 }
-            return new ActionResponse<bool>(closed > 0);
         }
+        if (trades.Count > 0) await MarketPusher.Push(State, hub, user, "OnTradeOrderData", trades.ToArray());
+        return new ActionResponse<bool>(trades.Count > 0);
     }
 
     /// <summary>Headlines only; GetFullNews answers the body.</summary>

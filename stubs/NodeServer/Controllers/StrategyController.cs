@@ -89,11 +89,12 @@ public class StrategyController(NodeState state, IHubContext<NodeHub> hub) : Nod
     [HttpPost]
     public Task<ActionResponse<bool>> PartialResetStrategy([FromBody] string id) => Change(id, _ => { });
 
-    /// <summary>Trades the strategy's positions out at the bid or ask, under its name.</summary>
+    /// <summary>Trades the strategy's positions out at the bid or ask, under its name (pushed as OnTradeOrderData).</summary>
     [HttpPost]
     public async Task<ActionResponse<bool>> CloseStrategyPosition([FromBody] StrategyRow container)
     {
         var now = DateTime.UtcNow;
+        List<TradeOrderData> trades = [];
         lock (Caller)
         {
             if (!Caller.Strategies.TryGetValue(container?.Id ?? "", out var strategy)) return new("No such strategy");
@@ -101,22 +102,25 @@ public class StrategyController(NodeState state, IHubContext<NodeHub> hub) : Nod
                 foreach (var p in State.StrategyPositions(Caller, member, now).Where(x => x.Quantity != 0))
                 {
                     var row = State.Row(p.Identifier, now);
-                    State.Trade(Caller, p.AccountNo, p.Identifier, p.Quantity > 0 ? Side.Sell : Side.Buy, p.Quantity > 0 ? row.BidPrice : row.AskPrice,
-                        Math.Abs(p.Quantity), new OrderData { StrategyName = member.Config.Name });
+                    trades.Add(State.Trade(Caller, p.AccountNo, p.Identifier, p.Quantity > 0 ? Side.Sell : Side.Buy, p.Quantity > 0 ? row.BidPrice : row.AskPrice,
+                        Math.Abs(p.Quantity), new OrderData { StrategyName = member.Config.Name }));
                 }
         }
+        if (trades.Count > 0) await MarketPusher.Push(State, hub, Caller, "OnTradeOrderData", trades.ToArray());
         await State.StrategyChanged(hub.Clients, Caller, container.Id);
         return new(true);
     }
 
     /// <summary>
     /// Brings the strategy's position in the instrument to request.Volume at request.Price: booked
-    /// as a trade (book keeping), else placed as an order (under the strategy's name when asked).
+    /// as a trade (book keeping, pushed as OnTradeOrderData), else placed as an order (under the
+    /// strategy's name when asked).
     /// </summary>
     [HttpPost]
     public async Task<ActionResponse<bool>> PositionModRequest([FromBody] PositionRequest request)
     {
         OrderData order;
+        TradeOrderData trade = null;
         lock (Caller)
         {
             if (!Caller.Strategies.TryGetValue(request.StrategyId ?? "", out var strategy)) return new("No such strategy");
@@ -133,12 +137,13 @@ public class StrategyController(NodeState state, IHubContext<NodeHub> hub) : Nod
             };
             if (request.IsBookKeeping)
             {
-                State.Trade(Caller, account, request.Identifier, order.Side, request.Price, order.Volume, order);
+                trade = State.Trade(Caller, account, request.Identifier, order.Side, request.Price, order.Volume, order);
                 order = null;
             }
         }
         if (order != null && State.Place(Caller, order) is { } error) return new(error);
         if (order != null) await MarketPusher.Push(State, hub, Caller, "OnOrderData", new[] { order });
+        if (trade != null) await MarketPusher.Push(State, hub, Caller, "OnTradeOrderData", new[] { trade });
         await State.StrategyChanged(hub.Clients, Caller, request.StrategyId);
         return new(true);
     }

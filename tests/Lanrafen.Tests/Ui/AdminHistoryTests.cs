@@ -158,6 +158,24 @@ public class AdminHistoryTests : UiContext
         Assert.Equal(["BTC", "ETH"], page.FindAll("td.funding-symbol").Select(x => x.TextContent).Order());
     }
 
+    /// <summary>
+    /// The funding the Funding page and panel show is each perpetual's newest record at or before now, dated as
+    /// that record (the shipped funding.csv runs a day past the bars, so ReplayToday moves its last lines past now).
+    /// </summary>
+    [Fact]
+    public async Task MarketInfo_FundingIsTheNewestRecordAtOrBeforeNow()
+    {
+        var email = await Server.AcceptedUser(new Random(61));
+        await Login(email, "pw-" + email);
+
+        var markets = await Services.GetRequiredService<IInstrumentEngine>().GetAllMarketInfo([]);
+
+        var now = DateTime.UtcNow;
+        var tickers = markets.Data.SelectMany(x => x.TickerInfo.Values).Where(x => x.FundingRate != null).ToList();
+        Assert.NotEmpty(tickers);
+        Assert.All(tickers, x => Assert.Equal(Server.State.Funding([x.Identifier], DateTime.MinValue, now).Select(f => (f.DateTime, f.FundingRate)).Last(), (x.DateTime, x.FundingRate)));
+    }
+
     /// <summary>The host's platform service for these tests: it keeps the messages and JS calls.</summary>
     private sealed class Platform : IPlatformService
     {
