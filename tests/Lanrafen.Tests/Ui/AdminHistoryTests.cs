@@ -12,6 +12,7 @@ using MudBlazor;
 using SeldaTia.Component.Interfaces;
 using SeldaTia.Component.Pages.Admin;
 using SeldaTia.Component.Pages.Histories;
+using SeldaTia.Component.Pages.Shared;
 
 namespace Lanrafen.Tests.Ui;
 
@@ -126,6 +127,25 @@ public class AdminHistoryTests : UiContext
         var csv = new StreamReader(((DotNetStreamReference)args[1]).Stream).ReadToEnd().Trim().Split('\n');
         Assert.Equal(13, csv.Length);
         Assert.Contains(csv, x => x.Contains("o5Sell"));
+    }
+
+    /// <summary>
+    /// The trades page redraws its PnL chart twice at once on load: one redraw's Clear awaits the
+    /// script while the other adds its line.
+    /// </summary>
+    [Fact]
+    public async Task PnlChart_ClearOutlivesALineAddedWhileItAwaitsTheScript()
+    {
+        var chart = Render<TradingViewChart>();
+        await chart.InvokeAsync(() => chart.Instance.CreateLine(new ChartHandler { DisplayName = "Cumulative" }, Array.Empty<ChartContent>()));
+        var delete = JSInterop.SetupVoid("deleteSeries", _ => true);
+        Task clear = null;
+        await chart.InvokeAsync(() => { clear = chart.Instance.Clear(); });
+
+        await chart.InvokeAsync(() => chart.Instance.CreateLine(new ChartHandler { DisplayName = "Drawdown" }, Array.Empty<ChartContent>()));
+        delete.SetVoidResult();
+
+        await clear;
     }
 
     [Fact]

@@ -380,7 +380,7 @@ public class TradesPage: ComponentBase
             AddSectionTitle(paper, 0, "Cumulative PnL");
             paper.OpenComponent<TradingViewChart>(1);
             paper.AddComponentParameter(2, "ShowLabels", false);
-            paper.AddComponentParameter(3, "Style", "width: 100%; height: 380px; margin-top: 8px; background: #0b0f14; border-radius: 4px;");
+            paper.AddComponentParameter(3, "Style", "width: 100%; height: 380px !important; margin-top: 8px; background: #0b0f14; border-radius: 4px;");
             // UpdatePnlChart depends on this reference. It stays null until the panel has
             // rendered.
             paper.AddComponentReferenceCapture(4, value => _pnlChart = (TradingViewChart)value);

@@ -374,12 +374,12 @@ namespace SeldaTia.Component.Pages.Shared
         public async Task Clear()
         {
             StartTime = DateTime.UtcNow;
-            foreach (var x in lines.Values)
+            // Loops over a copy, because another redraw may add lines while this one awaits the
+            // script, which would invalidate the enumerator of lines itself.
+            foreach (var x in lines.Values.ToList())
             {
                 await CallApi("deleteSeries", Name, x.DisplayName);
             }
-            // Cleared after the loop, because removing entries during the foreach would invalidate
-            // the enumerator.
             lines.Clear();
         }
         /// <summary>
