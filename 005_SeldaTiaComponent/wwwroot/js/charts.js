@@ -220,6 +220,11 @@
             if (c) candles.push(c);
             state.last = row;
         }
+        // The price axis shows four significant digits (at least two decimals): an expression such
+        // as AAA/BBB near 0.49 needs four decimals to tell its labels apart.
+        const size = Math.max(0, ...candles.map(c => Math.abs(c.high)));
+        const precision = size > 0 ? Math.max(2, 3 - Math.floor(Math.log10(size))) : 2;
+        state.series.applyOptions({ priceFormat: { type: 'price', precision, minMove: Math.pow(10, -precision) } });
         state.series.setData(ordered(candles));
         state.chart.timeScale().fitContent();
         state.handler.invokeMethodAsync('Subscribe', state.symbols);

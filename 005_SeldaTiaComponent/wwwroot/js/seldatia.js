@@ -226,6 +226,18 @@
         setState(id, state) { const g = grid(id); if (g && state) g.stateRestore(JSON.parse(state)); }
     };
 
+    // Cell renderers that columns name in Render (w2ui looks a render string up in w2utils.formatters):
+    // the value, a percent, as a bar or as a ring, with the value as text.
+    w2utils.formatters.progress_bar = value =>
+        `<div style="position:relative;height:14px;background:#2c303b;border-radius:3px;overflow:hidden">` +
+        `<div style="width:${value}%;height:100%;background:#1f7a3a"></div>` +
+        `<span style="position:absolute;inset:0;font-size:11px;line-height:14px;text-align:center">${value}%</span></div>`;
+    w2utils.formatters.progress_circle = value =>
+        `<svg width="14" height="14" viewBox="0 0 36 36" style="vertical-align:middle">` +
+        `<circle cx="18" cy="18" r="15.9" fill="none" stroke="#2c303b" stroke-width="5"/>` +
+        `<circle cx="18" cy="18" r="15.9" fill="none" stroke="#3dde38" stroke-width="5" stroke-dasharray="${value} 100" transform="rotate(-90 18 18)"/>` +
+        `</svg> ${value}%`;
+
     // Buttons and icons inside grid cells call this with the row's id, the grid's id and the action.
     window.handleClick = function (recid, gridId, action) {
         const handler = handlers[gridId];
