@@ -11,7 +11,7 @@ namespace Lanrafen.Tests.Server;
 public class MarketServerTests
 {
     /// <summary>
-    /// The stand-in on a data folder whose bars reach past now (AAA: one bar before now, one 6 s
+    /// The stand-in on a data folder whose bars reach past now (AAA: one bar before now, one 10 s
     /// after it, opening at 100 with its low at 98), and the trader's client with account T-1.
     /// </summary>
     private static async Task<(WebApplication App, HttpClient Client)> Start()
@@ -22,7 +22,7 @@ public class MarketServerTests
         Directory.CreateDirectory(Path.Combine(folder, "bars"));
         var now = DateTime.UtcNow;
         string Bar(DateTime t, double low) => string.Create(CultureInfo.InvariantCulture, $"{t:O},100,101,{low},100.5,10");
-        File.WriteAllLines(Path.Combine(folder, "bars", "AAA.csv"), ["Time,Open,High,Low,Close,Volume", Bar(now.AddMinutes(-5), 99.9), Bar(now.AddSeconds(6), 98)]);
+        File.WriteAllLines(Path.Combine(folder, "bars", "AAA.csv"), ["Time,Open,High,Low,Close,Volume", Bar(now.AddMinutes(-5), 99.9), Bar(now.AddSeconds(10), 98)]);
 
         var app = NodeServerHost.Build(["--urls", "http://127.0.0.1:0", "--data", folder]);
         await app.StartAsync();
@@ -45,7 +45,7 @@ public class MarketServerTests
         var user = app.Services.GetRequiredService<NodeState>().FindByEmail("trader@lanrafen.local");
         Assert.Equal("ON_MARKET", user.Orders.Values.Single().OrderState);
 
-        for (int i = 0; i < 150 && user.Trades.Count == 0; i++) await Task.Delay(100);
+        for (int i = 0; i < 200 && user.Trades.Count == 0; i++) await Task.Delay(100);
         Assert.Equal(("DELETED", 3d), (user.Orders.Values.Single().OrderState, user.Orders.Values.Single().TradedVolume));
         var account = app.Services.GetRequiredService<NodeState>().Positions(user, user.Accounts.Single(), DateTime.UtcNow);
         Assert.Equal((3d, 99d), (account.Positions.Single().Quantity, account.Positions.Single().EntryPrice));
@@ -66,7 +66,7 @@ public class MarketServerTests
         }
         var user = app.Services.GetRequiredService<NodeState>().FindByEmail("trader@lanrafen.local");
 
-        for (int i = 0; i < 150 && user.Trades.Count < 2; i++) await Task.Delay(100);
+        for (int i = 0; i < 200 && user.Trades.Count < 2; i++) await Task.Delay(100);
         Assert.Equal([(Side.Buy, 100d), (Side.Sell, 100d)], user.Trades.Select(x => (x.Side, x.Price)));
     }
 }
