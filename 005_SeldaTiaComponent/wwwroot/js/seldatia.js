@@ -232,7 +232,8 @@
     };
 
     // Cell renderers that columns name in Render (w2ui looks a render string up in w2utils.formatters):
-    // the value, a percent, as a bar or as a ring, with the value as text.
+    // the value, a percent, as a bar or as a ring, with the value as text; a signed score (z-score)
+    // as a bar from the middle, right when above zero and left when below, half the cell at 3.
     w2utils.formatters.progress_bar = value =>
         `<div style="position:relative;height:14px;background:#2c303b;border-radius:3px;overflow:hidden">` +
         `<div style="width:${value}%;height:100%;background:#1f7a3a"></div>` +
@@ -242,6 +243,12 @@
         `<circle cx="18" cy="18" r="15.9" fill="none" stroke="#2c303b" stroke-width="5"/>` +
         `<circle cx="18" cy="18" r="15.9" fill="none" stroke="#3dde38" stroke-width="5" stroke-dasharray="${value} 100" transform="rotate(-90 18 18)"/>` +
         `</svg> ${value}%`;
+    w2utils.formatters.progress_function = value => {
+        const v = Number(value) || 0, w = Math.min(Math.abs(v) / 3, 1) * 50;
+        return `<div style="position:relative;height:14px;background:#2c303b;border-radius:3px;overflow:hidden">` +
+            `<div style="position:absolute;top:0;bottom:0;${v < 0 ? 'right' : 'left'}:50%;width:${w}%;background:${v < 0 ? '#a8322d' : '#1f7a3a'}"></div>` +
+            `<span style="position:absolute;inset:0;font-size:11px;line-height:14px;text-align:center">${v.toFixed(2)}</span></div>`;
+    };
 
     // Buttons and icons inside grid cells call this with the row's id, the grid's id and the action.
     window.handleClick = function (recid, gridId, action) {

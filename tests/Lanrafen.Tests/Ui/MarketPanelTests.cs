@@ -128,6 +128,19 @@ public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
     }
 
     [Fact]
+    public async Task TradePosition_ShowsOneTotalThatFollowsAClose()
+    {
+        var user = await NewUser(91, "P-91");
+        lock (user) Server.State.Trade(user, "P-91", "AAA", Side.Buy, 105.68, 6);
+        await Panel<TradePositionPanel>();
+        await Until(() => Rows("setData").Any());
+        await Services.GetRequiredService<ISourceEngine>().ClosePositions([new PositionData { SourceName = "Paper", Symbol = "AAA" }]);
+
+        await Until(() => Rows("setSummary").LastOrDefault() is { ValueKind: JsonValueKind.Object } total && total.GetProperty("NetVolume").GetDouble() == 0);
+        Assert.DoesNotContain(Rows("setData").Concat(Rows("addData")), x => x.GetProperty("Identifier").GetString() == "Total");
+    }
+
+    [Fact]
     public async Task Orders_PlaceRefusesNoVolumeThenRestsModifiesAndCancels()
     {
         var user = await NewUser(85, "P-85");

@@ -153,6 +153,19 @@ public class ResearchTests(NodeServerFixture server) : UiContext(server)
     }
 
     [Fact]
+    public async Task KalmanBeta_ASwitchOfModeOpensTheNewModesCharts()
+    {
+        var page = await Open();
+        var tab = page.FindComponent<KFComponent>();
+        await Run(tab, m => m.Contains("Pairs AAA / BBB"));
+        var mode = tab.FindComponent<MudSelect<KalmanRunMode>>();
+        await tab.InvokeAsync(() => mode.Instance.ValueChanged.InvokeAsync(KalmanRunMode.Single));
+        await Run(tab, m => m.Contains("Single AAA"));
+
+        Assert.Equal(["kf-beta", "kf-residual", "kf-prices", "kf-innovation"], Calls("researchCharts.createChart").Select(x => (string)x.Arguments[0]));
+    }
+
+    [Fact]
     public async Task SignalLab_WeighsTheChosenInstruments()
     {
         var page = await Open();

@@ -43,8 +43,9 @@ namespace SeldaTia.Component.Pages.Shared
             __builder.AddAttribute(6, "class", "research-chart-stack");
             foreach (var panel in Model.Panels)
             {
-                // All panels share sequence 7; the loop's children are still diffed in order.
+                // All panels share sequence 7; the key makes a new panel id open a new chart.
                 __builder.OpenComponent<SeldaTia.Component.Pages.Shared.ResearchChart>(7);
+                __builder.SetKey(panel.PanelId);
                 __builder.AddComponentParameter(8, "PanelId", panel.PanelId);
                 __builder.AddComponentParameter(9, "Title", panel.Title);
                 __builder.AddComponentParameter(10, "PanelClass", GetPanelClass(panel.PanelId));

@@ -157,9 +157,8 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
             var filteredData = tradePos.Values.OrderBy(x => x.Symbol).ToList();
 
             await grid.SetData(filteredData);
-            // The total is an extra grid row added after the sorted positions, not part of
-            // tradePos.
-            await grid.AddData(new TradePositionContainer[] { GetTotal() });
+            // The total is the grid's summary row, not part of tradePos.
+            await grid.SetSummary(new TradePositionContainer[] { GetTotal() });
         }
         else
             return;
@@ -258,14 +257,14 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
         }
 
         // When an instrument appears for the first time, the whole grid is rebuilt so the new row
-        // lands in Symbol order with the total row appended last. Otherwise only the touched rows
-        // and the summary are pushed.
+        // lands in Symbol order. Otherwise only the touched rows are pushed. The summary follows
+        // either way.
         if(isAdded)
         {
             var filteredData = tradePos.Values.OrderBy(x => x.Symbol).ToList();
 
             await grid.SetData(filteredData);
-            await grid.AddData(new TradePositionContainer[] { GetTotal() });
+            await grid.SetSummary(new TradePositionContainer[] { GetTotal() });
         }
         else
         {
