@@ -19,7 +19,15 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
     // root component at its selector.
     private const string WebViewScript = """
         (function () {
-            fetch('_webview/reload', { cache: 'no-store' }).then(function (r) { if (r.ok) location.reload(); }, function () { });
+            var held;
+            function ask() {
+                held = new AbortController();
+                fetch('_webview/reload', { cache: 'no-store', signal: held.signal }).then(function (r) { if (r.ok) location.reload(); }, function () { });
+            }
+            ask();
+            // A page the browser keeps for going back must not hold its request (and a connection).
+            addEventListener('pagehide', function () { held.abort(); });
+            addEventListener('pageshow', function (e) { if (e.persisted) ask(); });
             var s = document.createElement('script');
             s.src = '_framework/blazor.server.js';
             s.setAttribute('autostart', 'false');
@@ -69,11 +77,13 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
         var script = WebViewScript.Replace("ROOTS", System.Text.Json.JsonSerializer.Serialize(
             roots.Select(r => new { selector = r.Selector, id = r.Id })));
         _app.MapGet("/_framework/blazor.webview.js", () => Results.Text(script, "text/javascript"));
-        // Held open until Reload, which answers every waiting page so it reloads itself.
+        // Held open until Reload, which answers every waiting page so it reloads itself; a stopping
+        // view answers it with a failure, which reloads nothing.
         _app.MapGet("/_webview/reload", async (HttpContext context, IHostApplicationLifetime life) =>
         {
             using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, life.ApplicationStopping);
-            await _reload.Task.WaitAsync(ended.Token);
+            try { await _reload.Task.WaitAsync(ended.Token); }
+            catch (OperationCanceledException) { return Results.StatusCode(StatusCodes.Status503ServiceUnavailable); }
             return Results.Ok();
         });
         _app.MapBlazorHub();
