@@ -300,4 +300,7 @@
         const element = document.getElementById(id);
         if (element) element.focus();
     };
+
+    // The rendered width of an element in px (the order book's table box).
+    window.elementWidth = element => element.getBoundingClientRect().width;
 })();

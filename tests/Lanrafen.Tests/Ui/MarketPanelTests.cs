@@ -114,6 +114,28 @@ public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
     }
 
     [Fact]
+    public async Task Orderbook_SizesTheDepthShadingAgainstEachSideTotal()
+    {
+        var user = await NewUser(89);
+        var container = new WebContainer();
+        container.SetItem("identifier", "CCC");
+        var panel = await Panel<OrderbookPanel>(container);
+        await Until(() => !panel.Markup.Contains("No instrument"));
+
+        await panel.InvokeAsync(panel.Instance.UpdateUI);
+        var book = Server.State.Book(user, "CCC", DateTime.UtcNow);
+        // The best level's share of its side's volume x price sets the first row's stops (the rows
+        // are read as text: they sit in no table element, so the markup's parser drops them).
+        var bid = 50 - (int)(book.BidDatas[0].Volume * book.BidDatas[0].Price / book.BidDatas.Sum(x => x.Volume * x.Price) * 50);
+        var ask = 50 + (int)(book.AskDatas[0].Volume * book.AskDatas[0].Price / book.AskDatas.Sum(x => x.Volume * x.Price) * 50);
+        panel.WaitForAssertion(() =>
+        {
+            Assert.Contains($"transparent {(double)bid:N2}%,", panel.Markup);
+            Assert.Contains($"#6a0000 {(double)ask:N2}%,", panel.Markup);
+        }, Wait);
+    }
+
+    [Fact]
     public async Task TradePosition_ValuesThePositionAtTheNewestFill()
     {
         var user = await NewUser(88, "P-88");
