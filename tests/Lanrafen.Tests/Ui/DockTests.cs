@@ -212,7 +212,8 @@ public class DockTests : UiContext
         _popovers.WaitForAssertion(() => _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Two-factor")).Click(), Wait);
         await Until(() => user.PendingSecret != null);
         var code = new Totp(Base32Encoding.ToBytes(user.PendingSecret)).ComputeTotp();
-        for (int i = 0; i < 6; i++) _dialogs.WaitForElement($"#digit{i}", Wait).Input(code[i].ToString());
+        _dialogs.WaitForElement("#digit5", Wait);
+        for (int i = 0; i < 6; i++) await _dialogs.InvokeAsync(() => _dialogs.Find($"#digit{i}").Input(code[i].ToString()));
         _dialogs.FindAll("button").Single(x => x.TextContent.Contains("Confirm 2FA")).Click();
 
         await Until(() => user.TwoFASecret != null);

@@ -72,7 +72,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
         var snackbar = Services.GetRequiredService<ISnackbar>();
         foreach (var typed in new[] { new string(code.Select(c => (char)('0' + (c - '0' + 1) % 10)).ToArray()), code })
         {
-            for (int i = 0; i < 6; i++) page.Find($"#digit{i}").Input(typed[i].ToString());
+            for (int i = 0; i < 6; i++) await page.InvokeAsync(() => page.Find($"#digit{i}").Input(typed[i].ToString()));
             page.Find("input[value='Verify Code']").Click();
             if (typed != code) await Until(() => snackbar.ShownSnackbars.Any(s => s.Message == "Wrong code" && s.Severity == Severity.Error));
         }
