@@ -156,11 +156,11 @@ public class AdminHistoryTests : UiContext
         var page = Render<LogsPage>();
 
         page.WaitForAssertion(() => Assert.True(page.FindAll("button").Any(x => x.TextContent.Trim() == "Info")), Wait);
-        page.FindAll("button").First(x => x.TextContent.Trim() == "Info").Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(x => x.TextContent.Trim() == "Info").Click());
         // A file is listed under its node by the day it was started.
         var day = Server.State.Started.ToString("dd MMM yyyy");
         page.WaitForAssertion(() => Assert.True(page.FindAll(".mud-treeview-item-content").Any(x => x.TextContent.Trim() == day)), Wait);
-        page.FindAll(".mud-treeview-item-content").First(x => x.TextContent.Trim() == day).Click();
+        await page.InvokeAsync(() => page.FindAll(".mud-treeview-item-content").First(x => x.TextContent.Trim() == day).Click());
 
         // The table is virtualized: the node's first lines are the ones shown.
         var first = Server.App.Services.GetRequiredService<NodeServer.LogStore>().Read(true)[0];

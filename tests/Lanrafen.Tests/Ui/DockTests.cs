@@ -181,7 +181,7 @@ public class DockTests : UiContext
         _dialogs.WaitForAssertion(() => _dialogs.Find("input").Change("PAPER-1"), Wait);
         _dialogs.WaitForAssertion(() => Assert.Equal("PAPER-1", _dialogs.FindComponents<MudTextField<string>>()[0].Instance.Value), Wait);
         _dialogs.FindAll("button").Single(x => x.TextContent.Contains("Save")).Click();
-        await Until(() => user.Accounts.Any(x => x.AccountNumber == "PAPER-1"));
+        await Until(() => user.Accounts.Any(x => x.AccountNumber == "PAPER-1") && user.SourceStates["Paper"].IsActive);
 
         // The active tile's menu opens the stored config.
         await ShowSources();
