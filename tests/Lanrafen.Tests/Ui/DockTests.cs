@@ -181,7 +181,7 @@ public class DockTests : UiContext
         _dialogs.WaitForAssertion(() => _dialogs.Find("input").Change("PAPER-1"), Wait);
         _dialogs.WaitForAssertion(() => Assert.Equal("PAPER-1", _dialogs.FindComponents<MudTextField<string>>()[0].Instance.Value), Wait);
         _dialogs.FindAll("button").Single(x => x.TextContent.Contains("Save")).Click();
-        await Until(() => user.Accounts.Any(x => x.AccountNumber == "PAPER-1"));
+        await Until(() => user.Accounts.Any(x => x.AccountNumber == "PAPER-1") && user.SourceStates["Paper"].IsActive);
 
         // The active tile's menu opens the stored config.
         await ShowSources();
@@ -212,7 +212,8 @@ public class DockTests : UiContext
         _popovers.WaitForAssertion(() => _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Two-factor")).Click(), Wait);
         await Until(() => user.PendingSecret != null);
         var code = new Totp(Base32Encoding.ToBytes(user.PendingSecret)).ComputeTotp();
-        for (int i = 0; i < 6; i++) _dialogs.WaitForElement($"#digit{i}", Wait).Input(code[i].ToString());
+        _dialogs.WaitForElement("#digit5", Wait);
+        for (int i = 0; i < 6; i++) await _dialogs.InvokeAsync(() => _dialogs.Find($"#digit{i}").Input(code[i].ToString()));
         _dialogs.FindAll("button").Single(x => x.TextContent.Contains("Confirm 2FA")).Click();
 
         await Until(() => user.TwoFASecret != null);
