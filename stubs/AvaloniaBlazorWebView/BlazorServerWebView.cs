@@ -27,7 +27,7 @@ internal sealed class BlazorServerWebView(string hostPage, IReadOnlyList<RootCom
             ask();
             // A page the browser keeps for going back must not hold its request (and a connection).
             addEventListener('pagehide', function () { held.abort(); });
-            addEventListener('pageshow', function (e) { if (e.persisted) ask(); });
+            addEventListener('pageshow', function (e) { if (e.persisted) location.reload(); });
             var s = document.createElement('script');
             s.src = '_framework/blazor.server.js';
             s.setAttribute('autostart', 'false');

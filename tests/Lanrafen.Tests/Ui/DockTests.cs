@@ -218,4 +218,17 @@ public class DockTests : UiContext
         await Until(() => user.TwoFASecret != null);
         _dialogs.WaitForAssertion(() => Assert.Empty(_dialogs.FindComponents<TwoFAPopup>()), Wait);
     }
+
+    [Fact]
+    public async Task DrawerLinks_LoadTheirPagesAfresh()
+    {
+        var login = await Services.GetRequiredService<IUserEngine>().Login(new LoginRequest { Email = "admin@lanrafen.local", Password = "admin-pass" });
+        Assert.True(login.Success, login.Error);
+        var menu = Render<DockNavMenu>();
+        menu.WaitForAssertion(() => Assert.Equal(7, menu.FindAll("a").Count), Wait);
+
+        // Blazor keeps in the same session (whose HttpClient leaving /app disposes) only a link that
+        // opens in its own frame: one with no target or target _self.
+        Assert.Equal(["/logout"], menu.FindAll("a").Where(a => a.GetAttribute("target") is null or "_self").Select(a => a.GetAttribute("href")));
+    }
 }
