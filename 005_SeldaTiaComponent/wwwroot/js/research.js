@@ -33,11 +33,12 @@ window.researchCharts = (function () {
         }, options || {}));
         const panel = panels[panelId] = { chart, series: {}, legend: null, tooltip: null };
 
-        // Panels of a stack follow each other's visible range and crosshair.
-        chart.timeScale().subscribeVisibleLogicalRangeChange(range => {
+        // Panels of a stack follow each other's visible times (their bar counts differ) and crosshair;
+        // a panel whose first line holds no data yet is left alone.
+        chart.timeScale().subscribeVisibleTimeRangeChange(range => {
             if (syncing || !range) return;
             syncing = true;
-            others(panelId, 'syncTime').forEach(p => p.chart.timeScale().setVisibleLogicalRange(range));
+            others(panelId, 'syncTime').filter(p => firstLine(p) && firstLine(p).data().length).forEach(p => p.chart.timeScale().setVisibleRange(range));
             syncing = false;
         });
         chart.subscribeCrosshairMove(param => {
