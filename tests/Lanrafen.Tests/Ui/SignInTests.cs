@@ -46,6 +46,18 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
     }
 
     [Fact]
+    public async Task LoginPage_SendsASignedInUserToAFreshlyLoadedAppInItsPlace()
+    {
+        Assert.True((await Services.GetRequiredService<IUserEngine>().Login(new Lanrafen.Model.Node.LoginRequest { Email = "trader@lanrafen.local", Password = "trader-pass" })).Success);
+        Render<LoginPage>();
+
+        await Until(() => Uri.EndsWith("/app"));
+        // Back must not find /login under an /app that runs in the same session (leaving it disposes its HttpClient).
+        var redirect = Services.GetRequiredService<Bunit.TestDoubles.BunitNavigationManager>().History.Single();
+        Assert.True(redirect.Options.ForceLoad && redirect.Options.ReplaceHistoryEntry);
+    }
+
+    [Fact]
     public async Task Login_ShowsTheServersErrorForAWrongPasswordAndNeedsBothFields()
     {
         var page = Render<LoginPage>();

@@ -66,7 +66,7 @@ public class AdminNavMenu : ComponentBase
     }
 
     /// <summary>
-    /// A region gives each link its own sequence space. That way the helper can reuse 0 to 3 on
+    /// A region gives each link its own sequence space. That way the helper can reuse 0 to 4 on
     /// every call, and the caller passes a distinct outer number for each link.
     /// </summary>
     private static void AddNavLink(RenderTreeBuilder builder, int sequence, string href, string icon, string title)
@@ -76,6 +76,8 @@ public class AdminNavMenu : ComponentBase
         builder.AddComponentParameter(1, "Href", href);
         builder.AddComponentParameter(2, "Icon", icon);
         builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(link => link.AddContent(0, title)));
+        // The App link loads the dock afresh: leaving /app in the session disposes its HttpClient.
+        if (href == "/app") builder.AddComponentParameter(4, "Target", "_top");
         builder.CloseComponent();
         // The region has to be closed after the component it holds, or the frames that follow
         // would land inside it.

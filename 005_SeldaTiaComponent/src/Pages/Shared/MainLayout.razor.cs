@@ -31,7 +31,7 @@ namespace SeldaTia.Component.Pages.Shared
             base.OnAfterRender(firstRender);
             if(firstRender)
             {
-                _nav.NavigateTo(Page, forceLoad:false, replace:false);
+                _nav.NavigateTo(Page, forceLoad:true, replace:true);
             }
         }
     }
