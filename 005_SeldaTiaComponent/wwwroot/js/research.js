@@ -33,12 +33,18 @@ window.researchCharts = (function () {
         }, options || {}));
         const panel = panels[panelId] = { chart, series: {}, legend: null, tooltip: null };
 
-        // Panels of a stack follow each other's visible times (their bar counts differ) and crosshair;
-        // a panel whose first line holds no data yet is left alone.
-        chart.timeScale().subscribeVisibleTimeRangeChange(range => {
-            if (syncing || !range) return;
+        // Panels of a stack follow each other's visible bars, shifted by the difference of their bar
+        // indexes at this panel's last data time (their bar counts differ), and crosshair; a panel
+        // whose first line holds no data yet is left alone.
+        chart.timeScale().subscribeVisibleLogicalRangeChange(range => {
+            const data = firstLine(panel) ? firstLine(panel).data() : [];
+            if (syncing || !range || !data.length) return;
+            const time = data[data.length - 1].time, index = chart.timeScale().timeToIndex(time, true);
             syncing = true;
-            others(panelId, 'syncTime').filter(p => firstLine(p) && firstLine(p).data().length).forEach(p => p.chart.timeScale().setVisibleRange(range));
+            others(panelId, 'syncTime').filter(p => firstLine(p) && firstLine(p).data().length).forEach(p => {
+                const shift = p.chart.timeScale().timeToIndex(time, true) - index;
+                p.chart.timeScale().setVisibleLogicalRange({ from: range.from + shift, to: range.to + shift });
+            });
             syncing = false;
         });
         chart.subscribeCrosshairMove(param => {
