@@ -221,7 +221,7 @@ public partial class NodeState
         {
             if (!user.Strategies.TryGetValue(id ?? "", out var strategy)) return null;
             var config = strategy.Config;
-            var positions = StrategyPositions(user, strategy, now);
+            var positions = Members(config).Where(user.Strategies.ContainsKey).SelectMany(x => StrategyPositions(user, user.Strategies[x], now)).ToList();
             var leg = config.Legs.FirstOrDefault();
             var quote = leg == null ? null : Row(leg.Identifier, now);
             double Parameter(string key) => config.Parameters.FirstOrDefault(x => x.Key == key)?.DoubleData ?? 0;

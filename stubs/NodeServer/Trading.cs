@@ -127,7 +127,7 @@ public partial class NodeState
     {
         double At(double price) => day.Where(x => x.Low <= price && price <= x.High)
             .Sum(x => x.Volume / (Math.Floor((x.High - x.Low) / tick) + 1));
-        double Round(double v) => volumeTick > 0 ? Math.Max(volumeTick, Math.Round(v / volumeTick) * volumeTick) : v;
+        double Round(double v) => volumeTick > 0 ? Math.Max(volumeTick, Math.Round(Math.Round(v / volumeTick) * volumeTick, Digits(volumeTick))) : v;
         var digits = Digits(tick);
         return (Enumerable.Range(0, levels).Select(i => Math.Round(bid - i * tick, digits)).Select(p => new Amount(p, Round(At(p)))).ToList(),
             Enumerable.Range(0, levels).Select(i => Math.Round(ask + i * tick, digits)).Select(p => new Amount(p, Round(At(p)))).ToList());

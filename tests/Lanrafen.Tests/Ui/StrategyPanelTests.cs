@@ -125,6 +125,12 @@ public class StrategyPanelTests(NodeServerFixture server) : PanelContext(server)
         Assert.Equal(["Portfolio", "Alpha Portfolio", "Alpha", "AAA", "Beta", "CCC"], labels);
         Assert.Equal(tree.SubPnls.Values.SelectMany(x => x.SubPnls.Values).Select(x => Math.Round(x.Market, 2)), [values[3], values[5]]);
         Assert.All(values.Skip(3), x => Assert.NotEqual(0, x));
+
+        // The strategy list ("Show All Strategy") gives a portfolio its members' positions and profits.
+        var listed = (await Engine.ListStrategy()).Data.ToDictionary(x => x.Name);
+        Assert.Equal(listed["Alpha"].Position + listed["Beta"].Position, listed["Alpha Portfolio"].Position);
+        Assert.Equal(listed["Alpha"].Profit + listed["Beta"].Profit, listed["Alpha Portfolio"].Profit, 6);
+        Assert.NotEqual(0, listed["Alpha Portfolio"].Position);
     }
 
     [Fact]
