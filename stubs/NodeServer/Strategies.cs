@@ -161,14 +161,17 @@ public partial class NodeState
         return positions;
     }
 
+    /// <summary>The positions of a portfolio's members, else the strategy's own.</summary>
+    private IEnumerable<PositionData> MemberPositions(NodeUser user, StrategyConfig config, DateTime now) =>
+        Members(config).Where(user.Strategies.ContainsKey).SelectMany(x => StrategyPositions(user, user.Strategies[x], now));
+
     /// <summary>The head row (Id = StrategyId = the strategy's id) and one row a member strategy and instrument.</summary>
     public PositionData[] PositionRows(NodeUser user, string id, DateTime now)
     {
         lock (user)
         {
             if (!user.Strategies.TryGetValue(id ?? "", out var strategy)) return [];
-            var legs = Members(strategy.Config).Where(user.Strategies.ContainsKey)
-                .SelectMany(x => StrategyPositions(user, user.Strategies[x], now)).ToArray();
+            var legs = MemberPositions(user, strategy.Config, now).ToArray();
             foreach (var leg in legs) leg.StrategyId = id;
             return [new PositionData
             {
@@ -221,7 +224,7 @@ public partial class NodeState
         {
             if (!user.Strategies.TryGetValue(id ?? "", out var strategy)) return null;
             var config = strategy.Config;
-            var positions = Members(config).Where(user.Strategies.ContainsKey).SelectMany(x => StrategyPositions(user, user.Strategies[x], now)).ToList();
+            var positions = MemberPositions(user, config, now).ToList();
             var leg = config.Legs.FirstOrDefault();
             var quote = leg == null ? null : Row(leg.Identifier, now);
             double Parameter(string key) => config.Parameters.FirstOrDefault(x => x.Key == key)?.DoubleData ?? 0;
