@@ -86,7 +86,7 @@ public partial class NodeState
         return bars.Where(x => x.DateTime.Date == last.DateTime.Date && x.DateTime <= last.DateTime).ToList();
     }
 
-    private static int Digits(double tick) => tick <= 0 ? 0 : Math.Max(0, (int)Math.Ceiling(-Math.Log10(tick) - 1e-9));
+    public static int Digits(double tick) => tick <= 0 ? 0 : Math.Max(0, (int)Math.Ceiling(-Math.Log10(tick) - 1e-9));
 
     private static (double Bid, double Ask) Spread(double close, double tick)
     {

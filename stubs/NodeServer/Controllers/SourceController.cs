@@ -101,7 +101,8 @@ public class SourceController(NodeState state, IHubContext<NodeHub> hub) : NodeC
 
     /// <summary>
     /// Trades the given positions out at the instrument's quote (positions are computed from the
-    /// caller's trades); the trades are pushed to the caller's connections as OnTradeOrderData.
+    /// caller's trades), under the strategy name of the position's latest trade; the trades are
+    /// pushed to the caller's connections as OnTradeOrderData.
     /// </summary>
     [HttpPost]
     public async Task<ActionResponse<bool>> ClosePositions([FromBody] PositionData[] positions)
@@ -116,8 +117,10 @@ public class SourceController(NodeState state, IHubContext<NodeHub> hub) : NodeC
                     positions.Any(x => x.SourceName == account.SourceName && x.Symbol == p.Symbol && (x.AccountNo == null || x.AccountNo == account.AccountNumber))))
                 {
                     var row = State.Row(p.Identifier, now);
+                    var traded = user.Trades.Where(x => x.AccountNo == account.AccountNumber && x.SourceName == account.SourceName && x.Identifier == p.Identifier)
+                        .MaxBy(x => x.CreatedOn);
                     trades.Add(State.Trade(user, account.AccountNumber, p.Identifier, p.Quantity > 0 ? Side.Sell : Side.Buy,
-                        p.Quantity > 0 ? row.BidPrice : row.AskPrice, Math.Abs(p.Quantity)));
+                        p.Quantity > 0 ? row.BidPrice : row.AskPrice, Math.Abs(p.Quantity), new OrderData { StrategyName = traded?.StrategyName }));
                 }
         }
         if (trades.Count > 0) await MarketPusher.Push(State, hub, user, "OnTradeOrderData", trades.ToArray());

@@ -129,6 +129,23 @@ public class AdminHistoryTests : UiContext
         Assert.Contains(csv, x => x.Contains("o5Sell"));
     }
 
+    [Fact]
+    public async Task TradesPage_NetsAClosePositionAgainstThePositionItCloses()
+    {
+        var email = await Server.AcceptedUser(new Random(46));
+        await Login(email, "pw-" + email);
+        var sources = Services.GetRequiredService<ISourceEngine>();
+        await sources.AddUpdateConfig(new SourceConfig { SourceName = "Paper", Username = "P-46" });
+        var user = Server.State.FindByEmail(email);
+        lock (user) Server.State.Trade(user, "P-46", "BBB", Side.Buy, 200, 6, new OrderData { StrategyName = "OrdersPanel" });
+        await sources.ClosePositions([new PositionData { SourceName = "Paper", Symbol = "BBB" }]);
+
+        var page = Render<TradesPage>();
+
+        var expected = Math.Round(6 * (user.Trades.Last().Price - 200)).ToString("0.##");
+        page.WaitForAssertion(() => Assert.Equal(expected, page.FindAll("span, p").First(x => x.TextContent.Trim() == "Total PnL").NextElementSibling.TextContent.Trim()), Wait);
+    }
+
     /// <summary>
     /// The trades page redraws its PnL chart twice at once on load: one redraw's Clear awaits the
     /// script while the other adds its line.
