@@ -143,7 +143,7 @@ public partial class NodeState
                     realized += Math.Min(Math.Abs(signed), Math.Abs(quantity)) * (trade.Price - average) * Math.Sign(quantity);
                     if (Math.Abs(signed) > Math.Abs(quantity)) average = trade.Price;
                 }
-                quantity += signed;
+                quantity = RoundVolume(trades.Key, quantity + signed);
                 if (quantity == 0) average = 0;
             }
             var last = (Bars(trades.Key).LastOrDefault(x => x.DateTime <= now) ?? Bars(trades.Key).FirstOrDefault())?.Close ?? average;

@@ -86,7 +86,11 @@ public partial class NodeState
         return bars.Where(x => x.DateTime.Date == last.DateTime.Date && x.DateTime <= last.DateTime).ToList();
     }
 
-    public static int Digits(double tick) => tick <= 0 ? 0 : Math.Max(0, (int)Math.Ceiling(-Math.Log10(tick) - 1e-9));
+    private static int Digits(double tick) => tick <= 0 ? 0 : Math.Max(0, (int)Math.Ceiling(-Math.Log10(tick) - 1e-9));
+
+    /// <summary>A volume rounded to the digits of the instrument's volume tick, unrounded when it has none.</summary>
+    public double RoundVolume(string identifier, double volume) =>
+        Instrument(identifier)?.VolumeTick is > 0 and var tick ? Math.Round(volume, Digits(tick)) : volume;
 
     private static (double Bid, double Ask) Spread(double close, double tick)
     {
@@ -254,7 +258,7 @@ public partial class NodeState
                     realized += Math.Min(Math.Abs(signed), Math.Abs(quantity)) * (trade.Price - average) * Math.Sign(quantity);
                     if (Math.Abs(signed) > Math.Abs(quantity)) average = trade.Price;
                 }
-                quantity += signed;
+                quantity = RoundVolume(trades.Key, quantity + signed);
                 if (quantity == 0) average = 0;
             }
             var last = Row(trades.Key, now)?.LastPrice ?? average;

@@ -84,7 +84,7 @@ public partial class HistoryController : NodeController
         Reference = x.Reference, StrategyName = x.StrategyName, StrategyReference = x.StrategyReference, SourceName = x.SourceName,
         Side = x.Side, Liquidity = x.Liquidity, OpenPrice = x.OpenPrice, LastModifiedPrice = x.Price, TradePrice = x.Price,
         TradeVolume = x.Volume, OpenVolume = x.TotalVolume, HighestPrice = Math.Max(x.OpenPrice, x.Price), LowestPrice = Math.Min(x.OpenPrice, x.Price),
-        Slippage = Math.Round((x.OpenPrice - x.Price) * x.Volume * (x.Side == Side.Buy ? 1 : -1), 2), OneMinFill = true, TenMinFill = true,
+        Slippage = Math.Round((x.Side == Side.Buy ? x.OpenPrice - x.Price : x.Price - x.OpenPrice) * x.Volume, 2), OneMinFill = true, TenMinFill = true,
     };
 
     private static string Field(object value) => value switch

@@ -125,7 +125,7 @@ public class StrategyController(NodeState state, IHubContext<NodeHub> hub) : Nod
         {
             if (!Caller.Strategies.TryGetValue(request.StrategyId ?? "", out var strategy)) return new("No such strategy");
             var current = State.StrategyPositions(Caller, strategy, DateTime.UtcNow).FirstOrDefault(x => x.Identifier == request.Identifier);
-            var change = request.Volume - (current?.Quantity ?? 0);
+            var change = State.RoundVolume(request.Identifier, request.Volume - (current?.Quantity ?? 0));
             var config = State.Instrument(request.Identifier);
             if (change == 0 || config == null) return new("Nothing to change");
             var account = current?.AccountNo ?? strategy.Config.Legs.FirstOrDefault(x => x.Identifier == request.Identifier)?.AccountNumber
@@ -133,7 +133,7 @@ public class StrategyController(NodeState state, IHubContext<NodeHub> hub) : Nod
             order = new OrderData
             {
                 Identifier = request.Identifier, AccountNo = account, Side = change > 0 ? Side.Buy : Side.Sell, Price = request.Price,
-                Volume = config.VolumeTick > 0 ? Math.Round(Math.Abs(change), NodeState.Digits(config.VolumeTick)) : Math.Abs(change),
+                Volume = Math.Abs(change),
                 StrategyName = request.PlaceUnderStrategy || request.IsBookKeeping ? strategy.Config.Name : null, OrderType = "Limit",
             };
             if (request.IsBookKeeping)
