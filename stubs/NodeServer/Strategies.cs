@@ -132,20 +132,7 @@ public partial class NodeState
         foreach (var trades in user.Trades.Where(x => (x.StrategyName == config.Name || x.StrategyName == config.Id)
             && x.CreatedOn >= strategy.ResetOn && x.CreatedOn <= now).GroupBy(x => x.Identifier))
         {
-            double quantity = 0, average = 0, realized = 0;
-            foreach (var trade in trades.OrderBy(x => x.CreatedOn))
-            {
-                var signed = trade.Side == Side.Buy ? trade.Volume : -trade.Volume;
-                if (quantity == 0 || Math.Sign(signed) == Math.Sign(quantity))
-                    average = (average * Math.Abs(quantity) + trade.Price * Math.Abs(signed)) / (Math.Abs(quantity) + Math.Abs(signed));
-                else
-                {
-                    realized += Math.Min(Math.Abs(signed), Math.Abs(quantity)) * (trade.Price - average) * Math.Sign(quantity);
-                    if (Math.Abs(signed) > Math.Abs(quantity)) average = trade.Price;
-                }
-                quantity = RoundVolume(trades.Key, quantity + signed);
-                if (quantity == 0) average = 0;
-            }
+            var (quantity, average, realized) = AverageCost(trades);
             var last = (Bars(trades.Key).LastOrDefault(x => x.DateTime <= now) ?? Bars(trades.Key).FirstOrDefault())?.Close ?? average;
             var unrealized = quantity * (last - average);
             positions.Add(new PositionData

@@ -238,6 +238,30 @@ public partial class NodeState
     }
 
     /// <summary>
+    /// An instrument's position from its trades in time order, at average cost: a trade against the
+    /// position realizes (price - average) on the closed part; the quantity is rounded to the volume
+    /// tick's digits at each step.
+    /// </summary>
+    private (double Quantity, double Average, double Realized) AverageCost(IGrouping<string, TradeOrderData> trades)
+    {
+        double quantity = 0, average = 0, realized = 0;
+        foreach (var trade in trades.OrderBy(x => x.CreatedOn))
+        {
+            var signed = trade.Side == Side.Buy ? trade.Volume : -trade.Volume;
+            if (quantity == 0 || Math.Sign(signed) == Math.Sign(quantity))
+                average = (average * Math.Abs(quantity) + trade.Price * Math.Abs(signed)) / (Math.Abs(quantity) + Math.Abs(signed));
+            else
+            {
+                realized += Math.Min(Math.Abs(signed), Math.Abs(quantity)) * (trade.Price - average) * Math.Sign(quantity);
+                if (Math.Abs(signed) > Math.Abs(quantity)) average = trade.Price;
+            }
+            quantity = RoundVolume(trades.Key, quantity + signed);
+            if (quantity == 0) average = 0;
+        }
+        return (quantity, average, realized);
+    }
+
+    /// <summary>
     /// The account's positions and figures from the user's trades on it, at average cost: a trade
     /// against the position realizes (price - average) on the closed part; the rest is valued at
     /// the instrument's last price.
@@ -247,20 +271,7 @@ public partial class NodeState
         List<PositionData> positions = [];
         foreach (var trades in user.Trades.Where(x => x.AccountNo == account.AccountNumber && x.SourceName == account.SourceName).GroupBy(x => x.Identifier))
         {
-            double quantity = 0, average = 0, realized = 0;
-            foreach (var trade in trades.OrderBy(x => x.CreatedOn))
-            {
-                var signed = trade.Side == Side.Buy ? trade.Volume : -trade.Volume;
-                if (quantity == 0 || Math.Sign(signed) == Math.Sign(quantity))
-                    average = (average * Math.Abs(quantity) + trade.Price * Math.Abs(signed)) / (Math.Abs(quantity) + Math.Abs(signed));
-                else
-                {
-                    realized += Math.Min(Math.Abs(signed), Math.Abs(quantity)) * (trade.Price - average) * Math.Sign(quantity);
-                    if (Math.Abs(signed) > Math.Abs(quantity)) average = trade.Price;
-                }
-                quantity = RoundVolume(trades.Key, quantity + signed);
-                if (quantity == 0) average = 0;
-            }
+            var (quantity, average, realized) = AverageCost(trades);
             var last = Row(trades.Key, now)?.LastPrice ?? average;
             var unrealized = quantity * (last - average);
             positions.Add(new PositionData

@@ -132,8 +132,7 @@ public class StrategyController(NodeState state, IHubContext<NodeHub> hub) : Nod
                 ?? Caller.Accounts.FirstOrDefault(x => x.SourceName == config.SourceName)?.AccountNumber;
             order = new OrderData
             {
-                Identifier = request.Identifier, AccountNo = account, Side = change > 0 ? Side.Buy : Side.Sell, Price = request.Price,
-                Volume = Math.Abs(change),
+                Identifier = request.Identifier, AccountNo = account, Side = change > 0 ? Side.Buy : Side.Sell, Price = request.Price, Volume = Math.Abs(change),
                 StrategyName = request.PlaceUnderStrategy || request.IsBookKeeping ? strategy.Config.Name : null, OrderType = "Limit",
             };
             if (request.IsBookKeeping)
