@@ -233,6 +233,10 @@ public class AlphaDualEngine
             SellState.StrategyReference = EntryOrderRef;
             BuyState = null;
         }
+        else
+        {
+            BuyState = SellState = null;
+        }
 
         // With TradeTurn N > 1, while the level count is not a multiple of N, the last level's
         // entry is re-posted if no entry is pending and Max still allows it; for example, N = 2
