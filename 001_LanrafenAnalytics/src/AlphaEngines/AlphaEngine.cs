@@ -168,7 +168,7 @@ public abstract class AlphaEngine
         return new StrategySaveState()
         {
             CurrentPnl = CurrentPnl,
-            Positions = Positions,
+            Positions = Positions.ToList(),
             Side = Config.Side,
         };
     }
