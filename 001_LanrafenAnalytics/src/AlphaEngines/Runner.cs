@@ -32,7 +32,7 @@ public class Runner
     }
 
     /// <summary>
-    /// initialized is not cleared here.
+    /// initialized is cleared here.
     /// </summary>
     public void Reset()
     {
@@ -41,6 +41,7 @@ public class Runner
         expectedDcLevel = 0;
         expectedOsLevel = 0;
         mode = 1;
+        initialized = false;
     }
     public int Run(double bid, double ask)
     {
