@@ -105,10 +105,10 @@ namespace Lanrafen.Analytics.Helpers
                     break;
             }
 
-            // Takes the first bucket in list order at or before startTime. Any other noOfDays
+            // Takes the last bucket in list order at or before startTime. Any other noOfDays
             // value keeps today's date. Return is the percent change to the last close, e.g. 100
             // to 110 gives 10.
-            var bucketSt = buckets.FirstOrDefault(x => x.DateTime <= startTime);
+            var bucketSt = buckets.LastOrDefault(x => x.DateTime <= startTime);
             var bucketEd = buckets.LastOrDefault();
             if (bucketSt != null && bucketEd != null)
             {
@@ -204,10 +204,10 @@ namespace Lanrafen.Analytics.Helpers
 
         public static double CalculateRSI(double[] prices, int period)
         {
-            // Only the first period + 1 prices are read, counted from the start of the array.
+            // Only the last period + 1 prices are read, counted back from the end of the array.
             if (prices.Length < period + 1) return 50;
             double gain = 0, loss = 0;
-            for (int i = 1; i <= period; i++)
+            for (int i = prices.Length - period; i < prices.Length; i++)
             {
                 var diff = prices[i] - prices[i - 1];
                 if (diff > 0) gain += diff; else loss -= diff;
@@ -224,8 +224,12 @@ namespace Lanrafen.Analytics.Helpers
             var fastEMA = CalculateEMA(prices, fastPeriod);
             var slowEMA = CalculateEMA(prices, slowPeriod);
             var macd = fastEMA - slowEMA;
-            // The signal is an EMA over the last slowPeriod prices.
-            var signal = CalculateEMA(prices.Skip(prices.Length - slowPeriod).ToArray(), signalPeriod);
+            // The signal is an EMA over the MACD values from the slowPeriod-th price onward.
+            var start = Math.Max(1, Math.Min(slowPeriod, prices.Length));
+            var macdSeries = Enumerable.Range(start, prices.Length - start + 1)
+                .Select(n => CalculateEMA(prices[..n], fastPeriod) - CalculateEMA(prices[..n], slowPeriod))
+                .ToArray();
+            var signal = CalculateEMA(macdSeries, signalPeriod);
             return (macd, signal, macd - signal);
         }
 
