@@ -21,7 +21,7 @@ namespace Lanrafen.Analytics.IntegrationEngines
             // One extra column for the intercept; for p = 2 each row is [1, x(t-1), x(t-2)].
             var matrixSize = p + 1; // Adjusting for AR(p) plus the constant term
 
-            if (n <= p)
+            if (n <= 2 * p)
             {
                 throw new ArgumentException("Not enough data points to estimate ARIMA coefficients");
             }
