@@ -136,14 +136,15 @@ namespace Lanrafen.Analytics.IntegrationEngines
 
         private List<double> MedianTimeSeries(List<List<double>> clusterMembers)
         {
-            // Get the number of time steps (assuming all time series are the same length)
-            int numTimeSteps = clusterMembers[0].Count;
+            // Get the number of time steps (the longest member; shorter series count only where they have values)
+            int numTimeSteps = clusterMembers.Max(ts => ts.Count);
             List<double> medianSeries = new List<double>(numTimeSteps);
 
             // Compute the median at each time step
             for (int t = 0; t < numTimeSteps; t++)
             {
                 var sortedValues = clusterMembers
+                    .Where(ts => t < ts.Count)
                     .Select(ts => ts[t])
                     .OrderBy(x => x)
                     .ToList();
