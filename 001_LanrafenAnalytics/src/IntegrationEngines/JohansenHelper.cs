@@ -275,7 +275,7 @@ public static class JohansenHelper
 
         // Drops the last lags rows and then the first row so lagged levels line up one-for-one
         // with the differenced rows kept in y1.
-        var laggedLevels = endog.SubMatrix(0, endog.RowCount - lags, 0, endog.ColumnCount);
+        var laggedLevels = Detrend(endog, detOrder).SubMatrix(0, endog.RowCount - lags, 0, endog.ColumnCount);
         laggedLevels = laggedLevels.SubMatrix(1, laggedLevels.RowCount - 1, 0, laggedLevels.ColumnCount);
 
         var y2 = Residualize(Detrend(laggedLevels, detOrder > -1 ? 0 : detOrder), x);
