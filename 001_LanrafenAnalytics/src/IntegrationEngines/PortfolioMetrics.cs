@@ -154,6 +154,10 @@ public class PortfolioMetrics
     private void CalculateOrderMetrics()
     {
         // Initialize to safe defaults
+        AvgSlippage = 0;
+        TotalSlippageTrade = 0;
+        OneMinFillTraded = 0;
+        TenMinFillTraded = 0;
         MedianSlippage = 0;
         P95Slippage = 0;
         WorstSlippage = 0;
@@ -372,6 +376,7 @@ public class PortfolioMetrics
 
         bool inDrawdown = false;
         double currentDD = 0;
+        double worstPeak = 0;
 
         foreach (var point in ordered)
         {
@@ -407,7 +412,11 @@ public class PortfolioMetrics
 
                 // MaxDrawdown is the raw worst depth. It is rounded only after the percentage
                 // below has used it.
-                if (dd > MaxDrawdown) MaxDrawdown = dd;
+                if (dd > MaxDrawdown)
+                {
+                    MaxDrawdown = dd;
+                    worstPeak = peak;
+                }
             }
         }
 
@@ -419,9 +428,9 @@ public class PortfolioMetrics
         AvgRecoveryTime = recoveryTimes.Count > 0 ? Math.Round(recoveryTimes.Average(), 2) : 0;
         WorstRecoveryTime = recoveryTimes.Count > 0 ? Math.Round(recoveryTimes.Max(), 2) : 0;
 
-        // The percentage uses the final all-time peak, not the peak at the worst point, and stays
+        // The percentage uses the peak the worst drawdown fell from, and stays
         // 0 when that peak is not positive.
-        DrawDown = peak > 0 ? Math.Round(MaxDrawdown / peak * 100, 2) : 0;
+        DrawDown = worstPeak > 0 ? Math.Round(MaxDrawdown / worstPeak * 100, 2) : 0;
         MaxDrawdown = Math.Round(MaxDrawdown, 2);
     }
 

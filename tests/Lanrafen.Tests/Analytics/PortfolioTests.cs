@@ -37,6 +37,16 @@ public class PortfolioTests
         Assert.Equal(MetricsType.Strategy, metrics.MetricsType);
         Assert.Equal(Enumerable.Range(0, 40).Where(i => i % 2 == 1).Sum(Gain), metrics.StrategyPnl["odd"], 6);
         Assert.False(metrics.StrategyPnl.ContainsKey("even"));
+
+        // The drawdown percentage is taken from the peak it fell from: round trips of 10, -8 and 100
+        // fall 8 from 10, not from the final 102.
+        metrics.Init([.. new[] { (100.0, 110.0), (110.0, 102.0), (100.0, 200.0) }.SelectMany((trip, i) => new[] { trip.Item1, trip.Item2 }.Select((price, o) => new TradeInformation
+        {
+            Symbol = "A", Identifier = "A", StrategyName = "even", Reference = $"{i}-{o}", Side = o == 0 ? Side.Buy : Side.Sell,
+            TradePrice = price, TradeVolume = 1, TradeTime = Series.Start.AddHours(2 * i + o), Liquidity = "maker",
+        }))]);
+        metrics.ComputeMetrics(null);
+        Assert.Equal((8, 80), (metrics.MaxDrawdown, metrics.DrawDown));
     }
 
     [Fact]
