@@ -137,7 +137,7 @@ public sealed class SpreadOuModel
     /// </summary>
     public double ExpectedValue(double currentSpread, double horizon)
     {
-        if (horizon <= 0 || Kappa <= 0) return currentSpread;
+        if (horizon <= 0 || !(Kappa > 0)) return currentSpread;
         return Mu + (currentSpread - Mu) * Math.Exp(-Kappa * horizon);
     }
 
