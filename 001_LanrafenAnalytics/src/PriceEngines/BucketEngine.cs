@@ -133,7 +133,7 @@ public class BucketEngine (int sec)
 
             if (span.TotalSeconds > 0)
             {
-                LastTime = _currentTime;
+                LastTime = _currentTime.AddSeconds(-Duration);
                 Average = _total / _points;
 
                 High = _tempHigh;
