@@ -77,9 +77,9 @@ namespace Lanrafen.Analytics.PriceEngines;
                     sPos = Math.Max(0, sPos + delta);
                     sNeg = Math.Min(0, sNeg + delta);
 
-                    // Return i runs from bar i to bar i+1, yet the close shown is from bar i while
-                    // the time is from bar i+1.
-                    var content = new ChartContent("Return", buckets[i].Close, buckets[i+1].DateTime);
+                    // Return i runs from bar i to bar i+1, so the close and the time shown are
+                    // both from bar i+1.
+                    var content = new ChartContent("Return", buckets[i+1].Close, buckets[i+1].DateTime);
                     if (sPos > threshold)
                     {
                         content.Marker = new ChartMarker()

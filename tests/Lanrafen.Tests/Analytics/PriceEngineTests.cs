@@ -51,7 +51,10 @@ public class PriceEngineTests
 
         Assert.Equal(Side.Buy, CusumEngine.CalculateSignal(up, 1, 0));
         Assert.Equal(Side.Sell, CusumEngine.CalculateSignal(down, 1, 0));
-        Assert.NotEmpty(CusumEngine.CalculateCuSum([.. up], 10, 1, 0));
+        // Each point shows the close of the bar whose time it carries.
+        var points = CusumEngine.CalculateCuSum([.. up], 10, 1, 0);
+        Assert.NotEmpty(points);
+        Assert.All(points, x => Assert.Equal(Math.Round(up.Single(b => b.DateTime == x.Id).Close, 7), x.Value));
     }
 
     [Fact]
