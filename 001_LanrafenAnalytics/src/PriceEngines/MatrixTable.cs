@@ -1,3 +1,4 @@
+using System.Globalization;
 using Lanrafen.Model.App;
 using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
@@ -177,36 +178,33 @@ namespace Lanrafen.Analytics.PriceEngines
         {
             Columns = [];
             Rows = [];
+            var clones = new Dictionary<Bucket, Bucket>(ReferenceEqualityComparer.Instance);
             foreach (var matrixColumn in matrixTable.Columns)
             {
-                var value = matrixColumn.Value.Select(x => x.Clone()).ToList();
+                var value = matrixColumn.Value.Select(x => clones.TryGetValue(x, out var c) ? c : clones[x] = x.Clone()).ToList();
                 Columns.Add(matrixColumn.Key, value);
             }
             foreach (var row in matrixTable.Rows)
             {
-                Rows.Add(row.Select(x => x.Clone()).ToArray());
+                Rows.Add(row.Select(x => clones.TryGetValue(x, out var c) ? c : clones[x] = x.Clone()).ToArray());
             }
         }
 
         public IEnumerable<string> CreateCloseCSV(IEnumerable<InstrumentConfig> configs)
         {
             var columns = new List<string>() { "DateTime" };
-            // Columns without a config are left out of the header but their closes still appear in
-            // each row, which shifts values under the wrong names.
+            // Columns without a config use their identifier in the header so values stay aligned.
             foreach (var col in Columns.Keys)
             {
                 var instrument = configs.FirstOrDefault(x => x.Identifier == col);
-                if (instrument != null)
-                {
-                    columns.Add(instrument.Symbol);
-                }
+                columns.Add(instrument != null ? instrument.Symbol : col);
             }
             yield return string.Join(',', columns);
             foreach (var buckets in Rows)
             {
                 // Date and time use the current culture, so the text depends on locale.
                 var prefix = $"{buckets[0].DateTime.ToShortDateString()} {buckets[0].DateTime.ToLongTimeString()}";
-                yield return $"{prefix},{string.Join(',', buckets.Select(x => x.Close.ToString("0.#####")))}";
+                yield return $"{prefix},{string.Join(',', buckets.Select(x => x.Close.ToString("0.#####", CultureInfo.InvariantCulture)))}";
             }
         }
 
@@ -219,7 +217,7 @@ namespace Lanrafen.Analytics.PriceEngines
                 var prefix = $"{buckets[0].DateTime.ToShortDateString()} {buckets[0].DateTime.ToLongTimeString()}";
                 foreach (var bck in buckets)
                 {
-                    yield return string.Join(',', [prefix, bck.Symbol, bck.Open, bck.High, bck.Low, bck.Close]);
+                    yield return string.Join(',', [prefix, bck.Symbol, bck.Open.ToString(CultureInfo.InvariantCulture), bck.High.ToString(CultureInfo.InvariantCulture), bck.Low.ToString(CultureInfo.InvariantCulture), bck.Close.ToString(CultureInfo.InvariantCulture)]);
                 }
             }
         }
