@@ -147,8 +147,14 @@ namespace Lanrafen.Analytics.PriceEngines
 				totalVolume = totalBidsVolume + totalAsksVolume;
 				if (totalVolume > 0)
 				{
-					// Falls back to the best prices weighted by the summed volumes.
-					microPrice = (minimumTopBid * totalAsksVolume + maximumTopAsk * totalBidsVolume) / totalVolume;
+					// Falls back to the best prices weighted by the summed volumes, or to the
+					// best price of the only side that has levels.
+					if (bestTopBids.Length == 0)
+						microPrice = maximumTopAsk;
+					else if (bestTopAsks.Length == 0)
+						microPrice = minimumTopBid;
+					else
+						microPrice = (minimumTopBid * totalAsksVolume + maximumTopAsk * totalBidsVolume) / totalVolume;
 				}
 				else
 				{
