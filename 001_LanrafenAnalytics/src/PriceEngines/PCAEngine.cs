@@ -231,6 +231,14 @@ namespace Lanrafen.Analytics.PriceEngines
 
 			// Transform data to principal components
 			var transformedData = priceDataMatrix * eigenVectors;
+			// Cumulate each component's projected returns into a level series for the Hurst estimate.
+			for (int i = 1; i < transformedData.RowCount; i++)
+			{
+				for (int j = 0; j < transformedData.ColumnCount; j++)
+				{
+					transformedData[i, j] += transformedData[i - 1, j];
+				}
+			}
 
 			//Select mean reverting components
 			var selectedComponents = pcaEngine.SelectMeanRevertingComponents(transformedData, hurstThreshold);
