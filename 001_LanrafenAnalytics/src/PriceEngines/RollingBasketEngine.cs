@@ -188,8 +188,18 @@ public static class RollingBasketEngine
     {
         var returns = CalculateReturns(table);
         var signals = CalculateSignal(returns, period);
+        var shiftedSignals = new List<DataArray>();
+
+        foreach (var s in signals)
+        {
+            var idx = returns.FindIndex(x => x.Date == s.Date) + shift;
+            if (idx >= 0 && idx < returns.Count)
+            {
+                shiftedSignals.Add(new DataArray(returns[idx].Date, s.Datas));
+            }
+        }
                 
-        return CalculatePnls(table, signals);
+        return CalculatePnls(table, shiftedSignals);
     }
 
     /// <summary>
@@ -239,7 +249,7 @@ public static class RollingBasketEngine
                 var volume = Math.Abs(quantityChange);
 
                 // Rebalances worth under 10 in notional are skipped.
-                if (volume * bucket.Close < 10)
+                if (!(volume * bucket.Close >= 10))
                 {
                     continue;
                 }
