@@ -122,11 +122,11 @@ public static class SkewEngine
 
         for (int i = 0; i < nDepths; i++)
         {
-            var minBid = startAsk * (1 - depths[i]);
-            var maxAsk = startBid * (1 + depths[i]);
+            var minBid = startBid * (1 - depths[i]);
+            var maxAsk = startAsk * (1 + depths[i]);
 
-            var nAskOrdersWithinDepth = askPriceArr.Count(p => p >= minBid);
-            var nBidOrdersWithinDepth = bidPriceArr.Count(p => p <= maxAsk);
+            var nAskOrdersWithinDepth = askPriceArr.Count(p => p <= maxAsk);
+            var nBidOrdersWithinDepth = bidPriceArr.Count(p => p >= minBid);
 
             var asksVolWithinDepth = askQtyArr.Take(nAskOrdersWithinDepth).Sum();
             var bidVolWithinDepth = bidQtyArr.Take(nBidOrdersWithinDepth).Sum();
