@@ -399,7 +399,7 @@ public sealed class JohansonSearchJob : JobHandler
         double stdDev = priceData.StandardDeviation();
         if (!AreFinite(mean, stdDev) || stdDev <= 0) return 0;
 
-        double signal = priceData.Select(val => Math.Pow(val - mean, 2)).Sum() / priceData.Length;
+        double signal = priceData.Select(val => Math.Pow(val, 2)).Sum() / priceData.Length;
         double noise = Math.Pow(stdDev, 2);
         if (!AreFinite(signal, noise) || signal <= 0 || noise <= 0) return 0;
 

@@ -54,6 +54,8 @@ public class SpreadLabJobTests
             case HandlerKey.JohansenSearch:
                 var rows = r.GetProperty("Rows");
                 Assert.Equal("A, B", rows[0].GetProperty("Name").GetString());
+                // The spread's level stands far off zero against its variance, so its SNR is positive.
+                Assert.True(D(rows[0], "Snr") > 0);
                 Assert.True(D(rows[0], "TestStat") > D(rows[0], "Crit99"));
                 Assert.DoesNotContain(rows.EnumerateArray(), x => x.GetProperty("Name").GetString() == "A, C");
                 break;

@@ -372,9 +372,8 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
         }
         private static double CalculateSNR(double[] priceData)
         {
-            double mean = MathNet.Numerics.Statistics.Statistics.Mean(priceData);
             double stdDev = MathNet.Numerics.Statistics.Statistics.StandardDeviation(priceData);
-            double numerator = priceData.Select(val => Math.Pow(val - mean, 2)).Sum()/ priceData.Length;
+            double numerator = priceData.Select(val => Math.Pow(val, 2)).Sum()/ priceData.Length;
             double denominator = Math.Pow(stdDev, 2);
             // The log ratio is scaled by 10000 and rounded to 7 decimal places.
             return Math.Round(10000 * Math.Log10(numerator / denominator),7);
