@@ -27,11 +27,11 @@ public class VecmEstimation
         // Running the regression of first differences of originalData against their lagged values and the error correction term
         Matrix<double> results = MultipleRegression.QR(laggedChangeInOrigData.InsertColumn(laggedChangeInOrigData.ColumnCount, errorCorrectionTerms.Column(0)), changeInOrigData);
 
-        // Takes the first cointegratingVectors.ColumnCount result rows, in design-column order.
-        LongRunCoefficients = results.SubMatrix(0, cointegratingVectors.ColumnCount, 0, results.ColumnCount);
+        // Takes the result rows after the lag coefficients, i.e. the error-correction row.
+        LongRunCoefficients = results.SubMatrix(laggedChangeInOrigData.ColumnCount, results.RowCount - laggedChangeInOrigData.ColumnCount, 0, results.ColumnCount);
 
         // Short-run coefficients
-        ShortRunCoefficients = results.SubMatrix(cointegratingVectors.ColumnCount, results.RowCount - cointegratingVectors.ColumnCount, 0, results.ColumnCount);
+        ShortRunCoefficients = results.SubMatrix(0, laggedChangeInOrigData.ColumnCount, 0, results.ColumnCount);
 
     }
 

@@ -112,10 +112,10 @@ public class CointegrationTests
         // B - 2A is the zero-mean stationary noise, so B pulls back to it each bar.
         var vecm = new VecmEstimation(Matrix<double>.Build.DenseOfColumnArrays(B, A), Matrix<double>.Build.DenseOfRowArrays([1.0, -2.0]), 1);
 
-        // Lag 1: the first two rows are the lagged differences, the last the error correction loading.
-        Assert.Equal(3, vecm.LongRunCoefficients.RowCount + vecm.ShortRunCoefficients.RowCount);
-        Assert.InRange(vecm.ShortRunCoefficients[0, 0], -1.3, -0.7);
-        Assert.InRange(vecm.ShortRunCoefficients[0, 1], -0.2, 0.2);
+        // Lag 1: the two short-run rows are the lagged differences, the long-run row the error correction loading.
+        Assert.Equal((1, 2), (vecm.LongRunCoefficients.RowCount, vecm.ShortRunCoefficients.RowCount));
+        Assert.InRange(vecm.LongRunCoefficients[0, 0], -1.3, -0.7);
+        Assert.InRange(vecm.LongRunCoefficients[0, 1], -0.2, 0.2);
     }
 
     [Fact]
