@@ -14,6 +14,8 @@ public abstract class BaseExtraModel
 
     Dictionary<string, object> DictionaryData = new Dictionary<string, object>();
 
+    static readonly JsonSerializerOptions ReadOptions = new JsonSerializerOptions { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } };
+
     /// <summary>
     /// Initializes base extra model
     /// </summary>
@@ -66,7 +68,7 @@ public abstract class BaseExtraModel
                 return data;
             }
 
-            var returnData = JsonSerializer.Deserialize<T>(o.ToString());
+            var returnData = JsonSerializer.Deserialize<T>(o is JsonElement element ? element.GetRawText() : o.ToString(), ReadOptions);
             DictionaryData[name] = returnData;
             return returnData;
         }
