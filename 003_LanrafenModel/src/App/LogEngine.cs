@@ -92,7 +92,7 @@ namespace Lanrafen.Model.App
 
         public static LogData[] GetAdminLogs(bool error)
         {
-            return AdminLog.GetFiles(error);
+            return AdminLog.GetFiles(!error);
         }
         // <<<<<<<<< -------- ADMIN ERROR LOGGING -------
 
