@@ -206,7 +206,7 @@ public class PNL
         Pnl = RealizedPnl + UnRealizedPnl;
         // Negative for a short position.
         Market = forexRate * Position * LastPrice * Multiplier;
-        MaxPNL = forexRate * Math.Max(MaxPNL, UnRealizedPnl);
+        MaxPNL = Math.Max(MaxPNL, UnRealizedPnl);
         // IsNormal is false for 0, NaN, infinity and subnormal values, so any of those, or a flat
         // position, gives 0.
         MaxPNL = double.IsNormal(MaxPNL) && Position != 0 ? MaxPNL : 0;
