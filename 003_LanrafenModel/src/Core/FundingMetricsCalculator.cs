@@ -61,7 +61,7 @@ public static class FundingMetricsCalculator
         // the early return below.
         foreach (var item in aByTime)
         {
-            if (!bByTime.TryGetValue(item.Key, out double valueB))
+            if (!bByTime.TryGetValue(item.Key, out double valueB) || item.Value <= 0 || valueB <= 0)
             {
                 continue;
             }
