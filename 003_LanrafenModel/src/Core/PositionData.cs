@@ -184,7 +184,10 @@ public class PositionData
     {
         if (double.IsNaN(newVal) || double.IsInfinity(newVal))
         {
-            hasUpdate = false;
+            if (current != 0)
+            {
+                hasUpdate = true;
+            }
             return 0;
         }
 
