@@ -255,6 +255,8 @@ public partial class MainWindow : Window
             args.Data.Set(DataFormat.CreateInProcessFormat<Func<string>>("Functions"), new Func<string>(() =>
             {                
                 tabViewItems.Remove(args.Tab);
+                blazorWebView.PlatformWebView.Dispose();
+                ContentGrid.Children.Remove(blazorWebView);
                 if (tabViewItems.Count == 0)
                 {
                     Close();
