@@ -111,7 +111,7 @@ public partial class SplashWindow : Window
 			}
 		}
 
-		return totalRead == totalBytes;
+		return !totalBytes.HasValue || totalRead == totalBytes.Value;
 	}
 
 	private async Task UpdateApp()
