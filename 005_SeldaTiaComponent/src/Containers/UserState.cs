@@ -113,7 +113,14 @@ namespace SeldaTia.Component.Containers
             if (_isBusy || node != CurrentNode)
                 return;
             _isBusy = true;
-            await CheckLatency();
+            try
+            {
+                await CheckLatency();
+            }
+            catch (Exception)
+            {
+
+            }
 
             foreach (var item in Pages)
             {
