@@ -123,7 +123,7 @@ namespace SeldaTia.Component.Handlers
         {
             // This merges the same way as GetUserSourceStates, but NodeName is set only when a
             // running state replaces an earlier one. A state seen first keeps the NodeName it
-            // arrived with, and entries with no class name are not filtered out.
+            // arrived with, and entries with no class name are dropped.
             Dictionary<string, SourceState> allStates = [];
             foreach (var nodeId in _factory.NodeIds)
             {
@@ -133,6 +133,7 @@ namespace SeldaTia.Component.Handlers
                 {
                     foreach (var state in states)
                     {
+                        if (state?.FullClassName is null) continue;
                         if (allStates.TryGetValue(state.FullClassName, out var s))
                         {
                             if (state.NodeRunning)
