@@ -67,6 +67,7 @@ namespace SeldaTia.Component.Helpers
             }
             catch
             {
+                this._hub = null;
                 return false;
             }
         }
