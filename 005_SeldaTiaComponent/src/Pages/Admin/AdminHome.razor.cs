@@ -375,7 +375,7 @@ namespace SeldaTia.Component.Pages.Admin
                 adminState.BuildApp = false;
                 await InvokeAsync(StateHasChanged);
 
-                var message = (MarkupString)($"<div class='overflow-auto' style='height:300px'>{resp.Data}</div>");
+                var message = (MarkupString)($"<div class='overflow-auto' style='height:300px'>{System.Net.WebUtility.HtmlEncode(resp.Data)}</div>");
 
                 await _dialog.ShowMessageBox(
                     title: "Build Complete",
