@@ -30,6 +30,8 @@ public class AdminLogs : ComponentBase
 
     private bool IsBusy { get; set; }
 
+    private int _logRequest;
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Sequence numbers are per builder and have to stay stable constants, because the diff
@@ -196,14 +198,17 @@ public class AdminLogs : ComponentBase
 
     /// <summary>
     /// Fired from a tree item click. Each click starts its own request and nothing cancels the
-    /// earlier one, so when two overlap, whichever finishes last sets Lines and clears IsBusy.
+    /// earlier one; when two overlap, only the most recent one sets Lines and clears IsBusy.
     /// </summary>
     private async void OnSelectedAction(LogData? file)
     {
+        var request = ++_logRequest;
         _currentLog = file;
         this.IsBusy = true;
 
         var response = await _dash.GetLogs(_currentLog);
+        if (request != _logRequest)
+            return;
 
         // A failed request keeps the previous Lines, so the table can still show an older log
         // under the new title.
