@@ -333,10 +333,10 @@ public class AdminSettings : ComponentBase
 
         IsBusy = true;
 
-        // The save result is not inspected, so the success message appears whenever the call
-        // returns without throwing.
-        await _admin.SaveSettings(adminSettings.Settings);
-        _snack.Add("Settings Saved", Severity.Success);
+        // The success message appears only when the engine reports the save as successful.
+        var response = await _admin.SaveSettings(adminSettings.Settings);
+        if (response.Success) _snack.Add("Settings Saved", Severity.Success);
+        else _snack.Add("Settings could not be saved", Severity.Error);
 
         IsBusy = false;
         await InvokeAsync(StateHasChanged);
