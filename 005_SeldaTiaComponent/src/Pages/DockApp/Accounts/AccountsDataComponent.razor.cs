@@ -342,7 +342,7 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
 
         /// <summary>
         /// Tries sources in order: exchange margin ratio, the Lighter margin field, equity vs
-        /// collateral, margin over equity, margin over collateral. Returns 0 if balances exist but
+        /// collateral when no margin is in use, margin over equity, margin over collateral. Returns 0 if balances exist but
         /// nothing else fits, and null when there is no data at all.
         /// </summary>
         private double? GetUtilizationFraction()
@@ -360,7 +360,8 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
                 TryNormalizeRatio(marginAbs, out var normalizedLighterUtilization))
                 return normalizedLighterUtilization;
 
-            if (equityAbs > 0 && collateralAbs >= 0 && equityAbs >= collateralAbs)
+            if (equityAbs > 0 && collateralAbs >= 0 && equityAbs >= collateralAbs &&
+                (marginAbs <= 0 || !double.IsFinite(marginAbs)))
             {
                 // Share of equity not covered by collateral: equity 1000, collateral 700 gives
                 // 0.3.
