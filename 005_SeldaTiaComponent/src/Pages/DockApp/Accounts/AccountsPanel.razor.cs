@@ -217,8 +217,14 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
                     return;
 
                 IsBusy = true;
-                await UpdateAccount();
-                IsBusy = false;
+                try
+                {
+                    await UpdateAccount();
+                }
+                finally
+                {
+                    IsBusy = false;
+                }
             }
         }
 
@@ -278,6 +284,8 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
         private void OpenOrder(string symbol)
         {
             PositionData position = Account.Positions.FirstOrDefault(x => x.Symbol == symbol);
+            if (position is null)
+                return;
             DialogContainer<PlaceOrderPopup> container = new(new DialogParameters
             {
                 { nameof(PlaceOrderPopup.Identifier), position.Identifier },
@@ -291,6 +299,8 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
         private async void ClosePosition(string symbol)
         {
             PositionData position = Account.Positions.FirstOrDefault(x => x.Symbol == symbol);
+            if (position is null)
+                return;
             await _source.ClosePositions([position]);
         }
 
