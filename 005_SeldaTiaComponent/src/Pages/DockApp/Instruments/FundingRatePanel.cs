@@ -394,6 +394,7 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
             // Duplicate subscriptions are rejected by exact id match.
             if(WebContainer.Subscriptions.Contains(id)) return;
             var info = FundingInfoRow.Create(id);
+            if (info == null) return;
             FundingInfoRows.Add(info);
             WebContainer.Subscriptions.Add(id);
             await grid.SetData(FundingInfoRows);
