@@ -274,9 +274,13 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
             // Rebuilds Subscriptions from the containers the engine returns, not from the
             // requested identifiers. An identifier with no container is therefore dropped from the
             // panel.
-            WebContainer.Subscriptions.Clear();
             string[] symbols = configs.Select(x => x.Identifier).ToArray();
             var symbolResp = await _streamEngine.GetInstrumentContainers(symbols);
+            if (symbolResp == null)
+            {
+                return;
+            }
+            WebContainer.Subscriptions.Clear();
             WebContainer.Subscriptions.AddRange(symbolResp.Select(x => x.Identifier));
             await uGrid.SetData(symbolResp);
             await _streamEngine.SubscribeInstruments(WebContainer.Subscriptions.ToArray());
