@@ -90,9 +90,9 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                         if (bidList.TryGetValue(bid.Price, out var bidItem))
                         {
                     
-                            // Own bid orders match the range (Price - step, Price].
+                            // Own bid orders match the range [Price, Price + step).
                             var innerOrder = ticker.CurrentOrders
-                                .FirstOrDefault(x => x.Side == Side.Buy && x.Price <= bid.Price && x.Price > bid.Price - priceStep);
+                                .FirstOrDefault(x => x.Side == Side.Buy && x.Price >= bid.Price && x.Price < bid.Price + priceStep);
                          
                             bid.Volume = bidItem.Sum(x => x.Volume);
                             bid.CurrentOrder = innerOrder;
@@ -129,9 +129,9 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
 
 
 
-                            // Own ask orders match the range [Price, Price + step).
+                            // Own ask orders match the range (Price - step, Price].
                             var innerOrder = ticker.CurrentOrders
-                                .FirstOrDefault(x => x.Side == Side.Sell && x.Price >= ask.Price && x.Price < ask.Price + priceStep);
+                                .FirstOrDefault(x => x.Side == Side.Sell && x.Price <= ask.Price && x.Price > ask.Price - priceStep);
 
                           
                                 ask.Volume = askItem.Sum(x => x.Volume);

@@ -370,9 +370,9 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 				// Volume times price is scaled against the side total and capped at 100, because
 				// it sets the gradient split in GetLadderStyle.
 				level.PercentData = Math.Round(Math.Min(level.Volume * level.Price * 100 * (50 / Config.RowCount) / Config.TotalAsk, 100));
-				// Picks the first own sell order in [price, price + step). Bids use (price - step,
-				// price] instead.
-				level.CurrentOrder = data.CurrentOrders.FirstOrDefault(x => x.Side == Side.Sell && x.Price >= level.Price && x.Price < level.Price + step);
+				// Picks the first own sell order in (price - step, price]. Bids use [price,
+				// price + step) instead.
+				level.CurrentOrder = data.CurrentOrders.FirstOrDefault(x => x.Side == Side.Sell && x.Price <= level.Price && x.Price > level.Price - step);
 			}
 			else if (bids.TryGetValue(price, out var bidArray))
 			{
@@ -380,7 +380,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 				startSide = Side.Buy;
 				level.Volume = bidArray.Sum(x => x.Volume);
 				level.PercentData = Math.Round(Math.Min(level.Volume * level.Price * 100 * (50 / Config.RowCount) / Config.TotalBid, 100));
-				level.CurrentOrder = data.CurrentOrders.FirstOrDefault(x => x.Side == Side.Buy && x.Price <= level.Price && x.Price > level.Price - step);
+				level.CurrentOrder = data.CurrentOrders.FirstOrDefault(x => x.Side == Side.Buy && x.Price >= level.Price && x.Price < level.Price + step);
 			}
 			else
 			{
