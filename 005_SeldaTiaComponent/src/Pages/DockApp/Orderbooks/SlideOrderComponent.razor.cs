@@ -120,11 +120,13 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                 panel.AddMarkupContent(51, "\n                ");
 
                 // CurrentStrategyConfig is only set once the default configs have loaded; checking
-                // Advanced Orders before that, or when none are virtual, makes this dereference
-                // throw.
-                panel.OpenComponent<StrategyTemplateSelector>(52);
-                panel.AddComponentParameter(53, "Parameters", Config.CurrentStrategyConfig!.Parameters);
-                panel.CloseComponent();
+                // Advanced Orders before that, or when none are virtual, shows no template selector.
+                if (Config.CurrentStrategyConfig is not null)
+                {
+                    panel.OpenComponent<StrategyTemplateSelector>(52);
+                    panel.AddComponentParameter(53, "Parameters", Config.CurrentStrategyConfig.Parameters);
+                    panel.CloseComponent();
+                }
             }
             else
             {
