@@ -83,6 +83,8 @@ public class OrdersPanel : CustomPage, IOrderDataHub
     async Task LoadData()
     {
         IsBusy = true;
+        try
+        {
 
         if (SelectedFilterMode == FilterModeLive)
         {
@@ -123,9 +125,12 @@ public class OrdersPanel : CustomPage, IOrderDataHub
             }
         }
 
-        // Not reached if a call above throws, in which case IsBusy stays true and every later push
-        // is ignored.
-        IsBusy = false;
+        }
+        finally
+        {
+            // Reset even when a call above throws, so later pushes are handled again.
+            IsBusy = false;
+        }
     }
 
     
