@@ -198,6 +198,9 @@ public class PlaceOrderPopup : CustomPage
             // orders placed by strategies.
             var strategyName = "OrdersPanel";
 
+            if (CurrentAccount == null)
+                return;
+
             OrderData order = new()
             {
                 AccountNo = CurrentAccount.AccountNumber,
@@ -258,6 +261,9 @@ public class PlaceOrderPopup : CustomPage
     void OnStrategyUpdate(StrategyConfig config)
     {
         _current = config;
+
+        if (config == null)
+            return;
 
         var priceParam = config.Parameters.FirstOrDefault(x => x.Name == "Price");
 
@@ -681,7 +687,7 @@ public class PlaceOrderPopup : CustomPage
             }));
             builder.CloseComponent();
         }
-        else if (SelectedIndex == 2)
+        else if (SelectedIndex == 2 && Current != null)
         {
             // The editor receives the preset's own Parameters list, so edits land in Current and
             // are carried into the clone that StartStrategy registers.
