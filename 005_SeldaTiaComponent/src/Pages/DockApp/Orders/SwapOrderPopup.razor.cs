@@ -205,13 +205,13 @@ public class SwapOrderPopup : CustomPage, IDisposable
                         stackBuilder.AddAttribute(94, "ChildContent", (RenderFragment)(buttonBuilder =>
                         {
                             buttonBuilder.OpenComponent<MudImage>(95);
-                            buttonBuilder.AddComponentParameter(96, "Src", GetDriftImage(SymbolB.Symbol));
+                            buttonBuilder.AddComponentParameter(96, "Src", SymbolB is null ? null : GetDriftImage(SymbolB.Symbol));
                             buttonBuilder.AddComponentParameter(97, "Class", "me-2");
                             buttonBuilder.AddComponentParameter(98, "Height", (int?)20);
                             buttonBuilder.AddComponentParameter(99, "Width", (int?)20);
                             buttonBuilder.CloseComponent();
                             buttonBuilder.AddMarkupContent(100, "\n                        ");
-                            buttonBuilder.AddContent(101, SymbolB.Symbol);
+                            buttonBuilder.AddContent(101, SymbolB?.Symbol);
                         }));
                         stackBuilder.CloseComponent();
                         stackBuilder.AddMarkupContent(102, "\n                    ");
@@ -563,12 +563,12 @@ public class SwapOrderPopup : CustomPage, IDisposable
 
     /// <summary>
     /// Requotes at most once every 10 seconds, unless an edit, a token change or a reverse has
-    /// reset LastUpdate to MinValue. When tokens are missing it does nothing, so no quote is sent
-    /// before LoadSwapTokens fills Symbols.
+    /// reset LastUpdate to MinValue. When tokens are missing, or only one was loaded, it does
+    /// nothing, so no quote is sent before LoadSwapTokens fills Symbols.
     /// </summary>
     public override async Task UpdateUI()
     {
-        if (Symbols is null || Symbols.Length == 0)
+        if (Symbols is null || Symbols.Length == 0 || SymbolB is null)
         {
             return;
         }
