@@ -26,6 +26,8 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
 
         private string[] Filters = [];
         private bool ShowFilterArea = false;
+        private readonly object _pendingLock = new();
+        private List<TradeOrderData[]>? _pending = new();
         private string InitialCols;
 
         /// <summary>
@@ -182,9 +184,8 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
         public override async void OnLoaded()
         {
             base.OnLoaded();
-            // Node subscriptions are opened only after the initial load, including its delay, has
-            // finished.
-            await InitData();
+            // Node subscriptions are opened before the initial load. Pushes that arrive while a
+            // load is pending are held and added once the history rows are set.
             // One subscription per known node. Each client is handed to AddDisposable so it is
             // released with the page.
             foreach (var nodeId in _factory.NodeIds)
@@ -196,12 +197,17 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
 
                 AddDisposable(client);
             }
+            await InitData();
         }
 
         #endregion Life Cycle
 
         private async Task InitData()
         {
+            lock (_pendingLock)
+            {
+                _pending ??= new();
+            }
 
             // Filters is a copy of the shared list. InitialCols holds the same entries
             // comma-joined as the editable text in the filter dialog.
@@ -238,12 +244,39 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
             }
 
             await grid.SetData(orders);
+
+            List<TradeOrderData[]>? buffered;
+            lock (_pendingLock)
+            {
+                buffered = _pending;
+                _pending = null;
+            }
+            if (buffered != null && buffered.Count > 0)
+            {
+                var ids = orders.Select(x => x.TradeId).ToHashSet();
+                var missed = buffered.SelectMany(x => x)
+                    .Where(x => !ids.Contains(x.TradeId))
+                    .Where(x => Filters.Length == 0 || Filters.Contains(x.Symbol) || Filters.Contains(x.StrategyName))
+                    .ToArray();
+                if (missed.Length > 0)
+                {
+                    await grid.InsertData(missed);
+                }
+            }
         }
 
         #region Service
 
         public async Task OnTradeOrderData(TradeOrderData[] tradeOrderData)
         {
+            lock (_pendingLock)
+            {
+                if (_pending != null)
+                {
+                    _pending.Add(tradeOrderData);
+                    return;
+                }
+            }
             // Live pushes use the same match rule as the initial load, so pushed rows stay
             // consistent with the rows already loaded.
             if (Filters.Length == 0)
