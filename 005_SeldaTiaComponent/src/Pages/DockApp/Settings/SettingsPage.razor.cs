@@ -111,8 +111,8 @@ public class SettingsPage : ComponentBase
                 actions.AddAttribute(29, "accept", ".json");
                 actions.AddAttribute(30, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, UploadFiles));
                 actions.AddAttribute(31, "hidden", true);
-                // Several files can be picked, but UploadFiles reads only e.File.
-                actions.AddAttribute(32, "multiple", true);
+                // Only one file can be picked, since UploadFiles reads only e.File.
+                actions.AddAttribute(32, "multiple", false);
                 actions.CloseComponent();
 
                 actions.OpenComponent<MudButton>(33);
