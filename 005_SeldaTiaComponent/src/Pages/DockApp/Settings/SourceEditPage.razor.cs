@@ -320,7 +320,11 @@ public class SourceEditPage : ComponentBase
         // dismissing the box leaves the account in place.
         if (result is true)
         {
-            await _source.DeleteAccount(SourceConfig);
+            var deleteResponse = await _source.DeleteAccount(SourceConfig);
+            if (deleteResponse.Success)
+            {
+                CloseAction();
+            }
         }
     }
 
