@@ -351,10 +351,17 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
             var exitingConfig = portfolioConfigs.FirstOrDefault(x => x.FullClassName == config.FullClassName);
             var index = portfolioConfigs.IndexOf(exitingConfig);
 
-            // If no template shares the FullClassName, IndexOf returns -1 and RemoveAt throws; the
-            // method is async void, so the exception is not returned to any caller.
-            portfolioConfigs.RemoveAt(index);
-            portfolioConfigs.Insert(index, config);
+            // If no template shares the FullClassName, IndexOf returns -1 and the config is
+            // appended instead of replacing an entry.
+            if (index >= 0)
+            {
+                portfolioConfigs.RemoveAt(index);
+                portfolioConfigs.Insert(index, config);
+            }
+            else
+            {
+                portfolioConfigs.Add(config);
+            }
             selectedPortfolioConfig = config;
             Name = config.Name;
 
@@ -365,13 +372,14 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
 
             // Ids that no longer match any loaded strategy are dropped silently, so saving
             // afterwards removes them from the portfolio.
+            selectedConfigs.Clear();
             foreach (var id in strategyids)
             {
                 var cont = All.FirstOrDefault(x => x.Id == id);
                 if (cont != null)
                 {
-                    // selectedConfigs is not cleared first, so selecting a second portfolio from
-                    // the search box adds its members to those already listed.
+                    // selectedConfigs is cleared first, so selecting a second portfolio from
+                    // the search box replaces the members already listed.
                     selectedConfigs.Add(cont);
                 }
             }
@@ -414,15 +422,16 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
         /// </summary>
         private void Save()
         {
-            if (selectedConfigs.Count > 0)
+            if (selectedConfigs.Count > 0 && selectedPortfolioConfig != null)
             {
                 // When editing, the route StrategyId overrides the config's own Id so the saved
                 // result keeps the id it was opened with.
                 selectedPortfolioConfig.Id = StrategyId ?? selectedPortfolioConfig.Id;
                 selectedPortfolioConfig.Name = Name;
-                var strategythatsParam = selectedPortfolioConfig.Parameters.FirstOrDefault(x => x.Key == "StrategyIds");
-                // The selected type must have a "StrategyIds" parameter; FirstOrDefault gives null
-                // otherwise and this assignment throws.
+                var strategythatsParam = selectedPortfolioConfig.Parameters?.FirstOrDefault(x => x.Key == "StrategyIds");
+                // The selected type must have a "StrategyIds" parameter; otherwise Save stops here
+                // and the dialog stays open.
+                if (strategythatsParam == null) { return; }
                 strategythatsParam.StringData = string.Join(',', selectedConfigs.Select(x => x.Id));
 
                 // The edited config is returned to the caller as the dialog result; persisting it
