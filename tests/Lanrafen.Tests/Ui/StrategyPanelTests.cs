@@ -89,10 +89,19 @@ public class StrategyPanelTests(NodeServerFixture server) : PanelContext(server)
         await Click("IsRunning", config.Id);
         await Until(() => !user.Strategies[config.Id].IsRunning && !Pushed().GetProperty("IsRunning").GetBoolean());
 
+        // A clone saved from its editor gets its own row, and that row is streamed too.
+        await Click("Clone Strategy", config.Id);
+        Press("Save");
+        await Until(() => user.Strategies.Count == 2);
+        var clone = user.Strategies.Values.Single(x => x.Config.Id != config.Id).Config;
+        Assert.Equal("Pair BBB Clone", clone.Name);
+        await _dialogs.InvokeAsync(() => Grid.OnEditRequested(new EditRequest { RecId = clone.Id, FieldDatas = { ["BuyPrice"] = 99.5 } }));
+        await Until(() => Rows("addUpdateDatas").Any(x => x.GetProperty("Id").GetString() == clone.Id && x.GetProperty("BuyPrice").GetDouble() == 99.5));
+
         await Click("Delete Strategy", config.Id);
         _dialogs.WaitForAssertion(() => Assert.Contains("Pair BBB", _dialogs.Markup), Wait);
         Press("Yes");
-        await Until(() => user.Strategies.Count == 0);
+        await Until(() => user.Strategies.Count == 1);
     }
 
     [Fact]

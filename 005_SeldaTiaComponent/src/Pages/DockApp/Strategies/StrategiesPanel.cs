@@ -378,6 +378,7 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
                     this.WebContainer.Subscriptions.Add(backUpConfig.Id);
                     var container = await this._streamStrategy.GetStrategyContainer(backUpConfig.Id);
                     await this.grid.AddUpdateData(container);
+                    await this._streamStrategy.SubscribeStrategies(backUpConfig.Id);
                 }
             }
         }
