@@ -146,7 +146,8 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
             if (firstRender)
             {
                 var response = await _strategy.ListStrategy();
-                configs.AddRange(response.Data);
+                if (response.Data != null)
+                    configs.AddRange(response.Data);
                 // The render request runs through InvokeAsync because it happens after an await.
                 // That puts it back on the renderer's context.
                 await InvokeAsync(StateHasChanged);
