@@ -75,7 +75,8 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
             if(CurrentConfig != selectedConfig)
             {
                 CurrentConfig = selectedConfig!;
-                await UpdateLayout();
+                if (CurrentConfig != null)
+                    await UpdateLayout();
                 await InvokeAsync(StateHasChanged);
             }
         }
@@ -103,13 +104,7 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
             var defaultTargetTradeAmount = TargetTradeAmount / target.ShareCount;
             var targetContainer = containers.FirstOrDefault(x => x.Identifier == target.Identifier);
 
-            // Returning here leaves the previous legs, prices and Params in place.
-            if (targetContainer == null)
-                return;
-
             targetLeg.Symbol = target.Symbol;
-            targetLeg.Ask = targetContainer.AskPrice;
-            targetLeg.Bid = targetContainer.BidPrice;
             targetLeg.Share = target.ShareCount;
 
             // Only keys already present in Params are copied, so unknown config parameters are
@@ -120,6 +115,16 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
 
 
             legs.Clear();
+
+            // Returning here leaves no hedge legs and the target prices at zero.
+            if (targetContainer == null)
+            {
+                targetLeg.Ask = targetLeg.Bid = 0;
+                return;
+            }
+
+            targetLeg.Ask = targetContainer.AskPrice;
+            targetLeg.Bid = targetContainer.BidPrice;
             foreach (var hedge in CurrentConfig.Legs)
             {
                 // The target is excluded, so legs holds only the hedge stocks.
@@ -127,6 +132,8 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
                     continue;
 
                 var container = containers.FirstOrDefault(x => x.Identifier == hedge.Identifier);
+                if (container == null)
+                    continue;
 
                 // A symbol with no dividend record gets a default DividentData.
                 var div = Dividents.ContainsKey(container.Symbol) ? Dividents[container.Symbol] : new DividentData();
@@ -232,6 +239,8 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
         /// </summary>
         public async void SaveChange()
         {
+            if (CurrentConfig == null)
+                return;
             await InvokeAsync(StateHasChanged);
             await Task.Delay(100);
             var target = CurrentConfig.Legs.FirstOrDefault(x => x.IsTarget);
