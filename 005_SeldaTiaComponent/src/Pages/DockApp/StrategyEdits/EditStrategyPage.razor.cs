@@ -115,6 +115,11 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
 
         async void SaveAction()
         {
+            if (await TrySave()) MudDialog.Close(StrategyConfig);
+        }
+
+        private async Task<bool> TrySave()
+        {
             // Names containing ':' or '-' are rejected before anything is sent.
             if(StrategyConfig.Name.Contains(":") || StrategyConfig.Name.Contains("-"))
             {
@@ -132,15 +137,15 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
                     StrategyConfig.Id = aresp.Data.Id;
                     StrategyConfig.Node = aresp.Data.Node;
                     var regResp = await _strategy.RegisterStrategy(StrategyConfig);
-                    // The dialog closes only when both the save and the registration succeed.
-                    // Otherwise it stays open with no message.
+                    // Succeeds only when both the save and the registration succeed.
+                    // Otherwise the dialog stays open with no message.
                     if (regResp.Success)
                     {
-                        MudDialog.Close(StrategyConfig);
+                        return true;
                     }
                 }
             }
-           
+            return false;
         }
         async void DeleteAction()
         {
@@ -203,7 +208,7 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
                 _snack.Add("Invalid Strategy",Severity.Error);
                 return;
             }
-            SaveAction();
+            if (!await TrySave()) return;
             MudDialog.Close();
             var options = new DialogOptions { MaxWidth = MaxWidth.ExtraLarge, FullWidth = true };
             var parameters = new DialogParameters();
