@@ -124,7 +124,7 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
                 actions.AddAttribute(47, "ChildContent", (RenderFragment)(buttons =>
                 {
                     // The info button appears only when there is a description to show. The add
-                    // button is always shown.
+                    // button is shown only when HasNewStrategy is set.
                     if (!string.IsNullOrWhiteSpace(context.Key.Description))
                     {
                         buttons.OpenComponent<MudIconButton>(48);
@@ -135,13 +135,16 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
                         buttons.AddComponentParameter(53, "Icon", InfoIcon);
                         buttons.CloseComponent();
                     }
-                    buttons.OpenComponent<MudIconButton>(54);
-                    buttons.AddComponentParameter(55, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddItem(context.Key)));
-                    buttons.AddComponentParameter(56, "Size", Size.Medium);
-                    buttons.AddComponentParameter(57, "Color", Color.Success);
-                    buttons.AddComponentParameter(58, "Class", "my-auto");
-                    buttons.AddComponentParameter(59, "Icon", AddIcon);
-                    buttons.CloseComponent();
+                    if (HasNewStrategy)
+                    {
+                        buttons.OpenComponent<MudIconButton>(54);
+                        buttons.AddComponentParameter(55, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddItem(context.Key)));
+                        buttons.AddComponentParameter(56, "Size", Size.Medium);
+                        buttons.AddComponentParameter(57, "Color", Color.Success);
+                        buttons.AddComponentParameter(58, "Class", "my-auto");
+                        buttons.AddComponentParameter(59, "Icon", AddIcon);
+                        buttons.CloseComponent();
+                    }
                 }));
                 actions.CloseComponent();
             }));
