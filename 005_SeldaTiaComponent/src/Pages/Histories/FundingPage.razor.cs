@@ -122,6 +122,7 @@ public partial class FundingPage : IDisposable
 
     private PeriodicTimer RefreshTimer;
     private CancellationTokenSource RefreshCts;
+    private bool IsDisposed;
     private Task RefreshLoopTask;
 
     private string LastRefreshLabel =>
@@ -228,6 +229,8 @@ public partial class FundingPage : IDisposable
 
         await Provider.InitializeNodes(false);
         await RefreshAsync();
+        if (IsDisposed)
+            return;
 
         // The timer starts after the first load, so the first tick comes about 15 seconds after
         // the initial data.
@@ -469,14 +472,15 @@ public partial class FundingPage : IDisposable
             return true;
         }
 
-        var exists = rows.Any(x => x.IsSamePair(SelectedRow));
-        if (!exists)
+        var exists = rows.FirstOrDefault(x => x.IsSamePair(SelectedRow));
+        if (exists is null)
         {
             SelectedRow = rows[0];
             SpreadSamples.Clear();
             return true;
         }
 
+        SelectedRow = exists;
         return false;
     }
 
@@ -542,7 +546,7 @@ public partial class FundingPage : IDisposable
                 Identifier = x.Identifier,
                 Symbol = x.Symbol,
                 DateTime = x.DateTime,
-                Close = x.FundingRate.GetValueOrDefault()
+                Close = NormalizeAnnualFundingRate(x.FundingRate.GetValueOrDefault())
             })
             .OrderBy(x => x.DateTime)
             .ToList();
@@ -816,6 +820,7 @@ public partial class FundingPage : IDisposable
     /// </summary>
     public void Dispose()
     {
+        IsDisposed = true;
         try
         {
             RefreshCts?.Cancel();
