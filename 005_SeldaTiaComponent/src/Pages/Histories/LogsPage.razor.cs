@@ -26,6 +26,7 @@ namespace SeldaTia.Component.Pages.Histories
         private LogData[] LogFiles = Array.Empty<LogData>();
         private LogData? _currentLog;
         private List<LogLine> Lines = new();
+        private int _loadVersion;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -215,6 +216,7 @@ namespace SeldaTia.Component.Pages.Histories
         /// </summary>
         private async void OnSelectedAction(LogData file)
         {
+            int version = ++_loadVersion;
             _currentLog = file;
             IsBusy = true;
             // Clearing before the fetch empties the table while loading. If the fetch fails the
@@ -222,6 +224,10 @@ namespace SeldaTia.Component.Pages.Histories
             // refetches it.
             Lines.Clear();
             ActionResponse<LogLine[]> response = await _dash.GetLogs(file);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             if (response.Success)
             {
                 Lines.AddRange(response.Data);
