@@ -69,6 +69,11 @@ public class MobileTests(NodeServerFixture server) : UiContext(server)
             Assert.Contains(Server.State.Instrument("BBB").Symbol, home.Markup);
             Assert.Contains("Watch 120", home.Markup);
         }, Wait);
+
+        // With no watched instruments, the watched strategies are still shown.
+        await Services.GetRequiredService<IDashboardEngine>().SaveSettings(new CustomSetting("MobileInstruments", ""), new CustomSetting("MobileStrategies", strategy.Id));
+        var strategiesOnly = Render<SeldaTia.Component.Pages.Mobile.Home.MobileLayout>();
+        strategiesOnly.WaitForAssertion(() => Assert.Contains("Watch 120", strategiesOnly.Markup), Wait);
     }
 
     [Fact]

@@ -298,6 +298,7 @@ public class HomeTab : ComponentBase
             if (list != null)
             {
                 Strategies = list;
+                await InvokeAsync(StateHasChanged);
             }
         }
 
