@@ -65,6 +65,10 @@ namespace SeldaTia.Component.Pages.Mobile.Home
             {
                 var instruments = group.Symbols.Split(',');
                 var result = await _insStream.GetInstrumentContainers(instruments);
+                if (CurrentGroup != group)
+                {
+                    return;
+                }
                 if (result != null)
                 {
                     Instruments = [.. result.OrderBy(x => x.Symbol)];
