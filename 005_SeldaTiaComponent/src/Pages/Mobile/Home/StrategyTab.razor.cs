@@ -63,6 +63,7 @@ namespace SeldaTia.Component.Pages.Mobile.Home {
                         CurrentStrategy = StrategyTypes.FirstOrDefault();
                     }
                 }
+                await Refresh();
                 IsBusy = false;
                 await InvokeAsync(StateHasChanged);
             }
