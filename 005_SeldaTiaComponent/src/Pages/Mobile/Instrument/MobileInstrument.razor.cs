@@ -519,6 +519,12 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
                 return;
             }
 
+            if (CurrentAccount == null)
+            {
+                _snack.Add("Invalid Account", Severity.Error);
+                return;
+            }
+
             // The decimal form values are converted to double for OrderData. StrategyName tags
             // these orders as coming from the manual order panel.
             OrderData newData = new()
@@ -535,10 +541,14 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
             };
 
             var result = await _order.PlaceOrder(newData);
-            // Only success raises a snackbar.
+            // Success and failure each raise a snackbar.
             if (result.Success)
             {
                 _snack.Add($"Order Placed", Severity.Success);
+            }
+            else
+            {
+                _snack.Add("Order Failed", Severity.Error);
             }
         }
 
