@@ -434,8 +434,11 @@ namespace SeldaTia.Component.Pages.MobileSupervision
         private double ResolveMarginUsagePct()
         {
             var ratioValue = ResolveInfoValueOptional(SelectedAccount, "margin usage", "margin %", "used margin");
-            if (ratioValue.HasValue)
-                return NormalizePercent(ratioValue.Value);
+            // The used margin is an amount, but Lighter reports it as a ratio.
+            if (ratioValue is > 0 && Equity > 0)
+                return string.Equals(SelectedAccount?.SourceName, "Lighter", StringComparison.InvariantCultureIgnoreCase)
+                    ? NormalizePercent(ratioValue.Value)
+                    : Math.Clamp(ratioValue.Value / Equity * 100.0, 0, 100);
 
             // A non-positive equity would make the ratio below meaningless or divide by zero, so
             // the gauge shows 0.
