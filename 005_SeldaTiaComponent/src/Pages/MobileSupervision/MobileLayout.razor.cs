@@ -244,7 +244,8 @@ namespace SeldaTia.Component.Pages.MobileSupervision
         {
             // Tapping the button of the page already shown does nothing, so the current page is
             // not navigated to again.
-            if (IsRouteActive(route))
+            var relative = "/" + Navigation.ToBaseRelativePath(Navigation.Uri).TrimStart('/').Split('?', '#')[0];
+            if (relative.Equals(route, StringComparison.OrdinalIgnoreCase))
                 return;
 
             Navigation.NavigateTo(route);
