@@ -125,6 +125,14 @@ public class DockTests : UiContext
         Assert.Equal(("Compact", typeof(OrdersPanel).FullName), (template.Name, template.TemplateType));
         var columns = JsonSerializer.Deserialize<UIGridConfig[]>(template.ColumnDefination);
         Assert.Equal([false, true], columns.Select(x => x.hidden));
+
+        // Opened again, the dialog lists the saved template as soon as its fetch returns.
+        await Show<EditTabDialog>(new DialogParameters
+        {
+            ["Items"] = new[] { new UIGridConfig { field = "Symbol" } },
+            ["WebContainer"] = new WebContainer { componentState = new WebComponent("a2", "Orders", typeof(OrdersPanel).FullName) },
+        });
+        _dialogs.WaitForAssertion(() => Assert.Equal("Compact", _dialogs.FindComponents<EditTabDialog>()[1].FindComponents<MudSelectItem<GridTemplate>>().Single().Instance.Value.Name), Wait);
     }
 
     [Fact]

@@ -38,12 +38,12 @@ public partial class EditTabDialog: ComponentBase
     private GridTemplate CurTemplate;
 
     /// <summary>
-    /// async void: exceptions from the template fetch are not observed by the caller. The list is
-    /// filled after the first render, so the select shows no templates until another render occurs.
+    /// Exceptions from the template fetch are observed by the renderer. The list is filled after
+    /// the first render, and a re-render is then requested so the select shows the templates.
     /// </summary>
-    protected override async void OnAfterRender(bool firstRender)
+    protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        base.OnAfterRender(firstRender);
+        await base.OnAfterRenderAsync(firstRender);
 
         if (firstRender)
         {
@@ -55,6 +55,7 @@ public partial class EditTabDialog: ComponentBase
             {
                 layoutTemplates.AddRange(tasks.Data);
             }
+            StateHasChanged();
         }
     }
 
