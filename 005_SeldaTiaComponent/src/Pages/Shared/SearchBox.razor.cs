@@ -40,6 +40,7 @@ namespace SeldaTia.Component.Pages.Shared
 
         private bool popOpen = false;
         private Dictionary<string, T[]>? AllResults = null;
+        private int searchVersion = 0;
 
         /// <summary>
         /// Sequence numbers are fixed per source position so the diff can match frames across
@@ -146,10 +147,11 @@ namespace SeldaTia.Component.Pages.Shared
             else
             {
                 popOpen = true;
-                // Each keystroke past the third starts its own search, and whichever call finishes
-                // last sets AllResults, so an earlier query can overwrite a later one.
+                // Each keystroke past the third starts its own search; only the most recently
+                // started call may set AllResults.
+                var version = ++searchVersion;
                 var result = await SearchFunc.Invoke(data);
-                if (result != null)
+                if (result != null && version == searchVersion)
                 {
                     // A null result from SearchFunc keeps the previous results on screen; the
                     // popover still opens and shows the last groups.
