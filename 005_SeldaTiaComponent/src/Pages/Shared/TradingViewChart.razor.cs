@@ -368,7 +368,7 @@ namespace SeldaTia.Component.Pages.Shared
             if (lines.TryGetValue(line, out var old))
             {
                 await CallApi("deleteSeries", Name, line);
-                await CallApi("createSeries", Name, old.DisplayName, old.Color, Array.Empty<ChartContent>());
+                await CallApi("createSeries", Name, old);
             }
         }
         public async Task Clear()
@@ -381,6 +381,7 @@ namespace SeldaTia.Component.Pages.Shared
                 await CallApi("deleteSeries", Name, x.DisplayName);
             }
             lines.Clear();
+            await InvokeAsync(StateHasChanged);
         }
         /// <summary>
         /// If the parent passes ShowLabels, the parent's next render overwrites this value.
