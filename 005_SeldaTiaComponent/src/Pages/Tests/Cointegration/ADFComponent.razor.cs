@@ -316,6 +316,9 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                     .ToArray();
                 var runUniverseSignature = BuildUniverseSignature(configs);
                 var runUniverseSummary = BuildUniverseSummary(configs);
+                var runStart = Start;
+                var runEnd = End;
+                var runBucket = Bucket;
                 var req = new HistoryRequest
                 {
                     Start = Start.Value,
@@ -342,9 +345,9 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                     // MarkUniverseChangedSinceRun call below.
                     _lastRunUniverseSignature = runUniverseSignature;
                     _lastRunUniverseSummary = runUniverseSummary;
-                    _lastRunStart = Start;
-                    _lastRunEnd = End;
-                    _lastRunBucket = Bucket;
+                    _lastRunStart = runStart;
+                    _lastRunEnd = runEnd;
+                    _lastRunBucket = runBucket;
                     // Called after the snapshot is stored so the banner is cleared when nothing
                     // moved during the run, or set again if the selection changed while history
                     // was loading.
