@@ -594,6 +594,8 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                     {
                         TestDatas = [];
                         _selectedIndex = -1;
+                        _ouRows.Clear();
+                        VECM.Clear();
                         _avgHalfLife = double.NaN;
                         _leadingOu = null;
                         _isTradable = false;
