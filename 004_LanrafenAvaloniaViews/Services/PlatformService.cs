@@ -53,9 +53,9 @@ public class PlatformService(ISnackbar snackbar, IJSRuntime js, NavigationManage
         nav.NavigateTo(string.IsNullOrEmpty(page) ? nav.Uri : page, forceLoad: true);
     }
 
-    public void Add(string message, Severity error)
+    public void Add(string message, Severity severity)
     {
-        snackbar.Add(message, error);
+        snackbar.Add(message, severity);
     }
 
     public Task<T> InvokeJSAsync<T>(string identifier, params object[] args)

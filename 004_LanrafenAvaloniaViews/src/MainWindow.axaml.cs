@@ -299,7 +299,7 @@ public partial class MainWindow : Window
     {
         if (OperatingSystem.IsWindows())
         {
-            return GeWintUrl(blazorWebView.PlatformWebView);
+            return GetWinUrl(blazorWebView.PlatformWebView);
         }
         else if (OperatingSystem.IsMacOS() || OperatingSystem.IsMacCatalyst())
         {
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
     }
     
     [SupportedOSPlatform("windows")]
-    private static string GeWintUrl(IPlatformWebView platformWeb)
+    private static string GetWinUrl(IPlatformWebView platformWeb)
     {
         if (platformWeb is WebView2Core webView2Core)
         {

@@ -54,13 +54,13 @@ public partial class SplashWindow : Window
 		CheckInstalled();
 		var isWin = Environment.OSVersion.Platform == PlatformID.Win32NT;
 		var current = new DateTime(PlatformService.CurrentVersion);
-		var ud = new DateTime(PlatformService.UpdateVersion);
+		var update = new DateTime(PlatformService.UpdateVersion);
 		if (!PlatformService.HasInstalled && isWin)
 		{
 			Output.IsVisible = ProgressNote.IsVisible = false;
 			FirstInstallStack.IsVisible = true;
 		}
-		else if ((ud - current).TotalMinutes > 2)
+		else if ((update - current).TotalMinutes > 2)
 		{
 			Output.IsVisible = ProgressNote.IsVisible = false;
 			FirstInstallStack.IsVisible = true;
@@ -176,24 +176,24 @@ public partial class SplashWindow : Window
 		if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 		{
 			var script = File.ReadAllText(updateFile);
-			var _outputPath = AppDomain.CurrentDomain.BaseDirectory;
-			_outputPath = _outputPath.Replace("/QuataNia.app/Contents/MacOS", "");
-			script = script.Replace("{outputPath}", _outputPath);
+			var outputPath = AppDomain.CurrentDomain.BaseDirectory;
+			outputPath = outputPath.Replace("/QuataNia.app/Contents/MacOS", "");
+			script = script.Replace("{outputPath}", outputPath);
 			File.Delete(updateFile);
 			File.WriteAllText(updateFile, script);
-			ProcessStartInfo startinfo = new ProcessStartInfo
+			ProcessStartInfo chmodInfo = new ProcessStartInfo
 			{
 				FileName = "chmod",
 				CreateNoWindow = true,
 				UseShellExecute = false
 			};
-			startinfo.Arguments = $" +x \"{updateFile}\"";
-			Process p1 = new Process
+			chmodInfo.Arguments = $" +x \"{updateFile}\"";
+			Process chmod = new Process
 			{
-				StartInfo = startinfo
+				StartInfo = chmodInfo
 			};
-			p1.Start();
-			await p1.WaitForExitAsync();
+			chmod.Start();
+			await chmod.WaitForExitAsync();
 		}
 
 		Process.Start(new ProcessStartInfo
@@ -213,18 +213,18 @@ public partial class SplashWindow : Window
 			App.WebAddress = new[] { App.MainWeb };
 		}
 
-		Stopwatch st = new Stopwatch();
+		Stopwatch stopwatch = new Stopwatch();
 		foreach (var server in App.WebAddress)
 		{
-			st.Restart();
-			var data = await GetVersions(server);
-			st.Stop();
-			if (data > 0)
+			stopwatch.Restart();
+			var version = await GetVersion(server);
+			stopwatch.Stop();
+			if (version > 0)
 			{
 				dataPoints.Add(new DataPoint()
 				{
-					Data = st.ElapsedMilliseconds,
-					SecondaryData = data,
+					Data = stopwatch.ElapsedMilliseconds,
+					SecondaryData = version,
 					Name = server
 				});
 			}
@@ -240,7 +240,7 @@ public partial class SplashWindow : Window
 		}
 	}
 
-	private static async Task<long> GetVersions(string address)
+	private static async Task<long> GetVersion(string address)
 	{
 		using HttpClient client = new() { BaseAddress = new Uri(address) };
 		try
@@ -249,10 +249,10 @@ public partial class SplashWindow : Window
 			var response = await client.PostAsJsonAsync("/api/user/checkversion", os);
 			if (response.IsSuccessStatusCode)
 			{
-				var isOk = await response.Content.ReadFromJsonAsync<ActionResponse<long>>();
-				if (isOk.Success)
+				var result = await response.Content.ReadFromJsonAsync<ActionResponse<long>>();
+				if (result.Success)
 				{
-					return isOk.Data;
+					return result.Data;
 				}
 			}
 		}
@@ -272,11 +272,11 @@ public partial class SplashWindow : Window
 		}
 		try
 		{
-			var ticks = System.Reflection.Assembly.GetEntryAssembly()!.Location;
-			var movedTicks = FileVersionInfo.GetVersionInfo(ticks).LegalCopyright!.Split('(')
+			var assemblyPath = System.Reflection.Assembly.GetEntryAssembly()!.Location;
+			var buildDate = FileVersionInfo.GetVersionInfo(assemblyPath).LegalCopyright!.Split('(')
 				.Last().Replace(")", string.Empty).Trim();
 
-			PlatformService.CurrentVersion = DateTime.Parse(movedTicks).Ticks;
+			PlatformService.CurrentVersion = DateTime.Parse(buildDate).Ticks;
 		}
 		catch
 		{

@@ -32,7 +32,7 @@ namespace SeldaTia.Component.Interfaces
         /// <summary>
         /// Adds a notification.
         /// </summary>
-        void Add(string message, Severity error);
+        void Add(string message, Severity severity);
         
         /// <summary>
         /// Invokes a JavaScript function asynchronously.

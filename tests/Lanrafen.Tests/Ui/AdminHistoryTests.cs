@@ -222,7 +222,7 @@ public class AdminHistoryTests : UiContext
         public int GetStreamDelay() => 0;
         public void NavigateToNew(string page) { }
         public void Refresh(string page) { }
-        public void Add(string message, Severity error) { lock (Messages) Messages.Add((message, error)); }
+        public void Add(string message, Severity severity) { lock (Messages) Messages.Add((message, severity)); }
         public Task<T> InvokeJSAsync<T>(string identifier, params object[] args) => Task.FromResult(default(T));
         public void InvokeJSVoid(string function, params object[] args) => Calls.Add((function, args));
         public Task<ActionResponse<string>> RunExternalScript(BasePythonEngine engine) => Task.FromResult(new ActionResponse<string>("not here"));
