@@ -8,7 +8,7 @@ namespace NodeServer;
 /// <summary>IStreamStrategyEngine and IStreamHistoryEngine: strategy rows, positions and PnL, start and stop, chart points.</summary>
 public partial class NodeHub
 {
-    private StrategyStream Strategies => state.StrategyStreams.GetOrAdd(Context.ConnectionId, _ => new StrategyStream());
+    private StrategyStream StrategyStream => state.StrategyStreams.GetOrAdd(Context.ConnectionId, _ => new StrategyStream());
 
     /// <summary>
     /// Turns on the sides the row asks for (both when it names none) and answers the config.
@@ -94,7 +94,7 @@ public partial class NodeHub
     {
         string[] known;
         lock (User) known = (ids ?? []).Where(User.Strategies.ContainsKey).ToArray();
-        foreach (var id in known) Strategies.Strategies[id] = true;
+        foreach (var id in known) StrategyStream.Strategies[id] = true;
         return known;
     }
 
@@ -103,7 +103,7 @@ public partial class NodeHub
     {
         string[] known;
         lock (User) known = (ids ?? []).Where(User.Strategies.ContainsKey).ToArray();
-        foreach (var id in known) Strategies.Portfolios[id] = true;
+        foreach (var id in known) StrategyStream.Portfolios[id] = true;
         return known;
     }
 

@@ -128,8 +128,8 @@ public class AdminController(NodeState state, LogStore logs, ILogger<AdminContro
     public ActionResponse<LogData[]> GetLogNames() => new([LogName(true), LogName(false)]);
 
     [HttpPost]
-    public ActionResponse<LogLine[]> GetLogs([FromBody] LogData page) =>
-        page.FileName == LogName(page.Info).FileName ? new(logs.Read(page.Info)) : new("No such log");
+    public ActionResponse<LogLine[]> GetLogs([FromBody] LogData file) =>
+        file.FileName == LogName(file.Info).FileName ? new(logs.Read(file.Info)) : new("No such log");
 
     private LogData LogName(bool info) => new()
     {

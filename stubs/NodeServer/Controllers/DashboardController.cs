@@ -27,10 +27,10 @@ public class DashboardController(NodeState state, LogStore logs, ILogger<Dashboa
     public ActionResponse<LogData[]> GetLogNames() => new([LogName(true), LogName(false)]);
 
     [HttpPost]
-    public ActionResponse<LogLine[]> GetLogs([FromBody] LogData page)
+    public ActionResponse<LogLine[]> GetLogs([FromBody] LogData file)
     {
-        if (page.FileName != LogName(page.Info).FileName) return new ActionResponse<LogLine[]>("No such log");
-        return new ActionResponse<LogLine[]>(logs.Read(page.Info));
+        if (file.FileName != LogName(file.Info).FileName) return new ActionResponse<LogLine[]>("No such log");
+        return new ActionResponse<LogLine[]>(logs.Read(file.Info));
     }
 
     /// <summary>A setting never saved is answered with no data.</summary>
