@@ -69,8 +69,8 @@ public class SpreadLabJobTests
                 Assert.Equal(A.Length, r.GetProperty("Points").GetArrayLength());
                 break;
             case HandlerKey.Correlation:
-                var rowsAB = r.GetProperty("Average").EnumerateArray().Single(x => x.GetProperty("SymbolB").GetString() == "B");
-                Assert.InRange(D(rowsAB, "CoRelationValue"), 0.8, 1);
+                var rowAB = r.GetProperty("Average").EnumerateArray().Single(x => x.GetProperty("SymbolB").GetString() == "B");
+                Assert.InRange(D(rowAB, "CoRelationValue"), 0.8, 1);
                 break;
             case HandlerKey.Kalman:
                 Assert.InRange(D(r.GetProperty("Trace")[A.Length - 1], "Beta"), 1.9, 2.1);

@@ -109,12 +109,11 @@ public class DockTests : UiContext
             ["WebContainer"] = new WebContainer { componentState = new WebComponent("a1", "Orders", typeof(OrdersPanel).FullName) },
         });
 
-        var dialog = _dialogs;
-        dialog.WaitForAssertion(() => Assert.Equal(2, dialog.FindAll("input[type=checkbox]").Count), Wait);
+        _dialogs.WaitForAssertion(() => Assert.Equal(2, _dialogs.FindAll("input[type=checkbox]").Count), Wait);
         // Each step waits for what the one before rendered (the dialog and its popovers render as they open).
-        dialog.WaitForAssertion(() => dialog.FindAll("input[type=checkbox]")[1].Change(false), Wait);
-        dialog.WaitForAssertion(() => Assert.False(dialog.FindComponents<MudCheckBox<bool>>()[1].Instance.Value), Wait);
-        dialog.WaitForAssertion(() => dialog.Find(".mud-menu button").Click(), Wait);
+        _dialogs.WaitForAssertion(() => _dialogs.FindAll("input[type=checkbox]")[1].Change(false), Wait);
+        _dialogs.WaitForAssertion(() => Assert.False(_dialogs.FindComponents<MudCheckBox<bool>>()[1].Instance.Value), Wait);
+        _dialogs.WaitForAssertion(() => _dialogs.Find(".mud-menu button").Click(), Wait);
         _popovers.WaitForAssertion(() => _popovers.FindAll(".mud-menu-item").Single(x => x.TextContent.Contains("Add Template")).Click(), Wait);
         _popovers.WaitForAssertion(() => _popovers.Find("input").Change("Compact"), Wait);
         _popovers.WaitForAssertion(() => Assert.Contains(_popovers.FindComponents<MudTextField<string>>(), x => x.Instance.Text == "Compact"), Wait);
@@ -204,10 +203,9 @@ public class DockTests : UiContext
         var user = await SignInNewUser(6);
         Server.State.Notify(user.Email, "Fill", "AAA bought at 100");
         await Show<NotificationPage>();
-        var page = _dialogs;
-        page.WaitForAssertion(() => Assert.Contains("AAA bought at 100", page.Markup), Wait);
+        _dialogs.WaitForAssertion(() => Assert.Contains("AAA bought at 100", _dialogs.Markup), Wait);
 
-        page.FindAll("button").Single(x => x.TextContent.Contains("Clear")).Click();
+        _dialogs.FindAll("button").Single(x => x.TextContent.Contains("Clear")).Click();
 
         await Until(() => user.Notifications.Count == 0);
     }

@@ -7,7 +7,6 @@ using Lanrafen.Model.Node;
 using Lanrafen.Tests.Server;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.JSInterop;
 using MudBlazor;
 using NodeServer;
 using SeldaTia.Component.Helpers;
@@ -230,7 +229,7 @@ public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
         await Until(() => GridCalls("insertData").Any());
 
         JSInterop.Setup<NewsData>("BlazorUIGrid.getData", _ => true).SetResult(new NewsData { Id = "t1", Headline = "H1" });
-        await panel.InvokeAsync(() => ((DotNetObjectReference<ActionHandler>)GridCalls("createGrid").Last().Arguments[1]!).Value.HandleDblActionClick("t1", 0, 0));
+        await panel.InvokeAsync(() => Grid.HandleDblActionClick("t1", 0, 0));
         _dialogs.WaitForAssertion(() => Assert.Contains("Body 1", _dialogs.Markup), Wait);
 
         await Click("Filter");

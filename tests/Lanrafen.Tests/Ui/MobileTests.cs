@@ -116,12 +116,12 @@ public class MobileTests(NodeServerFixture server) : UiContext(server)
         }, Wait);
         Assert.NotEqual("0", Pnl());
 
-        IRenderedComponent<MudIconButton> Run(string icon) => page.FindComponents<MudIconButton>().First(x => x.Instance.Icon == icon);
-        await Click(Run(Icons.Material.Filled.PlayArrow));
+        IRenderedComponent<MudIconButton> IconButton(string icon) => page.FindComponents<MudIconButton>().First(x => x.Instance.Icon == icon);
+        await Click(IconButton(Icons.Material.Filled.PlayArrow));
         await Until(() => user.Strategies[strategy.Id].IsRunning);
         page.WaitForAssertion(() => Assert.Contains("RUNNING", page.Markup), Wait);
 
-        await Click(Run(Icons.Material.Filled.Stop));
+        await Click(IconButton(Icons.Material.Filled.Stop));
         await Until(() => !user.Strategies[strategy.Id].IsRunning);
         page.WaitForAssertion(() => Assert.Contains("PAUSED", page.Markup), Wait);
     }

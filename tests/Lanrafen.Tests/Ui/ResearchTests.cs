@@ -19,11 +19,11 @@ namespace Lanrafen.Tests.Ui;
 [Collection("Python")]
 public class ResearchTests(NodeServerFixture server) : UiContext(server)
 {
-    private static int _users = 100;
+    private static int _userSeed = 100;
 
     private async Task<IRenderedComponent<CointegrationTestPage>> Open(bool pickGroup = true)
     {
-        var email = await Server.AcceptedUser(new Random(Interlocked.Increment(ref _users)));
+        var email = await Server.AcceptedUser(new Random(Interlocked.Increment(ref _userSeed)));
         Assert.True((await Services.GetRequiredService<IUserEngine>().Login(new LoginRequest { Email = email, Password = "pw-" + email })).Success);
         // The layout's popover provider, which the tabs' selects and pickers need.
         Render<MudPopoverProvider>();

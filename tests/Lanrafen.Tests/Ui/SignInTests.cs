@@ -14,7 +14,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
     private IRenderedComponent<LoginPage> SignIn(string email, string password)
     {
         var page = Render<LoginPage>();
-        page.WaitForElement("input[type=email]", TimeSpan.FromSeconds(10)).Input(email);
+        page.WaitForElement("input[type=email]", Wait).Input(email);
         page.Find("input[type=password]").Input(password);
         page.Find("input[value=Login]").Click();
         return page;
@@ -61,7 +61,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
     public async Task Login_ShowsTheServersErrorForAWrongPasswordAndNeedsBothFields()
     {
         var page = Render<LoginPage>();
-        page.WaitForElement("input[type=email]", TimeSpan.FromSeconds(10)).Input("trader@lanrafen.local");
+        page.WaitForElement("input[type=email]", Wait).Input("trader@lanrafen.local");
         Assert.True(page.Find("input[value=Login]").HasAttribute("disabled"));
 
         SignIn("trader@lanrafen.local", "wrong");
@@ -79,7 +79,7 @@ public class SignInTests(NodeServerFixture server) : UiContext(server)
         Server.State.FindByEmail(email).TwoFASecret = secret;
 
         var page = SignIn(email, "pw-" + email);
-        page.WaitForElement("#digit5", TimeSpan.FromSeconds(10));
+        page.WaitForElement("#digit5", Wait);
         var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
         var snackbar = Services.GetRequiredService<ISnackbar>();
         foreach (var typed in new[] { new string(code.Select(c => (char)('0' + (c - '0' + 1) % 10)).ToArray()), code })
