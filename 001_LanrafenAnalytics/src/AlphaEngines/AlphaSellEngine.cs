@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Lanrafen.Analytics.Helpers;
-using Lanrafen.Model.App;
 using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
 
@@ -19,11 +18,11 @@ public class AlphaSellEngine : AlphaEngine
         // This runs after the base constructor, so the base sees the side the config arrived with.
         config.Side = Side.Sell;
         //Initialize thresholds for the 2 main runners
-        int pip = MathHelper.GetBits(config.Offset);
+        int decimals = MathHelper.GetBits(config.Offset);
         // Runner 1 needs a 1.5x move up to turn and 0.75x down. With _originalDelta 0.01 and
         // extreme 100, the upturn level is about 101.51 and the downturn about 99.25.
-        _runners[1] = new Runner(pip, 1.5 * _originalDelta, 0.75 * _originalDelta, 0.75 * _originalDelta, 0.75 * _originalDelta);
-        _runners[2] = new Runner(pip, 2 * _originalDelta, 0.50 * _originalDelta, 0.50 * _originalDelta, 0.50 * _originalDelta);
+        _runners[1] = new Runner(decimals, 1.5 * _originalDelta, 0.75 * _originalDelta, 0.75 * _originalDelta, 0.75 * _originalDelta);
+        _runners[2] = new Runner(decimals, 2 * _originalDelta, 0.50 * _originalDelta, 0.50 * _originalDelta, 0.50 * _originalDelta);
     }
     /// <summary>
     /// At most one profit-taking buy exists. An existing buy priced at or above expectedDcLevel is
@@ -76,7 +75,7 @@ public class AlphaSellEngine : AlphaEngine
             Positions.Add(new LevelPosition
             {
                 Id = Guid.NewGuid().ToString(),
-                OpenTime = ((BaseModel)order).CreatedOn,
+                OpenTime = order.CreatedOn,
                 EntryPrice = order.OpenPrice,
                 TradePrice = order.Price,
                 TradedVolume = order.OpenVolume,

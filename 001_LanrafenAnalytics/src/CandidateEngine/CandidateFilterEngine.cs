@@ -996,7 +996,7 @@ public sealed class CandidateFilterEngine
         double penaltyL2 = lambda * (1.0 - alpha);
 
         var beta = new double[predictorCount];
-        var residual = new double[sampleCount];
+        var fitted = new double[sampleCount];
 
         for (int iteration = 0; iteration < maxIterations; iteration++)
         {
@@ -1017,25 +1017,25 @@ public sealed class CandidateFilterEngine
                         continue;
                     }
 
-                    // The residual array holds the current fitted values (sum of beta times x), so
+                    // The fitted array holds the current fitted values (sum of beta times x), so
                     // y minus fitted plus this predictor's own contribution gives the partial
                     // residual for coordinate j. Example: y=1.0, fitted=0.6, oldBeta=0.5, x=0.4
                     // gives partial 1.0 - (0.6 - 0.2) = 0.6.
-                    double partial = y[row] - (residual[row] - (oldBeta * xValue));
+                    double partial = y[row] - (fitted[row] - (oldBeta * xValue));
                     rho += xValue * partial;
                     denom += xValue * xValue;
                 }
 
                 // A predictor with no variance in this window cannot be fitted. Its old
                 // contribution is removed from the fitted values before its beta is zeroed, so the
-                // residual stays consistent with beta.
+                // fitted array stays consistent with beta.
                 if (denom <= 1e-10)
                 {
                     if (oldBeta != 0.0)
                     {
                         for (int row = 0; row < sampleCount; row++)
                         {
-                            residual[row] -= oldBeta * xj[row];
+                            fitted[row] -= oldBeta * xj[row];
                         }
                     }
 
@@ -1056,7 +1056,7 @@ public sealed class CandidateFilterEngine
                 {
                     for (int row = 0; row < sampleCount; row++)
                     {
-                        residual[row] += delta * xj[row];
+                        fitted[row] += delta * xj[row];
                     }
                 }
 

@@ -42,8 +42,7 @@ namespace Lanrafen.Analytics.Helpers
             // 10, 0, 100, 0) gives 50.
             curValue = Math.Min(curMax, Math.Max(curMin, curValue));  // Force curValue between curMin and curMax
             var curPerc = (curValue - curMin) / (curMax - curMin);
-            var candMapped = expMin + curPerc * (expMax - expMin);
-            return candMapped;
+            return expMin + curPerc * (expMax - expMin);
         }
 
         public static double CalculateVolatility(double[] prices) => CalculateVolatility(prices.AsSpan());

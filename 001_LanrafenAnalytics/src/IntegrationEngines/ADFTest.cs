@@ -58,16 +58,16 @@ internal static class ADFTest
     }
 
     // ReSharper disable once InconsistentNaming
-    static private double[] GetADFInputSeries(double[] symbolNameA, double[] symbolNameB)
+    static private double[] GetADFInputSeries(double[] pricesA, double[] pricesB)
     {
         var series = new List<double>();
 
 
         // ReSharper disable once InconsistentNaming
-        for (int idx = 0; idx < symbolNameA.Length; ++idx)
+        for (int idx = 0; idx < pricesA.Length; ++idx)
         {
             // ReSharper disable once InconsistentNaming
-            var val = Math.Log(symbolNameA[idx]) - Math.Log(symbolNameB[idx]);
+            var val = Math.Log(pricesA[idx]) - Math.Log(pricesB[idx]);
             if (!double.IsFinite(val))
                 continue;
             series.Add(val);
@@ -224,7 +224,7 @@ internal static class ADFTest
         }
     }
 
-    private static void DoMultiParameterFit(double[] obs, double[,] indepmat, out double[] betaVec, out double residualSumOfSquares, out double[] stdErrorResiduals)
+    private static void DoMultiParameterFit(double[] obs, double[,] indepmat, out double[] betaVec, out double residualSumOfSquares, out double[] coefficientStdErrors)
     {
         var nSamples = obs.Length;
         var nFitParameters = indepmat.Length / nSamples;
@@ -240,10 +240,10 @@ internal static class ADFTest
         // Diagonal of s2 times the inverse of X'X gives each coefficient's variance; a singular
         // design makes this fail.
         var XtXi = Xmatrix.TransposeThisAndMultiply(Xmatrix).Inverse();
-        stdErrorResiduals = new double[nFitParameters];
+        coefficientStdErrors = new double[nFitParameters];
         for (int i = 0; i < nFitParameters; ++i)
         {
-            stdErrorResiduals[i] = Math.Sqrt(XtXi[i, i] * s2);
+            coefficientStdErrors[i] = Math.Sqrt(XtXi[i, i] * s2);
         }
 
         return;

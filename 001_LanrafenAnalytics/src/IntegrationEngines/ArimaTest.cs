@@ -11,20 +11,20 @@ namespace Lanrafen.Analytics.IntegrationEngines
         public static Dictionary<string, ChartContent[]> ComputeArimaModel(Bucket[] buckets, int train, int auto, int diff, int moving)
         {
             var start = buckets[0].DateTime;
-            var now = start.Date;
-            var end = now.AddDays(train);
+            var startDate = start.Date;
+            var end = startDate.AddDays(train);
             // The cut must fall inside the data, otherwise there is nothing to test against.
             if (end > buckets.Last().DateTime)
             {
                 throw new Exception("No data for test");
             }
 
-            var trainBuckets = buckets.Where(x => x.DateTime < end).Select(x => x.Close).ToArray();
+            var trainCloses = buckets.Where(x => x.DateTime < end).Select(x => x.Close).ToArray();
             // A bar exactly at the cut belongs to neither set.
             var testBuckets = buckets.Where(x => x.DateTime > end).ToArray();
             var testClose = testBuckets.Select(x => x.Close).ToArray();
 
-            var model = TrainARIMA(trainBuckets, auto, diff, moving);
+            var model = TrainARIMA(trainCloses, auto, diff, moving);
             var  forecastPrices = PredictARIMA(model, testClose.Length);
 
             var orignal = new List<ChartContent>();
@@ -85,9 +85,7 @@ namespace Lanrafen.Analytics.IntegrationEngines
 
         static double[] PredictARIMA(ARIMAModel model, int futureDataLength)
         {
-            var forecastPrices = model.Predict(futureDataLength);
-
-            return forecastPrices;
+            return model.Predict(futureDataLength);
         }
 
         /// <summary>

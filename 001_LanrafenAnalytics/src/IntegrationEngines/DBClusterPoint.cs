@@ -19,10 +19,10 @@ namespace Lanrafen.Analytics.IntegrationEngines
             _point = new Point(X, Y);
         }
 
-        public DBClusterPoint(string v, double X, double Y)
+        public DBClusterPoint(string name, double X, double Y)
         {
             _point = new Point(X, Y);
-            Name = v;
+            Name = name;
         }
 
         public Point Point => _point;

@@ -100,9 +100,7 @@ namespace Lanrafen.Analytics.IntegrationEngines
                 }
 
                 // For example, r=0.9, variance 4 and n=100 give 0.9/0.2 = 4.5.
-                double tStat = r / Math.Sqrt(variance / n);
-
-                return tStat;
+                return r / Math.Sqrt(variance / n);
             }
             catch (Exception)
             {
@@ -128,9 +126,7 @@ namespace Lanrafen.Analytics.IntegrationEngines
 
             var beta = X.QR(QRMethod.Thin).Solve(y)[0];
             var variance = Statistics.Variance(residuals);
-            var tStat = beta / Math.Sqrt(variance / dataLength);
-
-            return tStat;
+            return beta / Math.Sqrt(variance / dataLength);
         }
     }
 

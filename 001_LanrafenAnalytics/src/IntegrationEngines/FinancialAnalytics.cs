@@ -22,22 +22,22 @@ namespace Lanrafen.Analytics.IntegrationEngines
             // The series are paired by position and cut to the shorter length; they are not
             // aligned by time.
             int length = Math.Min(targetSeries.Count, hedgeSeries.Count);
-            double[] x = new double[length];
-            double[] y = new double[length];
+            double[] targetValues = new double[length];
+            double[] hedgeValues = new double[length];
 
             for (int i = 0; i < length; i++)
             {
-                x[i] = targetSeries[i].Close;
-                y[i] = hedgeSeries[i].Close;
+                targetValues[i] = targetSeries[i].Close;
+                hedgeValues[i] = hedgeSeries[i].Close;
             }
 
             // Filter invalid pairs to keep regression stable on missing or non-finite values.
             var validPairs = new List<(double Predictor, double Response)>(length);
             for (int i = 0; i < length; i++)
             {
-                if (!double.IsFinite(y[i]) || !double.IsFinite(x[i])) continue;
-                // Here x holds the target and y the hedge: the target is regressed on the hedge.
-                validPairs.Add((Predictor: y[i], Response: x[i]));
+                if (!double.IsFinite(hedgeValues[i]) || !double.IsFinite(targetValues[i])) continue;
+                // The target is regressed on the hedge.
+                validPairs.Add((Predictor: hedgeValues[i], Response: targetValues[i]));
             }
 
             if (validPairs.Count < 2)
@@ -59,13 +59,13 @@ namespace Lanrafen.Analytics.IntegrationEngines
             // non-finite value get 0.
             for (int i = 0; i < length; i++)
             {
-                if (!double.IsFinite(x[i]) || !double.IsFinite(y[i]))
+                if (!double.IsFinite(targetValues[i]) || !double.IsFinite(hedgeValues[i]))
                 {
                     residuals[i] = 0.0;
                     continue;
                 }
 
-                residuals[i] = x[i] - (intercept + slope * y[i]);
+                residuals[i] = targetValues[i] - (intercept + slope * hedgeValues[i]);
             }
 
             return (slope, residuals);

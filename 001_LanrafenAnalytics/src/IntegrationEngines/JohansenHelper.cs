@@ -304,13 +304,13 @@ public static class JohansenHelper
 
         var ordered = OrderEigenPairs(eigenValues, normalizedEigenVectors);
 
-        var nobs = y2.ColumnCount;
+        var dimensionCount = y2.ColumnCount;
         var t = y2.RowCount;
 
-        var maxEigenStats = new double[nobs];
-        var maxEigenCriticalValues = new double[nobs, 3];
+        var maxEigenStats = new double[dimensionCount];
+        var maxEigenCriticalValues = new double[dimensionCount, 3];
 
-        for (var i = 0; i < nobs; i++)
+        for (var i = 0; i < dimensionCount; i++)
         {
             var lambda = ordered.EigenValues[i];
 
@@ -321,9 +321,9 @@ public static class JohansenHelper
             else
                 maxEigenStats[i] = -t * Math.Log(1 - lambda);
 
-            // Row i is tested against critical values for nobs - i remaining dimensions, so the
-            // first row uses the full system size.
-            var criticals = GetCriticalValues(nobs - i, parameters.DeterministicTerm);
+            // Row i is tested against critical values for dimensionCount - i remaining dimensions,
+            // so the first row uses the full system size.
+            var criticals = GetCriticalValues(dimensionCount - i, parameters.DeterministicTerm);
             for (var j = 0; j < 3; j++)
                 maxEigenCriticalValues[i, j] = criticals[j];
         }
@@ -528,12 +528,12 @@ public static class JohansenHelper
 
         // Under the AR(1) view the spread decays by 1 + beta per step, so the half-life is -ln 2 /
         // ln(1 + beta).
-        var mean = Math.Log(1 + beta);
+        var logDecay = Math.Log(1 + beta);
 
-        if (mean >= 0)
+        if (logDecay >= 0)
             return maxHalfLife;
 
-        var halfLife = -Math.Log(2) / mean;
+        var halfLife = -Math.Log(2) / logDecay;
 
         if (double.IsNaN(halfLife) || double.IsInfinity(halfLife))
             return maxHalfLife;

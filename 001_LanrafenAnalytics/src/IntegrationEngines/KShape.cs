@@ -51,9 +51,8 @@ namespace Lanrafen.Analytics.IntegrationEngines
 
             for (int i = 1; i < clusterMembers.Count; i++)
             {
-                // Holds a distance despite its name; the shift with the smallest distance wins,
-                // and ties keep the earlier shift.
-                double bestCorrelation = double.MaxValue;
+                // The shift with the smallest distance wins, and ties keep the earlier shift.
+                double bestDistance = double.MaxValue;
                 List<double> alignedSeries = null;
 
                 // Test all possible shifts
@@ -62,9 +61,9 @@ namespace Lanrafen.Analytics.IntegrationEngines
                     var shifted = ShiftRight(clusterMembers[i], shift);
                     double distance = ShapeBasedDistance(centroid, shifted);
 
-                    if (distance < bestCorrelation)
+                    if (distance < bestDistance)
                     {
-                        bestCorrelation = distance;
+                        bestDistance = distance;
                         alignedSeries = shifted;
                     }
                 }

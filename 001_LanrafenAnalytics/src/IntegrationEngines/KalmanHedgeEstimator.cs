@@ -402,7 +402,7 @@ public sealed class KalmanHedgeEstimator
         var K = PHt / innovationVar;
         var stateNew = State.State + K.Column(0) * innovationRaw;
         // Reasserted because the gain for beta should be zero but is set explicitly anyway.
-        stateNew[1] = 1.0;
+        stateNew[1] = beta;
         var IminusKH = _identity - K * Hp;
         var PNew = IminusKH * P_pred;
         PNew[1, 1] = 0.0;
@@ -419,7 +419,7 @@ public sealed class KalmanHedgeEstimator
         _lastInnovationVariance = innovationVar;
 
         double alphaFiltered = stateNew[0];
-        double betaFiltered = 1.0;
+        double betaFiltered = beta;
         double yHatFiltered = alphaFiltered + x;
         double residualFiltered = y - yHatFiltered;
 

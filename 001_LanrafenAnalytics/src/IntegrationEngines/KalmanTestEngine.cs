@@ -54,7 +54,7 @@ public class KFTest
         var P = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseIdentity(2) * 0.0001;
         var Wt = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseIdentity(2) * delta;
 
-        double warmupMeanSquaredError = 0.0;
+        double squaredErrorEwma = 0.0;
 
         for (var t = 1; t < length; t++)
         {
@@ -74,15 +74,15 @@ public class KFTest
 
             P = R - kalmanGain * x.Row(t).ToRowMatrix() * R;
 
-            // Despite the name, this is a 0.05-weighted EWMA of the squared prediction error, and
-            // it runs through every step, not only during warmup.
-            warmupMeanSquaredError = (1 - 0.05) * warmupMeanSquaredError + 0.05 * errPred[t] * errPred[t];
+            // A 0.05-weighted EWMA of the squared prediction error; it runs through every step,
+            // not only during warmup.
+            squaredErrorEwma = (1 - 0.05) * squaredErrorEwma + 0.05 * errPred[t] * errPred[t];
             if (t > warmupPeriod)
             {
                 // After warmupPeriod steps, ve and delta drift toward the EWMA, with delta
                 // targeting 0.001 times that value.
-                ve = ((1 - adaptFactor) * ve) + adaptFactor * warmupMeanSquaredError;
-                delta = ((1 - adaptFactor) * delta) + adaptFactor * (warmupMeanSquaredError * 0.001);
+                ve = ((1 - adaptFactor) * ve) + adaptFactor * squaredErrorEwma;
+                delta = ((1 - adaptFactor) * delta) + adaptFactor * (squaredErrorEwma * 0.001);
                 Wt = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseIdentity(2) * delta;
             }
         }

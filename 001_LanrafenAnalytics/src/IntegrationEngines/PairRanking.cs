@@ -160,8 +160,8 @@ public static double ComputeScore(
 
         // Regresses each value on its predecessor, pairing series[i] with series[i-1] over n-1
         // points.
-        var alpha = MathNet.Numerics.LinearRegression.SimpleRegression.Fit(xlag, y); // alpha.Item1 = intercept, alpha.Item2 = slope
-        double slope = alpha.Item2;
+        var fit = MathNet.Numerics.LinearRegression.SimpleRegression.Fit(xlag, y); // fit.Item1 = intercept, fit.Item2 = slope
+        double slope = fit.Item2;
 
         // slope is coefficient for lag -> AR(1) coefficient
         if (double.IsNaN(slope) || double.IsInfinity(slope) || Math.Abs(slope) >= 0.9999)

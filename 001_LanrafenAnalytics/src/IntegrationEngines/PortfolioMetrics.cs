@@ -244,8 +244,8 @@ public class PortfolioMetrics
         // Track per-strategy-symbol inventory AND direction (positive = long exposure).
         var metricPositionTrackers = new Dictionary<string, MetricPosition>();
 
-        var hourlyPnl = new SortedDictionary<DateTime, double>();
-        var hourlyCumulative = new SortedDictionary<DateTime, double>();
+        var minutePnl = new SortedDictionary<DateTime, double>();
+        var minuteCumulative = new SortedDictionary<DateTime, double>();
 
         double totalPnL = 0.0;
         WinCount = 0;
@@ -329,21 +329,21 @@ public class PortfolioMetrics
             Pnls[day] = Pnls.ContainsKey(day) ? Pnls[day] + pnl : pnl;
             CumulativePnl[day] = totalPnL;
 
-            // Despite the hourly names, buckets are truncated to the minute, and Kind is kept so
-            // buckets with different Kinds stay distinct.
+            // Buckets are truncated to the minute, and Kind is kept so buckets with different
+            // Kinds stay distinct.
             var ts = new DateTime(trade.TradeTime.Year, trade.TradeTime.Month, trade.TradeTime.Day,
                 trade.TradeTime.Hour, trade.TradeTime.Minute, 0, trade.TradeTime.Kind);
-            if (!hourlyPnl.ContainsKey(ts))
-                hourlyPnl[ts] = 0.0;
-            hourlyPnl[ts] += pnl;
+            if (!minutePnl.ContainsKey(ts))
+                minutePnl[ts] = 0.0;
+            minutePnl[ts] += pnl;
             // Overwriting keeps the running total after the last fill in each minute bucket.
-            hourlyCumulative[ts] = totalPnL;
+            minuteCumulative[ts] = totalPnL;
         }
 
-        foreach (var kv in hourlyPnl)
+        foreach (var kv in minutePnl)
             TradePnls.Add(new ChartContent("TradePnL", kv.Value, kv.Key));
 
-        foreach (var kv in hourlyCumulative)
+        foreach (var kv in minuteCumulative)
             CumulativePnls.Add(new ChartContent("CumulativePnL", kv.Value, kv.Key));
 
         // TotalReturn is rounded to whole units, and the slippage percentage later divides by this

@@ -172,16 +172,14 @@ public class BucketEngine (int sec)
         // timestamp.
         var timeStr = LastTime.ToString(TSFormat);
 
-        var data = $"{symbol}," +
-                   $"{timeStr}," +
-                   $"{EncodeDouble(High)}," +
-                   $"{EncodeDouble(Low)}," +
-                   $"{EncodeDouble(Open)}," +
-                   $"{EncodeDouble(Close)}," +
-                   $"{EncodeDouble(OpenInterest)}," +
-                   $"{EncodeDouble(Volume)}";
-
-        return data;
+        return $"{symbol}," +
+               $"{timeStr}," +
+               $"{EncodeDouble(High)}," +
+               $"{EncodeDouble(Low)}," +
+               $"{EncodeDouble(Open)}," +
+               $"{EncodeDouble(Close)}," +
+               $"{EncodeDouble(OpenInterest)}," +
+               $"{EncodeDouble(Volume)}";
     }
 
     /// <summary>

@@ -22,9 +22,7 @@ public static class ElasticNetEngine
             targetColumnIndex = 0;
 
         var postWeights = RunElasticNet(doubleData, lambda, alpha, maxIteration, tol, targetColumnIndex);
-        var weights = PostCalculateWeights(postWeights, columnCount, targetColumnIndex);
-
-        return weights;
+        return PostCalculateWeights(postWeights, columnCount, targetColumnIndex);
     }
 
     private static List<double[]> PrepareData(MatrixTable table)

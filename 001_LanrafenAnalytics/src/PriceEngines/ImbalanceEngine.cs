@@ -68,13 +68,13 @@ namespace Lanrafen.Analytics.PriceEngines
 
             // Sums volume over every level, not just the top of book, so this matches the depth
             // score.
-            var bestBidVolume = _bids.Sum(b => b.Volume);
-            var bestAskVolume = _asks.Sum(a => a.Volume);
+            var totalBidVolume = _bids.Sum(b => b.Volume);
+            var totalAskVolume = _asks.Sum(a => a.Volume);
 
-            if ((bestBidVolume + bestAskVolume) == 0)
+            if ((totalBidVolume + totalAskVolume) == 0)
                 return 0.0;
 
-            var imbalance = (bestBidVolume - bestAskVolume) / (bestBidVolume + bestAskVolume);
+            var imbalance = (totalBidVolume - totalAskVolume) / (totalBidVolume + totalAskVolume);
             return Clip(imbalance, -1.0, 1.0);
         }
 
@@ -117,24 +117,24 @@ namespace Lanrafen.Analytics.PriceEngines
             if (_trades == null || !_trades.Any())
                 return 0.0;
 
-            double buyVolume = 0;
-            double sellVolume = 0;
+            double netVolume = 0;
+            double totalVolume = 0;
 
             foreach (var trade in _trades)
             {
                 // Any side other than Buy counts as a sell.
-                var sign = (int)trade.Side == (int)Side.Buy ? 1 : -1; // buy = +, sell = -
-                // Holds the signed net volume, not the buy total: buys 30 and sells 10 give 20.
-                buyVolume += sign * trade.Volume;
-                // Holds the total volume of all trades, whatever their side.
-                sellVolume += trade.Volume;
+                var sign = trade.Side == Side.Buy ? 1 : -1; // buy = +, sell = -
+                // Signed net volume: buys 30 and sells 10 give 20.
+                netVolume += sign * trade.Volume;
+                // Total volume of all trades, whatever their side.
+                totalVolume += trade.Volume;
             }
 
-            if (sellVolume <= 0)
+            if (totalVolume <= 0)
                 return 0.0;
 
             // Net over total: 20 / 40 = 0.5 for the numbers above.
-            var ofi = buyVolume / sellVolume;
+            var ofi = netVolume / totalVolume;
 
             return Clip(ofi, -1.0, 1.0);
         }
@@ -149,7 +149,7 @@ namespace Lanrafen.Analytics.PriceEngines
 
             foreach (var trade in _trades)
             {
-                var sign = (int)trade.Side == (int)Side.Buy ? 1 : -1; // buy = +, sell = -
+                var sign = trade.Side == Side.Buy ? 1 : -1; // buy = +, sell = -
                 signedVolume += sign * trade.Volume;
             }
 
@@ -188,13 +188,13 @@ namespace Lanrafen.Analytics.PriceEngines
             var bid = _bids.MaxBy(b => b.Price);
             var ask = _asks.MinBy(a => a.Price);
             // A side whose best level is missing counts as zero volume.
-            var sum_bids = bid?.Volume ?? 0;
-            var sum_asks = ask?.Volume ?? 0;
+            var bestBidVolume = bid?.Volume ?? 0;
+            var bestAskVolume = ask?.Volume ?? 0;
 
-            if ((sum_bids + sum_asks) == 0)
+            if ((bestBidVolume + bestAskVolume) == 0)
                 return 0.0;
 
-            var imbalance = (sum_bids - sum_asks) / (sum_bids + sum_asks);
+            var imbalance = (bestBidVolume - bestAskVolume) / (bestBidVolume + bestAskVolume);
             return Clip(imbalance, -1.0, 1.0);
         }
 

@@ -15,27 +15,27 @@ namespace Lanrafen.Analytics.PriceEngines
             // Turns consecutive rows into per-column returns: close 100 then 102 gives 0.02; a
             // previous close of zero or less gives 0.0.
             var list = new List<double[]>();
-            Bucket[]? lastBuckets = null;
-            foreach (var bds in table.Rows)
+            Bucket[]? prevRow = null;
+            foreach (var row in table.Rows)
             {
-                if (lastBuckets != null)
+                if (prevRow != null)
                 {
-                    var vect = new double[bds.Length];
-                    for (int i = 0; i < bds.Length; i++)
+                    var rowReturns = new double[row.Length];
+                    for (int i = 0; i < row.Length; i++)
                     {
-                        var close = lastBuckets[i].Close;
+                        var close = prevRow[i].Close;
                         if (close > 0)
                         {
-                            vect[i] = (bds[i].Close - close) / close;
+                            rowReturns[i] = (row[i].Close - close) / close;
                         }
                         else
                         {
-                            vect[i] = 0.0;
+                            rowReturns[i] = 0.0;
                         }
                     }
-                    list.Add(vect);
+                    list.Add(rowReturns);
                 }
-                lastBuckets = bds;
+                prevRow = row;
             }
             // Needs at least three rows, giving two return rows; otherwise returns an empty array.
             if (list.Count < 2)
@@ -54,8 +54,8 @@ namespace Lanrafen.Analytics.PriceEngines
             var cols = Enumerable.Range(0, columns).Where(i => i != targetColumnIndex).ToArray();
             var beta = Lasso(list.ToArray(), lambda, maxIteration, tol, targetColumnIndex);
             var vector = Vector<double>.Build.Dense(columns, 0.0);
-            for (int dn = 0; dn < Math.Min(beta.Count, cols.Length); dn++)
-                vector[cols[dn]] = beta[dn];
+            for (int i = 0; i < Math.Min(beta.Count, cols.Length); i++)
+                vector[cols[i]] = beta[i];
             // The target weight is minus the sum of the others: betas 0.3 and 0.2 give a target
             // weight of -0.5.
             vector[targetColumnIndex] = -beta.Sum();

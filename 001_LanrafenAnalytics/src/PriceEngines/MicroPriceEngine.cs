@@ -130,14 +130,14 @@ namespace Lanrafen.Analytics.PriceEngines
 			double totalBidsVolume = bestTopBids.Sum(b => b.Volume);
 			// Volume-weighted average price of the bid levels; divides by zero when the side has
 			// no volume, producing NaN that the check below catches.
-			double totalBidsPrice = bestTopBids.Select(x => x.Price * x.Volume).Sum() / totalBidsVolume;
+			double avgBidPrice = bestTopBids.Select(x => x.Price * x.Volume).Sum() / totalBidsVolume;
 			double totalAsksVolume = bestTopAsks.Sum(a => a.Volume);
-			double totalAsksPrice = bestTopAsks.Select(x => x.Price * x.Volume).Sum() / totalAsksVolume;
+			double avgAskPrice = bestTopAsks.Select(x => x.Price * x.Volume).Sum() / totalAsksVolume;
 			double totalVolume = totalBidsVolume + totalAsksVolume;
 			// Same cross-weighting as the single-level form, applied to the level averages. Bids
 			// 100x5 and 99x5 average 99.5; asks 101x10 average 101; (99.5*10 + 101*10)/20 =
 			// 100.25.
-			double microPrice = (totalBidsPrice * totalAsksVolume + totalAsksPrice * totalBidsVolume) / totalVolume;
+			double microPrice = (avgBidPrice * totalAsksVolume + avgAskPrice * totalBidsVolume) / totalVolume;
 
 			// IsNormal is also false for an exact 0, so a zero result takes this path too.
 			if (!double.IsNormal(microPrice))

@@ -247,8 +247,7 @@ namespace Lanrafen.Analytics.PriceEngines
 				return new Dictionary<string, double>();
 
 			//Construct weighted basket
-			var eigenPortofolio = pcaEngine.ConstructBasket(eigenValues, eigenVectors, selectedComponents, varianceThreshold);
-			return eigenPortofolio;
+			return pcaEngine.ConstructBasket(eigenValues, eigenVectors, selectedComponents, varianceThreshold);
 		}
 
 		public static Matrix<double> ConvertPriceToLogReturn(Matrix<double> priceData)

@@ -148,8 +148,7 @@ namespace Lanrafen.Analytics.PriceEngines
 			Matrix<double> x_regularized = xT_x + lambda * I;
 			Vector<double> xT_y = x.Transpose() * y;
 
-			Vector<double> beta = x_regularized.Solve(xT_y);
-			return beta;
+			return x_regularized.Solve(xT_y);
 		}
 	}
 }

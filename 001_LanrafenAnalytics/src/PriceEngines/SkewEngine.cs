@@ -71,12 +71,12 @@ public static class SkewEngine
         var asks = bookData.AskDatas;
         var bids = bookData.BidDatas;
         
-        var bidsQtySum = asks.Take(depth).Sum(bid => bid.Volume);
-        var asksQtySum = bids.Take(depth).Sum(ask => ask.Volume);
+        var asksQtySum = asks.Take(depth).Sum(ask => ask.Volume);
+        var bidsQtySum = bids.Take(depth).Sum(bid => bid.Volume);
 
         // ReSharper disable once InconsistentNaming
-        var vBid = asks.Take(depth).Sum(bid => bid.Price * (bid.Volume / bidsQtySum));
-        var vAsk = bids.Take(depth).Sum(ask => ask.Price * (ask.Volume / asksQtySum));
+        var vAsk = asks.Take(depth).Sum(ask => ask.Price * (ask.Volume / asksQtySum));
+        var vBid = bids.Take(depth).Sum(bid => bid.Price * (bid.Volume / bidsQtySum));
 
         return (vBid + vAsk) / 2;
     }

@@ -46,9 +46,9 @@ public sealed class JohansonJob : JobHandler
         param.UseKF = false;
         param.KeepData = true;
 
-        MatrixTable mg = new(buckets);
-        CointegrationRegime regime = JohansenHelper.EstimateRegime(param, mg);
-        JohansenDiagnostics diag = JohansenHelper.GetDiagnostics(param, mg);
+        MatrixTable matrix = new(buckets);
+        CointegrationRegime regime = JohansenHelper.EstimateRegime(param, matrix);
+        JohansenDiagnostics diag = JohansenHelper.GetDiagnostics(param, matrix);
 
         // Without weights there is no spread to build. Rank and the first test statistic are still
         // reported when diagnostics exist, while half-life, the series and half-life diagnostics
@@ -107,7 +107,7 @@ public sealed class JohansonJob : JobHandler
             // Any exception while building the spread series is swallowed. The result is then
             // returned with an empty series rather than failing the job. Keys are read as UTC, and
             // points are sorted by ascending Unix seconds.
-            seriesArr = JohansenHelper.GetPrice(mg, res)
+            seriesArr = JohansenHelper.GetPrice(matrix, res)
                                       .Select(kvp => new SpreadPointDto(
                                                   new DateTimeOffset(kvp.Key, TimeSpan.Zero).ToUnixTimeSeconds(),
                                                   SanitizeFinite(kvp.Value)))

@@ -162,11 +162,11 @@ public sealed class JohansonSearchJob : JobHandler
 
         // Sorting makes the same set of symbols give the same name whatever the group order.
         var name = string.Join(", ", names.OrderBy(x => x));
-        var dummyTable = new MatrixTable([.. combos.Values.SelectMany(x => x)]);
-        var regime = JohansenHelper.EstimateRegime(p.JohansonParameter, dummyTable);
+        var groupTable = new MatrixTable([.. combos.Values.SelectMany(x => x)]);
+        var regime = JohansenHelper.EstimateRegime(p.JohansonParameter, groupTable);
         if (regime is null || regime.Weights.Length == 0) return null;
 
-        var diagnostics = JohansenHelper.GetDiagnostics(p.JohansonParameter, dummyTable);
+        var diagnostics = JohansenHelper.GetDiagnostics(p.JohansonParameter, groupTable);
 
         double testStat = diagnostics?.MaxEigenStats?.Length > 0 ? diagnostics.MaxEigenStats[0] : 0.0;
         // Columns 0, 1 and 2 are read as the 90%, 95% and 99% critical values. When diagnostics
@@ -200,7 +200,7 @@ public sealed class JohansonSearchJob : JobHandler
 
         // The comparison is strict, so a statistic equal to the 99% value fails.
         if (!(johansResult.TestStat > johansResult.CriticalValue99)) return null;
-		var priceData = JohansenHelper.GetPrice(dummyTable, johansResult).Values.ToArray();
+		var priceData = JohansenHelper.GetPrice(groupTable, johansResult).Values.ToArray();
         if (!IsFiniteArray(priceData)) return null;
 		var crossing = GetCrossings(johansResult.HalfLife, priceData);
         var pnl = CalculatePnL(johansResult.HalfLife, priceData, p.OffsetMultiplier);
@@ -212,7 +212,7 @@ public sealed class JohansonSearchJob : JobHandler
         // Without a hold-out table, both off-sample scores stay 0.
         if (offTable is not null)
         {
-            (offCross, offPnl) = CalculateOffSample(dummyTable.Columns.Keys.ToArray(), offTable, johansResult, p.OffsetMultiplier);
+            (offCross, offPnl) = CalculateOffSample(groupTable.Columns.Keys.ToArray(), offTable, johansResult, p.OffsetMultiplier);
         }
         if (!AreFinite(offCross, offPnl)) return null;
 
@@ -306,10 +306,10 @@ public sealed class JohansonSearchJob : JobHandler
         if (!double.IsFinite(halfLife) || halfLife <= 0 || !IsFiniteArray(priceData)) return 0;
 
         double pnl = 0;
-        double buyValue = 0;
-        double sellValue = 0;
-        double buyCost = 0;
-        double sellCost = 0;
+        double buyPrice = 0;
+        double sellPrice = 0;
+        double buyQuantity = 0;
+        double sellQuantity = 0;
         var side = Side.Undefined;
         // The window is the half-life truncated to whole buckets, at least 1. For example, 7.8
         // gives 7.
@@ -325,7 +325,7 @@ public sealed class JohansonSearchJob : JobHandler
             if (!double.IsFinite(absPrice) || absPrice <= 0) continue;
 
             // Sizes each entry to about 10,000 of notional. A price of 50 gives 200 units.
-            var cost = 10_000 / absPrice;
+            var quantity = 10_000 / absPrice;
             queue.Enqueue(absPrice);
             sum += absPrice;
             sumSq += absPrice * absPrice;
@@ -345,8 +345,8 @@ public sealed class JohansonSearchJob : JobHandler
             double mean = sum / n;
             // Population variance from running sums. The clamp absorbs small negative rounding
             // error.
-            double var = Math.Max(0, (sumSq / n) - (mean * mean));
-            double stdDev = Math.Sqrt(var);
+            double variance = Math.Max(0, (sumSq / n) - (mean * mean));
+            double stdDev = Math.Sqrt(variance);
             double boundary = offsetMultiplier * stdDev;
 
             // Only one position is open at a time. A position closes only when the price moves
@@ -357,14 +357,14 @@ public sealed class JohansonSearchJob : JobHandler
                 {
                     if (side == Side.Undefined)
                     {
-                        sellValue = absPrice;
+                        sellPrice = absPrice;
                         side = Side.Sell;
-                        sellCost = cost;
+                        sellQuantity = quantity;
                     }
                     else if (side == Side.Buy)
                     {
                         side = Side.Undefined;
-                        pnl += (absPrice - buyValue) * buyCost;
+                        pnl += (absPrice - buyPrice) * buyQuantity;
                     }
                 }
             }
@@ -374,14 +374,14 @@ public sealed class JohansonSearchJob : JobHandler
                 {
                     if (side == Side.Undefined)
                     {
-                        buyValue = absPrice;
+                        buyPrice = absPrice;
                         side = Side.Buy;
-                        buyCost = cost;
+                        buyQuantity = quantity;
                     }
                     else if (side == Side.Sell)
                     {
                         side = Side.Undefined;
-                        pnl += (sellValue - absPrice) * sellCost;
+                        pnl += (sellPrice - absPrice) * sellQuantity;
                     }
                 }
             }
