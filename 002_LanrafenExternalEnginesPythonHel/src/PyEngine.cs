@@ -40,31 +40,31 @@ namespace Lanrafen.ExternalEngines.PythonHelper
                 PythonEngine.BeginAllowThreads();
             }
 
-            foreach (var plugin in basePython.DependentLib)
+            foreach (var module in basePython.DependentLib)
             {
-                await Installer.PipInstallModule(plugin, "", false);
+                await Installer.PipInstallModule(module, "", false);
             }
 
             string result = null;
 
-            var pluggable = System.IO.Path.Combine(Environment.CurrentDirectory, "PythonScripts", basePython.Name);
-            if (System.IO.Directory.Exists(pluggable))
+            var scriptFolder = System.IO.Path.Combine(Environment.CurrentDirectory, "PythonScripts", basePython.Name);
+            if (System.IO.Directory.Exists(scriptFolder))
             {
                 using (Py.GIL())
                 {
                     dynamic sys = Py.Import("sys");
-                    if (!(bool)sys.path.__contains__(pluggable))
-                        sys.path.append(pluggable);
+                    if (!(bool)sys.path.__contains__(scriptFolder))
+                        sys.path.append(scriptFolder);
 
                     // The script folder must contain a main module exposing execute(options,
                     // parameters); it is loaded under the engine's name, so each engine runs its own.
                     dynamic util = Py.Import("importlib.util");
-                    dynamic spec = util.spec_from_file_location(basePython.Name, System.IO.Path.Combine(pluggable, "main.py"));
+                    dynamic spec = util.spec_from_file_location(basePython.Name, System.IO.Path.Combine(scriptFolder, "main.py"));
                     dynamic script = util.module_from_spec(spec);
                     spec.loader.exec_module(script);
 
                     // If the script folder is missing, the method returns null.
-                    result = ((string)script.execute((Dictionary<string, string>)basePython.Options, (Dictionary<string, double>)basePython.Parameters)).ToString();
+                    result = (string)script.execute(basePython.Options, basePython.Parameters);
                 }
             }
 
