@@ -77,14 +77,12 @@ namespace Lanrafen.Model.App
             if (AppConstants.LocalConfig == null)
                 throw new Exception(message);
 
-            var line = $"{DateTime.UtcNow.ToString("HH:mm:ss.fff")}: {source},{name}=> {message}";
             // Goes to the Admin folder's error files, with the caller member name prefixed to the
             // message.
             AdminLog.Error(source, name + "=>" + message);
         }
         public static void LogAdminInfo(string source, string message, [CallerMemberName] string name = "")
         {
-            var line = $"{DateTime.UtcNow.ToString("HH:mm:ss.fff")}: {source},{name}=> {message}";
             // Goes to the Admin folder's info files, with the caller member name prefixed to the
             // message.
             AdminLog.Info(source, name + "=>" + message);
@@ -103,16 +101,16 @@ namespace Lanrafen.Model.App
             
             foreach(var path in paths)
             {
-                var fileNameWithoutFormatter = Path.GetFileNameWithoutExtension(path);
+                var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(path);
                 // Only files whose name parses as dd_MM_yyyy are listed, and their date is read as
                 // UTC.
-                if (DateTime.TryParseExact(fileNameWithoutFormatter, "dd_MM_yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time))
+                if (DateTime.TryParseExact(fileNameWithoutExtension, "dd_MM_yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time))
                 {
                     var lData = new LogData
                     {
                         Info = isInfo,
                         DateTime = time,
-                        FileName = fileNameWithoutFormatter,
+                        FileName = fileNameWithoutExtension,
                         NodeName = AppConstants.LocalConfig.NodeName,
                         Path = path
                     };

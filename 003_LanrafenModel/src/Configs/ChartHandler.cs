@@ -119,20 +119,20 @@ public class ChartHandler
 
         for (var index = 0; index < sub.Count; index++)
         {
-            var materializationName = sub[index].Split(':');
+            var parts = sub[index].Split(':');
             // Entries with fewer than two parts are dropped, and a colon inside DisplayName shifts
             // every later field.
-            if (materializationName.Length >= 2)
+            if (parts.Length >= 2)
             {
-                var chartHandler = new ChartHandler() { DisplayName = materializationName[0], BucketSize = bucket };
-                if (materializationName.Length > 1)
+                var chartHandler = new ChartHandler() { DisplayName = parts[0], BucketSize = bucket };
+                if (parts.Length > 1)
                 {
-                    chartHandler.Color = materializationName[1];
+                    chartHandler.Color = parts[1];
                 }
 
-                if (materializationName.Length > 2)
+                if (parts.Length > 2)
                 {
-                    chartHandler.Identifier = materializationName[2];
+                    chartHandler.Identifier = parts[2];
                 }
 
                 chartHandlers.Add(chartHandler);

@@ -338,8 +338,8 @@ public class PNL
         {
             // Paying worse than OpenPrice counts negative. Buy 2 at 101 with open 100 gives (100 -
             // 101) * 2 = -2. Sell 2 at 99 with open 100 gives (100 - 99) * -2 = -2.
-            var multiplier = trade.Side == Side.Buy ? trade.Volume : -trade.Volume;
-            Slippage += (trade.OpenPrice - trade.Price) * multiplier;
+            var signedVolume = trade.Side == Side.Buy ? trade.Volume : -trade.Volume;
+            Slippage += (trade.OpenPrice - trade.Price) * signedVolume;
         }
     }
 }

@@ -56,7 +56,7 @@ public static class FundingMetricsCalculator
             .GroupBy(x => RoundToMinute(x.DateTime))
             .ToDictionary(g => g.Key, g => g.Select(GetPrice).Where(x => x > 0).DefaultIfEmpty(0).Average());
         var spreadSeries = new List<double>();
-        var basisSeries = new List<double>();
+        var midPriceSeries = new List<double>();
         // Only minutes present in both histories contribute, so pairs with little overlap fall to
         // the early return below.
         foreach (var item in aByTime)
@@ -70,7 +70,7 @@ public static class FundingMetricsCalculator
             // midpoint, used only to express volatility in basis points.
             double basis = item.Value - valueB;
             spreadSeries.Add(basis);
-            basisSeries.Add((item.Value + valueB) / 2.0d);
+            midPriceSeries.Add((item.Value + valueB) / 2.0d);
         }
 
         if (spreadSeries.Count < 2)
@@ -79,10 +79,10 @@ public static class FundingMetricsCalculator
         }
 
         result.BasisVolatility = StdDev(spreadSeries);
-        double avgBasis = basisSeries.Count > 0 ? basisSeries.Average() : 0;
+        double avgMidPrice = midPriceSeries.Count > 0 ? midPriceSeries.Average() : 0;
         // Example: a gap deviation of 5 on an average price of 50,000 gives 5 / 50,000 * 10,000 =
         // 1 bps.
-        result.BasisVolatilityBps = avgBasis > 0 ? (result.BasisVolatility / avgBasis) * 10000.0d : 0;
+        result.BasisVolatilityBps = avgMidPrice > 0 ? (result.BasisVolatility / avgMidPrice) * 10000.0d : 0;
         double meanSpreadAbs = 0;
         double hedgeCadence = 0;
         if (hedgeCadence <= 0)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Lanrafen.Model.App;
 
 namespace Lanrafen.Model.Core;
 
@@ -53,8 +54,8 @@ public class OrderBookData
     /// </summary>
     public OrderbookHistory GetOrderbookHistory()
     {
-        var topAsks = AskDatas.Take(20);
-        var topBids = BidDatas.Take(20);
+        var topAsks = AskDatas.Take(AppConstants.MaxOrderbookLevelSave);
+        var topBids = BidDatas.Take(AppConstants.MaxOrderbookLevelSave);
         return new OrderbookHistory
         {
             Identifier = Identifier,

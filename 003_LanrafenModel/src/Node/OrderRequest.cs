@@ -30,8 +30,8 @@ public class OrderRequest
             Identifier = Identifier,
             Symbol = Symbol,
             Side = Side,
-            Price = (double)Price,
-            Volume = (double)Volume,
+            Price = Price,
+            Volume = Volume,
             OrderType = OrderType.ToString(),
             SourceName = SourceName,
             StrategyName = StrategyName

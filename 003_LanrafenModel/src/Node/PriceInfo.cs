@@ -100,14 +100,14 @@ public class PriceInfo
     private object GetStyle()
     {
         // Any side other than Buy, including Undefined, shows red.
-        var clr_1 = Side == Side.Buy ? "#3dde38" : "#ff615c";
-        var clr_2 = "#FFFFFF";
+        var sideColor = Side == Side.Buy ? "#3dde38" : "#ff615c";
+        var directionColor = "#FFFFFF";
         if (State.HasValue == true)
-            clr_2 = State.Value ? "#3dde38" : "#ff615c";
+            directionColor = State.Value ? "#3dde38" : "#ff615c";
 
         return new
         {
-            columns = new { style = $"color:{clr_1}", attr = $"color:{clr_2}" }
+            columns = new { style = $"color:{sideColor}", attr = $"color:{directionColor}" }
         };
     }
 }

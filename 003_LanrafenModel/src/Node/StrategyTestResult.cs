@@ -23,7 +23,7 @@ public class StrategyTestResult
         {
             // Lazy query: it is run again for each of the three sums below.
             var data = orderDatas.Where(x => x.Identifier == leg.Identifier);
-            var leg_res = new PositionData
+            var legPosition = new PositionData
             {
                 BuyVol = data.Where(x => x.Side == Side.Buy).Sum(x => x.TradedVolume),
                 SellVol = data.Where(x => x.Side == Side.Sell).Sum(x => x.TradedVolume),
@@ -36,17 +36,17 @@ public class StrategyTestResult
             // including buy and sell volume.
             if (config.PNLs.TryGetValue(leg.Identifier, out var value))
             {
-                leg_res.Pnl = Math.Round(value.Pnl, 3);
-                leg_res.MarketValue = value.Market;
-                leg_res.Slippage = Math.Round(value.Slippage, 3);
+                legPosition.Pnl = Math.Round(value.Pnl, 3);
+                legPosition.MarketValue = value.Market;
+                legPosition.Slippage = Math.Round(value.Slippage, 3);
 
-                PNL += leg_res.Pnl;
-                Slippage += leg_res.Slippage;
-                TotalBuy += leg_res.BuyVol;
-                TotalSell += leg_res.SellVol;
+                PNL += legPosition.Pnl;
+                Slippage += legPosition.Slippage;
+                TotalBuy += legPosition.BuyVol;
+                TotalSell += legPosition.SellVol;
             }
 
-            Positions.Add(leg_res);
+            Positions.Add(legPosition);
         }
     }
 
