@@ -461,8 +461,7 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
         private string BuildMarginTooltip()
         {
             if (!HasUtilization) return "Utilization unavailable";
-            var capacity = 1 - UtilizationClamped;
-            return $"Utilization: {formatPct(UtilizationClamped)}\nCapacity left: {formatPct(capacity)}\nState: {GetRiskStateLabel(CurrentState)}";
+            return $"Utilization: {formatPct(UtilizationClamped)}\nCapacity left: {formatPct(CapacityLeft)}\nState: {GetRiskStateLabel(CurrentState)}";
         }
 
         private string BuildExposureTooltip()

@@ -178,8 +178,8 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
         {
             base.OnLoaded();
 
-            string accountMarket = WebContainer.GetConfigItem("SourceName", string.Empty);
-            string accountName = WebContainer.GetConfigItem("AccountNumber", string.Empty);
+            string sourceName = WebContainer.GetConfigItem("SourceName", string.Empty);
+            string accountNumber = WebContainer.GetConfigItem("AccountNumber", string.Empty);
             // An empty source name is passed to ask for accounts across sources, so the saved
             // SourceName is checked by the filter below.
             var accounts = await _source.GetAccounts(string.Empty);
@@ -187,7 +187,7 @@ namespace SeldaTia.Component.Pages.DockApp.Accounts
             if (accounts.Success)
             {
                 // only for specified account else do nothing i.e no loading.
-                Account = accounts.Data.FirstOrDefault(x => x.AccountNumber == accountName && x.SourceName == accountMarket);
+                Account = accounts.Data.FirstOrDefault(x => x.AccountNumber == accountNumber && x.SourceName == sourceName);
             }
 
             await InvokeAsync(StateHasChanged);

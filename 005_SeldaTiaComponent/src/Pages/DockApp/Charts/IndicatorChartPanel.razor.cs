@@ -53,15 +53,15 @@ namespace SeldaTia.Component.Pages.DockApp.Charts
             // first, then the chart settings string.
             if (WebContainer.Subscriptions.Count > 1)
             {
-                var warning = WebContainer.Subscriptions[0];
-                var indicator = WebContainer.Subscriptions[1];
+                var expression = WebContainer.Subscriptions[0];
+                var chartSettings = WebContainer.Subscriptions[1];
 
                 // A blank saved expression means the layout has nothing usable, so the list is
                 // cleared and the fallback below opens the first available instrument instead.
-                if (string.IsNullOrWhiteSpace(warning))
+                if (string.IsNullOrWhiteSpace(expression))
                     WebContainer.Subscriptions.Clear();
                 else
-                    await _js.InvokeVoidAsync("open_indicator", chartId, warning, indicator, MobileView, DotNetObjectReference.Create(handler));
+                    await _js.InvokeVoidAsync("open_indicator", chartId, expression, chartSettings, MobileView, DotNetObjectReference.Create(handler));
             }
             // This is also reached after the clear above, so an empty or blank saved layout still
             // opens a chart.

@@ -61,8 +61,7 @@ namespace SeldaTia.Component.Pages.DockApp.Dashboard
                 }
                 else
                 {
-                    var layout = await _localStore.GetItemAsync<string>("LayoutRoot");
-                    CurrentLayout = layout;
+                    CurrentLayout = await _localStore.GetItemAsync<string>("LayoutRoot");
                     if (string.IsNullOrEmpty(CurrentLayout))
                         CurrentLayout = LayoutInfos.FirstOrDefault()?.Name;
 
@@ -104,7 +103,7 @@ namespace SeldaTia.Component.Pages.DockApp.Dashboard
             CurrentLayout = result.Name;
             
             WebContainer? webLayout = JsonSerializer.Deserialize<WebContainer>(result.RawWebLayout);
-            Dictionary<string, RenderFragment> workers = [];
+            Dictionary<string, RenderFragment> fragments = [];
 
             List<WebContainer> items = [];
             UIHelper.GetWebContainers(webLayout, items);
@@ -124,8 +123,8 @@ namespace SeldaTia.Component.Pages.DockApp.Dashboard
                     Type? type = Type.GetType(item.componentState.panelType);
                     if (type == null)
                     {
-                        string panelExt = item.componentState.panelType.Split('.', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
-                        type = types.FirstOrDefault(x => x.Name == panelExt);
+                        string shortName = item.componentState.panelType.Split('.', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
+                        type = types.FirstOrDefault(x => x.Name == shortName);
                     }
 
                     if(type != null)
@@ -133,15 +132,15 @@ namespace SeldaTia.Component.Pages.DockApp.Dashboard
                         // The resolved full name is written back into the container state so the
                         // next save records a name that Type.GetType can resolve directly.
                         item.componentState.panelType = type.FullName;
-                        var neew = CreateComponent(type, item);
+                        var fragment = CreateComponent(type, item);
                         // TryAdd keeps the first fragment for a repeated component id; later
                         // duplicates are silently dropped rather than throwing.
-                        workers.TryAdd(item.componentState.id, neew);
+                        fragments.TryAdd(item.componentState.id, fragment);
                     }
                 }
             }
 
-            await goldenLayout.CreateContainer(result, workers);
+            await goldenLayout.CreateContainer(result, fragments);
         }
 
         public async void OpenContainer(Type type)
@@ -177,22 +176,20 @@ namespace SeldaTia.Component.Pages.DockApp.Dashboard
         /// "WebContainer" parameter. Subscriptions is initialised first so panels can add to it
         /// without a null check. Returns null for a null type.
         /// </summary>
-        private static RenderFragment CreateComponent(Type type, WebContainer id)
+        private static RenderFragment CreateComponent(Type type, WebContainer container)
         {
             if (type != null)
             {
-                id.Subscriptions ??= [];
+                container.Subscriptions ??= [];
 
-                RenderFragment newple = builder =>
+                return builder =>
                 {
                     builder.OpenComponent(0, type);
 
-                    builder.AddAttribute(1, "WebContainer", id);
+                    builder.AddAttribute(1, "WebContainer", container);
 
                     builder.CloseComponent();
                 };
-
-                return newple;
             }
 
             return null;

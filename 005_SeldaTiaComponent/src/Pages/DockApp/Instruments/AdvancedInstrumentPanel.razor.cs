@@ -60,7 +60,6 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
 
         public override async Task UpdateUI()
         {
-            var busy = IsBusy;
         }
 
         private void EditPanel()

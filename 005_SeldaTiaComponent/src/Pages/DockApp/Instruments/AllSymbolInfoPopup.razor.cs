@@ -71,9 +71,9 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
                 // Re-renders so the loading indicator shows while the delete runs.
                 await InvokeAsync(StateHasChanged);
 
-                ActionResponse<bool> saveResponse = await _instrument.DeleteInstrumentConfig(config);
+                ActionResponse<bool> deleteResponse = await _instrument.DeleteInstrumentConfig(config);
 
-                if (saveResponse.Success == true)
+                if (deleteResponse.Success == true)
                 {
                     // The row leaves the list only once the delete succeeds; on failure it stays
                     // visible.

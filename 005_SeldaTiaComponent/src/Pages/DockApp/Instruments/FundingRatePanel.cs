@@ -184,7 +184,7 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
                     cell.AddComponentParameter(92, "Margin", Margin.Dense);
                     cell.AddComponentParameter(93, "Label", "Source A");
                     // Source pickers stay disabled while no symbol is chosen.
-                    cell.AddComponentParameter(94, "Disabled", HasSelection);
+                    cell.AddComponentParameter(94, "Disabled", IsSymbolMissing);
                     cell.AddComponentParameter(95, "Value", SelectedSourceA);
                     cell.AddComponentParameter(96, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { SelectedSourceA = value; }));
                     cell.AddAttribute(97, "ChildContent", new RenderFragment(items =>
@@ -209,7 +209,7 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
                     cell.AddComponentParameter(107, "Variant", Variant.Outlined);
                     cell.AddComponentParameter(108, "Margin", Margin.Dense);
                     cell.AddComponentParameter(109, "Label", "Source B");
-                    cell.AddComponentParameter(110, "Disabled", HasSelection);
+                    cell.AddComponentParameter(110, "Disabled", IsSymbolMissing);
                     cell.AddComponentParameter(111, "Value", SelectedSourceB);
                     cell.AddComponentParameter(112, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { SelectedSourceB = value; }));
                     cell.AddAttribute(113, "ChildContent", new RenderFragment(items =>
@@ -236,7 +236,7 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
                     cell.AddComponentParameter(125, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AddItem));
                     // Disabled under the same rule as the source pickers. AddItem also re-checks
                     // all three values.
-                    cell.AddComponentParameter(126, "Disabled", HasSelection);
+                    cell.AddComponentParameter(126, "Disabled", IsSymbolMissing);
                     cell.CloseComponent();
                 }));
                 row.CloseComponent();
@@ -245,7 +245,7 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
         }
 
         //---------------------------------------------------------------------------------------------
-        private bool HasSelection => string.IsNullOrWhiteSpace(SelectedSymbol);
+        private bool IsSymbolMissing => string.IsNullOrWhiteSpace(SelectedSymbol);
         //--------------------------------------------------------------------------------------------------
         private List<GridMenuItem> HeaderMenus =>
         [

@@ -138,17 +138,17 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
 
         private async void NewsAction(string id)
         {
-            var configResp = await _instrument.GetNewsByInstrument(id);
-            if (configResp.Success)
+            var newsResp = await _instrument.GetNewsByInstrument(id);
+            if (newsResp.Success)
             {
                 // An instrument with no articles opens no dialog.
-                if (configResp.Data.Length == 0)
+                if (newsResp.Data.Length == 0)
                 {
                     return;
                 }
                 DialogParameters parameters = new()
                 {
-                    ["NewsDatas"] = configResp.Data,
+                    ["NewsDatas"] = newsResp.Data,
                 };
                 await _dialog.ShowAsync<NewsArticlePopup>("News", parameters);
             }
@@ -166,10 +166,10 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
 
         private async void AddAction()
         {
-            var resp = new Action<InstrumentConfig>(OnInstrumentAdd);
+            var onAdd = new Action<InstrumentConfig>(OnInstrumentAdd);
             DialogParameters parameters = new()
                 {
-                    ["ConfigAction"] = resp,
+                    ["ConfigAction"] = onAdd,
                 };
             await _dialog.ShowAsync<InstrumentSearchPopup>("Instrument", parameters);
         }

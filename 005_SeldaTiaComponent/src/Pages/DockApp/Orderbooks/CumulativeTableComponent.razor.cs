@@ -50,9 +50,9 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                 // Bid rows walk down from the highest bid bucket, and ask rows walk up from the
                 // lowest ask bucket.
                 var firstBid = bidList.Keys.Max();
-                var lastask = askList.Keys.Min();
+                var firstAsk = askList.Keys.Min();
                 var lastbid = bidList.Keys.Min();
-                var firstAsk = askList.Keys.Max();
+                var lastAsk = askList.Keys.Max();
                 Config.SkipRow = Math.Max(Config.SkipRow, 0);
 
                 var totalBid = 0d;
@@ -62,14 +62,14 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                 for (var i = 0; i < Config.SkipRow; i++)
                 {
                     var rawBidPrice = Math.Round(firstBid - (i * priceStep), Config.Instrument.PriceTickLength);
-                    var rawAskPrice = Math.Round(lastask + (i * priceStep), Config.Instrument.PriceTickLength);
-                    if (bidList.TryGetValue(rawBidPrice, out var askItem))
+                    var rawAskPrice = Math.Round(firstAsk + (i * priceStep), Config.Instrument.PriceTickLength);
+                    if (bidList.TryGetValue(rawBidPrice, out var bidItem))
                     {
-                        totalBid += askItem.Sum(x => x.Volume) * rawBidPrice;
+                        totalBid += bidItem.Sum(x => x.Volume) * rawBidPrice;
                     }
-                    if (askList.TryGetValue(rawAskPrice, out var bidItem))
+                    if (askList.TryGetValue(rawAskPrice, out var askItem))
                     {
-                        totalAsk += bidItem.Sum(x => x.Volume) * rawAskPrice;
+                        totalAsk += askItem.Sum(x => x.Volume) * rawAskPrice;
                     }
                 }
                 // The counters carry across rows, so a gap found for one row still shifts the keys
@@ -121,7 +121,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                     {
                         var key = Config.SkipRow + askCounter;
                         askCounter++;
-                        ask.Price = Math.Round(lastask + (key * priceStep), Config.Instrument.PriceTickLength);
+                        ask.Price = Math.Round(firstAsk + (key * priceStep), Config.Instrument.PriceTickLength);
 
                         if (askList.TryGetValue(ask.Price, out var askItem))
                         {
@@ -145,7 +145,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
                         }
                         else
                         {
-                            if (ask.Price > firstAsk)
+                            if (ask.Price > lastAsk)
                             {
                                 ask.Volume = 0;
                                 ask.PercentData = 50 + (int)(totalAsk / Config.TotalAsk * 50);
@@ -186,10 +186,10 @@ namespace SeldaTia.Component.Pages.DockApp.Orderbooks
             // A zero price marks a row never filled, so it gets no gradient.
             if (bid.Price == 0 || ask.Price == 0)
                 return string.Empty;
-            var askColor = "rgba(2, 199, 122, 0.25)";
-            var bidColor = "#6a0000";
-            return $"background: linear-gradient(to right, transparent 0%, transparent {bid.PercentData:N2}%,{askColor} {bid.PercentData:N2}%,"
-               + $" {askColor} 50%, {bidColor} 50%, {bidColor} {ask.PercentData:N2}%, transparent {ask.PercentData:N2}%, transparent 100%)";
+            var bidColor = "rgba(2, 199, 122, 0.25)";
+            var askColor = "#6a0000";
+            return $"background: linear-gradient(to right, transparent 0%, transparent {bid.PercentData:N2}%,{bidColor} {bid.PercentData:N2}%,"
+               + $" {bidColor} 50%, {askColor} 50%, {askColor} {ask.PercentData:N2}%, transparent {ask.PercentData:N2}%, transparent 100%)";
         }
         private static string GetRowStyle(OrderbookSide line, Side side)
         {

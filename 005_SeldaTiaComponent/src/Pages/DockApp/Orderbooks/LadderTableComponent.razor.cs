@@ -19,7 +19,7 @@ public class LadderTableComponent: CommonTableComponent{
 	/// Side of the last row written. BuildBidRow reads it to place the divider between asks and
 	/// bids.
 	/// </summary>
-	Side start = Side.Buy;
+	Side lastRowSide = Side.Buy;
 
 	protected override void BuildRenderTree(RenderTreeBuilder __builder) {
 		BuildHeaderRow(__builder);
@@ -166,7 +166,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 
 	void BuildAskRow(RenderTreeBuilder __builder,OrderbookSide side) {
 		// Marks that an ask row was written, so the next bid row inserts the divider.
-		start = Side.Sell;
+		lastRowSide = Side.Sell;
 		__builder.OpenElement(2, "tr");
 		__builder.AddAttribute(3, "class", "border-1 border-dark border-opacity-50");
 		__builder.AddMarkupContent(4, "<td class=\"text-center fs-grid p-1\"></td>\n                    ");
@@ -212,10 +212,10 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 	void BuildBidRow(RenderTreeBuilder __builder,OrderbookSide side) {
 		// The divider row appears once, at the first bid after an ask. This relies on rows running
 		// from high to low price.
-		if(start==Side.Sell) {
+		if(lastRowSide==Side.Sell) {
 			__builder.AddMarkupContent(33, "<tr><td colspan=\"5\" height=\"1px\" style=\"background-color:dimgray\"></td></tr>");
 		}
-		start = Side.Buy;
+		lastRowSide = Side.Buy;
 		__builder.OpenElement(34, "tr");
 		__builder.AddAttribute(35, "class", "border-1 border-dark border-opacity-50");
 		__builder.OpenElement(36, "td");
@@ -314,7 +314,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 		var totalRow = asks.Count + bids.Count;
 
 		// use switch empty row if first
-		var startSide = Side.Undefined;
+		var previousSide = Side.Undefined;
 
 		var rowCountCenter = Config.RowCount - Config.SkipRow;
 		var currentIndex = 0;
@@ -365,7 +365,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 			if (asks.TryGetValue(price, out var askArray))
 			{
 				level.Side = Side.Sell;
-				startSide = Side.Sell;
+				previousSide = Side.Sell;
 				level.Volume = askArray.Sum(x => x.Volume);
 				// Volume times price is scaled against the side total and capped at 100, because
 				// it sets the gradient split in GetLadderStyle.
@@ -377,7 +377,7 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 			else if (bids.TryGetValue(price, out var bidArray))
 			{
 				level.Side = Side.Buy;
-				startSide = Side.Buy;
+				previousSide = Side.Buy;
 				level.Volume = bidArray.Sum(x => x.Volume);
 				level.PercentData = Math.Round(Math.Min(level.Volume * level.Price * 100 * (50 / Config.RowCount) / Config.TotalBid, 100));
 				level.CurrentOrder = data.CurrentOrders.FirstOrDefault(x => x.Side == Side.Buy && x.Price >= level.Price && x.Price < level.Price + step);
@@ -386,17 +386,17 @@ __builder.AddAttribute(134, "ChildContent", (RenderFragment)(__builder2 => {
 			{
 				// An empty row takes the side of the row above it. Empty rows before any quoted
 				// row are asks at or above the best ask, and bids otherwise.
-				if (startSide == Side.Undefined)
+				if (previousSide == Side.Undefined)
 				{
 					if (price >= minAskPrice)
-						startSide = Side.Sell;
+						previousSide = Side.Sell;
 					else
-						startSide = Side.Buy;
+						previousSide = Side.Buy;
 				}
 
 				level.Volume = 0;
 				level.PercentData = 0;
-				level.Side = startSide;
+				level.Side = previousSide;
 				level.CurrentOrder = null;
 			}
 

@@ -63,8 +63,8 @@ public class OrdersPanel : CustomPage, IOrderDataHub
 
         // A stored value that is no longer one of FilterModes falls back to Live, so the mode
         // checks below always see a known value.
-        var mode = WebContainer.GetConfigItem("SelectedFilterMode", FilterModes[0]);
-        SelectedFilterMode = FilterModes.Contains(mode) ? mode : FilterModes[0];
+        var mode = WebContainer.GetConfigItem("SelectedFilterMode", FilterModeLive);
+        SelectedFilterMode = FilterModes.Contains(mode) ? mode : FilterModeLive;
 
         // The snapshot is loaded before subscribing, and OnOrderData ignores pushes while IsBusy
         // is set.
@@ -147,8 +147,8 @@ public class OrdersPanel : CustomPage, IOrderDataHub
             // Removal runs before the upsert so a batch that deletes one order and updates another
             // leaves only live rows; references of orders never shown are passed to Remove as
             // well.
-            var remainder = orderDatas.Where(x=>x.OrderState == "DELETED").Select(x=>x.Reference).ToList();
-            await grid.Remove(remainder);
+            var deletedRefs = orderDatas.Where(x=>x.OrderState == "DELETED").Select(x=>x.Reference).ToList();
+            await grid.Remove(deletedRefs);
 
             var items = orderDatas.Where(x=> x.OrderState != "DELETED");
             // This must match the filter in LoadData so that pushed rows obey the same StartsWith
@@ -174,8 +174,8 @@ public class OrdersPanel : CustomPage, IOrderDataHub
 
     async void EditClick(string id)
     {
-        // Edit and cancel act only on live orders; FilterModes[0] is Live.
-        if (SelectedFilterMode != FilterModes[0])
+        // Edit and cancel act only on live orders.
+        if (SelectedFilterMode != FilterModeLive)
         {
             _snack.Add("Invalid Filter Mode", Severity.Error);
             return;
@@ -192,7 +192,7 @@ public class OrdersPanel : CustomPage, IOrderDataHub
 
     async void CancelClick(string id)
     {
-        if (SelectedFilterMode != FilterModes[0])
+        if (SelectedFilterMode != FilterModeLive)
         {
             _snack.Add("Invalid Filter Mode", Severity.Error);
             return;

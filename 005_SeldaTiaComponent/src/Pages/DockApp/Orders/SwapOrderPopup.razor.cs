@@ -687,9 +687,7 @@ public class SwapOrderPopup : CustomPage, IDisposable
     /// </summary>
     private async void ReverseSymbol()
     {
-        var symbolA = this.SymbolB;
-        this.SymbolB = SymbolA;
-        this.SymbolA = symbolA;
+        (this.SymbolA, this.SymbolB) = (this.SymbolB, this.SymbolA);
         this.LastUpdate = DateTime.MinValue;
         await InvokeAsync(StateHasChanged);
     }

@@ -284,7 +284,7 @@ public class TickerPanel : CustomPage
         var tradeEnumerator = orderArray.AsEnumerable().GetEnumerator();
         tradeEnumerator.MoveNext();
 
-        var firstTrade = orderArray.Length == 0 ? null : tradeEnumerator.Current;
+        var nextTrade = orderArray.Length == 0 ? null : tradeEnumerator.Current;
         var lastDate = DateTime.MinValue;
         foreach (var data in priceArray.OrderBy(x => x.CreatedOn))
         {
@@ -295,7 +295,7 @@ public class TickerPanel : CustomPage
             // Only price changes are kept, plus any tick where a trade is still due. lastPrice
             // starts at 0, so the first tick is kept unless its Last is 0. Example: Last values
             // 10, 10, 11 give two rows, not three.
-            if (lastPrice != data.Last || (firstTrade != null && firstTrade.CreatedOn <= lastDate))
+            if (lastPrice != data.Last || (nextTrade != null && nextTrade.CreatedOn <= lastDate))
             {
                 var info = new PriceInfo
                 {
@@ -323,19 +323,19 @@ public class TickerPanel : CustomPage
                 // At most one trade is attached per row. Further trades that are already due
                 // attach to the following kept rows, because the check above keeps those rows even
                 // if the price is unchanged.
-                if (firstTrade != null && firstTrade.CreatedOn <= lastDate)
+                if (nextTrade != null && nextTrade.CreatedOn <= lastDate)
                 {
-                    info.Side = firstTrade is null ? Side.Undefined : firstTrade.Side;
-                    info.UserTradePrice = firstTrade?.Price.ToString();
-                    info.UserTradeVolume = firstTrade?.Volume.ToString();
+                    info.Side = nextTrade is null ? Side.Undefined : nextTrade.Side;
+                    info.UserTradePrice = nextTrade?.Price.ToString();
+                    info.UserTradeVolume = nextTrade?.Volume.ToString();
 
                     if (tradeEnumerator.MoveNext())
                     {
-                        firstTrade = tradeEnumerator.Current;
+                        nextTrade = tradeEnumerator.Current;
                     }
                     else
                     {
-                        firstTrade = null;
+                        nextTrade = null;
                     }
                 }
 

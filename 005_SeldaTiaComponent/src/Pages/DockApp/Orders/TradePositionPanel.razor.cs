@@ -237,10 +237,10 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
                 //filter
                 if (identifiers.Count <= 0 || identifiers.Contains(tradeOrderData.Identifier))
                 {
-                    if (tradePos.TryGetValue(tradeOrderData.Identifier,out var trader))
+                    if (tradePos.TryGetValue(tradeOrderData.Identifier,out var position))
                     {
-                        trader.Update(tradeOrderData, instrumentCont);
-                        all.Add(trader);
+                        position.Update(tradeOrderData, instrumentCont);
+                        all.Add(position);
                     }
                     else
                     {
@@ -359,8 +359,8 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
     private async void ResetAction(string id)
     {
         // Pushes the stored row back to the grid. Unknown ids do nothing.
-        if(tradePos.TryGetValue(id,out var trader))
-            await grid.UpdateData(new TradePositionContainer[] {trader});
+        if(tradePos.TryGetValue(id,out var position))
+            await grid.UpdateData(new TradePositionContainer[] {position});
     }
     #endregion
 

@@ -28,7 +28,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
         private bool ShowFilterArea = false;
         private readonly object _pendingLock = new();
         private List<TradeOrderData[]>? _pending = new();
-        private string InitialCols;
+        private string FilterText;
 
         /// <summary>
         /// A new menu list is built on each render.
@@ -159,9 +159,9 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
                 content.OpenComponent<MudTextField<string>>(81);
                 content.AddComponentParameter(82, "Label", "Filter (Comma Seperated)");
                 content.AddComponentParameter(83, "Clearable", true);
-                content.AddComponentParameter(84, "Value", InitialCols);
+                content.AddComponentParameter(84, "Value", FilterText);
                 content.AddComponentParameter(85, "ValueChanged",
-                    EventCallback.Factory.Create<string>(this, value => InitialCols = value));
+                    EventCallback.Factory.Create<string>(this, value => FilterText = value));
                 content.CloseComponent();
             }));
             builder.AddAttribute(86, "DialogActions", (RenderFragment)(actions =>
@@ -209,10 +209,10 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
                 _pending ??= new();
             }
 
-            // Filters is a copy of the shared list. InitialCols holds the same entries
+            // Filters is a copy of the shared list. FilterText holds the same entries
             // comma-joined as the editable text in the filter dialog.
             Filters = WebContainer.Subscriptions.ToArray();
-            InitialCols = string.Join(',', Filters);
+            FilterText = string.Join(',', Filters);
             int time = 1;
             var res = await _dash.GetSetting("TradeDuration");
             // The lookback stays 1 unless the setting call succeeds and carries data. A failed
@@ -330,7 +330,7 @@ namespace SeldaTia.Component.Pages.DockApp.Orders
             ShowFilterArea = false;
             // Entries are trimmed and blanks dropped, so "AAPL, ,MSFT " becomes ["AAPL","MSFT"].
             // Empty text gives no filters, which shows all trades.
-            var items = InitialCols.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var items = FilterText.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             // The shared subscription list is replaced before InitData runs, because InitData
             // reads its filters from that list.
             WebContainer.Subscriptions.Clear();

@@ -191,7 +191,7 @@ namespace SeldaTia.Component.Pages.DockApp.Settings
                 //do not spam, 
                 LastUpdate = DateTime.UtcNow;
 
-                await DelayedSourceUpdate();
+                await RefreshSourceStates();
             }
         }
 
@@ -200,7 +200,7 @@ namespace SeldaTia.Component.Pages.DockApp.Settings
         /// <summary>
         /// Refreshes the known source states from the stream engine and redraws the UI
         /// </summary>
-        private async Task DelayedSourceUpdate()
+        private async Task RefreshSourceStates()
         {
             // Only one refresh runs at a time. A call made during a refresh returns at once and
             // does not queue.
@@ -269,7 +269,7 @@ namespace SeldaTia.Component.Pages.DockApp.Settings
             //set state
             await _source.SetSourceState(state);
             //update the ui immediately
-            await DelayedSourceUpdate();
+            await RefreshSourceStates();
         }
 
 

@@ -44,21 +44,13 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
         /// stream call below relies on the engine being both.
         /// </summary>
         IStreamStrategyEngine _streamStrategy => _strategy as IStreamStrategyEngine;
-        private List<GridMenuItem> HeaderMenus
+        private List<GridMenuItem> HeaderMenus => new List<GridMenuItem>
         {
-            get
-            {
-                var menus = new List<GridMenuItem>
-                {
-                    new GridMenuItem("Add Portfolio", AddAction),
-                    new GridMenuItem("Edit Panel", EditPopAction),
-                    new GridMenuItem("Portfolio Map", ViewTreeMap),
+            new GridMenuItem("Add Portfolio", AddAction),
+            new GridMenuItem("Edit Panel", EditPopAction),
+            new GridMenuItem("Portfolio Map", ViewTreeMap),
 
-                };
-
-                return menus;
-            }
-        }
+        };
 
         private List<GridMenuItem> RowMenus => new List<GridMenuItem>
         {
@@ -93,8 +85,8 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
                         // lists it twice.
                         if (head != null && !existList.Contains(head.Id))
                         {
-                            var jsnLegs = dataRs.Where(x => x.Id != x.StrategyId).ToArray();
-                            head = FillHead(head, jsnLegs);
+                            var legs = dataRs.Where(x => x.Id != x.StrategyId).ToArray();
+                            head = FillHead(head, legs);
                             existList.Add(head.StrategyId);
                             dataSet.Add(head);
                         }
@@ -172,8 +164,8 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
                         var head = dataRs.FirstOrDefault(x => x.Id == x.StrategyId);
                         if (head != null)
                         {
-                            var jsnLegs = dataRs.Where(x => x.Id != x.StrategyId).ToArray();
-                            head = FillHead(head, jsnLegs);
+                            var legs = dataRs.Where(x => x.Id != x.StrategyId).ToArray();
+                            head = FillHead(head, legs);
 
                             await grid.AddData(head);
                             WebContainer.Subscriptions.Add(head.StrategyId);
@@ -325,9 +317,9 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
             var container = await grid.GetData(id);
             if (container == null) return;
 
-            var sn = new StrategyContainer() { Id = container.StrategyId };
+            var strategy = new StrategyContainer() { Id = container.StrategyId };
 
-            await _strategy.CloseStrategyPosition(sn);
+            await _strategy.CloseStrategyPosition(strategy);
         }
 
         private void EditPopAction()

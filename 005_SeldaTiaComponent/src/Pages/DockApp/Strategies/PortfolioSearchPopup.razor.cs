@@ -367,8 +367,8 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
 
             // Member strategies are stored as one comma-joined string of ids in the "StrategyIds"
             // parameter, for example "a1,b2,c3"; Save writes it back in the same form.
-            var strategythatsParam = config.Parameters.FirstOrDefault(x => x.Key == "StrategyIds");
-            var strategyids = string.IsNullOrWhiteSpace(strategythatsParam?.StringData) ? Array.Empty<string>() : strategythatsParam.StringData.Split(',');
+            var strategyIdsParam = config.Parameters.FirstOrDefault(x => x.Key == "StrategyIds");
+            var strategyids = string.IsNullOrWhiteSpace(strategyIdsParam?.StringData) ? Array.Empty<string>() : strategyIdsParam.StringData.Split(',');
 
             // Ids that no longer match any loaded strategy are dropped silently, so saving
             // afterwards removes them from the portfolio.
@@ -428,11 +428,11 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
                 // result keeps the id it was opened with.
                 selectedPortfolioConfig.Id = StrategyId ?? selectedPortfolioConfig.Id;
                 selectedPortfolioConfig.Name = Name;
-                var strategythatsParam = selectedPortfolioConfig.Parameters?.FirstOrDefault(x => x.Key == "StrategyIds");
+                var strategyIdsParam = selectedPortfolioConfig.Parameters?.FirstOrDefault(x => x.Key == "StrategyIds");
                 // The selected type must have a "StrategyIds" parameter; otherwise Save stops here
                 // and the dialog stays open.
-                if (strategythatsParam == null) { return; }
-                strategythatsParam.StringData = string.Join(',', selectedConfigs.Select(x => x.Id));
+                if (strategyIdsParam == null) { return; }
+                strategyIdsParam.StringData = string.Join(',', selectedConfigs.Select(x => x.Id));
 
                 // The edited config is returned to the caller as the dialog result; persisting it
                 // is the caller's job.

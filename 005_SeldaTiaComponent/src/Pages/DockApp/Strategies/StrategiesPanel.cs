@@ -371,14 +371,14 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
                 // the source. The new Id is read from the config the editor returns.
                 config.Id = null;
                 config.Name += " Clone";
-                var backUpConfig = await EditStrategy(config);
+                var savedConfig = await EditStrategy(config);
                 // A cancelled clone editor adds nothing to the panel.
-                if (backUpConfig != null)
+                if (savedConfig != null)
                 {
-                    this.WebContainer.Subscriptions.Add(backUpConfig.Id);
-                    var container = await this._streamStrategy.GetStrategyContainer(backUpConfig.Id);
+                    this.WebContainer.Subscriptions.Add(savedConfig.Id);
+                    var container = await this._streamStrategy.GetStrategyContainer(savedConfig.Id);
                     await this.grid.AddUpdateData(container);
-                    await this._streamStrategy.SubscribeStrategies(backUpConfig.Id);
+                    await this._streamStrategy.SubscribeStrategies(savedConfig.Id);
                 }
             }
         }
@@ -448,11 +448,11 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
 
                 while (true)
                 {
-                    var mode = await _dialog.ShowAsync<StrategyCreationModePopup>(
+                    var modeDialog = await _dialog.ShowAsync<StrategyCreationModePopup>(
                         "Creation Mode",
                         new DialogParameters { ["CategoryId"] = categoryId },
                         new DialogOptions { MaxWidth = MaxWidth.ExtraLarge, FullWidth = false });
-                    var modeRes = await mode.Result;
+                    var modeRes = await modeDialog.Result;
                     if (modeRes.Canceled)
                         return;
 
@@ -480,7 +480,7 @@ namespace SeldaTia.Component.Pages.DockApp.Strategies
                         }
                     }
 
-                    if (modeRes.Data is string mode2 && mode2 == "New")
+                    if (modeRes.Data is string selectedMode && selectedMode == "New")
                     {
                         if (await StartTemplateFlow(categoryId))
                             return;

@@ -150,16 +150,16 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
             // A zero bid stops UpdateState from recomputing futureResidual when no future is
             // configured.
             futureLeg.Bid = 0;
-            var futureIndicator = "FutureIdentifier";
-            var futureBool = "HasFuture";
+            var futureIdentifierKey = "FutureIdentifier";
+            var hasFutureKey = "HasFuture";
 
-            var hasFuture = CurrentConfig.Parameters.FirstOrDefault(x => x.Key == futureBool);
-            var futureIndex = CurrentConfig.Parameters.FirstOrDefault(x => x.Key == futureIndicator);
+            var hasFuture = CurrentConfig.Parameters.FirstOrDefault(x => x.Key == hasFutureKey);
+            var futureIdentifierParam = CurrentConfig.Parameters.FirstOrDefault(x => x.Key == futureIdentifierKey);
 
 
-            if (hasFuture?.BoolData == true && futureIndex?.StringData != null)
+            if (hasFuture?.BoolData == true && futureIdentifierParam?.StringData != null)
             {
-                var futureContainer = await _streamInstrument.GetInstrumentContainer(futureIndex.StringData);
+                var futureContainer = await _streamInstrument.GetInstrumentContainer(futureIdentifierParam.StringData);
                 futureLeg.Symbol = futureContainer.Symbol;
                 futureLeg.Ask = futureContainer.AskPrice;
                 futureLeg.Bid = futureContainer.BidPrice;
@@ -175,21 +175,21 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
             var defaultTargetTradeAmount = TargetTradeAmount / targetLeg.Share;
             // The bias is a percentage. For example, NormalizeDiscount 5 gives an adjRate of 0.95.
             var adjRate = 1 - Params[NormalizeDiscountName] / 100;
-            foreach (var context in legs)
+            foreach (var leg in legs)
             {
                 // Notional is always scaled to millions here, whereas DivAmount uses Divider.
-                context.MSEK = (context.Share * context.Ask) / 1000000;
-                context.SharePortfolio = context.Share * defaultTargetTradeAmount;
-                context.DivAmount = context.Share * (context.Divident) / Divider;
+                leg.MSEK = (leg.Share * leg.Ask) / 1000000;
+                leg.SharePortfolio = leg.Share * defaultTargetTradeAmount;
+                leg.DivAmount = leg.Share * (leg.Divident) / Divider;
 
-                context.ShareHedge = context.Share * defaultTargetTradeAmount * adjRate;
+                leg.ShareHedge = leg.Share * defaultTargetTradeAmount * adjRate;
 
                 // Share × (TradeAmount / targetShare) × Bid / TradeAmount reduces to Share × Bid /
                 // targetShare. For example, 10 shares at a bid of 50 against 4 target shares gives
                 // 125.
-                context.BidBasket = context.Share * defaultTargetTradeAmount * context.Bid / TargetTradeAmount;
-                context.AskBasket = context.Share * defaultTargetTradeAmount * context.Ask / TargetTradeAmount;
-                context.AdjValue = context.Share * defaultTargetTradeAmount * adjRate * context.Bid / TargetTradeAmount;
+                leg.BidBasket = leg.Share * defaultTargetTradeAmount * leg.Bid / TargetTradeAmount;
+                leg.AskBasket = leg.Share * defaultTargetTradeAmount * leg.Ask / TargetTradeAmount;
+                leg.AdjValue = leg.Share * defaultTargetTradeAmount * adjRate * leg.Bid / TargetTradeAmount;
             }
 
             totalLeg.Symbol = "Basket";
@@ -202,11 +202,11 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
 
 
 
-            foreach (var context in legs)
+            foreach (var leg in legs)
             {
                 // Each weight is taken against the total that includes OtherHolding and NetDebt,
                 // so the leg weights need not sum to 100.
-                context.Weight = (context.MSEK) * 100 / totalLeg.MSEK;
+                leg.Weight = (leg.MSEK) * 100 / totalLeg.MSEK;
             }
 
             // IsNormal rejects 0, NaN, infinity and subnormal values. If it fails, the NAV figures
@@ -247,10 +247,10 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
             // FirstOrDefault returns the first leg with IsTarget set.
             target.ShareCount = targetLeg.Share;
 
-            foreach (var context in legs)
+            foreach (var leg in legs)
             {
-                var hedge = CurrentConfig.Legs.FirstOrDefault(x => x.Identifier == context.Identifier);
-                hedge.ShareCount = context.Share;
+                var hedge = CurrentConfig.Legs.FirstOrDefault(x => x.Identifier == leg.Identifier);
+                hedge.ShareCount = leg.Share;
             }
 
             foreach (var item in CurrentConfig.Parameters)

@@ -284,7 +284,7 @@ public class EditBasketConfig : ComponentBase
             {
                 row.OpenComponent<MudText>(6);
                 row.AddComponentParameter(7, "Class", "flex-fill");
-                row.AddComponentParameter(8, "ChildContent", TextFragment(((StrategyInfo)config).Name));
+                row.AddComponentParameter(8, "ChildContent", TextFragment(config.Name));
                 row.CloseComponent();
 
                 // Items in Undefined offer Add, which moves them into the current group. Items in

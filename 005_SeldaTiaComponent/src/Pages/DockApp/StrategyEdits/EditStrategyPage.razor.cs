@@ -26,7 +26,7 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
         [Inject] private ILayoutEngine _layout { get; set; }
         [Inject] private ISnackbar _snack { get; set; }
 
-        readonly OrderType[] OrderTypes = Enum.GetValues<OrderType>().Cast<OrderType>().ToArray();
+        readonly OrderType[] OrderTypes = Enum.GetValues<OrderType>();
         [Parameter]
         public StrategyConfig StrategyConfig { get; set; } = new StrategyConfig();
 
@@ -89,10 +89,10 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
                 StrategyConfig.Legs.Clear();
                 foreach (var id in group.Symbols.Split(','))
                 {
-                    var gi = AllConfigs.FirstOrDefault(x => x.Identifier==id);
-                    if (gi != null)
+                    var instrument = AllConfigs.FirstOrDefault(x => x.Identifier==id);
+                    if (instrument != null)
                     {
-                        LegConfig config = new LegConfig(gi);
+                        LegConfig config = new LegConfig(instrument);
                         // Prefer the default account for the leg's source, else the first account
                         // of that source. With neither, the leg keeps whatever account LegConfig
                         // set.
@@ -129,13 +129,13 @@ namespace SeldaTia.Component.Pages.DockApp.StrategyEdits
             {
                 StrategyConfig.TimeTemplateName = TimeTemplate?.Name;
                 UIHelper.Serialize(StrategyConfig);
-                var aresp = await _strategy.AddUpdateStrategy(StrategyConfig);
-                if (aresp.Success)
+                var saveResp = await _strategy.AddUpdateStrategy(StrategyConfig);
+                if (saveResp.Success)
                 {
                     // The id and node returned by the server are copied back before registering,
                     // so a new strategy registers under its assigned id.
-                    StrategyConfig.Id = aresp.Data.Id;
-                    StrategyConfig.Node = aresp.Data.Node;
+                    StrategyConfig.Id = saveResp.Data.Id;
+                    StrategyConfig.Node = saveResp.Data.Node;
                     var regResp = await _strategy.RegisterStrategy(StrategyConfig);
                     // Succeeds only when both the save and the registration succeed.
                     // Otherwise the dialog stays open with no message.
