@@ -190,9 +190,9 @@ namespace SeldaTia.Component.Containers
 
         internal void UpdateState(string id, string state)
         {
-            if (Pages.TryGetValue(id, out var page1))
+            if (Pages.TryGetValue(id, out var page))
             {
-                page1.WebContainer.componentState.state = state;
+                page.WebContainer.componentState.state = state;
                 return;
             }
         }
@@ -247,7 +247,7 @@ namespace SeldaTia.Component.Containers
         public async void SaveCurrentLayout()
         {
             var layout = await GetLayout(_layout.LayoutId, _layout.Name);
-            ((LayoutInfo)layout).ContainerName = _layout.ContainerName;
+            layout.ContainerName = _layout.ContainerName;
             _layout.SaveLayout(layout);
         }
 

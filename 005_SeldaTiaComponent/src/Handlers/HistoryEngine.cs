@@ -17,11 +17,11 @@ namespace SeldaTia.Component.Handlers
     /// </summary>
     internal class HistoryEngine : BaseEngine, IHistoryEngine, IStreamHistoryEngine, ITradeOrderDataHub
     {
-        IInstrumentEngine dle;
+        IInstrumentEngine _instrumentEngine;
 
         public HistoryEngine(NodeFactory nodeFactory, IInstrumentEngine instrumentEngine) : base(nodeFactory)
         {
-            this.dle = instrumentEngine;
+            this._instrumentEngine = instrumentEngine;
             this.TradeOrders = new List<TradeOrderData>();
         }
 
@@ -151,7 +151,7 @@ namespace SeldaTia.Component.Handlers
         {
             // The owning node is found from the cached config's source name. An unknown identifier
             // yields a null source name.
-            var configs = await (this.dle as InstrumentEngine).GetCachedConfig([identifier]);
+            var configs = await (this._instrumentEngine as InstrumentEngine).GetCachedConfig([identifier]);
             string sourceName = configs.FirstOrDefault()?.SourceName;
             string nodeId = this._factory.GetNodeIdViaSourceName(sourceName);
 

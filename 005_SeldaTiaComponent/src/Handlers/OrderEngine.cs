@@ -48,8 +48,8 @@ namespace SeldaTia.Component.Handlers
             List<OrderData> all = [];
             foreach (var node in _factory.NodeIds)
             {
-                var ares = await this.SendRequest<OrderData[]>(null, node);
-                if (ares.Success) all.AddRange(ares.Data);
+                var response = await this.SendRequest<OrderData[]>(null, node);
+                if (response.Success) all.AddRange(response.Data);
             }
             return new ActionResponse<OrderData[]> ([.. all]);
         }

@@ -45,10 +45,10 @@ namespace SeldaTia.Component.Helpers
             {
                 // Plain concatenation, so the base address must end with '/' or the hub path
                 // merges into the last segment.
-                var staak = this._httpClient.BaseAddress?.ToString() + DataHub;
+                var hubUrl = this._httpClient.BaseAddress?.ToString() + DataHub;
                 this._hub = new HubConnectionBuilder()
                     .WithAutomaticReconnect()
-                    .WithUrl(staak, options =>
+                    .WithUrl(hubUrl, options =>
                      {
                          // The provider reads the field on each connect, so a later SetLogin is
                          // picked up on reconnect without rebuilding the hub.
@@ -232,8 +232,8 @@ namespace SeldaTia.Component.Helpers
                 // client.
                 if (this._live) return true;
                 this._live = true;
-                var staak = this._httpClient.BaseAddress?.ToString() + DataHub;
-                var key = await this._platform.InvokeJSAsync<string?>("openConnection", this.NodeName,staak, this._token);
+                var hubUrl = this._httpClient.BaseAddress?.ToString() + DataHub;
+                var key = await this._platform.InvokeJSAsync<string?>("openConnection", this.NodeName,hubUrl, this._token);
 
                 Console.WriteLine($"Secure Connection @{this._httpClient.BaseAddress}, ID:{key}");
 

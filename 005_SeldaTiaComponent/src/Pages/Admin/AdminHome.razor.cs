@@ -25,7 +25,7 @@ namespace SeldaTia.Component.Pages.Admin
         [Inject] IDialogService _dialog { get; set; }
 
         Shared.TradingViewChart _tradeView;
-        ChartHandler _engine;
+        ChartHandler _cpuLine;
         bool isBusy;
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace SeldaTia.Component.Pages.Admin
 
             // Created before the first render so OnAfterRender and the poll loop can use its
             // DisplayName.
-            _engine = new ChartHandler()
+            _cpuLine = new ChartHandler()
             {
                 DisplayName = "CPU",
                 Color = MudBlazor.Colors.Cyan.Accent1
@@ -323,7 +323,7 @@ namespace SeldaTia.Component.Pages.Admin
                 // chart line can only be created here, after a one second wait. The polling loop
                 // starts afterwards because SetData needs that line.
                 await Task.Delay(1000);
-                await _tradeView.CreateLine(_engine);
+                await _tradeView.CreateLine(_cpuLine);
 
                 // Main thread
                 ProgressHandler();
@@ -415,7 +415,7 @@ namespace SeldaTia.Component.Pages.Admin
 
                         // The series name must match the DisplayName of the line created in
                         // OnAfterRender.
-                        await _tradeView.SetData(_engine.DisplayName, adminState.ChartContents);
+                        await _tradeView.SetData(_cpuLine.DisplayName, adminState.ChartContents);
                     }
                 }
 

@@ -135,9 +135,9 @@ public class UsersPage : ComponentBase
     
     private async void Delete(CurrentUser user)
     {
-        var an = await _admin.RemoveUser(user.UserName);
+        var response = await _admin.RemoveUser(user.UserName);
         
-        if (an.Success)
+        if (response.Success)
         {
             // A new array is built and assigned so the grid receives a different Items instance;
             // the original array is left unchanged. List.Remove drops only the first matching

@@ -407,8 +407,8 @@ public class ExportPopup : ComponentBase
 
         // Instruments are grouped by the node resolved from their source name, so each node
         // receives only its own configs.
-        var gops = configs.GroupBy(x => _facotry.GetNodeIdViaSourceName(x.SourceName));
-        foreach (var group in gops)
+        var configsByNode = configs.GroupBy(x => _facotry.GetNodeIdViaSourceName(x.SourceName));
+        foreach (var group in configsByNode)
         {
             var req = new HistoryRequest
             {

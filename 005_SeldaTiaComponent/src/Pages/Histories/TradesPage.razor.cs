@@ -234,7 +234,7 @@ public class TradesPage: ComponentBase
         builder.AddComponentParameter(4, "SelectOnRowClick", true);
         // Row selection, not a double click, opens the order history. SelectOnRowClick means a
         // single click on a row triggers it.
-        builder.AddComponentParameter(5, "SelectedItemChanged", EventCallback.Factory.Create<TradeInformation>(this, x => OnDoubleClick(x?.Reference)));
+        builder.AddComponentParameter(5, "SelectedItemChanged", EventCallback.Factory.Create<TradeInformation>(this, x => OpenOrderHistory(x?.Reference)));
         builder.AddComponentParameter(6, "Loading", isBusy);
         builder.AddComponentParameter(7, "Virtualize", true);
         builder.AddComponentParameter(8, "FixedHeader", true);
@@ -636,12 +636,12 @@ public class TradesPage: ComponentBase
         SetMetric(strategy);
     }
 
-    private async void OnDoubleClick(string? id)
+    private async void OpenOrderHistory(string? reference)
     {
         // A selection change can deliver null when the selection is cleared, or a trade without a
         // reference, so no dialog opens in those cases.
-        if (string.IsNullOrEmpty(id)) return;
-        var parameters = new DialogParameters { ["OrderReference"] = id };
+        if (string.IsNullOrEmpty(reference)) return;
+        var parameters = new DialogParameters { ["OrderReference"] = reference };
         await _dialog.ShowAsync<OrderHistoryPopup>("Order", parameters);
     }
 

@@ -23,11 +23,10 @@ public partial class Register
 
     private async void Submit()
     {
-        Task<ActionResponse<bool>> task = _user.Register(registerRequest);
-        var rt = await task;
+        var response = await _user.Register(registerRequest);
         // Only success produces feedback; on failure no message appears and the form keeps its
         // values.
-        if (rt.Success)
+        if (response.Success)
         {
             await _dialog.ShowMessageBox("Success", "Registration Successful, Please Check email to continue.", "OK");
         }

@@ -447,8 +447,7 @@ namespace SeldaTia.Component.Pages.MobileSupervision
 
             // Fallback: total maintenance margin as a share of equity, clamped to 0..100. Example:
             // margins 300 + 200 with equity 2,000 gives 25%.
-            var used = Math.Clamp((SelectedPositions.Sum(x => Math.Abs(x.MaintainanceMargin)) / Equity) * 100.0, 0, 100);
-            return used;
+            return Math.Clamp((SelectedPositions.Sum(x => Math.Abs(x.MaintainanceMargin)) / Equity) * 100.0, 0, 100);
         }
 
         private double ResolveRiskUtilizationPct()

@@ -240,10 +240,10 @@ public partial class InstrumentDetailPage : MobilePage
         if (spread <= 0d || MidPrice <= 0d)
             return "n/a";
 
-        // Despite the name, this is the spread as a percent of the mid price. Example: spread 0.5
+        // The spread as a percent of the mid price. Example: spread 0.5
         // at mid 100 gives "0.5%".
-        var spreadTicks = spread / MidPrice * 100d;
-        return $"{FormatPrice(spread)} ({spreadTicks:0.###}%)";
+        var spreadPct = spread / MidPrice * 100d;
+        return $"{FormatPrice(spread)} ({spreadPct:0.###}%)";
     }
 
     private static string FormatPercent(double value)

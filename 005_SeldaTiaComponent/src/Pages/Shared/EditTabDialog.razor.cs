@@ -47,13 +47,13 @@ public partial class EditTabDialog: ComponentBase
 
         if (firstRender)
         {
-            ActionResponse<GridTemplate[]> tasks = await _layout.GetGridTemplates(WebContainer.componentState.panelType);
+            ActionResponse<GridTemplate[]> response = await _layout.GetGridTemplates(WebContainer.componentState.panelType);
             // Cleared before adding so a failed fetch leaves an empty list rather than stale
             // entries.
             layoutTemplates.Clear();
-            if (tasks.Success)
+            if (response.Success)
             {
-                layoutTemplates.AddRange(tasks.Data);
+                layoutTemplates.AddRange(response.Data);
             }
             StateHasChanged();
         }

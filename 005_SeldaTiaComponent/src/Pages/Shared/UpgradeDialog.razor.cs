@@ -16,7 +16,7 @@ public class UpgradeDialog : ComponentBase, IDisposable
     /// This holds the seconds remaining and is shown in the text. It reaches 0 after five
     /// one-second ticks.
     /// </summary>
-    int ct = 5;
+    int _secondsLeft = 5;
     bool _dispose;
 
 
@@ -48,7 +48,7 @@ public class UpgradeDialog : ComponentBase, IDisposable
             __builder2.OpenComponent<global::MudBlazor.MudText>(12);
             __builder2.AddAttribute(13, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(14, "\n            Redirecting in ");
-                __builder3.AddContent(15, ct);
+                __builder3.AddContent(15, _secondsLeft);
                 __builder3.AddMarkupContent(16, " seconds. \n        ");
             }
             ));
@@ -68,16 +68,16 @@ public class UpgradeDialog : ComponentBase, IDisposable
         {
             // The countdown is started without awaiting it and runs independently of the render
             // cycle.
-            StartEncode();   
+            StartCountdown();   
         }
     }
 
-    async void StartEncode()
+    async void StartCountdown()
     { 
-        while (ct > 0)
+        while (_secondsLeft > 0)
         {
             await Task.Delay(1000);
-            ct--;
+            _secondsLeft--;
 
             // Re-rendering is skipped once the component is disposed, but the loop keeps counting.
             // It still navigates to /products at the end even if the dialog was closed.

@@ -578,7 +578,7 @@ public class ClusterComponent : ComponentBase
         Status = $"Running {selectedTestMethod}...";
         // Results are cleared before the method runs, so the KPIs and the table never mix an old
         // run with a new one. The catch block clears them again after a partial failure.
-        pairs = new(StringComparer.Ordinal);
+        clusters = new(StringComparer.Ordinal);
 
         try
         {
@@ -592,26 +592,26 @@ public class ClusterComponent : ComponentBase
             switch (selectedTestMethod)
             {
                 case TestMethod.HDBScan:
-                    pairs = DBClusterTest.RunHDBTest(payload.Table, request, payload.Configs);
+                    clusters = DBClusterTest.RunHDBTest(payload.Table, request, payload.Configs);
                     await PreviewFirstClusterAsync();
                     break;
                 case TestMethod.DBScan:
-                    pairs = DBClusterTest.RunDBTest(payload.Table, request, payload.Configs);
+                    clusters = DBClusterTest.RunDBTest(payload.Table, request, payload.Configs);
                     await PreviewFirstClusterAsync();
                     break;
                 case TestMethod.KShape:
                     // All of these calls share one Random seeded with 42. The same inputs give the
                     // same clusters on a fresh page, but a second run in the same session
                     // continues the sequence and can give different results.
-                    pairs = DBClusterTest.RunKShapeTest(payload.Table, request, payload.Configs, random);
+                    clusters = DBClusterTest.RunKShapeTest(payload.Table, request, payload.Configs, random);
                     await PreviewFirstClusterAsync();
                     break;
                 case TestMethod.DTW:
-                    pairs = DBClusterTest.RunDTWTest(payload.Table, request, payload.Configs, random);
+                    clusters = DBClusterTest.RunDTWTest(payload.Table, request, payload.Configs, random);
                     await PreviewFirstClusterAsync();
                     break;
                 case TestMethod.KMeans:
-                    pairs = DBClusterTest.RunKMeansTest(payload.Table, request, payload.Configs, random);
+                    clusters = DBClusterTest.RunKMeansTest(payload.Table, request, payload.Configs, random);
                     await PreviewFirstClusterAsync();
                     break;
                 case TestMethod.Portfolio:
@@ -629,7 +629,7 @@ public class ClusterComponent : ComponentBase
         {
             Status = $"Failed {selectedTestMethod}.";
             _snack.Add($"{selectedTestMethod} failed: {ex.Message}", Severity.Error);
-            pairs = new(StringComparer.Ordinal);
+            clusters = new(StringComparer.Ordinal);
         }
         finally
         {
@@ -751,7 +751,7 @@ public class ClusterComponent : ComponentBase
             weightDisplay.Add($"{symbol}: {weights[i]:N4}");
         }
 
-        pairs = new(StringComparer.Ordinal)
+        clusters = new(StringComparer.Ordinal)
         {
             { "Weights", weightDisplay.ToArray() }
         };
@@ -965,7 +965,7 @@ public class ClusterComponent : ComponentBase
     /// Maps a cluster name to its member entries. An empty map means there are no results, and the
     /// panel shows its placeholder text.
     /// </summary>
-    private Dictionary<string, string[]> pairs = new(StringComparer.Ordinal);
+    private Dictionary<string, string[]> clusters = new(StringComparer.Ordinal);
     private readonly CointegrationRequest request = new();
     private string SearchText { get; set; } = string.Empty;
     private string Status { get; set; } = "Configure parameters and run.";
@@ -976,8 +976,8 @@ public class ClusterComponent : ComponentBase
     /// <summary>
     /// In portfolio mode this counts the single "Weights" entry as one cluster.
     /// </summary>
-    private int ClusterCount => pairs?.Count ?? 0;
-    private int CoveredSymbolCount => pairs?.Values.Sum(x => x?.Length ?? 0) ?? 0;
+    private int ClusterCount => clusters?.Count ?? 0;
+    private int CoveredSymbolCount => clusters?.Values.Sum(x => x?.Length ?? 0) ?? 0;
 
     private readonly Random random = new(42);
     private readonly Dictionary<string, List<Bucket>> _seriesBySymbol = new(StringComparer.Ordinal);
@@ -995,17 +995,17 @@ public class ClusterComponent : ComponentBase
     private InstrumentConfig TargetConfig { get; set; } = null!;
 
     /// <summary>
-    /// Recomputed on every access from pairs and SearchText. It is a lazy query, so each read
+    /// Recomputed on every access from clusters and SearchText. It is a lazy query, so each read
     /// re-sorts and re-parses, for example the Any() check and then the table's Items.
     /// </summary>
     private IEnumerable<ClusterResultRow> FilteredRows
     {
         get
         {
-            if (pairs == null || pairs.Count == 0)
+            if (clusters == null || clusters.Count == 0)
                 return Enumerable.Empty<ClusterResultRow>();
 
-            var rows = pairs
+            var rows = clusters
                 .Select(x =>
                 {
                     // rawSymbols keeps each entry as returned, such as portfolio "SYM: weight"

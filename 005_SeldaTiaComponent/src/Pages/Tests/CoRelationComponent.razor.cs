@@ -800,9 +800,9 @@ public class CoRelationComponent : ComponentBase, IDisposable
     /// <summary>
     /// The active window button is marked by matching its name against LoadText.
     /// </summary>
-    private Color GetSelectedColor(string color)
+    private Color GetSelectedColor(string windowName)
     {
-        return color == LoadText ? Color.Error : Color.Primary;
+        return windowName == LoadText ? Color.Error : Color.Primary;
     }
 
     /// <summary>
@@ -859,7 +859,7 @@ public class CoRelationComponent : ComponentBase, IDisposable
                     // today after midnight fall outside End unless the engine treats End as
                     // inclusive of the day.
                     var today = DateTime.Today;
-                    var all = new HistoryRequest
+                    var historyRequest = new HistoryRequest
                     {
                         Start = today.AddDays(-30),
                         End = DateTime.Today,
@@ -867,7 +867,7 @@ public class CoRelationComponent : ComponentBase, IDisposable
                         Configs = activeConfigs
                     };
 
-                    var payload = await _history.GetPriceBuckets(all);
+                    var payload = await _history.GetPriceBuckets(historyRequest);
                     if (!payload.Success || payload.Data == null || payload.Data.Length == 0)
                     {
                         relationResponse.Message = payload.Error ??

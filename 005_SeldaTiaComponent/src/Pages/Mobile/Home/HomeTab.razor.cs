@@ -291,10 +291,10 @@ public class HomeTab : ComponentBase
 
         }
 
-        var streats = _mobileNav.GetSettings("MobileStrategies");
-        if (streats.Length != 0)
+        var strategyIds = _mobileNav.GetSettings("MobileStrategies");
+        if (strategyIds.Length != 0)
         {
-            var list = await _stratStream!.GetStrategyDatas(streats);
+            var list = await _stratStream!.GetStrategyDatas(strategyIds);
             if (list != null)
             {
                 Strategies = list;

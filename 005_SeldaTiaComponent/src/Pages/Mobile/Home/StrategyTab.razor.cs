@@ -14,7 +14,7 @@ namespace SeldaTia.Component.Pages.Mobile.Home {
         /// Static, so the chosen type and the type list outlive this component and are shared by
         /// every instance in the process.
         /// </summary>
-        static string? CurrentStrategy;
+        static string? CurrentStrategyType;
         static string[] StrategyTypes = [];
 
         #endregion Fields
@@ -60,7 +60,7 @@ namespace SeldaTia.Component.Pages.Mobile.Home {
                             .Distinct()
                             .OrderBy(x => x)
                             .ToArray();
-                        CurrentStrategy = StrategyTypes.FirstOrDefault();
+                        CurrentStrategyType = StrategyTypes.FirstOrDefault();
                     }
                 }
                 await Refresh();
@@ -71,8 +71,8 @@ namespace SeldaTia.Component.Pages.Mobile.Home {
 
         public async void LoadStrategyData(string strategyType) {
             // Choosing the active type again does nothing, so no reload runs.
-            if (strategyType == CurrentStrategy) return;
-            CurrentStrategy = strategyType;
+            if (strategyType == CurrentStrategyType) return;
+            CurrentStrategyType = strategyType;
             IsBusy = true;
             await Refresh();
             IsBusy = false;
@@ -81,8 +81,8 @@ namespace SeldaTia.Component.Pages.Mobile.Home {
 
         public async Task Refresh() {
             // Null until types load, and stays null when no types exist, so nothing is fetched.
-            if (string.IsNullOrWhiteSpace(CurrentStrategy)) return;
-            var container = await _streamStrat.GetStrategyContainerViaType(CurrentStrategy);
+            if (string.IsNullOrWhiteSpace(CurrentStrategyType)) return;
+            var container = await _streamStrat.GetStrategyContainerViaType(CurrentStrategyType);
             // A null result keeps the previous list on screen.
             if (container is not null) {
                 Strategies = container;
@@ -90,9 +90,9 @@ namespace SeldaTia.Component.Pages.Mobile.Home {
             }
         }
 
-        async Task<Dictionary<string, StrategyData[]>> OnSearch(string id) {
+        async Task<Dictionary<string, StrategyData[]>> OnSearch(string searchText) {
             IsBusy = true;
-            var listStratResp = await _stratEngine.Search(id);
+            var listStratResp = await _stratEngine.Search(searchText);
             IsBusy = false;
             await InvokeAsync(StateHasChanged);
             if (listStratResp.Success) {

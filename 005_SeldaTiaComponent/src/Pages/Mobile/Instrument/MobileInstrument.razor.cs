@@ -62,7 +62,7 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
         /// </summary>
         private bool IsChartLoading;
         private TradingViewChart chart;
-        private ChartHandler engine;
+        private ChartHandler _midPriceLine;
 
         /// <summary>
         /// Sequence numbers must stay constant per call site so the renderer can diff. Each section
@@ -415,8 +415,8 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
                         // A zero or negative mid, as when both sides are 0, is not plotted.
                         if (value > 0)
                         {
-                            var newData = new ChartContent(engine.DisplayName, value);
-                            await chart.UpdateData(engine.DisplayName, newData);
+                            var newData = new ChartContent(_midPriceLine.DisplayName, value);
+                            await chart.UpdateData(_midPriceLine.DisplayName, newData);
                         }
                     }
                 }
@@ -440,7 +440,7 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
 
             // Buckets of 10 match the 10-second spacing of live points in UpdateUI. The display
             // name is the key that both UpdateData and HistoryData use to address this line.
-            this.engine = new ChartHandler()
+            this._midPriceLine = new ChartHandler()
             {
                 BucketSize = 10,
                 DisplayName = Container.Symbol + Container.SourceName + " Mid",
@@ -472,9 +472,9 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
         /// </summary>
         private async void LoadMoreData(bool setData = false)
         {
-            // The engine check covers requests that arrive before UpdateInformations has built the
+            // The _midPriceLine check covers requests that arrive before UpdateInformations has built the
             // handler.
-            if (IsChartLoading || engine == null)
+            if (IsChartLoading || _midPriceLine == null)
             {
                 return;
             }
@@ -485,10 +485,10 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
             // D.
             var startTime = chart.StartTime.Date.AddDays(-1);
             var endTime = chart.StartTime.AddSeconds(-1);
-            engine.Start = startTime;
-            engine.End = endTime;
+            _midPriceLine.Start = startTime;
+            _midPriceLine.End = endTime;
 
-            var result = await _history.GetHistoryDatas(engine);
+            var result = await _history.GetHistoryDatas(_midPriceLine);
             if (!result.Success)
             {
                 // StartTime is left unchanged, so the next request asks for the same window again.
@@ -498,11 +498,11 @@ namespace SeldaTia.Component.Pages.Mobile.Instrument
 
             if (setData)
             {
-                await chart.CreateLine(engine, result.Data);
+                await chart.CreateLine(_midPriceLine, result.Data);
             }
             else
             {
-                await chart.HistoryData(engine.DisplayName, result.Data);
+                await chart.HistoryData(_midPriceLine.DisplayName, result.Data);
             }
 
             // Moving the start back makes each later call reach one more day into the past.

@@ -400,7 +400,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                 // hours ago.
                 var currentTime = DateTime.UtcNow.AddMinutes(-residuals.Length);
                 var chartPoints = new List<ChartContent>();
-                var _engine = new ChartHandler
+                var residualLine = new ChartHandler
                 {
                     DisplayName = configA.Symbol + " - " + configB.Symbol,
                     Color = Colors.Cyan.Accent1
@@ -408,7 +408,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
 
                 for (var i = 0; i < residuals.Length; i++)
                 {
-                    chartPoints.Add(new ChartContent(_engine.DisplayName, residuals[i], currentTime));
+                    chartPoints.Add(new ChartContent(residualLine.DisplayName, residuals[i], currentTime));
                     currentTime = currentTime.AddMinutes(1);
                 }
 
@@ -418,7 +418,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                 if (_tradeView != null)
                 {
                     await _tradeView.Clear();
-                    await _tradeView.CreateLine(_engine, chartPoints.ToArray());
+                    await _tradeView.CreateLine(residualLine, chartPoints.ToArray());
                 }
             }
             finally

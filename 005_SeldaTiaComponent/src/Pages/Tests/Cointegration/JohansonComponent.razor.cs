@@ -711,10 +711,10 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
             // The spread series is keyed by timestamp. The same keys are used for the bands, the
             // mean, and the x-axis of the demean chart.
             var jPrices = JohansenHelper.GetPrice(table, testData);
-            var stops = 0;
-            var totalStops = 0;
-            bool? revertedFrom = null;
-            bool? ouFirst = null;
+            var tradeCount = 0;
+            var crossingCount = 0;
+            bool? aboveMean = null;
+            bool? lastBreachAbove = null;
             // The half-life is truncated, not rounded, and floored at 1. A NaN or negative
             // half-life becomes a 1-bar window, where the std is 0 and the bands collapse onto the
             // mean.
@@ -759,22 +759,22 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                 means.Add(new ChartContent(meanSeries.DisplayName, oumean, pair.Key));
 
                 // Only strict inequalities count as a side. A bar exactly on the rolling mean
-                // changes neither revertedFrom nor ouFirst, so a touch of the mean is not counted
+                // changes neither aboveMean nor lastBreachAbove, so a touch of the mean is not counted
                 // as a crossing.
                 if (oumean < value)
                 {
-                    if (revertedFrom == null || revertedFrom == false)
+                    if (aboveMean == null || aboveMean == false)
                     {
-                        revertedFrom = true;
-                        totalStops++;
-                        // ouFirst == false means the last band breach was below the lower band.
+                        aboveMean = true;
+                        crossingCount++;
+                        // lastBreachAbove == false means the last band breach was below the lower band.
                         // Crossing above the mean now completes one band-to-mean round trip, so it
-                        // counts as a trade. Resetting ouFirst to null stops the same breach from
+                        // counts as a trade. Resetting lastBreachAbove to null stops the same breach from
                         // being counted twice.
-                        if (ouFirst == false)
+                        if (lastBreachAbove == false)
                         {
-                            stops++;
-                            ouFirst = null;
+                            tradeCount++;
+                            lastBreachAbove = null;
                         }
                     }
 
@@ -783,27 +783,27 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                     // as a trade on this bar.
                     if (upper < value)
                     {
-                        ouFirst = true;
+                        lastBreachAbove = true;
                     }
                 }
                 else if (oumean > value)
                 {
-                    if (revertedFrom == null || revertedFrom == true)
+                    if (aboveMean == null || aboveMean == true)
                     {
-                        totalStops++;
-                        revertedFrom = false;
+                        crossingCount++;
+                        aboveMean = false;
                         // This mirrors the upward case: a prior upper-band breach followed by a
                         // drop below the mean counts as one trade.
-                        if (ouFirst == true)
+                        if (lastBreachAbove == true)
                         {
-                            stops++;
-                            ouFirst = null;
+                            tradeCount++;
+                            lastBreachAbove = null;
                         }
                     }
 
                     if (lower > value)
                     {
-                        ouFirst = false;
+                        lastBreachAbove = false;
                     }
                 }
             }
@@ -816,7 +816,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
             // The crossing and trade counts use the chart's strict-inequality logic. PnL comes
             // from CalculatePnL, which uses absolute spread values, so the two can disagree when
             // the spread goes negative.
-            TotalCrossings = $"Total Crossing {totalStops}, Total Trade {stops}, PNl {pnl}, Row Count {jPrices.Count}";
+            TotalCrossings = $"Total Crossing {crossingCount}, Total Trade {tradeCount}, PNl {pnl}, Row Count {jPrices.Count}";
             await InvokeAsync(StateHasChanged);
 
             try
@@ -962,11 +962,11 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
 
                 // This is a single band half-width used on both sides: entry and exit both need
                 // the spread to be more than offsetMultiplier·std away from the rolling mean.
-                double lbound = offsetMultiplier * std;
+                double bandHalfWidth = offsetMultiplier * std;
 
                 if (avgPrice < closePrice)
                 {
-                    if (closePrice - avgPrice > lbound)
+                    if (closePrice - avgPrice > bandHalfWidth)
                     {
                         // This is a flat-to-short entry above the band. When already long, the
                         // same signal closes the long instead, so there is never a direct reversal
@@ -988,7 +988,7 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                 }
                 else if (avgPrice > closePrice)
                 {
-                    if (avgPrice - closePrice > lbound)
+                    if (avgPrice - closePrice > bandHalfWidth)
                     {
                         if (side == Side.Undefined)
                         {
