@@ -458,8 +458,12 @@ public class PortfolioMetrics
         double meanPnl = pnlValues.Average();
         double stdDev = StdDev(pnlValues);
 
+        // The annualization factor counts days, so the annual figures use the PnL of each day
+        // that has fills.
+        var dailyPnl = TradePnls.GroupBy(x => x.Id.Date).Select(x => x.Sum(p => p.Value)).ToArray();
+
         // Annualised volatility — retained for reporting (uses configured factor)
-        Volatility = Math.Round(stdDev * Math.Sqrt(AnnualizationFactor), 4);
+        Volatility = Math.Round(StdDev(dailyPnl) * Math.Sqrt(AnnualizationFactor), 4);
 
         // NOTE: For intraday / hourly data the Sharpe ratio here is scale-dependent.
         // Treat it as an internal comparison metric, not a market-standard figure.
@@ -471,8 +475,8 @@ public class PortfolioMetrics
 
         WorstPeriodLoss = Math.Round(pnlValues.Min(), 2);
 
-        // Annualised return (mean per-period PnL scaled by the annualization factor)
-        AnnualizedReturn = Math.Round(meanPnl * AnnualizationFactor, 2);
+        // Annualised return (mean daily PnL scaled by the annualization factor)
+        AnnualizedReturn = Math.Round(dailyPnl.Average() * AnnualizationFactor, 2);
 
         // VaR at 5% quantile of period returns
         var sorted = pnlValues.OrderBy(x => x).ToArray();

@@ -196,8 +196,8 @@ public class PortfolioOptimization
     }
 
     /// <summary>
-    /// Accepted only when weights sum to within 0.05 of 1, each lies in [0, 0.5], and tracking
-    /// correlation is at least 0.8.
+    /// Accepted only when weights sum to within 0.05 of 1, each lies in [0, 0.5] (a single weight
+    /// only needs to be non-negative), and tracking correlation is at least 0.8.
     /// </summary>
     private static bool IsSolutionAcceptable(
         Vector<double> solution,
@@ -207,7 +207,7 @@ public class PortfolioOptimization
         if (Math.Abs(solution.Sum() - 1.0) > 0.05)
             return false;
 
-        if (solution.Any(weight => weight < 0 || weight > 0.5))
+        if (solution.Any(weight => weight < 0 || (weight > 0.5 && solution.Count > 1)))
             return false;
 
         double correlation =

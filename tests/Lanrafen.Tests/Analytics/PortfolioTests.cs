@@ -47,6 +47,8 @@ public class PortfolioTests
         }))]);
         metrics.ComputeMetrics(null);
         Assert.Equal((8, 80), (metrics.MaxDrawdown, metrics.DrawDown));
+        // All three fall on one day: the annual figure is that day's PnL times 252 days.
+        Assert.Equal(102 * 252, metrics.AnnualizedReturn);
     }
 
     [Fact]
@@ -73,6 +75,10 @@ public class PortfolioTests
 
         Assert.Equal(4, weights.Length);
         for (int k = 0; k < 4; k++) Assert.InRange(weights[k], mix[k] - 0.03, mix[k] + 0.03);
+
+        // With one other instrument its weight is the whole basket.
+        var pair = new MatrixTable([.. Series.Buckets("T", others[0]), .. Series.Buckets("X", others[0])]);
+        Assert.InRange(PortfolioOptimization.OptimizePortfolio(pair, "T", 1).Single(), 0.95, 1.05);
     }
 
     [Fact]
