@@ -27,9 +27,7 @@ namespace Lanrafen.Analytics.PriceEngines
 
         public ImbalanceEngine(OrderbookHistory history, IEnumerable<TradeData> trades)
         {
-            // Both sides take their prices from history.Bids, so ask and bid entries share the
-            // same price at each index and differ only in volume.
-            _asks = history.Bids.Select((x, index) => new Amount(history.Bids[index], history.AskVolumes[index])).ToArray();
+            _asks = history.Asks.Select((x, index) => new Amount(history.Asks[index], history.AskVolumes[index])).ToArray();
             _bids = history.Bids.Select((x, index) => new Amount(history.Bids[index], history.BidVolumes[index])).ToArray();
             _trades = trades;
         }

@@ -45,6 +45,8 @@ namespace Lanrafen.Analytics.PriceEngines
         {
             Rows = [];
             Columns = [];
+            // Later pushes go on in the size of the buckets given.
+            _bucket = new BucketEngine(buckets.FirstOrDefault()?.Duration ?? 0);
 
             if (buckets.Count > 0)
             {

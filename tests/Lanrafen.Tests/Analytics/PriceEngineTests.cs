@@ -40,6 +40,15 @@ public class PriceEngineTests
         Assert.Equal(2, table.Rows.Count);
         Assert.Equal((100d, 105d, 100d, 105d), (first.Open, first.High, first.Low, first.Close));
         Assert.Equal(45d, table.Columns["Y"][0].Low);
+
+        // A table opened from minute buckets goes on from its last bar.
+        List<Bucket> bars = [.. Series.Buckets("X", [1, 2, 3]), .. Series.Buckets("Y", [4, 5, 6])];
+        bars.ForEach(b => b.Duration = 60);
+        var opened = new MatrixTable(bars);
+        for (int s = 180; s < 300; s += 10)
+            opened.Push(new PriceData(Series.Start.AddSeconds(s)) { Identifier = "X", Symbol = "X", Bid = 9.5, Ask = 10.5 });
+        Assert.True(opened.Rows.Count > 3);
+        Assert.Equal(10d, opened.Rows[^1][0].Close);
     }
 
     [Fact]
@@ -134,6 +143,9 @@ public class PriceEngineTests
 
         Assert.Equal((9.0 - 3) / 12, imbalance.ComputeImbalance(ImbalanceEngine.ImbalanceType.OrderImbalance), 9);
         Assert.Equal(0.6, imbalance.ComputeImbalance(ImbalanceEngine.ImbalanceType.TradeImbalance), 9);
+        // From a history, the best ask is the lowest ask price (101, volume 1).
+        var history = new OrderbookHistory { Bids = [100, 99.5], BidVolumes = [3, 6], Asks = [101, 101.5], AskVolumes = [1, 2] };
+        Assert.Equal(0.5, new ImbalanceEngine(history, trades).ComputeImbalance(ImbalanceEngine.ImbalanceType.QuoteImbalance), 9);
         Assert.Equal(100.75, MicroPriceEngine.ComputeMicroPrice(new PriceData { Bid = 100, BidVolume = 3, Ask = 101, AskVolume = 1 }), 9);
         var (rows, charts) = MicroPriceEngine.ComputeUIMicroPrice([new PriceData(Series.Start) { Bid = 100, BidVolume = 1, Ask = 101, AskVolume = 3 }]);
         Assert.Equal("100.25", rows.DataSet[0].Value[4]);
