@@ -8,17 +8,23 @@ namespace Lanrafen.Analytics.IntegrationEngines
     {
         private int p, d, q;
         private double[] arimaCoefficients;
+        private double[] history;
 
         public int P => p;
         public int D => d;
         public int Q => q;
 
-        public ARIMAModel(int p, int d, int q, double[] arimaCoefficients)
+        /// <summary>
+        /// The coefficients hold the intercept first, then the p lag coefficients; history is the
+        /// (differenced) series they were fitted on, whose last p values start the forecast.
+        /// </summary>
+        public ARIMAModel(int p, int d, int q, double[] arimaCoefficients, double[] history)
         {
             this.p = p;
             this.d = d;
             this.q = q;
             this.arimaCoefficients = arimaCoefficients;
+            this.history = history;
         }
 
         // Predict future data for a given length
@@ -33,15 +39,12 @@ namespace Lanrafen.Analytics.IntegrationEngines
                 // Autoregressive part (AR)
                 for (int j = 1; j <= p; j++) // Only use previous p values
                 {
-                    if (i - j >= 0) // Ensure we don't go out of bounds
-                    {
-                        // The bounds check already makes the index non-negative, so Math.Max has
-                        // no effect here.
-                        arPart += arimaCoefficients[j - 1] * forecast[Math.Max(0,i - j)];  // Multiply by the coefficient
-                    }
+                    // Lags before the first forecast come from the end of the history.
+                    var previous = i - j >= 0 ? forecast[i - j] : history[history.Length + i - j];
+                    arPart += arimaCoefficients[j] * previous;  // Multiply by the coefficient
                 }
 
-                forecast[i] = arPart;
+                forecast[i] = arimaCoefficients[0] + arPart;
             }
 
             return forecast;

@@ -56,7 +56,7 @@ namespace Lanrafen.Analytics.IntegrationEngines
             // The moving-average order is not used in the fit; only p lags plus a constant are
             // estimated.
             var arimaCoefficients = ARIMA.EstimateCoefficients(diffData, p, 0);
-            return new ARIMAModel(p, d, q, arimaCoefficients);
+            return new ARIMAModel(p, d, q, arimaCoefficients, diffData);
         }
 
         private static double[] ApplyDifferencing(double[] data, int d)

@@ -21,6 +21,11 @@ public class TimeSeriesTests
         var testBars = buckets.Where(b => b.DateTime > Series.Start.AddDays(2)).ToArray();
         Assert.Equal(testBars.Select(b => Math.Round(b.Close, 7)), charts["Main"].Select(c => c.Value));
         Assert.Equal(testBars.Select(b => b.DateTime), charts["Predicted"].Select(c => c.Id));
+
+        // Undifferenced AR(1): the first forecast follows from the last training close.
+        var train = buckets.Where(b => b.DateTime < Series.Start.AddDays(2)).Select(b => b.Close).ToArray();
+        var fit = ARIMA.EstimateCoefficients(train, 1, 0);
+        Assert.Equal(fit[0] + fit[1] * train[^1], ArimaTest.ComputeArimaModel(buckets, 2, 1, 0, 0)["Predicted"][0].Value, 5);
     }
 
     [Fact]
