@@ -155,9 +155,16 @@ public class MarketPanelTests(NodeServerFixture server) : PanelContext(server)
         lock (user) Server.State.Trade(user, "P-91", "AAA", Side.Buy, 105.68, 6);
         await Panel<TradePositionPanel>();
         await Until(() => Rows("setData").Any());
+        // Confirming a source selection reloads the panel; the close is still counted once.
+        await Click("Select Sources");
+        _dialogs.WaitForElements("button", Wait);
+        await Press(_dialogs.FindComponents<MudButton>(), x => x.Color == Color.Primary);
+        await Until(() => GridCalls("setData").Count == 2);
         await Services.GetRequiredService<ISourceEngine>().ClosePositions([new PositionData { SourceName = "Paper", Symbol = "AAA" }]);
 
         await Until(() => Rows("setSummary").LastOrDefault() is { ValueKind: JsonValueKind.Object } total && total.GetProperty("NetVolume").GetDouble() == 0);
+        await Task.Delay(1000);
+        Assert.Equal(0, Rows("setSummary").Last().GetProperty("NetVolume").GetDouble());
         Assert.DoesNotContain(Rows("setData").Concat(Rows("addData")), x => x.GetProperty("Identifier").GetString() == "Total");
     }
 

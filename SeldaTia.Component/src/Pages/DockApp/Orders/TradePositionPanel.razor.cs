@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Lanrafen.Model.Configs;
 using Lanrafen.Model.Core;
 using Lanrafen.Model.Node;
@@ -19,12 +20,14 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
     [Inject] private IDialogService _dialog { get; set; }
     UIGrid<TradePositionContainer> grid;
     List<string> identifiers = new();
-    Dictionary<string, TradePositionContainer> tradePos = new();
+    // Trade updates run off the render context while refreshes enumerate it.
+    ConcurrentDictionary<string, TradePositionContainer> tradePos = new();
     DateTime LastUpdate;
 
     private IInstrumentStreamEngine _streamEngine => _instrument as IInstrumentStreamEngine;
 
     bool _loaded;
+    bool _subscribed;
 
     #region Layout
 
@@ -163,10 +166,13 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
         else
             return;
 
-        foreach (var nodeId in _factory.NodeIds)
-        {
-            AddDisposable(await _factory.Subscribe<TradeOrderData[]>(OnTradeOrderData, "OnTradeOrderData", nodeId));
-        }
+        // A reload (Select Sources) keeps the subscriptions it made the first time.
+        if (!_subscribed)
+            foreach (var nodeId in _factory.NodeIds)
+            {
+                AddDisposable(await _factory.Subscribe<TradeOrderData[]>(OnTradeOrderData, "OnTradeOrderData", nodeId));
+            }
+        _subscribed = true;
 
         // Set last so HandleTradeUpdate and UpdateUI do nothing until grid and tradePos are
         // filled.
@@ -292,34 +298,39 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
 
         IsBusy = true;
 
-        if (tradePos.Count > 0)
+        try
         {
-            // Prices are re-read at most once every 10 seconds. LastUpdate starts at
-            // DateTime.MinValue, so the first call always refreshes.
-            if ((DateTime.UtcNow - LastUpdate).TotalSeconds > 10)
+            if (tradePos.Count > 0)
             {
-                LastUpdate = DateTime.UtcNow;
-                var instrumentCont = await _streamEngine.GetInstrumentContainers(tradePos.Keys.ToArray());
-
-                if (instrumentCont == null)
+                // Prices are re-read at most once every 10 seconds. LastUpdate starts at
+                // DateTime.MinValue, so the first call always refreshes.
+                if ((DateTime.UtcNow - LastUpdate).TotalSeconds > 10)
                 {
-                    IsBusy = false;
-                    return;
-                }
+                    LastUpdate = DateTime.UtcNow;
+                    var instrumentCont = await _streamEngine.GetInstrumentContainers(tradePos.Keys.ToArray());
 
-                foreach (var pos in tradePos.Values)
-                {
-                    var ins = instrumentCont.FirstOrDefault(x => x.Identifier == pos.Identifier);
-                    if (ins != null)
-                        pos.UpdatePnl(ins);
-                }
+                    if (instrumentCont == null)
+                    {
+                        IsBusy = false;
+                        return;
+                    }
 
-                await grid.UpdateData(tradePos.Values);
-                await grid.SetSummary(new TradePositionContainer[] { GetTotal() });
+                    foreach (var pos in tradePos.Values)
+                    {
+                        var ins = instrumentCont.FirstOrDefault(x => x.Identifier == pos.Identifier);
+                        if (ins != null)
+                            pos.UpdatePnl(ins);
+                    }
+
+                    await grid.UpdateData(tradePos.Values);
+                    await grid.SetSummary(new TradePositionContainer[] { GetTotal() });
+                }
             }
         }
-
-        IsBusy = false;
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     private void ShowEditPanel()
