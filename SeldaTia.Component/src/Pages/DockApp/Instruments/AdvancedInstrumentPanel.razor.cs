@@ -156,11 +156,11 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
                     if (containerGrp.Any())
                     {
                         // A group with a single member, or with an empty base symbol, is shown as
-                        // a plain row. Instruments without a base symbol are therefore never
+                        // plain rows. Instruments without a base symbol are therefore never
                         // merged, even when several share that empty key.
                         if (containerGrp.Count() == 1 || string.IsNullOrEmpty(containerGrp.Key))
                         {
-                            grp.Add(containerGrp.FirstOrDefault());
+                            grp.AddRange(containerGrp);
                         }
                         else
                         {
@@ -249,14 +249,13 @@ namespace SeldaTia.Component.Pages.DockApp.Instruments
             else
             {
                 // An id that is not a direct subscription is treated as an aggregate row. If the
-                // id lacks the prefix, Replace returns it unchanged and the substring search below
+                // id lacks the prefix, Replace returns it unchanged and the match below
                 // runs on the whole id.
                 var baseSymbol = id.Replace($"agg:{uGrid.Id}:", "");
                 if (string.IsNullOrEmpty(baseSymbol)) { return; }
-                // The match is a substring test on the base symbol, not an equality test. A short
-                // base symbol can also remove other subscriptions whose identifiers merely contain
-                // it.
-                var children = WebContainer.Subscriptions.Where(x => x.Contains(baseSymbol, System.StringComparison.OrdinalIgnoreCase)).ToArray();
+                // The children are the subscriptions whose instruments have this base symbol.
+                var containers = await _streamEngine.GetInstrumentContainers(WebContainer.Subscriptions.ToArray());
+                var children = (containers ?? []).Where(x => x.BaseSymbol == baseSymbol).Select(x => x.Identifier).ToArray();
                 foreach (var child in children)
                 {
                     await uGrid.Remove(child);
