@@ -36,30 +36,38 @@ public partial class CointegrationTestPage : ComponentBase
         base.OnAfterRender(firstRender);
         if (firstRender)
         {
-            await _provider.InitializeNodes(reqJsStream: false);
-
-            // Adding each sorted config raises CollectionChanged, which queues a re-render for
-            // every item so the tabs sharing this list see it fill.
-            SelectedConfigs.CollectionChanged += (s, e) =>
+            try
             {
-                InvokeAsync(StateHasChanged);
-            };
+                await _provider.InitializeNodes(reqJsStream: false);
 
-            var groupDatas = await _instrument.GetInstrumentGroups();
-            var sourceGroupDatas = await _instrument.GetNordnetInstrumentGroup();
-            var configs = await _instrument.GetInstrumentConfigs();
-            // A failed group or config load leaves an empty array or list rather than null, so the
-            // child tabs never receive null.
-            _groups = groupDatas.Success ? groupDatas.Data : [];
-            SourceGroups = sourceGroupDatas.Success ? sourceGroupDatas.Data : [];
-            if (configs.Success)
-            {
-                foreach (var item in configs.Data.OrderBy(x => x.Symbol))
+                // Adding each sorted config raises CollectionChanged, which queues a re-render for
+                // every item so the tabs sharing this list see it fill.
+                SelectedConfigs.CollectionChanged += (s, e) =>
                 {
-                    SelectedConfigs.Add(item);
+                    InvokeAsync(StateHasChanged);
+                };
+
+                var groupDatas = await _instrument.GetInstrumentGroups();
+                var sourceGroupDatas = await _instrument.GetNordnetInstrumentGroup();
+                var configs = await _instrument.GetInstrumentConfigs();
+                // A failed group or config load leaves an empty array or list rather than null, so
+                // the child tabs never receive null.
+                _groups = groupDatas.Success ? groupDatas.Data : [];
+                SourceGroups = sourceGroupDatas.Success ? sourceGroupDatas.Data : [];
+                if (configs.Success)
+                {
+                    foreach (var item in configs.Data.OrderBy(x => x.Symbol))
+                    {
+                        SelectedConfigs.Add(item);
+                    }
                 }
+                await InvokeAsync(StateHasChanged);
             }
-            await InvokeAsync(StateHasChanged);
+            catch (Exception ex)
+            {
+                // A failed load shows its error instead of ending the page's circuit.
+                _snack.Add(ex.Message, Severity.Error);
+            }
         }
 
     }

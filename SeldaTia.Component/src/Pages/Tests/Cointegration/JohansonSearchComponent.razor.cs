@@ -156,8 +156,9 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
             var combination = GetCombinations(configs,pairlength);
             int totalCombo = 0;
             int pass = 0;
-            // Uses half the logical cores, but always at least one thread.
-            Parallel.ForEach(combination,new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1,Environment.ProcessorCount/2) },group =>
+            // Uses half the logical cores, but always at least one thread. It runs off the
+            // component's context, so Cancel can clear isBusy while it runs.
+            await Task.Run(() => Parallel.ForEach(combination,new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1,Environment.ProcessorCount/2) },group =>
             {
                 // Checked once per group, so clearing isBusy stops any groups not yet started.
                 if (!isBusy)
@@ -234,9 +235,10 @@ namespace SeldaTia.Component.Pages.Tests.Cointegration
                     }
                     // Half-life, eigenvalue and test statistic are rounded to 3 decimal places,
                     // and the other values are stored as computed.
-                    table.Add(label,[Math.Round(result.HalfLife,3),Math.Round(result.EigenValue,3), Math.Round(result.TestStat,3), result.CriticalValue99,crossings,pnl,snr,offCross,offPNL]);
+                    lock (table)
+                        table.Add(label,[Math.Round(result.HalfLife,3),Math.Round(result.EigenValue,3), Math.Round(result.TestStat,3), result.CriticalValue99,crossings,pnl,snr,offCross,offPNL]);
                 }
-            });
+            }));
             table.Comment = $" Total Combo {totalCombo} Total Pass {pass} Row Count {matTable.Rows.Count}";
             return table;
         }
