@@ -288,8 +288,8 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
     }
 
     /// <summary>
-    /// IsBusy keeps periodic refreshes from overlapping. Every exit path must clear it, including
-    /// the early return when the instrument fetch fails, or refreshing stops for good.
+    /// IsBusy keeps periodic refreshes from overlapping. The finally clears it on every exit path,
+    /// or refreshing would stop for good.
     /// </summary>
     private async Task UpdatePanael()
     {
@@ -310,10 +310,7 @@ public class TradePositionPanel : CustomPage, ITradeOrderDataHub
                     var instrumentCont = await _streamEngine.GetInstrumentContainers(tradePos.Keys.ToArray());
 
                     if (instrumentCont == null)
-                    {
-                        IsBusy = false;
                         return;
-                    }
 
                     foreach (var pos in tradePos.Values)
                     {
